@@ -1,0 +1,66 @@
+// Stand-in for TextMeshPro: TMP_Dropdown keeps its options and the chosen index, raising onValueChanged when it changes.
+using System;
+using System.Collections.Generic;
+using UnityEngine;
+using UnityEngine.Events;
+using UnityEngine.UI;
+
+namespace TMPro
+{
+    public class TMP_Dropdown : Selectable
+    {
+        [Serializable]
+        public class OptionData
+        {
+            public OptionData() { }
+            public OptionData(string text) { this.text = text; }
+            public string text { get; set; }
+            public Sprite image { get; set; }
+        }
+
+        [Serializable] public class DropdownEvent : UnityEvent<int> { }
+
+        private readonly List<OptionData> _options = new List<OptionData>();
+        private int _value;
+
+        public TMP_Text captionText { get; set; }
+        public DropdownEvent onValueChanged { get; set; } = new DropdownEvent();
+
+        public List<OptionData> options
+        {
+            get { return _options; }
+            set { _options.Clear(); if (value != null) _options.AddRange(value); RefreshShownValue(); }
+        }
+
+        public int value
+        {
+            get { return _value; }
+            set { Set(value, true); }
+        }
+
+        public void SetValueWithoutNotify(int input) { Set(input, false); }
+
+        private void Set(int input, bool sendCallback)
+        {
+            int v = Mathf.Clamp(input, 0, Math.Max(0, _options.Count - 1));
+            if (_value == v) return;
+            _value = v;
+            RefreshShownValue();
+            if (sendCallback) onValueChanged.Invoke(_value);
+        }
+
+        public void ClearOptions() { _options.Clear(); _value = 0; RefreshShownValue(); }
+
+        public void AddOptions(List<string> options)
+        {
+            foreach (var s in options) _options.Add(new OptionData(s));
+            RefreshShownValue();
+        }
+
+        // The caption shows the chosen option's text.
+        public void RefreshShownValue()
+        {
+            if (captionText != null) captionText.text = _value < _options.Count ? _options[_value].text : string.Empty;
+        }
+    }
+}
