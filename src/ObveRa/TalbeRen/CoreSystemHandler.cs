@@ -40,6 +40,8 @@ namespace ObveRa.TalbeRen
       SteamSystem steam = new SteamSystem(SteamAppId);
       systems.AddSystem(steam);
       systems.AddSystem(new SteamAuthSystem(steam));
+      systems.AddSystem(new SteamStatsSystem(steam));
+      systems.AddSystem(new SteamLeaderboardSystem(steam));
       SteamPresenceSystem presence = new SteamPresenceSystem(steam);
       systems.AddSystem(presence);
       systems.AddSystem(new PuffSteamPresence(presence));

@@ -104,7 +104,7 @@ namespace ObveRa.UI
             }
             catch (System.Exception ex)
             {
-                GameLogger.Error("UIBurst", $"Animation failed: {ex.Message}");
+                GameLogger.Error($"Animation failed: {ex.Message}", "UIBurst");
                 CleanupItems(config, items);
                 throw;
             }

@@ -1,4 +1,5 @@
 using System;
+using Cysharp.Threading.Tasks;
 using ObveRa.Audio;
 using UnityEngine;
 

@@ -71,8 +71,8 @@ namespace TalbeRen.Modes
             Vector3 crossedAt = boat.transform.position;
             race.AddScore(scoringTeam);
 
-            Vector3 home = FbxTracks.ArenaBoatSpawn(boat.BoatIndex);
-            boat.RespawnAt(home, Quaternion.identity, _goalResetInvuln);
+            Vector3 home = FbxTracks.ArenaBoatSpawn(boat.BoatIndex, 4);
+            boat.RespawnAt(home, Quaternion.identity, _goalResetInvuln, DeathCause.None);
 
             RpcGoalFx(scoringTeam, crossedAt);
         }

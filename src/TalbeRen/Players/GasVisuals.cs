@@ -83,8 +83,9 @@ namespace TalbeRen.Players
             set => _flameHardCut = value;
         }
 
-        private void Awake()
+        public override void Awake()
         {
+            base.Awake();
             // Without the Update callback, TimeManager_OnUpdate never runs.
             SetTickCallbacks(TickCallback.Update);
             _me = GetComponent<PiratePlayer>();

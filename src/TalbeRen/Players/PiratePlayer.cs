@@ -227,7 +227,7 @@ namespace TalbeRen.Players
         public void RpcRequestTeam(int team)
         {
             if (this.TryGetSystem<LobbySystem, CoreSystemHandler>(out LobbySystem lobby))
-                lobby.HostAssignTeam(OwnerId, team, requestRespawn: true);
+                lobby.HostAssignTeam(OwnerId, team, respectCapacity: true);
         }
 
         public void SetTeam(int team)

@@ -326,7 +326,7 @@ namespace TalbeRen.Settings
             var system = Loc.System;
             // An unavailable localization system or a rejected code leaves the stored choice
             // untouched.
-            if (system == null || !system.SetLanguage(code, snapToBest: false)) return;
+            if (system == null || !system.SetLanguage(code, persist: false)) return;
             // The comparison uses the resolved CurrentLanguage, so choosing the current language
             // again saves nothing.
             if (_chosen == system.CurrentLanguage) return;
@@ -346,7 +346,7 @@ namespace TalbeRen.Settings
             // A null or empty code keeps the system language.
             if (string.IsNullOrEmpty(data?.code)) return;
             var system = Loc.System;
-            if (system != null && system.SetLanguage(data.code, snapToBest: false))
+            if (system != null && system.SetLanguage(data.code, persist: false))
                 _chosen = system.CurrentLanguage;
         }
 

@@ -279,7 +279,7 @@ namespace TalbeRen.Systems
         }
 
         /// <summary>Host authority for team changes (own pick or a player sent back to the pool).</summary>
-        public void HostAssignTeam(int clientId, int team, bool respectCapacity)
+        public void HostAssignTeam(int clientId, int team, bool respectCapacity = false)
         {
             if (!_connection.IsHost) return;
             var rs = RaceState.Instance;

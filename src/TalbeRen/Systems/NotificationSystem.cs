@@ -43,7 +43,7 @@ namespace TalbeRen.Systems
             return UniTask.CompletedTask;
         }
 
-        public void Show(string text, bool isGoodAlert, Color? color = null, float? duration = null)
+        public void Show(string text, bool isGoodAlert = false, Color? color = null, float? duration = null)
         {
             if (_stack == null)
             {

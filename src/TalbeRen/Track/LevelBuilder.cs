@@ -677,7 +677,7 @@ namespace TalbeRen.Track
                 if (wall == null) continue;
                 wall.transform.localScale = new Vector3(width, height, width);
                 var r = wall.GetComponent<Renderer>();
-                if (r != null) r.SetColor(c);
+                if (r != null) RendererColorUtility.SetColor(r, c);
             }
         }
 

@@ -107,14 +107,14 @@ namespace TalbeRen.Track
             if (boat.IsInvulnerable)
                 return;
 
-            BarrierKill.LogKill("RaceZone.Kill", this, GetComponent<Collider>(), boat);
+            BarrierKill.LogKill("RaceZone.Kill", this, GetComponent<Collider>(), boat, null);
             Vector3 p;
             Quaternion r;
             var track = RaceTrack.Instance;
             // Falls back from the safe pose to the checkpoint pose raised 1.5 units, then to the
             // origin at the same height.
             if (track == null
-                || !track.TryGetSafeRespawnPose(boat.CurrentCheckpointId, respawnYOffset: 1.5f,
+                || !track.TryGetSafeRespawnPose(boat.CurrentCheckpointId, lift: 1.5f,
                     out p, out r))
             {
                 var cp = track != null ? track.GetCheckpoint(boat.CurrentCheckpointId) : null;

@@ -104,7 +104,7 @@ namespace ObveRa.Platforms.Steam
             {
                 GameLogger.Warning(
                     $"{_open.Count} auth ticket(s) could not be cancelled: Steam is already down.",
-                    source: SystemId);
+                    context: SystemId);
             }
 
             // Cleared in both branches, so later Cancel calls return early.

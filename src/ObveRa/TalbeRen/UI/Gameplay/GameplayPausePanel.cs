@@ -4,7 +4,6 @@ using ObveRa.Audio;
 using ObveRa.Core;
 using ObveRa.Inputs;
 using ObveRa.TalbeRen.UI.Settings;
-using ObveRa.Settings;
 using TalbeRen.Settings;
 using TalbeRen.Systems;
 using TalbeRen.Utils;
@@ -80,8 +79,8 @@ namespace ObveRa.TalbeRen.UI.Gameplay
             // Starts hidden to match _pauseOpen being false.
             _pauseRoot.SetActive(false);
 
-            // A popup left visible in the scene starts closed, passed as cancelled just as
-            // Continue does.
+            // A popup left visible in the scene starts closed at once, just as Continue closes
+            // it.
             if (_confirmPopup != null) _confirmPopup.Hide(true);
 
             if (_settingsPanel != null)
@@ -190,7 +189,7 @@ namespace ObveRa.TalbeRen.UI.Gameplay
             // A layer already changed this frame: this is another copy of the same press.
             if (Time.frameCount == _layerChangedFrame) return true;
 
-            if (IsConfirmOpen)      _confirmPopup.Hide(cancelled: false);
+            if (IsConfirmOpen)      _confirmPopup.Hide(instant: false);
             else if (_settingsOpen)
             {
                 if (!_settingsPanel.CanCloseWithCancel) return true; // e.g. still rebinding a key
@@ -234,7 +233,7 @@ namespace ObveRa.TalbeRen.UI.Gameplay
         {
             // Closes every layer, confirmation and settings first, so no popup outlives the pause
             // page. The end-panel path in Update relies on this too.
-            if (_confirmPopup != null) _confirmPopup.Hide(cancelled: true);
+            if (_confirmPopup != null) _confirmPopup.Hide(instant: true);
             if (_settingsOpen)         CloseSettings();
 
             _pauseOpen = false;

@@ -38,7 +38,7 @@ namespace ObveRa.TalbeRen.UI.Menu
             }
 
             if (_runSelectPopup != null)
-                _runSelectPopup.Hide(snap: true);
+                _runSelectPopup.Hide(instant: true);
 
             if (_localCoopButton != null)
                 _localCoopButton.onClick.AddListener(HandleLocalCoop);
