@@ -6,7 +6,7 @@ namespace UnityEngine
     [Serializable]
     public struct Keyframe
     {
-        float m_Time, m_Value, m_InTangent, m_OutTangent;
+        [SerializeField] float m_Time, m_Value, m_InTangent, m_OutTangent;
 
         public Keyframe(float time, float value) { m_Time = time; m_Value = value; m_InTangent = 0f; m_OutTangent = 0f; }
         public Keyframe(float time, float value, float inTangent, float outTangent) { m_Time = time; m_Value = value; m_InTangent = inTangent; m_OutTangent = outTangent; }
@@ -20,7 +20,7 @@ namespace UnityEngine
     [Serializable]
     public class AnimationCurve
     {
-        Keyframe[] m_Keys;
+        [SerializeField] Keyframe[] m_Keys;
 
         public AnimationCurve() { m_Keys = new Keyframe[0]; }
         public AnimationCurve(params Keyframe[] keys) { this.keys = keys; }

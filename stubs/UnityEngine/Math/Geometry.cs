@@ -7,7 +7,7 @@ namespace UnityEngine
     [Serializable]
     public struct Bounds : IEquatable<Bounds>
     {
-        Vector3 m_Center, m_Extents;
+        [SerializeField] Vector3 m_Center, m_Extents;
 
         public Bounds(Vector3 center, Vector3 size) { m_Center = center; m_Extents = size * 0.5f; }
 
@@ -86,7 +86,7 @@ namespace UnityEngine
     [Serializable]
     public struct Rect : IEquatable<Rect>
     {
-        float m_XMin, m_YMin, m_Width, m_Height;
+        [SerializeField] float m_XMin, m_YMin, m_Width, m_Height;
 
         public Rect(float x, float y, float width, float height) { m_XMin = x; m_YMin = y; m_Width = width; m_Height = height; }
         public Rect(Vector2 position, Vector2 size) : this(position.x, position.y, size.x, size.y) { }
@@ -145,8 +145,8 @@ namespace UnityEngine
     [Serializable]
     public struct Plane
     {
-        Vector3 m_Normal;
-        float m_Distance;
+        [SerializeField] Vector3 m_Normal;
+        [SerializeField] float m_Distance;
 
         public Plane(Vector3 inNormal, Vector3 inPoint) { m_Normal = inNormal.normalized; m_Distance = -Vector3.Dot(m_Normal, inPoint); }
         public Plane(Vector3 inNormal, float d) { m_Normal = inNormal.normalized; m_Distance = d; }
@@ -182,7 +182,7 @@ namespace UnityEngine
     [Serializable]
     public struct Ray
     {
-        Vector3 m_Origin, m_Direction;
+        [SerializeField] Vector3 m_Origin, m_Direction;
 
         public Ray(Vector3 origin, Vector3 direction) { m_Origin = origin; m_Direction = direction.normalized; }
 
