@@ -115,7 +115,7 @@ namespace UnityEngine
             }
             var type = v.GetType();
             if (map == null || type.IsPrimitive || type.IsEnum || depth > 10) return v;
-            if (type.IsSerializable && !typeof(Delegate).IsAssignableFrom(type)
+            if (type.IsDefined(typeof(SerializableAttribute), false) && !typeof(Delegate).IsAssignableFrom(type)
                 && (type.IsValueType || !(type.Namespace ?? "").StartsWith("System")))
             {
                 object copy = type.IsValueType ? v : CreateInstance(type);

@@ -80,9 +80,9 @@ namespace UnityEngine
             if (t.IsGenericType && t.GetGenericTypeDefinition() == typeof(List<>)) return depth == 0 && IsSerializableType(t.GetGenericArguments()[0], 1);
             if (t.IsGenericType && t.GetGenericTypeDefinition() == typeof(Nullable<>)) return false;
             if (typeof(IDictionary).IsAssignableFrom(t)) return false;
-            if (t.Namespace != null && (t.Namespace == "UnityEngine" || t.Namespace.StartsWith("UnityEngine."))) return t.IsValueType || t.IsSerializable;
+            if (t.Namespace != null && (t.Namespace == "UnityEngine" || t.Namespace.StartsWith("UnityEngine."))) return t.IsValueType || t.IsDefined(typeof(SerializableAttribute), false);
             if (t.Namespace != null && t.Namespace.StartsWith("System")) return false;
-            return t.IsSerializable;
+            return t.IsDefined(typeof(SerializableAttribute), false);
         }
 
         static readonly JsonSerializerSettings settings = new JsonSerializerSettings
