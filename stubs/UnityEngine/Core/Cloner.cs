@@ -73,7 +73,8 @@ namespace UnityEngine
 
         static Object CloneAsset(Object original)
         {
-            var copy = (Object)Activator.CreateInstance(original.GetType(), true);
+            var copy = (Object)CreateInstance(original.GetType());
+            if (copy.GetInstanceID() == 0) copy.Register();
             CopyFields(original, copy, null, typeof(Object));
             copy.name = original.name + "(Clone)";
             if (copy is ScriptableObject so) so.Awaken();

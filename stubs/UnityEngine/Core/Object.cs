@@ -21,14 +21,16 @@ namespace UnityEngine
         // Every live object by instance id, in creation order.
         internal static readonly SortedDictionary<int, Object> Live = new SortedDictionary<int, Object>();
 
-        readonly int instanceId;
+        int instanceId;
         string objectName = "";
         internal bool destroyed;
         internal bool destroyQueued;
 
-        public Object()
+        public Object() { Register(); }
+
+        internal void Register()
         {
-            instanceId = ++nextId;
+            instanceId = System.Threading.Interlocked.Increment(ref nextId);
             lock (Live) Live[instanceId] = this;
         }
 

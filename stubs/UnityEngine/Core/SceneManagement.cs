@@ -163,13 +163,19 @@ namespace UnityEngine.SceneManagement
             if (activeHandle == d.handle && loadedOrder.Count > 0) activeHandle = loadedOrder[0].handle;
         }
 
-        static string NameOf(int buildIndex) => buildIndex >= 0 && buildIndex < buildNames.Count ? buildNames[buildIndex] : "Scene" + buildIndex;
+        internal static string NameOf(int buildIndex) => buildIndex >= 0 && buildIndex < buildNames.Count ? buildNames[buildIndex] : null;
+        static bool Known(string name, int buildIndex)
+        {
+            if (name != null) return true;
+            Debug.LogError($"Scene with build index {buildIndex} couldn't be loaded because it has not been added to the build settings.");
+            return false;
+        }
 
         // Loads at the start of the next frame, as Unity does.
         public static void LoadScene(string sceneName) => LoadScene(sceneName, LoadSceneMode.Single);
         public static void LoadScene(string sceneName, LoadSceneMode mode) => pending.Add(() => DoLoad(sceneName, mode));
-        public static void LoadScene(int sceneBuildIndex) => LoadScene(NameOf(sceneBuildIndex), LoadSceneMode.Single);
-        public static void LoadScene(int sceneBuildIndex, LoadSceneMode mode) => LoadScene(NameOf(sceneBuildIndex), mode);
+        public static void LoadScene(int sceneBuildIndex) => LoadScene(sceneBuildIndex, LoadSceneMode.Single);
+        public static void LoadScene(int sceneBuildIndex, LoadSceneMode mode) { var n = NameOf(sceneBuildIndex); if (Known(n, sceneBuildIndex)) LoadScene(n, mode); }
         public static Scene LoadScene(string sceneName, LoadSceneParameters parameters)
         {
             LoadScene(sceneName, parameters.loadSceneMode);
@@ -177,8 +183,12 @@ namespace UnityEngine.SceneManagement
         }
 
         public static AsyncOperation LoadSceneAsync(string sceneName) => LoadSceneAsync(sceneName, LoadSceneMode.Single);
-        public static AsyncOperation LoadSceneAsync(int sceneBuildIndex) => LoadSceneAsync(NameOf(sceneBuildIndex), LoadSceneMode.Single);
-        public static AsyncOperation LoadSceneAsync(int sceneBuildIndex, LoadSceneMode mode) => LoadSceneAsync(NameOf(sceneBuildIndex), mode);
+        public static AsyncOperation LoadSceneAsync(int sceneBuildIndex) => LoadSceneAsync(sceneBuildIndex, LoadSceneMode.Single);
+        public static AsyncOperation LoadSceneAsync(int sceneBuildIndex, LoadSceneMode mode)
+        {
+            var n = NameOf(sceneBuildIndex);
+            return Known(n, sceneBuildIndex) ? LoadSceneAsync(n, mode) : null;
+        }
         public static AsyncOperation LoadSceneAsync(string sceneName, LoadSceneParameters parameters) => LoadSceneAsync(sceneName, parameters.loadSceneMode);
         public static AsyncOperation LoadSceneAsync(string sceneName, LoadSceneMode mode)
         {
@@ -229,6 +239,22 @@ namespace UnityEngine.SceneManagement
         {
             if (go == null || go.transform.parent != null || Get(scene.handle) == null) return;
             go.MoveToScene(scene.handle);
+        }
+    }
+
+    // Build settings hold the scenes in the order they were first loaded.
+    public static class SceneUtility
+    {
+        public static string GetScenePathByBuildIndex(int buildIndex)
+        {
+            var n = SceneManager.NameOf(buildIndex);
+            return n == null ? "" : "Assets/Scenes/" + n + ".unity";
+        }
+        public static int GetBuildIndexByScenePath(string scenePath)
+        {
+            for (int i = 0; SceneManager.NameOf(i) != null; i++)
+                if (GetScenePathByBuildIndex(i) == scenePath || SceneManager.NameOf(i) == scenePath) return i;
+            return -1;
         }
     }
 }
