@@ -73,7 +73,8 @@ namespace UnityEngine
 
         static Object CloneAsset(Object original)
         {
-            var copy = (Object)Activator.CreateInstance(original.GetType(), true);
+            var copy = (Object)CreateInstance(original.GetType());
+            if (copy.GetInstanceID() == 0) copy.Register();
             CopyFields(original, copy, null, typeof(Object));
             copy.name = original.name + "(Clone)";
             if (copy is ScriptableObject so) so.Awaken();
@@ -115,7 +116,7 @@ namespace UnityEngine
             }
             var type = v.GetType();
             if (map == null || type.IsPrimitive || type.IsEnum || depth > 10) return v;
-            if (type.IsSerializable && !typeof(Delegate).IsAssignableFrom(type)
+            if (type.IsDefined(typeof(SerializableAttribute), false) && !typeof(Delegate).IsAssignableFrom(type)
                 && (type.IsValueType || !(type.Namespace ?? "").StartsWith("System")))
             {
                 object copy = type.IsValueType ? v : CreateInstance(type);
