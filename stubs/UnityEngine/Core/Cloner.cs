@@ -59,7 +59,7 @@ namespace UnityEngine
                 cc.attachedObject = copy;
                 copy.components.Add(cc);
                 map[c] = cc;
-                if (c is Behaviour b) ((Behaviour)cc).enabled = b.enabled;
+                if (c is Behaviour b) ((Behaviour)cc).enabledValue = b.enabled;
             }
             foreach (var child in st.children)
             {
@@ -82,16 +82,21 @@ namespace UnityEngine
         }
 
         // Copies the fields declared below `stopAt`: serialized ones deeply, engine objects through the map.
+        // The engine's own components (stand-ins) keep all their state but event handlers, as Unity's native side does.
         // Assets (no map) copy every field, arrays and lists as new collections.
         static void CopyFields(object src, object dst, Dictionary<Object, Object> map, Type stopAt)
         {
             for (var t = src.GetType(); t != null && t != stopAt && t != typeof(object); t = t.BaseType)
+            {
+                if (t == typeof(MonoBehaviour) || t == typeof(Behaviour)) continue;
+                bool engine = t.Assembly == typeof(Object).Assembly;
                 foreach (var f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
                 {
                     if (f.IsLiteral) continue;
-                    if (map != null && !JsonUtility.IsSerialized(f)) continue;
+                    if (map != null && !(engine ? !typeof(Delegate).IsAssignableFrom(f.FieldType) : JsonUtility.IsSerialized(f))) continue;
                     f.SetValue(dst, CopyValue(f.GetValue(src), map, 0));
                 }
+            }
         }
 
         static object CopyValue(object v, Dictionary<Object, Object> map, int depth)
@@ -111,6 +116,12 @@ namespace UnityEngine
                 {
                     var copy = (IList)Activator.CreateInstance(v.GetType());
                     foreach (var item in list) copy.Add(CopyValue(item, map, depth + 1));
+                    return copy;
+                }
+                case IDictionary dict when v.GetType().IsGenericType && v.GetType().GetGenericTypeDefinition() == typeof(Dictionary<,>):
+                {
+                    var copy = (IDictionary)Activator.CreateInstance(v.GetType());
+                    foreach (DictionaryEntry e in dict) copy[CopyValue(e.Key, map, depth + 1)] = CopyValue(e.Value, map, depth + 1);
                     return copy;
                 }
             }

@@ -48,7 +48,7 @@ namespace UnityEngine
 
     public class Behaviour : Component
     {
-        bool enabledValue = true;
+        internal bool enabledValue = true;
         internal bool awoken, enableCalled, started;
 
         public bool enabled
