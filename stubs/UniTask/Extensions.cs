@@ -3,7 +3,6 @@ using System;
 using System.Threading;
 using System.Threading.Tasks;
 using UnityEngine;
-using UnityEngine.Networking;
 
 namespace Cysharp.Threading.Tasks
 {
@@ -135,22 +134,6 @@ namespace Cysharp.Threading.Tasks
 
         public static UniTask.Awaiter GetAwaiter(this AsyncOperation asyncOperation) => ToUniTask(asyncOperation).GetAwaiter();
 
-        // Completes with the request; a canceled wait aborts it, a failed request throws UnityWebRequestException.
-        public static async UniTask<UnityWebRequest> ToUniTask(this UnityWebRequestAsyncOperation asyncOperation, IProgress<float> progress = null,
-            PlayerLoopTiming timing = PlayerLoopTiming.Update, CancellationToken cancellationToken = default, bool cancelImmediately = false)
-        {
-            var request = asyncOperation.webRequest;
-            try { await ToUniTask((AsyncOperation)asyncOperation, progress, timing, cancellationToken); }
-            catch (OperationCanceledException) { request.Abort(); throw; }
-            if (request.result == UnityWebRequest.Result.ConnectionError || request.result == UnityWebRequest.Result.ProtocolError
-                || request.result == UnityWebRequest.Result.DataProcessingError)
-                throw new UnityWebRequestException(request);
-            return request;
-        }
-
-        public static UniTask<UnityWebRequest> WithCancellation(this UnityWebRequestAsyncOperation asyncOperation, CancellationToken cancellationToken, bool cancelImmediately = false) =>
-            ToUniTask(asyncOperation, null, PlayerLoopTiming.Update, cancellationToken);
-
         // A MonoBehaviour's token is its own destroy token; a GameObject's (or another component's) is its object's.
         public static CancellationToken GetCancellationTokenOnDestroy(this MonoBehaviour monoBehaviour) => monoBehaviour.destroyCancellationToken;
         public static CancellationToken GetCancellationTokenOnDestroy(this Component component) => component.gameObject.GetCancellationTokenOnDestroy();
@@ -165,22 +148,6 @@ namespace Cysharp.Threading.Tasks
 
     // Added to a GameObject to carry its destroy token.
     public sealed class AsyncDestroyTrigger : MonoBehaviour { }
-
-    public class UnityWebRequestException : Exception
-    {
-        public UnityWebRequest UnityWebRequest { get; }
-        public UnityWebRequest.Result Result { get; }
-        public string Error { get; }
-        public long ResponseCode { get; }
-
-        public UnityWebRequestException(UnityWebRequest request) : base(request.error)
-        {
-            UnityWebRequest = request;
-            Result = request.result;
-            Error = request.error;
-            ResponseCode = request.responseCode;
-        }
-    }
 
     public static class Progress
     {
