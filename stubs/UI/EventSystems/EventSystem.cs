@@ -20,11 +20,7 @@ namespace UnityEngine.EventSystems
         private bool _selecting;
 
         // The first enabled event system, as in Unity.
-        public static EventSystem current
-        {
-            get { return _systems.Count > 0 ? _systems[0] : null; }
-            set { _systems.Remove(value); if (value != null) _systems.Insert(0, value); }
-        }
+        public static EventSystem current { get { return _systems.Count > 0 ? _systems[0] : null; } }
 
         public GameObject currentSelectedGameObject { get { return _selected; } }
         public bool alreadySelecting { get { return _selecting; } }

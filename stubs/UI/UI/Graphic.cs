@@ -44,7 +44,7 @@ namespace UnityEngine.UI
     }
 
     [DisallowMultipleComponent]
-    [RequireComponent(typeof(RectTransform))]
+    [RequireComponent(typeof(RectTransform), typeof(CanvasRenderer))]
     public abstract class Graphic : UIBehaviour
     {
         private static Material _defaultMaterial;

@@ -80,16 +80,14 @@ namespace UnityEngine.UIElements
         public Painter2D painter2D { get; } = new Painter2D();
     }
 
-    // Records the path it is given; nothing is tessellated or drawn.
+    // Nothing is tessellated or drawn.
     public class Painter2D
     {
-        private readonly List<Vector2> _path = new List<Vector2>();
-
         public Color fillColor { get; set; } = Color.white;
-        public void BeginPath() { _path.Clear(); }
-        public void MoveTo(Vector2 pos) { _path.Add(pos); }
-        public void LineTo(Vector2 pos) { _path.Add(pos); }
-        public void ClosePath() { if (_path.Count > 0) _path.Add(_path[0]); }
+        public void BeginPath() { }
+        public void MoveTo(Vector2 pos) { }
+        public void LineTo(Vector2 pos) { }
+        public void ClosePath() { }
         public void Fill() { }
     }
 
