@@ -149,12 +149,13 @@ namespace TMPro
                 string tag = close > i ? source.Substring(i + 1, close - i - 1) : null;
                 if (tag != null && IsTag(tag))
                 {
-                    if (tag.StartsWith("link=") || tag.StartsWith("link "))
+                    string lower = tag.ToLowerInvariant();
+                    if (lower.StartsWith("link=") || lower.StartsWith("link "))
                     {
                         linkId = tag.Substring(5).Trim().Trim('"', '\'');
                         linkStart = shown.Length;
                     }
-                    else if (tag == "/link" && linkId != null)
+                    else if (lower == "/link" && linkId != null)
                     {
                         links.Add(new TMP_LinkInfo { linkId = linkId, linkText = shown.ToString(linkStart, shown.Length - linkStart), linkTextfirstCharacterIndex = linkStart, linkTextLength = shown.Length - linkStart });
                         linkId = null;
