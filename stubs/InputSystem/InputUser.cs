@@ -61,7 +61,14 @@ namespace UnityEngine.InputSystem.Users
             }
         }
 
-        UserData Data => m_Id == 0 ? null : s_Users.Find(u => u.Id == m_Id);
+        UserData Data
+        {
+            get
+            {
+                foreach (UserData u in s_Users) if (u.Id == m_Id && m_Id != 0) return u;
+                return null;
+            }
+        }
 
         /// <summary>Pairs the device with the user, creating a new user when none (or an invalid one) is given.</summary>
         public static InputUser PerformPairingWithDevice(InputDevice device, InputUser user = default,
