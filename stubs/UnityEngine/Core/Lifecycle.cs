@@ -124,13 +124,13 @@ namespace UnityEngine
             else Disable(mb);
         }
 
-        // The objects under (and with) go whose own active flags are set, in hierarchy order.
+        // go and the objects under it whose own active flags are set, in hierarchy order.
         static List<GameObject> ActiveChain(GameObject go)
         {
             var list = new List<GameObject>();
             void Walk(GameObject g)
             {
-                if (!g.activeSelf || g.destroyed) return;
+                if ((g != go && !g.activeSelf) || g.destroyed) return;
                 list.Add(g);
                 foreach (var ch in g.transform.children.ToArray()) Walk(ch.gameObject);
             }
