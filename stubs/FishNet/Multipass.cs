@@ -64,9 +64,9 @@ namespace FishNet.Transporting.Multipass
             return any;
         }
 
-        public bool StartConnection(bool server, int index)
+        public bool StartConnection(bool asServer, int index)
         {
-            if (!server) return StartConnection(false);
+            if (!asServer) return StartConnection(false);
             Transport t = At(index);
             return t != null && t.StartConnection(true);
         }
@@ -79,9 +79,9 @@ namespace FishNet.Transporting.Multipass
             return any;
         }
 
-        public bool StopConnection(bool server, int index)
+        public bool StopConnection(bool asServer, int index)
         {
-            if (!server) return StopConnection(false);
+            if (!asServer) return StopConnection(false);
             Transport t = At(index);
             return t != null && t.StopConnection(true);
         }
