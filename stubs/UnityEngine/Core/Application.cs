@@ -32,7 +32,15 @@ namespace UnityEngine
         public static int targetFrameRate { get; set; } = -1;
         public static string productName => StandInPlayer.GameAssembly?.GetName().Name ?? "Game";
         public static string companyName => "DefaultCompany";
-        public static string version => StandInPlayer.GameAssembly?.GetName().Version?.ToString(2) ?? "1.0";
+        // The game assembly's version; an unversioned build reports Unity's default bundle version.
+        public static string version
+        {
+            get
+            {
+                var v = StandInPlayer.GameAssembly?.GetName().Version;
+                return v == null || (v.Major == 0 && v.Minor == 0) ? "1.0" : v.ToString(2);
+            }
+        }
         public static string unityVersion => "6000.2.0f1";
         public static string dataPath => StandInPlayer.GameDirectory;
         public static string streamingAssetsPath => Path.Combine(StandInPlayer.GameDirectory, "StreamingAssets");
