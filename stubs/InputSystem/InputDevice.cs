@@ -51,6 +51,19 @@ namespace UnityEngine.InputSystem
             var all = new List<InputControl>();
             CollectAll(all);
             foreach (InputControl control in all) control.device = this;
+            m_Leaves = null;
+        }
+
+        List<InputControl> m_Leaves;
+
+        /// <summary>The controls the host sets (the others are computed from them).</summary>
+        internal List<InputControl> Leaves
+        {
+            get
+            {
+                if (m_Leaves == null) CollectLeaves(m_Leaves = new List<InputControl>());
+                return m_Leaves;
+            }
         }
     }
 

@@ -89,9 +89,7 @@ namespace UnityEngine.InputSystem
         public static void ResetDevice(InputDevice device, bool alsoResetDontResetControls = false)
         {
             if (device == null) return;
-            var leaves = new List<InputControl>();
-            device.CollectLeaves(leaves);
-            foreach (InputControl leaf in leaves)
+            foreach (InputControl leaf in device.Leaves)
                 if (leaf.m_Value != 0f) InputState.Apply(leaf, 0f);
             InputState.ProcessActions();
         }
@@ -155,9 +153,7 @@ namespace UnityEngine.InputSystem
             s_Pending.Clear();
             foreach (InputDevice device in s_Devices.ToArray())
             {
-                var leaves = new List<InputControl>();
-                device.CollectLeaves(leaves);
-                foreach (InputControl leaf in leaves)
+                foreach (InputControl leaf in device.Leaves)
                     if (leaf.m_ResetsEachFrame && leaf.m_Value != 0f && Array.FindIndex(pending, p => p.Key == leaf) < 0)
                         Apply(leaf, 0f);
             }
