@@ -13,6 +13,9 @@ namespace UnityEngine
 
         static State s_State = Seeded(Environment.TickCount);
 
+        // A reset engine starts from a fresh seed, as a new player does.
+        static Random() { StandInPlayer.OnReset += () => s_State = Seeded(Environment.TickCount); }
+
         static State Seeded(int seed)
         {
             var st = new State();
