@@ -59,11 +59,16 @@ namespace UnityEngine
         {
             var k = m_ColorKeys;
             if (k.Length == 0) return Color.white;
+            if (mode == GradientMode.Fixed)
+            {
+                // The first key whose time is past t.
+                foreach (var key in k) if (key.time > t) return key.color;
+                return k[k.Length - 1].color;
+            }
             if (t <= k[0].time) return k[0].color;
             for (int i = 1; i < k.Length; i++)
             {
                 if (t > k[i].time) continue;
-                if (mode == GradientMode.Fixed) return k[i].color;
                 float span = k[i].time - k[i - 1].time;
                 return Color.LerpUnclamped(k[i - 1].color, k[i].color, span > 0f ? (t - k[i - 1].time) / span : 1f);
             }
@@ -74,11 +79,15 @@ namespace UnityEngine
         {
             var k = m_AlphaKeys;
             if (k.Length == 0) return 1f;
+            if (mode == GradientMode.Fixed)
+            {
+                foreach (var key in k) if (key.time > t) return key.alpha;
+                return k[k.Length - 1].alpha;
+            }
             if (t <= k[0].time) return k[0].alpha;
             for (int i = 1; i < k.Length; i++)
             {
                 if (t > k[i].time) continue;
-                if (mode == GradientMode.Fixed) return k[i].alpha;
                 float span = k[i].time - k[i - 1].time;
                 return Mathf.LerpUnclamped(k[i - 1].alpha, k[i].alpha, span > 0f ? (t - k[i - 1].time) / span : 1f);
             }
