@@ -1,4 +1,4 @@
-// Stand-in for FishNet's TimeManager: counts network ticks from the player loop at TickRate while the server or client runs, raising OnPreTick/OnTick/OnPostTick per tick and OnUpdate/OnLateUpdate/OnFixedUpdate per frame.
+// Stand-in for FishNet's TimeManager: counts network ticks from the player loop at TickRate while the server or client runs, raising OnPreTick/OnTick/(physics step)/OnPostTick per tick and OnUpdate/OnLateUpdate/OnFixedUpdate per frame.
 using System;
 using UnityEngine;
 
@@ -28,6 +28,9 @@ namespace FishNet.Managing.Timing
         public event Action OnPreTick;
         public event Action OnTick;
         public event Action OnPostTick;
+        /// <summary>Around the physics step of each tick while the TimeManager drives physics: (delta).</summary>
+        public event Action<float> OnPrePhysicsSimulation;
+        public event Action<float> OnPostPhysicsSimulation;
         public event Action OnUpdate;
         public event Action OnLateUpdate;
         public event Action OnFixedUpdate;
@@ -79,12 +82,29 @@ namespace FishNet.Managing.Timing
             FrameTicked = true;
             Raise(OnPreTick);
             Raise(OnTick);
+            if (_physicsMode == PhysicsMode.TimeManager)
+            {
+                float delta = (float)TickDelta;
+                Raise(OnPrePhysicsSimulation, delta);
+                Physics.Simulate(delta);
+                Raise(OnPostPhysicsSimulation, delta);
+            }
             Raise(OnPostTick);
             Tick++;
         }
 
         internal void RaiseLateUpdate() => Raise(OnLateUpdate);
         internal void RaiseFixedUpdate() => Raise(OnFixedUpdate);
+
+        private static void Raise(Action<float> e, float delta)
+        {
+            if (e == null) return;
+            foreach (Action<float> handler in e.GetInvocationList())
+            {
+                try { handler(delta); }
+                catch (Exception ex) { Debug.LogException(ex); }
+            }
+        }
 
         private static void Raise(Action e)
         {
