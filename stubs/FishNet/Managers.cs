@@ -63,6 +63,8 @@ namespace FishNet.Managing.Server
         public event Action<NetworkConnection, RemoteConnectionStateArgs> OnRemoteConnectionState;
 
         private int _nextObjectId;
+        /// <summary>Scene objects this server has spawned: despawning disables them, and the next server start spawns them again.</summary>
+        private readonly List<NetworkObject> _sceneObjects = new List<NetworkObject>();
 
         internal void InitializeOnce(NetworkManager manager)
         {
@@ -96,6 +98,29 @@ namespace FishNet.Managing.Server
                 Clients.Clear();
             }
             OnServerConnectionState?.Invoke(args);
+            if (Started && !wasStarted) SpawnSceneObjects();
+        }
+
+        /// <summary>
+        /// Scene objects are the NetworkObjects already in the loaded scenes, unspawned and with no NetworkObject above them.
+        /// As FishNet does, the server spawns them when it starts and after it loads a global scene.
+        /// </summary>
+        internal void SpawnSceneObjects()
+        {
+            if (!Started) return;
+            _sceneObjects.RemoveAll(n => n == null);
+            var candidates = new List<NetworkObject>(_sceneObjects);
+            foreach (NetworkObject nob in UnityEngine.Object.FindObjectsByType<NetworkObject>(FindObjectsInactive.Exclude, FindObjectsSortMode.InstanceID))
+                if (!candidates.Contains(nob)) candidates.Add(nob);
+            foreach (NetworkObject nob in candidates)
+            {
+                if (nob == null || nob.IsSpawned || nob.IsDeinitializing) continue;
+                Transform parent = nob.transform.parent;
+                if (parent != null && parent.GetComponentInParent<NetworkObject>() != null) continue;
+                if (!_sceneObjects.Contains(nob)) _sceneObjects.Add(nob);
+                nob.IsSceneObject = true;
+                Spawn(nob);
+            }
         }
 
         private void Transport_OnRemoteConnectionState(RemoteConnectionStateArgs args)
@@ -169,7 +194,8 @@ namespace FishNet.Managing.Server
             if (nob == null || !nob.IsSpawned) return;
             Spawned.Remove(nob.ObjectId);
             nob.Despawned();
-            if ((despawnType ?? DespawnType.Destroy) == DespawnType.Destroy) UnityEngine.Object.Destroy(nob.gameObject);
+            // Scene objects are disabled rather than destroyed, so that a later server start can spawn them again.
+            if (!nob.IsSceneObject && (despawnType ?? DespawnType.Destroy) == DespawnType.Destroy) UnityEngine.Object.Destroy(nob.gameObject);
             else nob.gameObject.SetActive(false);
         }
 

@@ -60,6 +60,8 @@ namespace FishNet.Object
         public bool IsServerInitialized { get; private set; }
         public bool IsClientInitialized { get; private set; }
         public bool IsDeinitializing { get; private set; }
+        /// <summary>Was in a loaded scene when the server spawned it, rather than instantiated and spawned by code.</summary>
+        public bool IsSceneObject { get; internal set; }
         public NetworkManager NetworkManager { get; private set; }
         public NetworkConnection Owner { get; private set; }
 

@@ -315,6 +315,7 @@ namespace FishNet.Managing.Scened
             }
 
             SetActiveScene(data.PreferredActiveScene?.Server, loaded);
+            NetworkManager.ServerManager.SpawnSceneObjects();
             Raise(() => OnLoadEnd?.Invoke(new SceneLoadEndEventArgs(serverQueue, skipped.ToArray(), loaded.ToArray(), unloadedNames.ToArray())));
 
             // The host's own client: the scenes are already loaded by the server, so its load finishes at once.
