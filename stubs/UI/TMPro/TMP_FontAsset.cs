@@ -8,19 +8,9 @@ namespace TMPro
 
     public class TMP_FontAsset : ScriptableObject
     {
-        public Font sourceFontFile { get; private set; }
         public AtlasPopulationMode atlasPopulationMode { get; set; }
         public List<TMP_FontAsset> fallbackFontAssetTable { get; set; }
         public Material material { get; set; }
-
-        public static TMP_FontAsset CreateFontAsset(Font font)
-        {
-            var asset = CreateInstance<TMP_FontAsset>();
-            asset.sourceFontFile = font;
-            asset.atlasPopulationMode = AtlasPopulationMode.Dynamic;
-            if (font != null) asset.name = font.name;
-            return asset;
-        }
 
         public bool HasCharacters(string text, out uint[] missingCharacters, bool searchFallbacks, bool tryAddCharacter)
         {
