@@ -15,4 +15,5 @@ namespace UnityEngine.VFX
         public void SendEvent(string eventName) { }
     }
 
+    public class VFXRenderer : Renderer { }
 }
