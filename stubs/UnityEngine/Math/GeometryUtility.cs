@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine.GeometryUtility: frustum planes from a projection matrix and the planes-versus-box test.
+// Stand-in for UnityEngine.GeometryUtility: frustum planes from a camera or a projection matrix and the planes-versus-box test.
 namespace UnityEngine
 {
     public static class GeometryUtility
@@ -16,6 +16,12 @@ namespace UnityEngine
                 planes[i] = len > 0f ? new Plane(n / len, eq[i].w / len) : new Plane(Vector3.up, 0f);
             }
         }
+
+        public static void CalculateFrustumPlanes(Camera camera, Plane[] planes)
+            => CalculateFrustumPlanes(camera.projectionMatrix * camera.worldToCameraMatrix, planes);
+
+        public static Plane[] CalculateFrustumPlanes(Camera camera)
+            => CalculateFrustumPlanes(camera.projectionMatrix * camera.worldToCameraMatrix);
 
         public static Plane[] CalculateFrustumPlanes(Matrix4x4 worldToProjectionMatrix)
         {
