@@ -201,6 +201,8 @@ namespace UnityEngine
         public bool isEmitting { get { Advance(); return playing && emitting; } }
         public bool isStopped => !isPlaying && !paused;
         public bool isPaused => paused;
+        public bool IsAlive() => IsAlive(true);
+        public bool IsAlive(bool withChildren) { foreach (var ps in Systems(withChildren)) if (ps.isPlaying || ps.particleCount > 0) return true; return false; }
         public int particleCount { get { Advance(); return deaths.Count; } }
         public float time => playing ? Time.time - playStart : 0f;
 

@@ -60,6 +60,7 @@ namespace UnityEngine
         public static int globalTextureMipmapLimit { get; set; }
         public static bool realtimeReflectionProbes { get; set; } = true;
         public static int antiAliasing { get; set; }
+        public static Rendering.RenderPipelineAsset renderPipeline { get; set; }
     }
 
     public static class SystemInfo
@@ -99,6 +100,12 @@ namespace UnityEngine
         public static float ambientIntensity { get; set; } = 1f;
         public static Material skybox { get; set; }
         public static Light sun { get; set; }
+    }
+
+    public static class DynamicGI
+    {
+        // No global illumination is computed: refreshing the environment lighting has nothing to redo.
+        public static void UpdateEnvironment() { }
     }
 
     public static class Graphics
