@@ -12,10 +12,8 @@ namespace TMPro
         [Serializable]
         public class OptionData
         {
-            public OptionData() { }
             public OptionData(string text) { this.text = text; }
             public string text { get; set; }
-            public Sprite image { get; set; }
         }
 
         [Serializable] public class DropdownEvent : UnityEvent<int> { }
@@ -23,14 +21,9 @@ namespace TMPro
         private readonly List<OptionData> _options = new List<OptionData>();
         private int _value;
 
-        public TMP_Text captionText { get; set; }
         public DropdownEvent onValueChanged { get; set; } = new DropdownEvent();
 
-        public List<OptionData> options
-        {
-            get { return _options; }
-            set { _options.Clear(); if (value != null) _options.AddRange(value); RefreshShownValue(); }
-        }
+        public List<OptionData> options { get { return _options; } }
 
         public int value
         {
@@ -45,22 +38,14 @@ namespace TMPro
             int v = Mathf.Clamp(input, 0, Math.Max(0, _options.Count - 1));
             if (_value == v) return;
             _value = v;
-            RefreshShownValue();
             if (sendCallback) onValueChanged.Invoke(_value);
         }
 
-        public void ClearOptions() { _options.Clear(); _value = 0; RefreshShownValue(); }
+        public void ClearOptions() { _options.Clear(); _value = 0; }
 
         public void AddOptions(List<string> options)
         {
             foreach (var s in options) _options.Add(new OptionData(s));
-            RefreshShownValue();
-        }
-
-        // The caption shows the chosen option's text.
-        public void RefreshShownValue()
-        {
-            if (captionText != null) captionText.text = _value < _options.Count ? _options[_value].text : string.Empty;
         }
     }
 }

@@ -30,7 +30,6 @@ namespace TMPro
         public ContentType contentType { get; set; }
         public LineType lineType { get; set; }
         public bool richText { get; set; } = true;
-        public bool readOnly { get; set; }
         public RectTransform textViewport { get; set; }
         public bool isFocused { get; private set; }
 
@@ -73,7 +72,7 @@ namespace TMPro
 
         public void ActivateInputField()
         {
-            if (readOnly || !IsActive() || !IsInteractable()) return;
+            if (!IsActive() || !IsInteractable()) return;
             isFocused = true;
         }
 

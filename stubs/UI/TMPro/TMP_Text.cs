@@ -13,8 +13,6 @@ namespace TMPro
 
     public enum HorizontalAlignmentOptions { Left = 0x1, Center = 0x2, Right = 0x4, Justified = 0x8, Flush = 0x10, Geometry = 0x20 }
 
-    public enum VerticalAlignmentOptions { Top = 0x100, Middle = 0x200, Bottom = 0x400, Baseline = 0x800, Geometry = 0x1000, Capline = 0x2000 }
-
     // Each value is a horizontal option combined with a vertical one.
     public enum TextAlignmentOptions
     {
@@ -34,12 +32,10 @@ namespace TMPro
     public struct TMP_LinkInfo
     {
         internal string linkId;
-        internal string linkText;
-        public int linkTextfirstCharacterIndex;
+                public int linkTextfirstCharacterIndex;
         public int linkTextLength;
 
         public string GetLinkID() { return linkId; }
-        public string GetLinkText() { return linkText; }
     }
 
     public class TMP_TextInfo
@@ -80,7 +76,6 @@ namespace TMPro
         }
 
         public TMP_FontAsset font { get; set; }
-        public virtual Material fontSharedMaterial { get; set; }
         public float fontSize { get; set; } = 36f;
         public float fontSizeMin { get; set; } = 18f;
         public float fontSizeMax { get; set; } = 72f;
@@ -108,20 +103,12 @@ namespace TMPro
             set { _alignment = (TextAlignmentOptions)(((int)_alignment & 0xFF00) | (int)value); }
         }
 
-        public VerticalAlignmentOptions verticalAlignment
-        {
-            get { return (VerticalAlignmentOptions)((int)_alignment & 0xFF00); }
-            set { _alignment = (TextAlignmentOptions)(((int)_alignment & 0xFF) | (int)value); }
-        }
-
         public TMP_TextInfo textInfo { get { UpdateIfChanged(); return _textInfo; } }
 
         public void SetText(string sourceText) { text = sourceText; }
 
         // The text as shown: preprocessed, without rich-text tags.
         public string GetParsedText() { UpdateIfChanged(); return _parsedText; }
-
-        public void ForceMeshUpdate() { ParseText(); }
 
         public override void Rebuild(CanvasUpdate update)
         {
@@ -157,7 +144,7 @@ namespace TMPro
                     }
                     else if (lower == "/link" && linkId != null)
                     {
-                        links.Add(new TMP_LinkInfo { linkId = linkId, linkText = shown.ToString(linkStart, shown.Length - linkStart), linkTextfirstCharacterIndex = linkStart, linkTextLength = shown.Length - linkStart });
+                        links.Add(new TMP_LinkInfo { linkId = linkId, linkTextfirstCharacterIndex = linkStart, linkTextLength = shown.Length - linkStart });
                         linkId = null;
                     }
                     i = close + 1;

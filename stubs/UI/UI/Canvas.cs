@@ -43,7 +43,6 @@ namespace UnityEngine
         public void SetColor(Color color) { _color = color; }
         public Color GetColor() { return _color; }
         public void SetAlpha(float alpha) { _color.a = alpha; }
-        public float GetAlpha() { return _color.a; }
         public void SetMaterial(Material m, Texture t) { _material = m; _texture = t; }
         // The mesh the graphic on this object was last rebuilt into.
         public void SetMesh(Mesh mesh) { _mesh = mesh; }

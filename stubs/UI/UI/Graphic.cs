@@ -59,7 +59,7 @@ namespace UnityEngine.UI
         private CanvasRenderer _canvasRenderer;
         private Mesh _mesh;
 
-        public static Material defaultGraphicMaterial
+        private static Material defaultGraphicMaterial
         {
             get { if (_defaultMaterial == null) _defaultMaterial = new Material(Shader.Find("UI/Default")); return _defaultMaterial; }
         }

@@ -6,7 +6,6 @@ namespace UnityEngine.UI
     public class Image : MaskableGraphic
     {
         public enum Type { Simple, Sliced, Tiled, Filled }
-        public enum FillMethod { Horizontal, Vertical, Radial90, Radial180, Radial360 }
 
         [SerializeField] private Sprite m_Sprite;
         private Sprite m_OverrideSprite;
@@ -15,13 +14,8 @@ namespace UnityEngine.UI
         public Sprite sprite { get { return m_Sprite; } set { if (m_Sprite == value) return; m_Sprite = value; SetAllDirty(); } }
         public Sprite overrideSprite { get { return m_OverrideSprite != null ? m_OverrideSprite : m_Sprite; } set { m_OverrideSprite = value; SetAllDirty(); } }
         public Type type { get; set; }
-        public FillMethod fillMethod { get; set; } = FillMethod.Radial360;
         public float fillAmount { get { return m_FillAmount; } set { m_FillAmount = Mathf.Clamp01(value); SetVerticesDirty(); } }
-        public bool fillClockwise { get; set; } = true;
-        public int fillOrigin { get; set; }
-        public bool fillCenter { get; set; } = true;
         public bool preserveAspect { get; set; }
-        public float pixelsPerUnitMultiplier { get; set; } = 1f;
 
         public override Texture mainTexture
         {
@@ -63,15 +57,11 @@ namespace UnityEngine.UI
     public class Mask : UIBehaviour
     {
         public bool showMaskGraphic { get; set; } = true;
-        public Graphic graphic { get { return GetComponent<Graphic>(); } }
-        public RectTransform rectTransform { get { return GetComponent<RectTransform>(); } }
-        public virtual bool MaskEnabled() { return IsActive() && graphic != null; }
     }
 
     [DisallowMultipleComponent]
     public class RectMask2D : UIBehaviour
     {
-        public RectTransform rectTransform { get { return GetComponent<RectTransform>(); } }
     }
 
     public static class LayoutRebuilder

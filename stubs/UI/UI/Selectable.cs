@@ -234,7 +234,7 @@ namespace UnityEngine.UI
         }
 
         // The nearest interactable selectable ahead in the world direction, closer and straighter ahead scoring higher.
-        public Selectable FindSelectable(Vector3 dir)
+        private Selectable FindSelectable(Vector3 dir)
         {
             Vector3 from = transform.position;
             Selectable best = null;
