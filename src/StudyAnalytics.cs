@@ -1,0 +1,7 @@
+using UnityEngine;
+
+/// <summary>Analytics is not rebuilt: a sign-in is only logged.</summary>
+public static class StudyAnalytics
+{
+    public static void SignIn(string accountId, bool guest) { Debug.Log("[StudyAnalytics] sign-in " + (guest ? "guest" : "account") + " " + accountId); }
+}

@@ -1,0 +1,49 @@
+using System.Collections;
+using ObveRa;
+using ObveRa.TalbeRen;
+using TalbeRen.Networking;
+using TalbeRen.Players;
+using TalbeRen.Systems;
+using UnityEngine;
+
+/// <summary>
+/// Runs one local session ("Study local session"): starts FishNet over StudyMemoryTransport, as
+/// host or, for a relay guest, as guest. The host then seats bots in the free places, readies
+/// everyone and begins the selected mode. Destroying it ends nothing by itself; the menu leaves
+/// the session.
+/// </summary>
+public sealed class StudyLocalDriver : MonoBehaviour
+{
+    /// <summary>Human guests of a relay match get this long to join before bots take the race.</summary>
+    const float GuestWait = 15f;
+
+    IEnumerator Start()
+    {
+        ConnectionSystem connection = null;
+        while (!(connection = Connection())) yield return null;
+        if (!connection.IsSessionRunning)
+        {
+            connection.Network.TimeManager.SetTickRate((ushort)StudyOnlineSession.TickRate);
+            connection.StartSolo();
+        }
+        // A guest only joins; the host of its match sets the race up.
+        if (StudyOnlineLink.Guest) yield break;
+        while (!connection.IsHost || !RaceState.Instance || !PiratePlayer.Local) yield return null;
+        int humans = StudyOnlineLink.Active ? StudyOnlineLink.Instance.Humans : 1;
+        for (float until = Time.unscaledTime + GuestWait; PiratePlayer.Active.Count < humans && Time.unscaledTime < until;) yield return null;
+        if (!connection.IsHost || !RaceState.Instance) yield break;
+        int mode = StudyGameModes.SelectedMode;
+        RaceState.Instance.SetMode(mode);
+        RaceState.Instance._mapId.Value = StudyGameModes.MapForMode(mode);
+        connection.StudyCreateBots(StudyGameModes.PlayerCount(mode));
+        foreach (PiratePlayer pirate in PiratePlayer.Active) if (pirate) pirate.HostSetReady(true);
+        CoreSystemHandler core = Core.Singleton<CoreSystemHandler>.Instance;
+        if (core.TryGetSystem(out RaceLauncherSystem launcher)) launcher.BeginRace();
+    }
+
+    static ConnectionSystem Connection()
+    {
+        CoreSystemHandler core = Core.Singleton<CoreSystemHandler>.Instance;
+        return core != null && core.IsInitialized ? core.GetSystem<ConnectionSystem>() : null;
+    }
+}
