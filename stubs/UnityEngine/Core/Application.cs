@@ -3,6 +3,7 @@ using System;
 using System.Globalization;
 using System.IO;
 using System.Runtime.InteropServices;
+using UnityEngine.Events;
 
 namespace UnityEngine
 {
@@ -75,7 +76,7 @@ namespace UnityEngine
 
         public static event Action quitting;
         public static event Action<bool> focusChanged;
-        public static event Action onBeforeRender;
+        public static event UnityAction onBeforeRender;
 
         public static void Quit() => Quit(0);
         public static void Quit(int exitCode)

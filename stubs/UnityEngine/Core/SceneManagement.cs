@@ -3,6 +3,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using UnityEngine.Events;
 
 namespace UnityEngine.SceneManagement
 {
@@ -59,7 +60,7 @@ namespace UnityEngine.SceneManagement
         static int ddolHandle;
 
         public static event Action<Scene, LoadSceneMode> sceneLoaded;
-        public static event Action<Scene> sceneUnloaded;
+        public static event UnityAction<Scene> sceneUnloaded;
         public static event Action<Scene, Scene> activeSceneChanged;
 
         static SceneManager() { ResetScenes(); }
