@@ -158,7 +158,11 @@ namespace DG.Tweening
                 duration = Math.Max(duration, at + t.delay + (t.loops < 0 ? t.duration : t.FullDuration));
                 if (t.loops < 0) t.loops = 1;
             }
-            else duration = Math.Max(duration, at);
+            else
+            {
+                duration = Math.Max(duration, at);
+                if (callback == null) return; // an interval only lengthens the sequence
+            }
             _children.Add(new Child { at = at, tween = t, callback = callback });
             _lastInsert = at;
         }
