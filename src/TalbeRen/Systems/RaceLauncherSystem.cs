@@ -9,7 +9,6 @@ using FishNet.Managing;
 using FishNet.Object;
 using FishNet.Managing.Scened;
 using ObveRa.Core;
-using ObveRa.Core.Table;
 using ObveRa.Localization;
 using ObveRa.TalbeRen;
 using TalbeRen.Boats;
