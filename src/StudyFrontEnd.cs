@@ -375,9 +375,9 @@ public sealed partial class StudyFrontEnd : MonoBehaviour
     static bool OnlinePreviewAvailable => UnityEngine.Application.isEditor || Debug.isDebugBuild;
     public void ShowPreparation() { Save(); Navigate(Page.Room); BeginPreparationRoom(); }
     /// <summary>
-    /// Help returns to the Room only when opened from it, otherwise to Play.
+    /// Help returns to the Room only when opened from it, otherwise to Home.
     /// </summary>
-    public void OpenHelp() { helpReturn = state == Page.Room ? Page.Room : Page.Play; Navigate(Page.Help); }
+    public void OpenHelp() { helpReturn = state == Page.Room ? Page.Room : Page.Home; Navigate(Page.Help); }
     public void FinishHelp() { Navigate(helpReturn); }
     public void PreviewMap(int index)
     {
