@@ -7,17 +7,12 @@ namespace UnityEngine
 {
     public enum AnimatorCullingMode { AlwaysAnimate = 0, CullUpdateTransforms = 1, CullCompletely = 2 }
     public enum AnimatorUpdateMode { Normal = 0, AnimatePhysics = 1, UnscaledTime = 2, Fixed = 1 }
-    public enum WrapMode { Once = 1, Loop = 2, PingPong = 4, Default = 0, ClampForever = 8, Clamp = 1 }
 
     public class AnimationEvent
     {
         public float time { get; set; }
         public string functionName { get; set; } = "";
         public string stringParameter { get; set; } = "";
-        public float floatParameter { get; set; }
-        public int intParameter { get; set; }
-        public Object objectReferenceParameter { get; set; }
-        public SendMessageOptions messageOptions { get; set; }
     }
 
     public class Motion : Object { }
@@ -30,12 +25,8 @@ namespace UnityEngine
         [SerializeField] List<AnimationEvent> m_Events = new List<AnimationEvent>();
 
         public float length => m_Length;
-        public float frameRate { get => m_FrameRate; set => m_FrameRate = value; }
         public bool legacy { get => m_Legacy; set => m_Legacy = value; }
-        public WrapMode wrapMode { get; set; }
-        public bool empty => m_Length <= 0f;
         public AnimationEvent[] events { get => m_Events.ToArray(); set => m_Events = new List<AnimationEvent>(value ?? new AnimationEvent[0]); }
-        public void AddEvent(AnimationEvent evt) { m_Events.Add(evt); m_Events.Sort((a, b) => a.time.CompareTo(b.time)); }
 
         // A clip here carries no curves, so sampling leaves the objects as they are.
         public void SampleAnimation(GameObject go, float time) { }
@@ -43,13 +34,10 @@ namespace UnityEngine
 
     public class RuntimeAnimatorController : Object
     {
-        public AnimationClip[] animationClips => new AnimationClip[0];
     }
 
     public class Avatar : Object
     {
-        public bool isValid => false;
-        public bool isHuman => false;
     }
 
     public class Animator : Behaviour
@@ -69,9 +57,6 @@ namespace UnityEngine
         public AnimatorUpdateMode updateMode { get; set; }
         public float speed { get; set; } = 1f;
         public bool fireEvents { get; set; } = true;
-        public bool keepAnimatorStateOnDisable { get; set; }
-        public bool hasBoundPlayables => false;
-        public bool isInitialized => m_Controller != null;
 
         // Unity's parameter hash: the CRC-32 of the name.
         public static int StringToHash(string name)
@@ -94,18 +79,11 @@ namespace UnityEngine
         public void SetBool(int id, bool value) => bools[id] = value;
         public bool GetBool(string name) => GetBool(StringToHash(name));
         public bool GetBool(int id) => bools.TryGetValue(id, out var v) && v;
-        public void SetInteger(string name, int value) => ints[StringToHash(name)] = value;
-        public void SetInteger(int id, int value) => ints[id] = value;
-        public int GetInteger(string name) => GetInteger(StringToHash(name));
-        public int GetInteger(int id) => ints.TryGetValue(id, out var v) ? v : 0;
         public void SetTrigger(string name) => triggers.Add(StringToHash(name));
         public void SetTrigger(int id) => triggers.Add(id);
-        public void ResetTrigger(string name) => triggers.Remove(StringToHash(name));
-        public void ResetTrigger(int id) => triggers.Remove(id);
 
         public void Play(string stateName, int layer = -1, float normalizedTime = float.NegativeInfinity) { }
         public void Play(int stateNameHash, int layer = -1, float normalizedTime = float.NegativeInfinity) { }
-        public void CrossFade(string stateName, float normalizedTransitionDuration, int layer = -1, float normalizedTimeOffset = float.NegativeInfinity) { }
         public void Rebind() { }
         // With no state machine the consumed triggers simply clear.
         public void Update(float deltaTime) => triggers.Clear();

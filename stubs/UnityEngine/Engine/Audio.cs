@@ -5,7 +5,6 @@ namespace UnityEngine
 {
     public enum AudioDataLoadState { Unloaded = 0, Loading = 1, Loaded = 2, Failed = 3 }
     public enum AudioRolloffMode { Logarithmic = 0, Linear = 1, Custom = 2 }
-    public enum AudioClipLoadType { DecompressOnLoad = 0, CompressedInMemory = 1, Streaming = 2 }
 
     public sealed class AudioClip : Object
     {
@@ -17,10 +16,7 @@ namespace UnityEngine
         public int frequency => m_Frequency;
         public float length => m_Frequency > 0 ? (float)m_Samples / m_Frequency : 0f;
         public AudioDataLoadState loadState => AudioDataLoadState.Loaded;
-        public AudioClipLoadType loadType => AudioClipLoadType.DecompressOnLoad;
-        public bool preloadAudioData => true;
         public bool LoadAudioData() => true;
-        public bool UnloadAudioData() => true;
 
         public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream)
         {
@@ -71,12 +67,6 @@ namespace UnityEngine
         public float maxDistance { get => m_MaxDistance; set => m_MaxDistance = value; }
         public float dopplerLevel { get => m_DopplerLevel; set => m_DopplerLevel = value; }
         public AudioRolloffMode rolloffMode { get => m_Rolloff; set => m_Rolloff = value; }
-        public float panStereo { get; set; }
-        public float spread { get; set; }
-        public int priority { get; set; } = 128;
-        public bool ignoreListenerPause { get; set; }
-        public bool bypassEffects { get; set; }
-        public Audio.AudioMixerGroup outputAudioMixerGroup { get; set; }
 
         float Elapsed => (paused ? pausedAt : Time.unscaledTime - startClock) * Mathf.Abs(m_Pitch);
 
@@ -104,20 +94,12 @@ namespace UnityEngine
                 if (paused) pausedAt = t; else startClock = Time.unscaledTime - t;
             }
         }
-        public int timeSamples { get => m_Clip != null ? (int)(time * m_Clip.frequency) : 0; set { if (m_Clip != null) time = (float)value / m_Clip.frequency; } }
 
         public void Play()
         {
             if (m_Clip == null) return;
             playing = true; paused = false; startClock = Time.unscaledTime;
         }
-        public void Play(ulong delay) => PlayDelayed(delay / 44100f);
-        public void PlayDelayed(float delay)
-        {
-            if (m_Clip == null) return;
-            playing = true; paused = false; startClock = Time.unscaledTime + Mathf.Max(0f, delay);
-        }
-        public void PlayScheduled(double time) => PlayDelayed((float)(time - AudioSettings.dspTime));
         public void Stop() { playing = false; paused = false; oneShotsEnd = 0f; }
         public void Pause() { if (playing && !paused) { pausedAt = Time.unscaledTime - startClock; paused = true; } }
         public void UnPause() { if (paused) { startClock = Time.unscaledTime - pausedAt; paused = false; } }
@@ -130,18 +112,6 @@ namespace UnityEngine
             float end = Time.unscaledTime + clip.length / Mathf.Max(0.01f, Mathf.Abs(m_Pitch));
             if (end > oneShotsEnd) oneShotsEnd = end;
         }
-
-        public static void PlayClipAtPoint(AudioClip clip, Vector3 position) => PlayClipAtPoint(clip, position, 1f);
-        public static void PlayClipAtPoint(AudioClip clip, Vector3 position, float volume)
-        {
-            if (clip == null) return;
-            var go = new GameObject("One shot audio");
-            go.transform.position = position;
-            var s = go.AddComponent<AudioSource>();
-            s.clip = clip; s.volume = volume; s.spatialBlend = 1f;
-            s.Play();
-            Destroy(go, clip.length * Mathf.Max(1f, Time.timeScale));
-        }
     }
 
     public class AudioListener : Behaviour
@@ -152,37 +122,14 @@ namespace UnityEngine
         public static bool pause { get; set; }
     }
 
-    public static class AudioSettings
-    {
-        static readonly System.Diagnostics.Stopwatch clock = System.Diagnostics.Stopwatch.StartNew();
-        public static double dspTime => clock.Elapsed.TotalSeconds;
-        public static int outputSampleRate => 48000;
-    }
-
     // No capture device exists on these machines.
     public static class Microphone
     {
         public static string[] devices => new string[0];
         public static AudioClip Start(string deviceName, bool loop, int lengthSec, int frequency) { Debug.LogError("Microphone: no recording device found."); return null; }
         public static void End(string deviceName) { }
-        public static bool IsRecording(string deviceName) => false;
         public static int GetPosition(string deviceName) => 0;
         public static void GetDeviceCaps(string deviceName, out int minFreq, out int maxFreq) { minFreq = 0; maxFreq = 0; }
     }
 }
 
-namespace UnityEngine.Audio
-{
-    public class AudioMixer : Object
-    {
-        readonly System.Collections.Generic.Dictionary<string, float> parameters = new System.Collections.Generic.Dictionary<string, float>();
-        public bool SetFloat(string name, float value) { parameters[name] = value; return true; }
-        public bool GetFloat(string name, out float value) => parameters.TryGetValue(name, out value);
-        public bool ClearFloat(string name) => parameters.Remove(name);
-    }
-
-    public class AudioMixerGroup : Object
-    {
-        public AudioMixer audioMixer { get; internal set; }
-    }
-}

@@ -4,12 +4,9 @@ using System.Collections.Generic;
 namespace UnityEngine
 {
     public enum CameraClearFlags { Skybox = 1, Color = 2, SolidColor = 2, Depth = 3, Nothing = 4 }
-    public enum DepthTextureMode { None = 0, Depth = 1, DepthNormals = 2, MotionVectors = 4 }
 
     public class Camera : Behaviour
     {
-        public enum MonoOrStereoscopicEye { Left = 0, Right = 1, Mono = 2 }
-
         [SerializeField] float m_FieldOfView = 60f, m_NearClip = 0.3f, m_FarClip = 1000f, m_OrthographicSize = 5f, m_Depth;
         [SerializeField] bool m_Orthographic;
         [SerializeField] Rect m_Rect = new Rect(0f, 0f, 1f, 1f);
@@ -33,13 +30,8 @@ namespace UnityEngine
         public bool allowHDR { get; set; } = true;
         public bool allowMSAA { get; set; } = true;
         public bool useOcclusionCulling { get; set; } = true;
-        public DepthTextureMode depthTextureMode { get; set; }
-        public int targetDisplay { get; set; }
-        public float[] layerCullDistances { get; set; } = new float[32];
-        public bool layerCullSpherical { get; set; }
 
         public float aspect { get => m_Aspect ?? (pixelHeight > 0 ? (float)pixelWidth / pixelHeight : 1f); set => m_Aspect = value; }
-        public void ResetAspect() => m_Aspect = null;
 
         // The pixel area this camera draws into: its normalised rect over the target texture or the screen.
         public Rect pixelRect
@@ -62,7 +54,6 @@ namespace UnityEngine
                 return null;
             }
         }
-        public static Camera current => null;
         public static Camera[] allCameras
         {
             get
@@ -73,7 +64,6 @@ namespace UnityEngine
                 return list.ToArray();
             }
         }
-        public static int allCamerasCount => allCameras.Length;
 
         // With no renderer, a render call draws nothing into the target.
         public void Render() { }
@@ -113,17 +103,7 @@ namespace UnityEngine
             return new Vector3(0.5f + 0.5f * local.x / hw, 0.5f + 0.5f * local.y / hh, z);
         }
 
-        public Vector3 ViewportToWorldPoint(Vector3 position)
-        {
-            var t = transform;
-            float hh = HalfHeightAt(position.z), hw = hh * aspect;
-            var local = new Vector3((position.x - 0.5f) * 2f * hw, (position.y - 0.5f) * 2f * hh, position.z);
-            return t.position + t.rotation * local;
-        }
-
         public Vector3 WorldToScreenPoint(Vector3 position) => ViewportToScreenPoint(WorldToViewportPoint(position));
-        public Vector3 WorldToScreenPoint(Vector3 position, MonoOrStereoscopicEye eye) => WorldToScreenPoint(position);
-        public Vector3 ScreenToWorldPoint(Vector3 position) => ViewportToWorldPoint(ScreenToViewportPoint(position));
 
         public Vector3 ViewportToScreenPoint(Vector3 position)
         {
@@ -131,20 +111,6 @@ namespace UnityEngine
             return new Vector3(r.x + position.x * r.width, r.y + position.y * r.height, position.z);
         }
 
-        public Vector3 ScreenToViewportPoint(Vector3 position)
-        {
-            var r = pixelRect;
-            return new Vector3(r.width > 0 ? (position.x - r.x) / r.width : 0f, r.height > 0 ? (position.y - r.y) / r.height : 0f, position.z);
-        }
-
         // The ray starts on the near plane and runs away from the camera through the point.
-        public Ray ViewportPointToRay(Vector3 position)
-        {
-            Vector3 origin = ViewportToWorldPoint(new Vector3(position.x, position.y, m_NearClip));
-            Vector3 dir = m_Orthographic ? transform.forward : (origin - transform.position).normalized;
-            return new Ray(origin, dir);
-        }
-        public Ray ScreenPointToRay(Vector3 position) => ViewportPointToRay(ScreenToViewportPoint(position));
-        public Ray ScreenPointToRay(Vector2 position) => ScreenPointToRay((Vector3)position);
     }
 }

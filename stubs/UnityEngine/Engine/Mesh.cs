@@ -1,24 +1,15 @@
-// Stand-in for UnityEngine.Mesh: keeps its vertex arrays, sub-meshes and blend shapes, and really computes bounds, normals and tangents; nothing is uploaded or drawn.
+// Stand-in for UnityEngine.Mesh: keeps its vertex arrays, sub-meshes and blend shapes, and really computes bounds and normals; nothing is uploaded or drawn.
 using System;
 using System.Collections.Generic;
 using UnityEngine.Rendering;
 
 namespace UnityEngine
 {
-    public enum MeshTopology { Triangles = 0, Quads = 2, Lines = 3, LineStrip = 4, Points = 5 }
-
     [Serializable]
     public struct BoneWeight
     {
         public float weight0, weight1, weight2, weight3;
         public int boneIndex0, boneIndex1, boneIndex2, boneIndex3;
-    }
-
-    public struct CombineInstance
-    {
-        public Mesh mesh { get; set; }
-        public int subMeshIndex { get; set; }
-        public Matrix4x4 transform { get; set; }
     }
 
     public sealed class Mesh : Object
@@ -33,7 +24,6 @@ namespace UnityEngine
         [SerializeField] Color[] m_Colors = new Color[0];
         [SerializeField] Vector4[][] m_UVs = new Vector4[8][];
         [SerializeField] List<int[]> m_SubMeshes = new List<int[]> { new int[0] };
-        [SerializeField] MeshTopology[] m_Topologies = { MeshTopology.Triangles };
         [SerializeField] BoneWeight[] m_BoneWeights = new BoneWeight[0];
         [SerializeField] Matrix4x4[] m_BindPoses = new Matrix4x4[0];
         [SerializeField] List<BlendShape> m_BlendShapes = new List<BlendShape>();
@@ -72,9 +62,6 @@ namespace UnityEngine
             set { CheckReadable(); var v = Sized(value); m_Colors = new Color[v.Length]; for (int i = 0; i < v.Length; i++) m_Colors[i] = v[i]; }
         }
         public Vector2[] uv { get => GetUV2(0); set => SetUV2(0, value); }
-        public Vector2[] uv2 { get => GetUV2(1); set => SetUV2(1, value); }
-        public Vector2[] uv3 { get => GetUV2(2); set => SetUV2(2, value); }
-        public Vector2[] uv4 { get => GetUV2(3); set => SetUV2(3, value); }
         public BoneWeight[] boneWeights { get => (BoneWeight[])m_BoneWeights.Clone(); set => m_BoneWeights = Sized(value); }
         public Matrix4x4[] bindposes { get => (Matrix4x4[])m_BindPoses.Clone(); set => m_BindPoses = value != null ? (Matrix4x4[])value.Clone() : new Matrix4x4[0]; }
 
@@ -112,7 +99,6 @@ namespace UnityEngine
                 if (value < 0) return;
                 while (m_SubMeshes.Count > value) m_SubMeshes.RemoveAt(m_SubMeshes.Count - 1);
                 while (m_SubMeshes.Count < value) m_SubMeshes.Add(new int[0]);
-                Array.Resize(ref m_Topologies, value);
             }
         }
 
@@ -122,65 +108,53 @@ namespace UnityEngine
             {
                 CheckReadable();
                 var all = new List<int>();
-                for (int i = 0; i < m_SubMeshes.Count; i++) if (m_Topologies[i] == MeshTopology.Triangles) all.AddRange(m_SubMeshes[i]);
+                foreach (var sub in m_SubMeshes) all.AddRange(sub);
                 return all.ToArray();
             }
             set
             {
                 CheckReadable();
                 subMeshCount = 1;
-                SetIndices(value ?? new int[0], MeshTopology.Triangles, 0, true);
+                SetTriangles(value ?? new int[0], 0, true);
             }
         }
 
         public void SetVertices(List<Vector3> inVertices) => vertices = inVertices.ToArray();
         public void SetVertices(Vector3[] inVertices) => vertices = inVertices;
-        public void GetVertices(List<Vector3> result) { result.Clear(); result.AddRange(m_Vertices); }
         public void SetNormals(List<Vector3> inNormals) => normals = inNormals.ToArray();
         public void SetNormals(Vector3[] inNormals) => normals = inNormals;
-        public void GetNormals(List<Vector3> result) { result.Clear(); result.AddRange(m_Normals); }
-        public void SetTangents(List<Vector4> inTangents) => tangents = inTangents.ToArray();
         public void SetColors(List<Color> inColors) => colors = inColors.ToArray();
         public void SetColors(Color[] inColors) => colors = inColors;
         public void SetColors(List<Color32> inColors) => colors32 = inColors.ToArray();
         public void SetColors(Color32[] inColors) => colors32 = inColors;
-        public void GetColors(List<Color> result) { result.Clear(); result.AddRange(m_Colors); }
 
         public void SetUVs(int channel, List<Vector2> uvs) => SetUV2(channel, uvs.ToArray());
         public void SetUVs(int channel, Vector2[] uvs) => SetUV2(channel, uvs);
         public void SetUVs(int channel, List<Vector3> uvs) { var v = new Vector4[uvs.Count]; for (int i = 0; i < v.Length; i++) v[i] = uvs[i]; SetUVs(channel, v); }
         public void SetUVs(int channel, List<Vector4> uvs) => SetUVs(channel, uvs.ToArray());
         public void SetUVs(int channel, Vector4[] uvs) { CheckReadable(); var v = Sized(uvs); m_UVs[channel] = v.Length > 0 ? v : null; }
-        public void GetUVs(int channel, List<Vector2> result) { result.Clear(); result.AddRange(GetUV2(channel)); }
-        public void GetUVs(int channel, List<Vector4> result) { result.Clear(); if (m_UVs[channel] != null) result.AddRange(m_UVs[channel]); }
 
         public void SetTriangles(int[] triangles, int submesh) => SetTriangles(triangles, submesh, true, 0);
-        public void SetTriangles(int[] triangles, int submesh, bool calculateBounds, int baseVertex = 0) => SetIndices(triangles, MeshTopology.Triangles, submesh, calculateBounds, baseVertex);
-        public void SetTriangles(List<int> triangles, int submesh) => SetTriangles(triangles.ToArray(), submesh, true, 0);
-        public void SetTriangles(List<int> triangles, int submesh, bool calculateBounds, int baseVertex = 0) => SetTriangles(triangles.ToArray(), submesh, calculateBounds, baseVertex);
-
-        public void SetIndices(int[] indices, MeshTopology topology, int submesh, bool calculateBounds = true, int baseVertex = 0)
+        public void SetTriangles(int[] triangles, int submesh, bool calculateBounds, int baseVertex = 0)
         {
             CheckReadable();
-            if (submesh < 0 || submesh >= m_SubMeshes.Count) throw new IndexOutOfRangeException($"Specified sub mesh ({submesh}) is out of range. Must be greater or equal to 0 and less than subMeshCount ({m_SubMeshes.Count}).");
-            if (topology == MeshTopology.Triangles && indices.Length % 3 != 0) { Debug.LogError("Failed setting triangles. The number of supplied triangle indices must be a multiple of 3."); return; }
-            var copy = new int[indices.Length];
+            Sub(submesh);
+            if (triangles.Length % 3 != 0) { Debug.LogError("Failed setting triangles. The number of supplied triangle indices must be a multiple of 3."); return; }
+            var copy = new int[triangles.Length];
             for (int i = 0; i < copy.Length; i++)
             {
-                copy[i] = indices[i] + baseVertex;
+                copy[i] = triangles[i] + baseVertex;
                 if (copy[i] < 0 || copy[i] >= m_Vertices.Length) { Debug.LogError("Failed setting triangles. Some indices are referencing out of bounds vertices."); return; }
             }
             m_SubMeshes[submesh] = copy;
-            m_Topologies[submesh] = topology;
             if (calculateBounds) RecalculateBounds();
         }
-        public void SetIndices(List<int> indices, MeshTopology topology, int submesh, bool calculateBounds = true, int baseVertex = 0) => SetIndices(indices.ToArray(), topology, submesh, calculateBounds, baseVertex);
+        public void SetTriangles(List<int> triangles, int submesh) => SetTriangles(triangles.ToArray(), submesh, true, 0);
+        public void SetTriangles(List<int> triangles, int submesh, bool calculateBounds, int baseVertex = 0) => SetTriangles(triangles.ToArray(), submesh, calculateBounds, baseVertex);
 
-        public int[] GetTriangles(int submesh) { CheckReadable(); return m_Topologies[Sub(submesh)] == MeshTopology.Triangles ? (int[])m_SubMeshes[submesh].Clone() : new int[0]; }
+        public int[] GetTriangles(int submesh) { CheckReadable(); return (int[])m_SubMeshes[Sub(submesh)].Clone(); }
         public void GetTriangles(List<int> result, int submesh) { result.Clear(); result.AddRange(GetTriangles(submesh)); }
-        public int[] GetIndices(int submesh) { CheckReadable(); return (int[])m_SubMeshes[Sub(submesh)].Clone(); }
         public uint GetIndexCount(int submesh) => (uint)m_SubMeshes[Sub(submesh)].Length;
-        public MeshTopology GetTopology(int submesh) => m_Topologies[Sub(submesh)];
         int Sub(int submesh)
         {
             if (submesh < 0 || submesh >= m_SubMeshes.Count) throw new IndexOutOfRangeException($"Specified sub mesh is out of range. Must be greater or equal to 0 and less than subMeshCount ({m_SubMeshes.Count}).");
@@ -212,7 +186,6 @@ namespace UnityEngine
             var n = new Vector3[m_Vertices.Length];
             for (int s = 0; s < m_SubMeshes.Count; s++)
             {
-                if (m_Topologies[s] != MeshTopology.Triangles) continue;
                 var t = m_SubMeshes[s];
                 for (int i = 0; i + 2 < t.Length; i += 3)
                 {
@@ -226,45 +199,11 @@ namespace UnityEngine
         }
 
         // Tangents from the first UV channel, orthogonalised against the normals, w the handedness.
-        public void RecalculateTangents()
-        {
-            CheckReadable();
-            int count = m_Vertices.Length;
-            var uvs = m_UVs[0];
-            if (count == 0 || uvs == null || m_Normals.Length != count) { m_Tangents = new Vector4[count]; return; }
-            var tan = new Vector3[count]; var bit = new Vector3[count];
-            for (int s = 0; s < m_SubMeshes.Count; s++)
-            {
-                if (m_Topologies[s] != MeshTopology.Triangles) continue;
-                var t = m_SubMeshes[s];
-                for (int i = 0; i + 2 < t.Length; i += 3)
-                {
-                    int i0 = t[i], i1 = t[i + 1], i2 = t[i + 2];
-                    Vector3 e1 = m_Vertices[i1] - m_Vertices[i0], e2 = m_Vertices[i2] - m_Vertices[i0];
-                    float du1 = uvs[i1].x - uvs[i0].x, dv1 = uvs[i1].y - uvs[i0].y, du2 = uvs[i2].x - uvs[i0].x, dv2 = uvs[i2].y - uvs[i0].y;
-                    float d = du1 * dv2 - du2 * dv1;
-                    float r = Mathf.Abs(d) < 1e-12f ? 0f : 1f / d;
-                    Vector3 sdir = (e1 * dv2 - e2 * dv1) * r, tdir = (e2 * du1 - e1 * du2) * r;
-                    tan[i0] += sdir; tan[i1] += sdir; tan[i2] += sdir;
-                    bit[i0] += tdir; bit[i1] += tdir; bit[i2] += tdir;
-                }
-            }
-            var result = new Vector4[count];
-            for (int i = 0; i < count; i++)
-            {
-                Vector3 nn = m_Normals[i];
-                Vector3 tt = (tan[i] - nn * Vector3.Dot(nn, tan[i])).normalized;
-                float w = Vector3.Dot(Vector3.Cross(nn, tan[i]), bit[i]) < 0f ? -1f : 1f;
-                result[i] = new Vector4(tt.x, tt.y, tt.z, w);
-            }
-            m_Tangents = result;
-        }
 
         public void MarkDynamic() { }
         public void UploadMeshData(bool markNoLongerReadable) { if (markNoLongerReadable) m_Readable = false; }
 
         public int blendShapeCount => m_BlendShapes.Count;
-        public string GetBlendShapeName(int index) => m_BlendShapes[index].name;
         public int GetBlendShapeIndex(string blendShapeName) => m_BlendShapes.FindIndex(b => b.name == blendShapeName);
         public void AddBlendShapeFrame(string shapeName, float frameWeight, Vector3[] deltaVertices, Vector3[] deltaNormals, Vector3[] deltaTangents)
         {
@@ -272,38 +211,8 @@ namespace UnityEngine
             if (deltaVertices == null || deltaVertices.Length != m_Vertices.Length) throw new ArgumentException("Blend shape deltas must have the same size as the vertex count.");
             m_BlendShapes.Add(new BlendShape { name = shapeName, weight = frameWeight, deltaVertices = (Vector3[])deltaVertices.Clone(), deltaNormals = (Vector3[])deltaNormals?.Clone(), deltaTangents = (Vector3[])deltaTangents?.Clone() });
         }
-        public void ClearBlendShapes() => m_BlendShapes.Clear();
 
         // Appends each instance's mesh transformed by its matrix, as one sub-mesh or one per instance.
-        public void CombineMeshes(CombineInstance[] combine) => CombineMeshes(combine, true, true);
-        public void CombineMeshes(CombineInstance[] combine, bool mergeSubMeshes, bool useMatrices = true)
-        {
-            var verts = new List<Vector3>(); var norms = new List<Vector3>(); var uv0 = new List<Vector4>(); var subs = new List<int[]>();
-            var merged = new List<int>();
-            foreach (var ci in combine)
-            {
-                if (ci.mesh == null) continue;
-                int baseV = verts.Count;
-                Matrix4x4 m = useMatrices ? ci.transform : Matrix4x4.identity;
-                foreach (var v in ci.mesh.m_Vertices) verts.Add(m.MultiplyPoint3x4(v));
-                foreach (var nn in ci.mesh.m_Normals) norms.Add(m.MultiplyVector(nn).normalized);
-                var u = ci.mesh.m_UVs[0];
-                for (int i = 0; i < ci.mesh.m_Vertices.Length; i++) uv0.Add(u != null ? u[i] : Vector4.zero);
-                var idx = ci.mesh.m_SubMeshes[ci.subMeshIndex];
-                var shifted = new int[idx.Length];
-                for (int i = 0; i < idx.Length; i++) shifted[i] = idx[i] + baseV;
-                if (mergeSubMeshes) merged.AddRange(shifted); else subs.Add(shifted);
-            }
-            Clear();
-            if (verts.Count > 65535) m_IndexFormat = IndexFormat.UInt32;
-            m_Vertices = verts.ToArray();
-            m_Normals = norms.Count == verts.Count ? norms.ToArray() : new Vector3[0];
-            m_UVs[0] = uv0.ToArray();
-            if (mergeSubMeshes) subs.Add(merged.ToArray());
-            m_SubMeshes = subs.Count > 0 ? subs : new List<int[]> { new int[0] };
-            m_Topologies = new MeshTopology[m_SubMeshes.Count];
-            RecalculateBounds();
-        }
 
         internal void CopyFrom(Mesh src)
         {
@@ -314,7 +223,6 @@ namespace UnityEngine
             for (int i = 0; i < 8; i++) m_UVs[i] = (Vector4[])src.m_UVs[i]?.Clone();
             m_SubMeshes = new List<int[]>();
             foreach (var s in src.m_SubMeshes) m_SubMeshes.Add((int[])s.Clone());
-            m_Topologies = (MeshTopology[])src.m_Topologies.Clone();
             m_BoneWeights = (BoneWeight[])src.m_BoneWeights.Clone(); m_BindPoses = (Matrix4x4[])src.m_BindPoses.Clone();
             m_BlendShapes = new List<BlendShape>(src.m_BlendShapes);
             m_Bounds = src.m_Bounds; m_IndexFormat = src.m_IndexFormat;

@@ -7,19 +7,15 @@ namespace UnityEngine.Rendering
 {
     public enum ShadowCastingMode { Off = 0, On = 1, TwoSided = 2, ShadowsOnly = 3 }
     public enum LightProbeUsage { Off = 0, BlendProbes = 1, UseProxyVolume = 2, CustomProvided = 4 }
-    public enum ReflectionProbeUsage { Off = 0, BlendProbes = 1, BlendProbesAndSkybox = 2, Simple = 3 }
+    public enum GraphicsDeviceType { Direct3D11 = 2, Null = 4, OpenGLES3 = 11, Metal = 16, OpenGLCore = 17, Direct3D12 = 18, Vulkan = 21 }
     public enum IndexFormat { UInt16 = 0, UInt32 = 1 }
     public enum AmbientMode { Skybox = 0, Trilight = 1, Flat = 3, Custom = 4 }
     public enum BlendMode { Zero = 0, One = 1, DstColor = 2, SrcColor = 3, OneMinusDstColor = 4, SrcAlpha = 5, OneMinusSrcColor = 6, DstAlpha = 7, OneMinusDstAlpha = 8, SrcAlphaSaturate = 9, OneMinusSrcAlpha = 10 }
-    public enum CompareFunction { Disabled = 0, Never = 1, Less = 2, Equal = 3, LessEqual = 4, Greater = 5, NotEqual = 6, GreaterEqual = 7, Always = 8 }
-    public enum CullMode { Off = 0, Front = 1, Back = 2 }
     public enum RenderQueue { Background = 1000, Geometry = 2000, AlphaTest = 2450, GeometryLast = 2500, Transparent = 3000, Overlay = 4000 }
-    public enum GraphicsDeviceType { Direct3D11 = 2, Null = 4, OpenGLES3 = 11, Metal = 16, OpenGLCore = 17, Direct3D12 = 18, Vulkan = 21 }
 }
 
 namespace UnityEngine
 {
-    public enum MotionVectorGenerationMode { Camera = 0, Object = 1, ForceNoMotion = 2 }
 
     public class Renderer : Component
     {
@@ -32,18 +28,11 @@ namespace UnityEngine
         bool ownsInstances;
 
         public bool enabled { get => m_Enabled; set => m_Enabled = value; }
+        // Nothing is culled by a camera here: an enabled renderer in the active hierarchy counts as visible.
         public bool isVisible => m_Enabled && gameObject.activeInHierarchy;
         public ShadowCastingMode shadowCastingMode { get => m_CastShadows; set => m_CastShadows = value; }
         public bool receiveShadows { get => m_ReceiveShadows; set => m_ReceiveShadows = value; }
-        public int sortingOrder { get; set; }
-        public int sortingLayerID { get; set; }
-        public string sortingLayerName { get; set; } = "Default";
-        public uint renderingLayerMask { get; set; } = 1;
         public LightProbeUsage lightProbeUsage { get; set; } = LightProbeUsage.BlendProbes;
-        public ReflectionProbeUsage reflectionProbeUsage { get; set; } = ReflectionProbeUsage.BlendProbes;
-        public MotionVectorGenerationMode motionVectorGenerationMode { get; set; }
-        public bool allowOcclusionWhenDynamic { get; set; } = true;
-        public bool forceRenderingOff { get; set; }
         public Transform probeAnchor { get; set; }
         public Matrix4x4 localToWorldMatrix => transform.localToWorldMatrix;
         public Matrix4x4 worldToLocalMatrix => transform.worldToLocalMatrix;
@@ -75,10 +64,6 @@ namespace UnityEngine
                 if (m_Materials[i] != null) m_Materials[i] = new Material(m_Materials[i]) { name = m_Materials[i].name + " (Instance)" };
         }
 
-        public void GetSharedMaterials(List<Material> m) { m.Clear(); m.AddRange(m_Materials); }
-        public void GetMaterials(List<Material> m) { Instance(); GetSharedMaterials(m); }
-
-        public bool HasPropertyBlock() => block != null && !block.isEmpty;
         public void SetPropertyBlock(MaterialPropertyBlock properties) => block = Copy(properties);
         public void SetPropertyBlock(MaterialPropertyBlock properties, int materialIndex) => materialBlocks[materialIndex] = Copy(properties);
         public void GetPropertyBlock(MaterialPropertyBlock dest) => Fill(dest, block);
@@ -100,14 +85,7 @@ namespace UnityEngine
         internal virtual Bounds LocalBounds => new Bounds(Vector3.zero, Vector3.zero);
         internal virtual Transform BoundsSpace => transform;
 
-        public Bounds bounds
-        {
-            get => boundsOverride ?? ToWorld(LocalBounds, BoundsSpace);
-            set => boundsOverride = value;
-        }
-        Bounds? boundsOverride;
-        public void ResetBounds() => boundsOverride = null;
-        public Bounds localBounds { get => LocalBounds; set => boundsOverride = ToWorld(value, BoundsSpace); }
+        public Bounds bounds => ToWorld(LocalBounds, BoundsSpace);
 
         internal static Bounds ToWorld(Bounds local, Transform space)
         {
@@ -130,10 +108,7 @@ namespace UnityEngine
                 return f != null && f.sharedMesh != null ? f.sharedMesh.bounds : base.LocalBounds;
             }
         }
-        public Mesh additionalVertexStreams { get; set; }
     }
-
-    public enum SkinQuality { Auto = 0, Bone1 = 1, Bone2 = 2, Bone4 = 4 }
 
     public class SkinnedMeshRenderer : Renderer
     {
@@ -141,19 +116,14 @@ namespace UnityEngine
         [SerializeField] Transform[] m_Bones = new Transform[0];
         [SerializeField] Transform m_RootBone;
         [SerializeField] float[] m_BlendShapeWeights = new float[0];
-        Bounds? m_LocalBounds;
 
         public Mesh sharedMesh { get => m_Mesh; set => m_Mesh = value; }
         public Transform[] bones { get => (Transform[])m_Bones.Clone(); set => m_Bones = value != null ? (Transform[])value.Clone() : new Transform[0]; }
         public Transform rootBone { get => m_RootBone; set => m_RootBone = value; }
-        public bool updateWhenOffscreen { get; set; }
-        public SkinQuality quality { get; set; }
 
-        internal override Bounds LocalBounds => m_LocalBounds ?? (m_Mesh != null ? m_Mesh.bounds : base.LocalBounds);
+        internal override Bounds LocalBounds => m_Mesh != null ? m_Mesh.bounds : base.LocalBounds;
         internal override Transform BoundsSpace => m_RootBone != null ? m_RootBone : transform;
-        public new Bounds localBounds { get => LocalBounds; set => m_LocalBounds = value; }
 
-        public float GetBlendShapeWeight(int index) => index >= 0 && index < m_BlendShapeWeights.Length ? m_BlendShapeWeights[index] : 0f;
         public void SetBlendShapeWeight(int index, float value)
         {
             if (index < 0) return;
@@ -162,15 +132,7 @@ namespace UnityEngine
         }
 
         // With no skinning solver the baked pose is the bind pose: a copy of the shared mesh.
-        public void BakeMesh(Mesh mesh) => BakeMesh(mesh, false);
-        public void BakeMesh(Mesh mesh, bool useScale)
-        {
-            if (mesh == null) throw new ArgumentNullException(nameof(mesh));
-            mesh.CopyFrom(m_Mesh);
-        }
     }
-
-    public enum SpriteDrawMode { Simple = 0, Sliced = 1, Tiled = 2 }
 
     public class SpriteRenderer : Renderer
     {
@@ -178,15 +140,7 @@ namespace UnityEngine
         [SerializeField] Color m_Color = Color.white;
         public Sprite sprite { get => m_Sprite; set => m_Sprite = value; }
         public Color color { get => m_Color; set => m_Color = value; }
-        public bool flipX { get; set; }
-        public bool flipY { get; set; }
-        public SpriteDrawMode drawMode { get; set; }
-        public Vector2 size { get; set; }
-        internal override Bounds LocalBounds => m_Sprite != null ? m_Sprite.bounds : base.LocalBounds;
     }
-
-    public enum LineAlignment { View = 0, TransformZ = 1 }
-    public enum LineTextureMode { Stretch = 0, Tile = 1, DistributePerSegment = 2, RepeatPerSegment = 3 }
 
     public class LineRenderer : Renderer
     {
@@ -194,19 +148,11 @@ namespace UnityEngine
         public bool useWorldSpace { get; set; } = true;
         public bool loop { get; set; }
         public float widthMultiplier { get; set; } = 1f;
-        public float startWidth { get; set; } = 1f;
-        public float endWidth { get; set; } = 1f;
         public Color startColor { get; set; } = Color.white;
         public Color endColor { get; set; } = Color.white;
-        public int numCornerVertices { get; set; }
-        public int numCapVertices { get; set; }
-        public LineAlignment alignment { get; set; }
-        public LineTextureMode textureMode { get; set; }
         public int positionCount { get => m_Positions.Length; set => Array.Resize(ref m_Positions, Math.Max(0, value)); }
         public void SetPosition(int index, Vector3 position) => m_Positions[index] = position;
         public Vector3 GetPosition(int index) => m_Positions[index];
-        public void SetPositions(Vector3[] positions) { for (int i = 0; i < positions.Length && i < m_Positions.Length; i++) m_Positions[i] = positions[i]; }
-        public int GetPositions(Vector3[] positions) { int n = Math.Min(positions.Length, m_Positions.Length); Array.Copy(m_Positions, positions, n); return n; }
 
         internal override Bounds LocalBounds
         {
@@ -219,19 +165,6 @@ namespace UnityEngine
             }
         }
         internal override Transform BoundsSpace => useWorldSpace ? null : transform;
-    }
-
-    public class TrailRenderer : Renderer
-    {
-        public float time { get; set; } = 5f;
-        public float widthMultiplier { get; set; } = 1f;
-        public float startWidth { get; set; } = 1f;
-        public float endWidth { get; set; } = 1f;
-        public Color startColor { get; set; } = Color.white;
-        public Color endColor { get; set; } = Color.white;
-        public bool emitting { get; set; } = true;
-        public float minVertexDistance { get; set; } = 0.1f;
-        public void Clear() { }
     }
 
     public class MeshFilter : Component
@@ -259,25 +192,15 @@ namespace UnityEngine
     }
 
     public enum LightType { Spot = 0, Directional = 1, Point = 2, Area = 3, Rectangle = 3, Disc = 4 }
-    public enum LightShadows { None = 0, Hard = 1, Soft = 2 }
-    public enum LightRenderMode { Auto = 0, ForcePixel = 1, ForceVertex = 2 }
 
     public class Light : Behaviour
     {
         [SerializeField] LightType m_Type = LightType.Point;
         [SerializeField] Color m_Color = Color.white;
-        [SerializeField] float m_Intensity = 1f, m_Range = 10f, m_SpotAngle = 30f;
+        [SerializeField] float m_Intensity = 1f, m_Range = 10f;
         public LightType type { get => m_Type; set => m_Type = value; }
         public Color color { get => m_Color; set => m_Color = value; }
         public float intensity { get => m_Intensity; set => m_Intensity = value; }
         public float range { get => m_Range; set => m_Range = value; }
-        public float spotAngle { get => m_SpotAngle; set => m_SpotAngle = value; }
-        public LightShadows shadows { get; set; }
-        public float shadowStrength { get; set; } = 1f;
-        public float bounceIntensity { get; set; } = 1f;
-        public int cullingMask { get; set; } = -1;
-        public LightRenderMode renderMode { get; set; }
-        public float colorTemperature { get; set; } = 6570f;
-        public bool useColorTemperature { get; set; }
     }
 }

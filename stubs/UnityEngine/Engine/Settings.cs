@@ -1,11 +1,9 @@
-// Stand-in for the UnityEngine screen, quality, system, render settings and graphics statics: a 1920x1080 screen and an idle desktop machine whose settings keep the values set on them; nothing is drawn.
+// Stand-in for the UnityEngine screen, quality, system, render settings and graphics statics: a fixed 1920x1080 screen and an idle desktop machine whose settings keep the values set on them; nothing is drawn.
 using System;
 using System.IO;
 
 namespace UnityEngine
 {
-    public enum ScreenOrientation { Portrait = 1, PortraitUpsideDown = 2, LandscapeLeft = 3, LandscapeRight = 4, AutoRotation = 5 }
-    public enum FullScreenMode { ExclusiveFullScreen = 0, FullScreenWindow = 1, MaximizedWindow = 2, Windowed = 3 }
     public enum ColorSpace { Uninitialized = -1, Gamma = 0, Linear = 1 }
     public enum ShadowQuality { Disable = 0, HardOnly = 1, All = 2 }
     public enum FogMode { Linear = 1, Exponential = 2, ExponentialSquared = 3 }
@@ -26,22 +24,10 @@ namespace UnityEngine
 
     public static class Screen
     {
-        static int w = 1920, h = 1080;
-        static FullScreenMode mode = FullScreenMode.FullScreenWindow;
-        static Screen() { StandInPlayer.OnReset += () => { w = 1920; h = 1080; mode = FullScreenMode.FullScreenWindow; orientation = ScreenOrientation.LandscapeLeft; }; }
-
-        public static int width => w;
-        public static int height => h;
-        public static float dpi => 96f;
-        public static bool fullScreen { get => mode != FullScreenMode.Windowed; set => mode = value ? FullScreenMode.FullScreenWindow : FullScreenMode.Windowed; }
-        public static FullScreenMode fullScreenMode { get => mode; set => mode = value; }
-        public static ScreenOrientation orientation { get; set; } = ScreenOrientation.LandscapeLeft;
-        public static Rect safeArea => new Rect(0f, 0f, w, h);
+        public static int width => 1920;
+        public static int height => 1080;
+        public static Rect safeArea => new Rect(0f, 0f, width, height);
         public static Resolution currentResolution => new Resolution { width = 1920, height = 1080, refreshRateRatio = new RefreshRate { numerator = 60, denominator = 1 } };
-        public static Resolution[] resolutions => new[] { currentResolution };
-        public static int sleepTimeout { get; set; } = -2;
-        public static void SetResolution(int width, int height, bool fullscreen) => SetResolution(width, height, fullscreen ? FullScreenMode.FullScreenWindow : FullScreenMode.Windowed);
-        public static void SetResolution(int width, int height, FullScreenMode fullscreenMode) { w = width; h = height; mode = fullscreenMode; }
     }
 
     public static class QualitySettings
@@ -59,22 +45,15 @@ namespace UnityEngine
         public static ShadowQuality shadows { get; set; } = ShadowQuality.All;
         public static int globalTextureMipmapLimit { get; set; }
         public static bool realtimeReflectionProbes { get; set; } = true;
-        public static int antiAliasing { get; set; }
         public static Rendering.RenderPipelineAsset renderPipeline { get; set; }
     }
 
     public static class SystemInfo
     {
         public static string deviceModel => "Stand-in PC";
-        public static string deviceName => Environment.MachineName;
-        public static string deviceUniqueIdentifier => "n/a";
         public static string processorType => "Stand-in CPU";
-        public static int processorCount => Environment.ProcessorCount;
-        public static int systemMemorySize => 16384;
-        public static string operatingSystem => Environment.OSVersion.ToString();
         public static string graphicsDeviceName => "Null Device";
         public static Rendering.GraphicsDeviceType graphicsDeviceType => Rendering.GraphicsDeviceType.Null;
-        public static int graphicsMemorySize => 0;
         public static int graphicsShaderLevel => 50;
         public static bool supportsInstancing => true;
         public static int supportsMultisampledTextures => 1;
@@ -87,7 +66,7 @@ namespace UnityEngine
         {
             fog = false; fogColor = new Color(0.5f, 0.5f, 0.5f, 1f); fogMode = FogMode.ExponentialSquared; fogDensity = 0.01f;
             fogStartDistance = 0f; fogEndDistance = 300f; ambientMode = Rendering.AmbientMode.Skybox;
-            ambientLight = new Color(0.212f, 0.227f, 0.259f, 1f); ambientIntensity = 1f; skybox = null; sun = null;
+            ambientLight = new Color(0.212f, 0.227f, 0.259f, 1f); ambientIntensity = 1f; 
         }
         public static bool fog { get; set; }
         public static Color fogColor { get; set; } = new Color(0.5f, 0.5f, 0.5f, 1f);
@@ -98,8 +77,6 @@ namespace UnityEngine
         public static Rendering.AmbientMode ambientMode { get; set; } = Rendering.AmbientMode.Skybox;
         public static Color ambientLight { get; set; } = new Color(0.212f, 0.227f, 0.259f, 1f);
         public static float ambientIntensity { get; set; } = 1f;
-        public static Material skybox { get; set; }
-        public static Light sun { get; set; }
     }
 
     public static class DynamicGI
@@ -117,9 +94,6 @@ namespace UnityEngine
         {
             if (count > 1023) throw new ArgumentOutOfRangeException(nameof(count), "Count must be in the range of 0 to 1023.");
         }
-        public static void DrawMesh(Mesh mesh, Matrix4x4 matrix, Material material, int layer) { }
-        public static void Blit(Texture source, RenderTexture dest) { }
-        public static void Blit(Texture source, RenderTexture dest, Material mat) { }
     }
 
     public static class Gizmos

@@ -9,7 +9,6 @@ namespace UnityEngine
     public enum FilterMode { Point = 0, Bilinear = 1, Trilinear = 2 }
     public enum TextureWrapMode { Repeat = 0, Clamp = 1, Mirror = 2, MirrorOnce = 3 }
     public enum RenderTextureFormat { ARGB32 = 0, Depth = 1, ARGBHalf = 2, Shadowmap = 3, RGB565 = 4, ARGB4444 = 5, ARGB1555 = 6, Default = 7, ARGB2101010 = 8, DefaultHDR = 9, ARGBFloat = 11, RGFloat = 12, RGHalf = 13, RFloat = 14, RHalf = 15, R8 = 16 }
-    public enum RenderTextureReadWrite { Default = 0, Linear = 1, sRGB = 2 }
 
     public class Texture : Object
     {
@@ -20,9 +19,6 @@ namespace UnityEngine
         public TextureWrapMode wrapMode { get => wrapModeU; set { wrapModeU = value; wrapModeV = value; } }
         public TextureWrapMode wrapModeU { get; set; }
         public TextureWrapMode wrapModeV { get; set; }
-        public int anisoLevel { get; set; } = 1;
-        public float mipMapBias { get; set; }
-        public Vector2 texelSize => new Vector2(m_Width > 0 ? 1f / m_Width : 0f, m_Height > 0 ? 1f / m_Height : 0f);
     }
 
     public class Texture2D : Texture
@@ -39,13 +35,8 @@ namespace UnityEngine
             m_Pixels = new Color32[Math.Max(0, width * height)];
         }
 
-        public TextureFormat format => m_Format;
-        public bool isReadable => m_Readable;
-        public int mipmapCount => m_MipChain ? 1 + (int)Math.Floor(Math.Log(Math.Max(1, Math.Max(m_Width, m_Height)), 2)) : 1;
-
         static Texture2D white, black;
         public static Texture2D whiteTexture => white ? white : (white = Filled(Color.white));
-        public static Texture2D blackTexture => black ? black : (black = Filled(Color.black));
         static Texture2D Filled(Color c)
         {
             var t = new Texture2D(4, 4);
@@ -54,47 +45,6 @@ namespace UnityEngine
         }
 
         void CheckReadable() { if (!m_Readable) throw new InvalidOperationException($"Texture '{name}' is not readable."); }
-
-        public Color GetPixel(int x, int y)
-        {
-            CheckReadable();
-            if (m_Width == 0 || m_Height == 0) return default;
-            x = Wrap(x, m_Width, wrapModeU); y = Wrap(y, m_Height, wrapModeV);
-            return m_Pixels[y * m_Width + x];
-        }
-
-        static int Wrap(int v, int size, TextureWrapMode mode)
-        {
-            if (mode == TextureWrapMode.Clamp) return Math.Clamp(v, 0, size - 1);
-            v %= size; return v < 0 ? v + size : v;
-        }
-
-        public Color GetPixelBilinear(float u, float v)
-        {
-            float x = u * m_Width - 0.5f, y = v * m_Height - 0.5f;
-            int x0 = (int)Math.Floor(x), y0 = (int)Math.Floor(y);
-            float fx = x - x0, fy = y - y0;
-            Color a = Color.Lerp(GetPixel(x0, y0), GetPixel(x0 + 1, y0), fx);
-            Color b = Color.Lerp(GetPixel(x0, y0 + 1), GetPixel(x0 + 1, y0 + 1), fx);
-            return Color.Lerp(a, b, fy);
-        }
-
-        public Color[] GetPixels() { CheckReadable(); var r = new Color[m_Pixels.Length]; for (int i = 0; i < r.Length; i++) r[i] = m_Pixels[i]; return r; }
-        public Color32[] GetPixels32() { CheckReadable(); return (Color32[])m_Pixels.Clone(); }
-
-        public void SetPixel(int x, int y, Color color)
-        {
-            CheckReadable();
-            if (x < 0 || y < 0 || x >= m_Width || y >= m_Height) return;
-            m_Pixels[y * m_Width + x] = color;
-        }
-
-        public void SetPixels(Color[] colors)
-        {
-            CheckReadable();
-            if (colors.Length != m_Pixels.Length) throw new ArgumentException("Array size must be at least width*height");
-            for (int i = 0; i < colors.Length; i++) m_Pixels[i] = colors[i];
-        }
 
         public void SetPixels32(Color32[] colors)
         {
@@ -132,12 +82,6 @@ namespace UnityEngine
         }
 
         // Reads from the active render texture; nothing is rendered here, so the area reads as clear black.
-        public void ReadPixels(Rect source, int destX, int destY, bool recalculateMipMaps = true)
-        {
-            for (int y = 0; y < (int)source.height; y++)
-                for (int x = 0; x < (int)source.width; x++)
-                    SetPixel(destX + x, destY + y, new Color(0f, 0f, 0f, 1f));
-        }
 
         // A PNG: 8-bit RGBA, rows top first, each with filter type 0, deflated with zlib framing.
         public byte[] EncodeToPNG()
@@ -226,42 +170,21 @@ namespace UnityEngine
         }
     }
 
-    public struct RenderTextureDescriptor
-    {
-        public int width { get; set; }
-        public int height { get; set; }
-        public int depthBufferBits { get; set; }
-        public int msaaSamples { get; set; }
-        public RenderTextureFormat colorFormat { get; set; }
-        public RenderTextureDescriptor(int width, int height, RenderTextureFormat colorFormat = RenderTextureFormat.Default, int depthBufferBits = 0)
-        { this.width = width; this.height = height; this.colorFormat = colorFormat; this.depthBufferBits = depthBufferBits; msaaSamples = 1; }
-    }
-
     public class RenderTexture : Texture
     {
         bool created;
         public RenderTexture(int width, int height, int depth) : this(width, height, depth, RenderTextureFormat.Default) { }
         public RenderTexture(int width, int height, int depth, RenderTextureFormat format)
-        { m_Width = width; m_Height = height; this.depth = depth; this.format = format; }
-        public RenderTexture(RenderTextureDescriptor desc) : this(desc.width, desc.height, desc.depthBufferBits, desc.colorFormat) { antiAliasing = desc.msaaSamples; }
+        { m_Width = width; m_Height = height; this.depth = depth; }
 
         public int depth { get; set; }
-        public RenderTextureFormat format { get; set; }
         public int antiAliasing { get; set; } = 1;
-        public bool useMipMap { get; set; }
-        public bool autoGenerateMips { get; set; } = true;
-        public RenderTextureDescriptor descriptor => new RenderTextureDescriptor(m_Width, m_Height, format, depth) { msaaSamples = antiAliasing };
 
         public static RenderTexture active { get; set; }
         public bool Create() { created = true; return true; }
         public bool IsCreated() => created;
         public void Release() => created = false;
-        public static RenderTexture GetTemporary(int width, int height, int depthBuffer = 0, RenderTextureFormat format = RenderTextureFormat.Default) { var rt = new RenderTexture(width, height, depthBuffer, format); rt.Create(); return rt; }
-        public static RenderTexture GetTemporary(RenderTextureDescriptor desc) { var rt = new RenderTexture(desc); rt.Create(); return rt; }
-        public static void ReleaseTemporary(RenderTexture temp) { if (temp) { temp.Release(); DestroyImmediate(temp); } }
     }
-
-    public enum SpriteMeshType { FullRect = 0, Tight = 1 }
 
     public class Sprite : Object
     {
@@ -269,30 +192,17 @@ namespace UnityEngine
         [SerializeField] Rect m_Rect;
         [SerializeField] Vector2 m_Pivot;
         [SerializeField] float m_PixelsPerUnit = 100f;
-        [SerializeField] Vector4 m_Border;
 
         public Texture2D texture => m_Texture;
         public Rect rect => m_Rect;
-        public Rect textureRect => m_Rect;
         public Vector2 pivot => m_Pivot;
-        public float pixelsPerUnit => m_PixelsPerUnit;
-        public Vector4 border => m_Border;
-        public Bounds bounds
-        {
-            get
-            {
-                var size = new Vector3(m_Rect.width / m_PixelsPerUnit, m_Rect.height / m_PixelsPerUnit, 0f);
-                var center = new Vector3((m_Rect.width / 2f - m_Pivot.x) / m_PixelsPerUnit, (m_Rect.height / 2f - m_Pivot.y) / m_PixelsPerUnit, 0f);
-                return new Bounds(center, size);
-            }
-        }
 
         // pivot is given normalised (0..1) and kept in pixels, as Sprite.pivot reports it.
-        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit = 100f, uint extrude = 0, SpriteMeshType meshType = SpriteMeshType.Tight, Vector4 border = default)
+        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit = 100f)
         {
             return new Sprite
             {
-                m_Texture = texture, m_Rect = rect, m_PixelsPerUnit = pixelsPerUnit, m_Border = border,
+                m_Texture = texture, m_Rect = rect, m_PixelsPerUnit = pixelsPerUnit,
                 m_Pivot = new Vector2(pivot.x * rect.width, pivot.y * rect.height),
                 name = texture != null ? texture.name : ""
             };

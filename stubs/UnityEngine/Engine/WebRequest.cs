@@ -13,14 +13,12 @@ namespace UnityEngine.Networking
     public class UnityWebRequestAsyncOperation : AsyncOperation
     {
         public UnityWebRequest webRequest { get; internal set; }
-        public override float progress => webRequest != null && !isDone ? webRequest.downloadProgress * 0.99f : base.progress;
     }
 
     public abstract class UploadHandler : IDisposable
     {
         public byte[] data { get; protected set; }
         public string contentType { get; set; }
-        public float progress { get; internal set; }
         public virtual void Dispose() { }
     }
 
@@ -86,20 +84,18 @@ namespace UnityEngine.Networking
     public static class UnityWebRequestTexture
     {
         public static UnityWebRequest GetTexture(string uri) => new UnityWebRequest(uri, UnityWebRequest.kHttpVerbGET, new DownloadHandlerTexture(), null);
-        public static UnityWebRequest GetTexture(string uri, bool nonReadable) => GetTexture(uri);
     }
 
     public class UnityWebRequest : IDisposable
     {
         public enum Result { InProgress = 0, Success = 1, ConnectionError = 2, ProtocolError = 3, DataProcessingError = 4 }
 
-        public const string kHttpVerbGET = "GET", kHttpVerbHEAD = "HEAD", kHttpVerbPOST = "POST", kHttpVerbPUT = "PUT", kHttpVerbCREATE = "CREATE", kHttpVerbDELETE = "DELETE";
+        public const string kHttpVerbGET = "GET";
 
         readonly Dictionary<string, string> requestHeaders = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-        Dictionary<string, string> responseHeaders;
         CancellationTokenSource cancel;
         UnityWebRequestAsyncOperation operation;
-        long received, expected = -1;
+        long received;
         bool aborted, sent;
 
         public UnityWebRequest() { }
@@ -109,22 +105,17 @@ namespace UnityEngine.Networking
         { this.url = url; this.method = method; this.downloadHandler = downloadHandler; this.uploadHandler = uploadHandler; }
 
         public string url { get; set; }
-        public Uri uri { get => new Uri(url); set => url = value.AbsoluteUri; }
         public string method { get; set; } = kHttpVerbGET;
         public UploadHandler uploadHandler { get; set; }
         public DownloadHandler downloadHandler { get; set; }
-        public bool disposeDownloadHandlerOnDispose { get; set; } = true;
-        public bool disposeUploadHandlerOnDispose { get; set; } = true;
         public int timeout { get; set; }
         public int redirectLimit { get; set; } = 32;
-        public bool useHttpContinue { get; set; } = true;
 
         public Result result { get; private set; } = Result.InProgress;
         public long responseCode { get; private set; }
         public string error { get; private set; }
         public bool isDone { get; private set; }
         public ulong downloadedBytes => (ulong)Interlocked.Read(ref received);
-        public ulong uploadedBytes { get; private set; }
         public float downloadProgress
         {
             get
@@ -134,7 +125,6 @@ namespace UnityEngine.Networking
                 return total > 0 ? Mathf.Clamp01((float)Interlocked.Read(ref received) / total) : (sent ? 0f : -1f);
             }
         }
-        public float uploadProgress => isDone || uploadedBytes > 0 ? 1f : 0f;
 
         public void SetRequestHeader(string name, string value)
         {
@@ -143,20 +133,10 @@ namespace UnityEngine.Networking
             requestHeaders[name] = value;
         }
         public string GetRequestHeader(string name) => requestHeaders.TryGetValue(name, out var v) ? v : null;
-        public string GetResponseHeader(string name) => responseHeaders != null && responseHeaders.TryGetValue(name, out var v) ? v : null;
-        public Dictionary<string, string> GetResponseHeaders() => responseHeaders;
 
         public static UnityWebRequest Get(string uri) => new UnityWebRequest(uri, kHttpVerbGET, new DownloadHandlerBuffer(), null);
-        public static UnityWebRequest Delete(string uri) => new UnityWebRequest(uri, kHttpVerbDELETE);
-        public static UnityWebRequest Head(string uri) => new UnityWebRequest(uri, kHttpVerbHEAD);
-        public static UnityWebRequest Put(string uri, string bodyData) => Put(uri, Encoding.UTF8.GetBytes(bodyData));
-        public static UnityWebRequest Put(string uri, byte[] bodyData) => new UnityWebRequest(uri, kHttpVerbPUT, new DownloadHandlerBuffer(), new UploadHandlerRaw(bodyData) { contentType = "application/octet-stream" });
-        public static UnityWebRequest Post(string uri, string postData, string contentType)
-            => new UnityWebRequest(uri, kHttpVerbPOST, new DownloadHandlerBuffer(), new UploadHandlerRaw(Encoding.UTF8.GetBytes(postData ?? "")) { contentType = contentType });
-        public static UnityWebRequest PostWwwForm(string uri, string form) => Post(uri, form, "application/x-www-form-urlencoded");
 
         public static string EscapeURL(string s) => s == null ? null : WebUtility.UrlEncode(s);
-        public static string UnEscapeURL(string s) => s == null ? null : WebUtility.UrlDecode(s);
 
         public UnityWebRequestAsyncOperation SendWebRequest()
         {
@@ -179,7 +159,6 @@ namespace UnityEngine.Networking
         async Task Run(CancellationToken token)
         {
             Result outcome = Result.Success; long code = 0; string err = null;
-            var headers = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
             Stream sink = null;
             try
             {
@@ -200,12 +179,7 @@ namespace UnityEngine.Networking
                     }
                     using (var response = await client.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, token))
                     {
-                        uploadedBytes = (ulong)(uploadHandler?.data?.Length ?? 0);
-                        if (uploadHandler != null) uploadHandler.progress = 1f;
                         code = (int)response.StatusCode;
-                        foreach (var h in response.Headers) headers[h.Key] = string.Join(", ", h.Value);
-                        foreach (var h in response.Content.Headers) headers[h.Key] = string.Join(", ", h.Value);
-                        Interlocked.Exchange(ref expected, response.Content.Headers.ContentLength ?? -1);
                         if (downloadHandler != null) sink = downloadHandler.Open();
                         using (var body = await response.Content.ReadAsStreamAsync(token))
                         {
@@ -229,7 +203,6 @@ namespace UnityEngine.Networking
 
             StandInPlayer.Post(() =>
             {
-                responseHeaders = headers;
                 responseCode = code;
                 result = outcome;
                 error = err;
@@ -246,8 +219,8 @@ namespace UnityEngine.Networking
         public void Dispose()
         {
             Abort();
-            if (disposeDownloadHandlerOnDispose) downloadHandler?.Dispose();
-            if (disposeUploadHandlerOnDispose) uploadHandler?.Dispose();
+            downloadHandler?.Dispose();
+            uploadHandler?.Dispose();
             cancel?.Dispose(); cancel = null;
         }
     }
