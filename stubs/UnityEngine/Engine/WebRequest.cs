@@ -116,15 +116,6 @@ namespace UnityEngine.Networking
         public string error { get; private set; }
         public bool isDone { get; private set; }
         public ulong downloadedBytes => (ulong)Interlocked.Read(ref received);
-        public float downloadProgress
-        {
-            get
-            {
-                if (isDone) return 1f;
-                long total = Interlocked.Read(ref expected);
-                return total > 0 ? Mathf.Clamp01((float)Interlocked.Read(ref received) / total) : (sent ? 0f : -1f);
-            }
-        }
 
         public void SetRequestHeader(string name, string value)
         {
