@@ -41,6 +41,11 @@ namespace UnityEngine
                 var c = base.CreateObjectContract(objectType);
                 c.ExtensionDataGetter = null;
                 c.ExtensionDataSetter = null;
+                if (typeof(ISerializationCallbackReceiver).IsAssignableFrom(objectType))
+                {
+                    c.OnSerializingCallbacks.Add((o, _) => ((ISerializationCallbackReceiver)o).OnBeforeSerialize());
+                    c.OnDeserializedCallbacks.Add((o, _) => ((ISerializationCallbackReceiver)o).OnAfterDeserialize());
+                }
                 return c;
             }
         }
