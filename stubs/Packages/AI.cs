@@ -6,8 +6,6 @@ namespace UnityEngine.AI
         public Vector3 position { get; set; }
         public Vector3 normal { get; set; }
         public float distance { get; set; }
-        public int mask { get; set; }
-        public bool hit { get; set; }
     }
 
     public static class NavMesh
@@ -36,19 +34,11 @@ namespace UnityEngine.AI
     public class NavMeshAgent : Behaviour
     {
         public float speed { get; set; } = 3.5f;
-        public float angularSpeed { get; set; } = 120f;
-        public float acceleration { get; set; } = 8f;
-        public float stoppingDistance { get; set; }
-        public bool updatePosition { get; set; } = true;
-        public bool updateRotation { get; set; } = true;
-        public bool isStopped { get; set; }
         public bool isOnNavMesh => false;
         public bool isOnOffMeshLink => false;
         public bool hasPath => false;
         public bool pathPending => false;
         public float remainingDistance => 0f;
-        public Vector3 destination { get; set; }
-        public Vector3 velocity { get; set; }
 
         public bool SetDestination(Vector3 target) => false;
         public void ResetPath() { }

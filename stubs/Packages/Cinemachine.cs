@@ -6,16 +6,13 @@ using UnityEngine;
 namespace Unity.Cinemachine.TargetTracking
 {
     public enum BindingMode { LockToTargetOnAssign, LockToTargetWithWorldUp, LockToTargetNoRoll, LockToTarget, WorldSpace, LazyFollow }
-    public enum AngularDampingMode { Euler, Quaternion }
 
     [Serializable]
     public struct TrackerSettings
     {
         public BindingMode BindingMode;
         public Vector3 PositionDamping;
-        public AngularDampingMode AngularDampingMode;
         public Vector3 RotationDamping;
-        public float QuaternionDamping;
     }
 }
 
@@ -25,12 +22,10 @@ namespace Unity.Cinemachine
     public struct LensSettings
     {
         public float FieldOfView;
-        public float OrthographicSize;
         public float NearClipPlane;
         public float FarClipPlane;
-        public float Dutch;
 
-        public static LensSettings Default => new LensSettings { FieldOfView = 40f, OrthographicSize = 10f, NearClipPlane = 0.1f, FarClipPlane = 5000f };
+        public static LensSettings Default => new LensSettings { FieldOfView = 40f, NearClipPlane = 0.1f, FarClipPlane = 5000f };
     }
 
     [Serializable]
@@ -47,7 +42,6 @@ namespace Unity.Cinemachine
     public class CinemachineCamera : MonoBehaviour
     {
         public LensSettings Lens = LensSettings.Default;
-        public int Priority;
         public Transform Follow;
         public Transform LookAt;
 

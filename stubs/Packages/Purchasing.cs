@@ -11,17 +11,13 @@ namespace UnityEngine.Purchasing
     public class ProductDefinition
     {
         public string id { get; }
-        public string storeSpecificId { get; }
         public ProductType type { get; }
-        public ProductDefinition(string id, ProductType type) { this.id = id; storeSpecificId = id; this.type = type; }
+        public ProductDefinition(string id, ProductType type) { this.id = id; this.type = type; }
     }
 
     public class ProductMetadata
     {
         public string localizedPriceString { get; internal set; } = "";
-        public string localizedTitle { get; internal set; } = "";
-        public string isoCurrencyCode { get; internal set; } = "";
-        public decimal localizedPrice { get; internal set; }
     }
 
     public class Product
@@ -29,13 +25,11 @@ namespace UnityEngine.Purchasing
         public ProductDefinition definition { get; internal set; }
         public ProductMetadata metadata { get; } = new ProductMetadata();
         public bool availableToPurchase { get; internal set; }
-        public bool hasReceipt => false;
     }
 
     public class CartItem
     {
         public Product Product { get; }
-        public int Quantity { get; } = 1;
         public CartItem(Product product) { Product = product; }
     }
 
@@ -49,12 +43,11 @@ namespace UnityEngine.Purchasing
     }
 
     public interface IGoogleOrderInfo { string PurchaseToken { get; } }
-    public interface IAppleOrderInfo { string OriginalTransactionID { get; } }
+    public interface IAppleOrderInfo { }
 
     public interface IOrderInfo
     {
         string TransactionID { get; }
-        string Receipt { get; }
         IGoogleOrderInfo Google { get; }
         IAppleOrderInfo Apple { get; }
     }
@@ -63,9 +56,7 @@ namespace UnityEngine.Purchasing
     {
         internal bool apple;
         public string TransactionID { get; internal set; }
-        public string Receipt { get; internal set; }
         public string PurchaseToken { get; internal set; }
-        public string OriginalTransactionID => TransactionID;
         public IGoogleOrderInfo Google => apple ? null : this;
         public IAppleOrderInfo Apple => apple ? this : null;
     }
@@ -90,7 +81,6 @@ namespace UnityEngine.Purchasing
     {
         public IReadOnlyList<ConfirmedOrder> ConfirmedOrders { get; }
         public IReadOnlyList<PendingOrder> PendingOrders { get; }
-        public IReadOnlyList<DeferredOrder> DeferredOrders { get; } = new DeferredOrder[0];
         public Orders(IReadOnlyList<ConfirmedOrder> confirmed, IReadOnlyList<PendingOrder> pending) { ConfirmedOrders = confirmed; PendingOrders = pending; }
     }
 
@@ -164,7 +154,7 @@ namespace UnityEngine.Purchasing
             {
                 if (!store._products.TryGetValue(productId, out var product))
                     product = new Product { definition = new ProductDefinition(productId, ProductType.Consumable), availableToPurchase = true };
-                var info = new OrderInfo { apple = apple, TransactionID = transactionId, PurchaseToken = purchaseToken, Receipt = "" };
+                var info = new OrderInfo { apple = apple, TransactionID = transactionId, PurchaseToken = purchaseToken };
                 var order = new PendingOrder(new Cart(product), info);
                 store._pending.Add(order);
                 store._requested.Remove(productId);

@@ -3,16 +3,11 @@ namespace UnityEngine.VFX
 {
     public class VisualEffect : Behaviour
     {
-        public bool pause { get; set; }
-        public float playRate { get; set; } = 1f;
-        public int aliveParticleCount => 0;
-        public bool culled => true;
         public bool isPlaying { get; private set; } = true;
 
         public void Play() => isPlaying = true;
         public void Stop() => isPlaying = false;
-        public void Reinit() { isPlaying = true; pause = false; }
-        public void SendEvent(string eventName) { }
+        public void Reinit() => isPlaying = true;
     }
 
     public class VFXRenderer : Renderer { }
