@@ -1,3 +1,4 @@
+// Stand-in for the analytics service: a sign-in is only logged.
 using UnityEngine;
 
 /// <summary>Analytics is not rebuilt: a sign-in is only logged.</summary>

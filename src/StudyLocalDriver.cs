@@ -21,7 +21,7 @@ public sealed class StudyLocalDriver : MonoBehaviour
     {
         ConnectionSystem connection = null;
         while (!(connection = Connection())) yield return null;
-        if (!connection.IsSessionRunning)
+        if (!connection.IsSessionRunning && connection.Network)
         {
             connection.Network.TimeManager.SetTickRate((ushort)StudyOnlineSession.TickRate);
             connection.StartSolo();

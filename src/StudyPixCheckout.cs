@@ -1,3 +1,4 @@
+// Stand-in for the Pix billing screen: keeps what it is given, pays nothing.
 using System;
 using UnityEngine;
 

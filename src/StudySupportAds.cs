@@ -1,3 +1,4 @@
+// Stand-in for the ad service: the donation offer shows no ad and grants nothing.
 using UnityEngine;
 
 /// <summary>
