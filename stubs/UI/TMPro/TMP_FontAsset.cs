@@ -11,6 +11,16 @@ namespace TMPro
         public AtlasPopulationMode atlasPopulationMode { get; set; }
         public List<TMP_FontAsset> fallbackFontAssetTable { get; set; }
         public Material material { get; set; }
+        public Font sourceFontFile { get; private set; }
+
+        public static TMP_FontAsset CreateFontAsset(Font font)
+        {
+            var asset = CreateInstance<TMP_FontAsset>();
+            asset.sourceFontFile = font;
+            asset.atlasPopulationMode = AtlasPopulationMode.Dynamic;
+            if (font != null) asset.name = font.name;
+            return asset;
+        }
 
         public bool HasCharacters(string text, out uint[] missingCharacters, bool searchFallbacks, bool tryAddCharacter)
         {
