@@ -1,10 +1,17 @@
-// The host's part: plays the Unity player's role for the game assembly.
+// The host's part: plays the Unity player's role for the game assembly. Standard input stands in for the
+// screen, mouse and keyboard: screen, click <label>, type <text>, key <name>, wait <seconds>, quit.
 using System;
 using System.Collections.Concurrent;
+using System.Collections.Generic;
 using System.Globalization;
+using System.Linq;
 using System.Reflection;
 using System.Threading;
+using TMPro;
 using UnityEngine;
+using UnityEngine.EventSystems;
+using UnityEngine.InputSystem;
+using UnityEngine.UI;
 
 namespace Example
 {
@@ -25,18 +32,28 @@ namespace Example
             reader.Start();
 
             double waitUntil = 0;
+            string releaseKey = null;
             StandInPlayer.Run(() =>
             {
+                if (releaseKey != null) { StandInInput.ReleaseKey(releaseKey); releaseKey = null; return true; }
                 if (Time.realtimeSinceStartupAsDouble < waitUntil) return true;
                 while (lines.TryTake(out var line))
                 {
                     var parts = line.Trim().Split(new[] { ' ' }, 2);
+                    string arg = parts.Length > 1 ? parts[1].Trim() : "";
                     switch (parts[0])
                     {
                         case "": break;
                         case "quit": return false;
+                        case "screen": Console.Write(Screen()); break;
+                        case "click": Console.WriteLine(Click(arg) ? $"clicked {arg}" : $"no button \"{arg}\""); return true;
+                        case "type": Console.WriteLine(Type(arg) ? $"typed {arg}" : "no input field"); return true;
+                        case "key":
+                            if (!StandInInput.PressKey(arg)) { Console.WriteLine($"no key \"{arg}\""); break; }
+                            releaseKey = arg;
+                            return true;
                         case "wait":
-                            if (parts.Length > 1 && double.TryParse(parts[1], NumberStyles.Float, CultureInfo.InvariantCulture, out var s))
+                            if (double.TryParse(arg, NumberStyles.Float, CultureInfo.InvariantCulture, out var s))
                             {
                                 waitUntil = Time.realtimeSinceStartupAsDouble + s;
                                 return true;
@@ -50,6 +67,72 @@ namespace Example
             });
             Application.Quit(StandInPlayer.ExitCode);
             return StandInPlayer.ExitCode;
+        }
+
+        // The active UI, canvas by canvas: texts, [buttons] and {fields} in hierarchy order.
+        public static string Screen()
+        {
+            var sb = new System.Text.StringBuilder();
+            foreach (var canvas in Canvases())
+            {
+                sb.AppendLine($"== {canvas.name}");
+                Walk(canvas.transform, sb);
+            }
+            return sb.ToString();
+        }
+
+        static IEnumerable<Canvas> Canvases() =>
+            UnityEngine.Object.FindObjectsByType<Canvas>(FindObjectsSortMode.InstanceID)
+                .Where(c => c.isActiveAndEnabled && c.transform.parent == null).OrderBy(c => c.sortingOrder);
+
+        static void Walk(Transform t, System.Text.StringBuilder sb)
+        {
+            if (!t.gameObject.activeInHierarchy) return;
+            if (t.TryGetComponent(out TMP_InputField field))
+            {
+                sb.AppendLine($"{{{field.name}: {field.text}}}");
+                return;
+            }
+            if (t.TryGetComponent(out Button button))
+            {
+                if (button.interactable) sb.AppendLine($"[{Label(button)}]");
+                return;
+            }
+            if (t.TryGetComponent(out TMP_Text text) && text.enabled && !string.IsNullOrWhiteSpace(text.GetParsedText()))
+                sb.AppendLine(text.GetParsedText().Trim());
+            for (int i = 0; i < t.childCount; i++) Walk(t.GetChild(i), sb);
+        }
+
+        static string Label(Component c)
+        {
+            var text = c.GetComponentInChildren<TMP_Text>();
+            return text != null ? text.GetParsedText().Trim() : c.name;
+        }
+
+        static IEnumerable<T> Visible<T>() where T : Selectable =>
+            Canvases().SelectMany(c => c.GetComponentsInChildren<T>()).Where(s => s.IsActive() && s.IsInteractable());
+
+        public static bool Click(string label)
+        {
+            var buttons = Visible<Button>().ToList();
+            var button = buttons.FirstOrDefault(b => string.Equals(Label(b), label, StringComparison.OrdinalIgnoreCase))
+                ?? buttons.FirstOrDefault(b => Label(b).IndexOf(label, StringComparison.OrdinalIgnoreCase) >= 0);
+            if (button == null) return false;
+            ExecuteEvents.Execute(button.gameObject, new PointerEventData(EventSystem.current), ExecuteEvents.pointerClickHandler);
+            return true;
+        }
+
+        // Into the selected input field, else the first empty one on screen; ends the edit as leaving the field does.
+        public static bool Type(string value)
+        {
+            var selected = EventSystem.current != null ? EventSystem.current.currentSelectedGameObject : null;
+            var field = selected != null ? selected.GetComponent<TMP_InputField>() : null;
+            if (field == null || !field.IsActive())
+                field = Visible<TMP_InputField>().FirstOrDefault(f => string.IsNullOrEmpty(f.text)) ?? Visible<TMP_InputField>().FirstOrDefault();
+            if (field == null) return false;
+            field.text = value;
+            field.onEndEdit.Invoke(field.text);
+            return true;
         }
     }
 }

@@ -1,0 +1,119 @@
+using System.Reflection;
+using FishNet.Managing;
+using FishNet.Object;
+using FishNet.Transporting.Multipass;
+using ObveRa.Core;
+using ObveRa.TalbeRen;
+using ObveRa.TalbeRen.UI;
+using TalbeRen.Players;
+using TalbeRen.Systems;
+using TMPro;
+using UnityEngine;
+using UnityEngine.InputSystem;
+using UnityEngine.SceneManagement;
+
+namespace TalbeRen.Networking
+{
+    /// <summary>
+    /// Builds what the boot scene held, once its scene has loaded: the <see cref="CoreSystemHandler"/>
+    /// with its system children and the <see cref="Bootstrap"/>. When MenuScene loads, it opens the
+    /// menu (<see cref="StudyFrontEnd"/>, which builds itself), kept across scenes. Scene-set
+    /// references are filled as the scene's serializer did; the art the scene held stays empty.
+    /// </summary>
+    public static class BootstrapAutoStart
+    {
+        const string MenuScene = "MenuScene";
+
+        [RuntimeInitializeOnLoadMethod(RuntimeInitializeLoadType.AfterSceneLoad)]
+        private static void Boot()
+        {
+            if (Object.FindFirstObjectByType<CoreSystemHandler>() != null) return;
+            SceneManager.sceneLoaded += OpenMenu;
+
+            // Prefabs are assets, not scene objects: they wait inactive, and their clones come out active.
+            var prefabs = new GameObject("~Prefabs");
+            prefabs.SetActive(false);
+            Object.DontDestroyOnLoad(prefabs);
+
+            var network = Prefab("NetworkManager", prefabs);
+            var networkManager = network.AddComponent<NetworkManager>();
+            network.AddComponent<Multipass>();
+            // Multipass order as NetTransportSelector numbers it: SteamIndex 0, LocalIndex 1.
+            network.AddComponent<FishySteamworks.FishySteamworks>();
+            network.AddComponent<StudyMemoryTransport>();
+            var player = Prefab("PiratePlayer", prefabs).AddComponent<NetworkObject>();
+            player.gameObject.AddComponent<PiratePlayer>();
+            var raceState = Prefab("RaceState", prefabs).AddComponent<NetworkObject>();
+            raceState.gameObject.AddComponent<RaceState>();
+
+            var core = new GameObject(nameof(CoreSystemHandler));
+            core.SetActive(false);
+            core.AddComponent<DontDestroyer>();
+            var handler = core.AddComponent<CoreSystemHandler>();
+            TextAsset actions = Resources.Load<TextAsset>("Input/PuffInputActions");
+            Serialize(handler, "_inputActions", InputActionAsset.FromJson(actions.text));
+
+            var connection = System<ConnectionSystem>(core);
+            Serialize(connection, "_networkManagerPrefab", networkManager);
+            Serialize(connection, "_playerPrefab", player);
+            Serialize(connection, "_raceStatePrefab", raceState);
+            System<RaceLauncherSystem>(core);
+            Serialize(System<LoadingSystem>(core), "_view", new GameObject(nameof(LoadingCoverView)).AddComponent<LoadingCoverView>());
+            Serialize(System<NotificationSystem>(core), "_stackPrefab", NotificationStack(prefabs));
+            System<CosmeticRelaySystem>(core);
+            core.SetActive(true);
+
+            new GameObject(nameof(Bootstrap)).AddComponent<Bootstrap>();
+        }
+
+        private static void OpenMenu(Scene scene, LoadSceneMode mode)
+        {
+            if (scene.name != MenuScene || StudyFrontEnd.Instance != null) return;
+            var menu = new GameObject("Menu");
+            Object.DontDestroyOnLoad(menu);
+            menu.AddComponent<StudyFrontEnd>();
+        }
+
+        private static GameObject Prefab(string name, GameObject holder)
+        {
+            var prefab = new GameObject(name);
+            prefab.transform.SetParent(holder.transform, false);
+            return prefab;
+        }
+
+        private static T System<T>(GameObject core) where T : Component
+        {
+            var system = new GameObject(typeof(T).Name);
+            system.transform.SetParent(core.transform, false);
+            return system.AddComponent<T>();
+        }
+
+        private static NotificationStackView NotificationStack(GameObject prefabs)
+        {
+            var stack = Prefab(nameof(NotificationStackView), prefabs);
+            stack.AddComponent<Canvas>().renderMode = RenderMode.ScreenSpaceOverlay;
+            var container = new GameObject("Container", typeof(RectTransform));
+            container.transform.SetParent(stack.transform, false);
+
+            var item = Prefab(nameof(NotificationItem), prefabs);
+            var rect = item.AddComponent<RectTransform>();
+            var label = new GameObject("Label").AddComponent<TextMeshProUGUI>();
+            label.transform.SetParent(item.transform, false);
+            var notification = item.AddComponent<NotificationItem>();
+            Serialize(notification, "_canvasGroup", item.AddComponent<CanvasGroup>());
+            Serialize(notification, "_label", label);
+            Serialize(notification, "_rect", rect);
+
+            var view = stack.AddComponent<NotificationStackView>();
+            Serialize(view, "_container", container.GetComponent<RectTransform>());
+            Serialize(view, "_itemPrefab", notification);
+            return view;
+        }
+
+        // What the scene's serializer does for a field the inspector set.
+        private static void Serialize(Object target, string field, object value)
+        {
+            target.GetType().GetField(field, BindingFlags.Instance | BindingFlags.NonPublic).SetValue(target, value);
+        }
+    }
+}
