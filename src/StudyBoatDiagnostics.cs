@@ -1,7 +1,6 @@
 using UnityEngine;
 using TalbeRen.Boats;
 using TalbeRen.Networking;
-using TalbeRen.World;
 
 public sealed class StudyBoatDiagnostics : MonoBehaviour
 {

@@ -3,7 +3,6 @@ using UnityEngine;
 using TalbeRen.Boats;
 using TalbeRen.Networking;
 using TalbeRen.Players;
-using TalbeRen.World;
 using FishNet.Object;
 
 public sealed class StudyMapInspection : MonoBehaviour
