@@ -15,6 +15,7 @@ namespace UnityEngine
         {
             var so = (ScriptableObject)Activator.CreateInstance(type, true);
             so.name = "";
+            JsonUtility.FillSerializedFields(so);
             so.Awaken();
             return so;
         }

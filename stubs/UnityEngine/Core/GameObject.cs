@@ -82,6 +82,7 @@ namespace UnityEngine
                     if (need != null && GetComponent(need) == null && !need.IsAbstract) AddComponent(need);
             var comp = (Component)Activator.CreateInstance(type, true);
             comp.attachedObject = this;
+            JsonUtility.FillSerializedFields(comp);
             components.Add(comp);
             Lifecycle.Added(comp);
             return comp;

@@ -76,6 +76,27 @@ namespace UnityEngine
             return IsSerializableType(f.FieldType, 0);
         }
 
+        // What Unity's serializer leaves in a new component or ScriptableObject before Awake: every serialized field of a
+        // serializable class holds an instance (a list empty, an array of length 0, a string ""), nested ones too;
+        // engine object references stay null and values the field initializers set are kept.
+        internal static void FillSerializedFields(object obj, int depth = 0)
+        {
+            if (obj == null || depth > 10) return;
+            for (var t = obj.GetType(); t != null && t != typeof(object) && t != typeof(Object); t = t.BaseType)
+                foreach (var f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+                {
+                    var ft = f.FieldType;
+                    if (ft.IsPrimitive || ft.IsEnum || typeof(Object).IsAssignableFrom(ft) || !IsSerialized(f)) continue;
+                    var value = f.GetValue(obj);
+                    if (value == null)
+                        value = ft == typeof(string) ? "" : ft.IsArray ? Array.CreateInstance(ft.GetElementType(), 0)
+                            : ft.GetConstructor(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, Type.EmptyTypes, null) != null
+                            ? Activator.CreateInstance(ft, true) : System.Runtime.CompilerServices.RuntimeHelpers.GetUninitializedObject(ft);
+                    if (!ft.IsArray && !(value is IList) && !(value is string)) FillSerializedFields(value, depth + 1);
+                    f.SetValue(obj, value);
+                }
+        }
+
         static bool IsSerializableType(Type t, int depth)
         {
             if (t.IsPrimitive || t.IsEnum || t == typeof(string) || t == typeof(decimal)) return true;
