@@ -1,5 +1,4 @@
 using System.Collections;
-using ObveRa;
 using ObveRa.TalbeRen;
 using TalbeRen.Networking;
 using TalbeRen.Players;
@@ -37,13 +36,13 @@ public sealed class StudyLocalDriver : MonoBehaviour
         RaceState.Instance._mapId.Value = StudyGameModes.MapForMode(mode);
         connection.StudyCreateBots(StudyGameModes.PlayerCount(mode));
         foreach (PiratePlayer pirate in PiratePlayer.Active) if (pirate) pirate.HostSetReady(true);
-        CoreSystemHandler core = Core.Singleton<CoreSystemHandler>.Instance;
-        if (core.TryGetSystem(out RaceLauncherSystem launcher)) launcher.BeginRace();
+        if (CoreSystemHandler.Instance.TryGetSystem(out RaceLauncherSystem launcher)) launcher.BeginRace();
     }
 
     static ConnectionSystem Connection()
     {
-        CoreSystemHandler core = Core.Singleton<CoreSystemHandler>.Instance;
-        return core != null && core.IsInitialized ? core.GetSystem<ConnectionSystem>() : null;
+        // HasInstance first: a lookup before the core exists would search the scene and log.
+        if (!CoreSystemHandler.HasInstance || !CoreSystemHandler.Instance.IsInitialized) return null;
+        return CoreSystemHandler.Instance.TryGetSystem(out ConnectionSystem connection) ? connection : null;
     }
 }
