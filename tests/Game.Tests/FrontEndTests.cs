@@ -1,0 +1,95 @@
+using System;
+using System.Diagnostics;
+using System.Linq;
+using System.Threading;
+using TMPro;
+using UnityEngine;
+using UnityEngine.EventSystems;
+using UnityEngine.UI;
+using Xunit;
+
+namespace Game.Tests
+{
+    public class FrontEndTests : EngineTest
+    {
+        /// <summary>Steps frames until the condition holds, giving real requests up to ten seconds.</summary>
+        static void StepFor(Func<bool> done)
+        {
+            var clock = Stopwatch.StartNew();
+            while (!done() && clock.Elapsed < TimeSpan.FromSeconds(10)) { StandInPlayer.Step(); Thread.Sleep(1); }
+            Assert.True(done(), "the menu did not get there in time");
+        }
+
+        /// <summary>On screen: active and on the open page (hidden pages take no input).</summary>
+        static bool Open(Button button) => button.gameObject.activeInHierarchy && button.IsInteractable();
+
+        /// <summary>The button showing this label, one on the open page first.</summary>
+        static Button Labelled(StudyFrontEnd menu, string label) => menu.GetComponentsInChildren<Button>(true)
+            .OrderByDescending(Open)
+            .FirstOrDefault(b => b.GetComponentInChildren<TMP_Text>(true) is TMP_Text t && t.text == label);
+
+        static bool Shows(StudyFrontEnd menu, string text) => menu.GetComponentsInChildren<TMP_Text>().Any(t => t.text == text);
+
+        static Button Named(StudyFrontEnd menu, string name) => menu.GetComponentsInChildren<Button>(true).First(b => b.name == name);
+
+        /// <summary>Clicks as the pointer does: an inactive or locked button ignores it.</summary>
+        static void Click(Button button) =>
+            ExecuteEvents.Execute(button.gameObject, new PointerEventData(EventSystem.current), ExecuteEvents.pointerClickHandler);
+
+        [Fact]
+        public void Bare_menu_builds_its_pages_and_offers_a_retry_when_no_update_server_answers()
+        {
+            StudyContentUpdates.BeginCheck();
+            var menu = new GameObject("Menu").AddComponent<StudyFrontEnd>();
+            Assert.Same(menu, StudyFrontEnd.Instance);
+            StandInPlayer.Step();
+            Assert.True(menu.IsUpdating);
+            Assert.True(StudyFrontEnd.Visible);
+
+            StepFor(() => Labelled(menu, "TENTAR NOVAMENTE") is Button b && Open(b));
+            Assert.True(menu.IsUpdating);
+            Assert.False(StudyContentUpdates.Ready);
+            // Sign-in stays shut while the content check has not passed.
+            menu.ContinueAsGuest();
+            for (int i = 0; i < 100; i++) { StandInPlayer.Step(); Thread.Sleep(1); }
+            Assert.True(menu.IsUpdating);
+        }
+
+        [Fact]
+        public void Profile_saves_a_free_coat_and_refuses_a_locked_one()
+        {
+            // As after a restart for updated content: the menu opens at login.
+            StudyContentUpdates.AllowLogin();
+            var menu = new GameObject("Menu").AddComponent<StudyFrontEnd>();
+            StandInPlayer.Step();
+            Assert.True(menu.IsLogin);
+            // No accounts server answers, so play goes on as an offline guest.
+            Click(Labelled(menu, "JOGAR COMO CONVIDADO"));
+            StepFor(() => Open(Labelled(menu, "PERSONALIZAR")));
+            Click(Labelled(menu, "PERSONALIZAR"));
+            Button done = Labelled(menu, "CONCLUÍDO");
+            Assert.True(Open(done));
+
+            Click(Named(menu, StudyCapybaraSkin.Names[1]));
+            Assert.Equal(1, PlayerPrefs.GetInt("Study.Capybara.Skin", 0));
+            Assert.True(Shows(menu, "Alterações salvas automaticamente"));
+
+            // Coat 6 needs the donation licence: it is only previewed and the done button asks for
+            // a donation instead of applying it.
+            Click(Named(menu, StudyCapybaraSkin.Names[6]));
+            Assert.Equal(1, PlayerPrefs.GetInt("Study.Capybara.Skin", 0));
+            Assert.Equal("FAÇA UMA DOAÇÃO", done.GetComponentInChildren<TMP_Text>().text);
+            Assert.True(Shows(menu, "Prévia: faça uma doação para usar."));
+            Click(done);
+            StandInPlayer.Step();
+            Assert.Equal(1, PlayerPrefs.GetInt("Study.Capybara.Skin", 0));
+            Assert.True(Open(done));
+
+            // Leaving drops the preview; the saved free coat is what comes back.
+            Click(Labelled(menu, "VOLTAR"));
+            Click(Labelled(menu, "PERSONALIZAR"));
+            Assert.Equal("CONCLUÍDO", done.GetComponentInChildren<TMP_Text>().text);
+            Assert.Equal(1, PlayerPrefs.GetInt("Study.Capybara.Skin", 0));
+        }
+    }
+}
