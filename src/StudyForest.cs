@@ -86,7 +86,7 @@ public sealed class StudyForest
         /// <summary>
         /// No vertices are shared, so RecalculateNormals gives flat faceted shading.
         /// </summary>
-        public void Tri(Vector3 a,Vector3 b,Vector3 c,int material){int i=vertices.Count;vertices.Add(a);vertices.Add(b);vertices.Add(c);tris[material].Add(i);tris[material].Add(i+1);tris[material].Add(i+2);}
+        public void Tri(Vector3 a,Vector3 b,Vector3 c,int material=0){int i=vertices.Count;vertices.Add(a);vertices.Add(b);vertices.Add(c);tris[material].Add(i);tris[material].Add(i+1);tris[material].Add(i+2);}
         public void Cone(Vector3 p,float radius,float height,float top,int mat,int segments){for(int a=0;a<segments;a++){float a1=a*Mathf.PI*2/segments,a2=(a+1)*Mathf.PI*2/segments;Vector3 d1=new(Mathf.Cos(a1),0,Mathf.Sin(a1)),d2=new(Mathf.Cos(a2),0,Mathf.Sin(a2));Vector3 up=Vector3.up*height;Tri(p+d1*radius,p+up+d1*top,p+d2*radius,mat);Tri(p+d2*radius,p+up+d1*top,p+up+d2*top,mat);}}
         public void Blob(Vector3 p,Vector3 radius,int mat){for(int j=0;j<5;j++)for(int i=0;i<9;i++){Vector3 a=Point(j,i,9,5),b=Point(j,i+1,9,5),c=Point(j+1,i,9,5),d=Point(j+1,i+1,9,5);Tri(p+Vector3.Scale(a,radius),p+Vector3.Scale(b,radius),p+Vector3.Scale(c,radius),mat);Tri(p+Vector3.Scale(b,radius),p+Vector3.Scale(d,radius),p+Vector3.Scale(c,radius),mat);}}
         static Vector3 Point(int j,int i,int seg,int rings){float v=j*Mathf.PI/rings,u=i*Mathf.PI*2/seg,wave=1+.065f*Mathf.Sin(u*3+v*4);return new Vector3(Mathf.Sin(v)*Mathf.Cos(u)*wave,Mathf.Cos(v),Mathf.Sin(v)*Mathf.Sin(u)*wave);}

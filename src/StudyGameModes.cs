@@ -1,8 +1,5 @@
-using TalbeRen.AI;
-using TalbeRen.Customization;
 using TalbeRen.Networking;
 using TalbeRen.Players;
-using TalbeRen.Race;
 using UnityEngine;
 
 public static class StudyGameModes
