@@ -70,6 +70,19 @@ namespace UnityEngine.Playables
         public void Evaluate(float deltaTime) => graph.Evaluate(deltaTime);
     }
 
+    public static class AnimationPlayableUtilities
+    {
+        // Plays the clip on the animator's object with a new graph that advances with game time.
+        public static AnimationClipPlayable PlayClip(Animator animator, AnimationClip clip, out PlayableGraph graph)
+        {
+            graph = PlayableGraph.Create();
+            var playable = AnimationClipPlayable.Create(graph, clip);
+            AnimationPlayableOutput.Create(graph, "AnimationClip", animator).SetSourcePlayable(playable);
+            graph.Play();
+            return playable;
+        }
+    }
+
     public interface IPlayable { }
     public interface IPlayableOutput { }
 }
@@ -117,18 +130,5 @@ namespace UnityEngine.Animations
             _graph.outputs[_index] = (_graph.outputs[_index].animator, value.state);
 
         public Animator GetTarget() => _graph.outputs[_index].animator;
-    }
-
-    public static class AnimationPlayableUtilities
-    {
-        // Plays the clip on the animator's object with a new graph that advances with game time.
-        public static AnimationClipPlayable PlayClip(Animator animator, AnimationClip clip, out PlayableGraph graph)
-        {
-            graph = PlayableGraph.Create();
-            var playable = AnimationClipPlayable.Create(graph, clip);
-            AnimationPlayableOutput.Create(graph, "AnimationClip", animator).SetSourcePlayable(playable);
-            graph.Play();
-            return playable;
-        }
     }
 }

@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine.Component, Behaviour and MonoBehaviour: components on a GameObject, enabled state, coroutines and Invoke.
+// Stand-in for UnityEngine.Component, Behaviour and MonoBehaviour: components on a GameObject, enabled state, coroutines and Invoke; MissingComponentException.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -117,5 +117,11 @@ namespace UnityEngine
         public void CancelInvoke(string methodName) => Coroutines.CancelInvoke(this, methodName);
         public bool IsInvoking() => Coroutines.IsInvoking(this, null);
         public bool IsInvoking(string methodName) => Coroutines.IsInvoking(this, methodName);
+    }
+
+    // Thrown when a component that the code needs is not on the object.
+    public class MissingComponentException : SystemException
+    {
+        public MissingComponentException(string message) : base(message) { }
     }
 }

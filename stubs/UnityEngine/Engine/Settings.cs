@@ -1,5 +1,6 @@
 // Stand-in for the UnityEngine screen, quality, system, render settings and graphics statics: a fixed 1920x1080 screen and an idle desktop machine whose settings keep the values set on them; nothing is drawn.
 using System;
+using System.Collections.Generic;
 using System.IO;
 
 namespace UnityEngine
@@ -93,6 +94,13 @@ namespace UnityEngine
             Rendering.LightProbeUsage lightProbeUsage = Rendering.LightProbeUsage.BlendProbes)
         {
             if (count > 1023) throw new ArgumentOutOfRangeException(nameof(count), "Count must be in the range of 0 to 1023.");
+        }
+
+        public static void DrawMeshInstanced(Mesh mesh, int submeshIndex, Material material, List<Matrix4x4> matrices, MaterialPropertyBlock properties = null,
+            Rendering.ShadowCastingMode castShadows = Rendering.ShadowCastingMode.On, bool receiveShadows = true, int layer = 0, Camera camera = null,
+            Rendering.LightProbeUsage lightProbeUsage = Rendering.LightProbeUsage.BlendProbes)
+        {
+            if (matrices.Count > 1023) throw new ArgumentOutOfRangeException(nameof(matrices), "Count must be in the range of 0 to 1023.");
         }
     }
 

@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine.Color/Color32: RGBA colors with Unity's named colors, HSV and gamma/linear conversions.
+// Stand-in for UnityEngine.Color/Color32/ColorUtility: RGBA colors with Unity's named colors, HSV and gamma/linear conversions, HTML hex strings.
 using System;
 using System.Globalization;
 
@@ -126,5 +126,15 @@ namespace UnityEngine
         public bool Equals(Color32 other) => r == other.r && g == other.g && b == other.b && a == other.a;
         public override int GetHashCode() => (r << 24) | (g << 16) | (b << 8) | a;
         public override string ToString() => "RGBA(" + r + ", " + g + ", " + b + ", " + a + ")";
+    }
+
+    public static class ColorUtility
+    {
+        // The color as 8-bit hex digits "RRGGBB", alpha left out.
+        public static string ToHtmlStringRGB(Color color)
+        {
+            Color32 c = color;
+            return c.r.ToString("X2") + c.g.ToString("X2") + c.b.ToString("X2");
+        }
     }
 }
