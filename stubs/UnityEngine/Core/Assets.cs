@@ -11,11 +11,15 @@ namespace UnityEngine
     public class ScriptableObject : Object
     {
         public static T CreateInstance<T>() where T : ScriptableObject => (T)CreateInstance(typeof(T));
-        public static ScriptableObject CreateInstance(Type type)
+        public static ScriptableObject CreateInstance(Type type) => CreateInstance(type, null);
+
+        // A loaded asset has its data before it wakes.
+        internal static ScriptableObject CreateInstance(Type type, string json)
         {
             var so = (ScriptableObject)Activator.CreateInstance(type, true);
             so.name = "";
             JsonUtility.FillSerializedFields(so);
+            if (json != null) JsonUtility.FromJsonOverwrite(json, so);
             so.Awaken();
             return so;
         }
@@ -78,9 +82,8 @@ namespace UnityEngine
                 return new TextAsset(File.ReadAllBytes(file)) { name = name };
             if (typeof(ScriptableObject).IsAssignableFrom(type) && !type.IsAbstract)
             {
-                var so = ScriptableObject.CreateInstance(type);
+                var so = ScriptableObject.CreateInstance(type, File.ReadAllText(file));
                 so.name = name;
-                JsonUtility.FromJsonOverwrite(File.ReadAllText(file), so);
                 return so;
             }
             return null;
