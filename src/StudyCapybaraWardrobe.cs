@@ -24,7 +24,7 @@ void Update()
     // The C toggle above reacts every frame, but the pirate lookup below runs at most once per 0.4
     // s of unscaled time.
     if(Time.unscaledTime<nextSearch)return;nextSearch=Time.unscaledTime+.4f;
-    CoreSystemHandler core=Core.Singleton<CoreSystemHandler>.Instance;if(core==null||!core.IsInitialized)return;
+    CoreSystemHandler core=ObveRa.Core.Singleton<CoreSystemHandler>.Instance;if(core==null||!core.IsInitialized)return;
     ConnectionSystem system=core.GetSystem<ConnectionSystem>();if(system==null||!system.LocalPirate)return;
     current=system.LocalPirate.GetComponentInChildren<StudyCapybaraSkin>(true);
     // A locked selection falls back to skin 0 rather than showing the locked one.

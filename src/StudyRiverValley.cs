@@ -175,7 +175,7 @@ public sealed class StudyRiverValley : MonoBehaviour {
     }
     public void Current(GameObject source) {
         if (!source) return;
-        foreach (var r in source.GetComponentsInChildren<Renderer>()) r.enabled = false;
+        foreach (var hidden in source.GetComponentsInChildren<Renderer>()) hidden.enabled = false;
         var g = new GameObject("Espuma que acompanha a corrente");
         // The object stays inactive until setup ends, so the particle system does not start
         // running on its default settings.
