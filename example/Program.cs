@@ -75,19 +75,21 @@ namespace Example
             var sb = new System.Text.StringBuilder();
             foreach (var canvas in Canvases())
             {
-                sb.AppendLine($"== {canvas.name}");
-                Walk(canvas.transform, sb);
+                var content = new System.Text.StringBuilder();
+                Walk(canvas.transform, content);
+                if (content.Length > 0) sb.Append($"== {canvas.name}\n").Append(content);
             }
             return sb.ToString();
         }
 
         static IEnumerable<Canvas> Canvases() =>
             UnityEngine.Object.FindObjectsByType<Canvas>(FindObjectsSortMode.InstanceID)
-                .Where(c => c.isActiveAndEnabled && c.transform.parent == null).OrderBy(c => c.sortingOrder);
+                .Where(c => c.isActiveAndEnabled && c.rootCanvas == c).OrderBy(c => c.sortingOrder);
 
         static void Walk(Transform t, System.Text.StringBuilder sb)
         {
             if (!t.gameObject.activeInHierarchy) return;
+            if (t.TryGetComponent(out CanvasGroup group) && group.alpha <= 0f) return;
             if (t.TryGetComponent(out TMP_InputField field))
             {
                 sb.AppendLine($"{{{field.name}: {field.text}}}");
@@ -110,7 +112,8 @@ namespace Example
         }
 
         static IEnumerable<T> Visible<T>() where T : Selectable =>
-            Canvases().SelectMany(c => c.GetComponentsInChildren<T>()).Where(s => s.IsActive() && s.IsInteractable());
+            Canvases().SelectMany(c => c.GetComponentsInChildren<T>())
+                .Where(s => s.IsActive() && s.IsInteractable() && s.GetComponentsInParent<CanvasGroup>().All(g => g.alpha > 0f));
 
         public static bool Click(string label)
         {

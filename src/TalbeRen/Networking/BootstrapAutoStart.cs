@@ -2,7 +2,9 @@ using System.Reflection;
 using FishNet.Managing;
 using FishNet.Object;
 using FishNet.Transporting.Multipass;
+using ObveRa.Audio;
 using ObveRa.Core;
+using ObveRa.Platforms.Steam;
 using ObveRa.TalbeRen;
 using ObveRa.TalbeRen.UI;
 using TalbeRen.Players;
@@ -46,6 +48,8 @@ namespace TalbeRen.Networking
             var raceState = Prefab("RaceState", prefabs).AddComponent<NetworkObject>();
             raceState.gameObject.AddComponent<RaceState>();
 
+            new GameObject(nameof(AudioManager)).AddComponent<AudioManager>();
+
             var core = new GameObject(nameof(CoreSystemHandler));
             core.SetActive(false);
             core.AddComponent<DontDestroyer>();
@@ -61,6 +65,9 @@ namespace TalbeRen.Networking
             Serialize(System<LoadingSystem>(core), "_view", new GameObject(nameof(LoadingCoverView)).AddComponent<LoadingCoverView>());
             Serialize(System<NotificationSystem>(core), "_stackPrefab", NotificationStack(prefabs));
             System<CosmeticRelaySystem>(core);
+            handler.OnInitializationDone += result => Debug.Log(
+                $"[Boot] {result.InitializedCount} systems initialised ({result.Outcome}). Steam: " +
+                (handler.TryGetSystem(out SteamSystem steam) && !steam.IsAvailable ? steam.LastInitError : "active"));
             core.SetActive(true);
 
             new GameObject(nameof(Bootstrap)).AddComponent<Bootstrap>();
