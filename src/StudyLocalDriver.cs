@@ -36,6 +36,8 @@ public sealed class StudyLocalDriver : MonoBehaviour
         RaceState.Instance._mapId.Value = StudyGameModes.MapForMode(mode);
         connection.StudyCreateBots(StudyGameModes.PlayerCount(mode));
         foreach (PiratePlayer pirate in PiratePlayer.Active) if (pirate) pirate.HostSetReady(true);
+        // The lobby's roster is scanned once a frame: it takes in the bots and ready flags set above.
+        if (CoreSystemHandler.Instance.TryGetSystem(out LobbySystem lobby)) lobby.RefreshForStart();
         if (CoreSystemHandler.Instance.TryGetSystem(out RaceLauncherSystem launcher)) launcher.BeginRace();
     }
 

@@ -7,8 +7,12 @@ using ObveRa.Core;
 using ObveRa.Platforms.Steam;
 using ObveRa.TalbeRen;
 using ObveRa.TalbeRen.UI;
+using TalbeRen.Boats;
+using TalbeRen.Modes;
 using TalbeRen.Players;
 using TalbeRen.Systems;
+using TalbeRen.Track;
+using TalbeRen.Water;
 using TMPro;
 using UnityEngine;
 using UnityEngine.InputSystem;
@@ -25,15 +29,18 @@ namespace TalbeRen.Networking
     public static class BootstrapAutoStart
     {
         const string MenuScene = "MenuScene";
+        const string RaceScene = "PuffTest";
+        static GameObject _prefabs;
 
         [RuntimeInitializeOnLoadMethod(RuntimeInitializeLoadType.AfterSceneLoad)]
         private static void Boot()
         {
             if (Object.FindFirstObjectByType<CoreSystemHandler>() != null) return;
             SceneManager.sceneLoaded += OpenMenu;
+            SceneManager.sceneLoaded += BuildRaceScene;
 
             // Prefabs are assets, not scene objects: they wait inactive, and their clones come out active.
-            var prefabs = new GameObject("~Prefabs");
+            var prefabs = _prefabs = new GameObject("~Prefabs");
             prefabs.SetActive(false);
             Object.DontDestroyOnLoad(prefabs);
 
@@ -45,6 +52,7 @@ namespace TalbeRen.Networking
             network.AddComponent<StudyMemoryTransport>();
             var player = Prefab("PiratePlayer", prefabs).AddComponent<NetworkObject>();
             player.gameObject.AddComponent<PiratePlayer>();
+            Serialize(player.gameObject.AddComponent<PirateGas>(), "_config", ScriptableObject.CreateInstance<PirateGasConfig>());
             var raceState = Prefab("RaceState", prefabs).AddComponent<NetworkObject>();
             raceState.gameObject.AddComponent<RaceState>();
 
@@ -61,7 +69,8 @@ namespace TalbeRen.Networking
             Serialize(connection, "_networkManagerPrefab", networkManager);
             Serialize(connection, "_playerPrefab", player);
             Serialize(connection, "_raceStatePrefab", raceState);
-            System<RaceLauncherSystem>(core);
+            var launcher = System<RaceLauncherSystem>(core);
+            Serialize(launcher, "_boatPrefab", Boat(prefabs));
             Serialize(System<LoadingSystem>(core), "_view", new GameObject(nameof(LoadingCoverView)).AddComponent<LoadingCoverView>());
             Serialize(System<NotificationSystem>(core), "_stackPrefab", NotificationStack(prefabs));
             System<CosmeticRelaySystem>(core);
@@ -79,6 +88,49 @@ namespace TalbeRen.Networking
             var menu = new GameObject("Menu");
             Object.DontDestroyOnLoad(menu);
             menu.AddComponent<StudyFrontEnd>();
+        }
+
+        /// <summary>
+        /// What the race scene held: the level (its builder lays out the selected map in Awake) and
+        /// the mode rules as scene network objects, which the server spawns after the scene loads.
+        /// </summary>
+        private static void BuildRaceScene(Scene scene, LoadSceneMode mode)
+        {
+            if (scene.name != RaceScene) return;
+            var level = new GameObject("Level");
+            level.SetActive(false);
+            SceneManager.MoveGameObjectToScene(level, scene);
+            var builder = level.AddComponent<LevelBuilder>();
+            Serialize(builder, "_checkpointPrefab", Gate("Checkpoint"));
+            Serialize(builder, "_finishPrefab", Gate("Finish"));
+            level.SetActive(true);
+
+            var rules = new GameObject("Rules");
+            SceneManager.MoveGameObjectToScene(rules, scene);
+            rules.AddComponent<NetworkObject>();
+            rules.AddComponent<ParkurRules>();
+            rules.AddComponent<YarisRules>();
+            rules.AddComponent<FutbolRules>();
+        }
+
+        // The boat: its network body and physics, tuned by a physics config asset; the hull model stays empty.
+        private static NetworkObject Boat(GameObject prefabs)
+        {
+            var boat = Prefab("Boat", prefabs).AddComponent<NetworkObject>();
+            boat.gameObject.AddComponent<NetworkBoat>();
+            Serialize(boat.gameObject.AddComponent<BoatPhysicsController>(), "_config", ScriptableObject.CreateInstance<BoatPhysicsConfig>());
+            boat.gameObject.AddComponent<BuoyantBody>();
+            return boat;
+        }
+
+        // A gate: a trigger box the boats pass, its zone and the two posts the builder spreads.
+        private static GameObject Gate(string name)
+        {
+            var gate = Prefab(name, _prefabs);
+            gate.AddComponent<BoxCollider>().isTrigger = true;
+            gate.AddComponent<RaceZone>();
+            for (int i = 0; i < 2; i++) new GameObject("Post").transform.SetParent(gate.transform, false);
+            return gate;
         }
 
         private static GameObject Prefab(string name, GameObject holder)
