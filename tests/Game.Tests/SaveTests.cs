@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using ObveRa.Platforms.Steam;
 using ObveRa.Save;
 using UnityEngine;
 using Xunit;
@@ -45,6 +46,29 @@ namespace Game.Tests
 
             PlayerPrefs.SetString("gm_broken", "{not json");
             Assert.Equal(7, Await(save.LoadAsync("broken", 7)));
+        }
+
+        [Fact]
+        public void SteamCloud_without_Steam_keeps_the_save_in_its_local_backup_marked_for_upload()
+        {
+            var steam = new SteamSystem(0);
+            Await(steam.Initialize());
+            Assert.False(steam.IsAvailable);
+            var cloud = new SteamCloudSaveSystem(steam, new PlayerPrefsSaveSystem());
+            Await(cloud.Initialize());
+            Await(cloud.SaveAsync("slot1", new Slot { Name = "Bo", Laps = new List<int> { 2 } }));
+
+            StandInPlayer.Reset();
+            var again = new SteamCloudSaveSystem(new SteamSystem(0), new PlayerPrefsSaveSystem());
+            var slot = Await(again.LoadAsync<Slot>("slot1"));
+
+            Assert.Equal("Bo", slot.Name);
+            // The write never reached the cloud, so the backup keeps it marked for the next upload.
+            Assert.True(Await(again.Local.GetTimestampAsync("saves", "slot1__pending")) >= 0);
+
+            Await(again.DeleteAsync("slot1"));
+            Assert.Null(Await(again.LoadAsync<Slot>("slot1")));
+            Assert.Equal(-1, Await(again.Local.GetTimestampAsync("saves", "slot1__pending")));
         }
     }
 }
