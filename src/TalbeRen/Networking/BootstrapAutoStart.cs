@@ -7,8 +7,11 @@ using ObveRa.Core;
 using ObveRa.Platforms.Steam;
 using ObveRa.TalbeRen;
 using ObveRa.TalbeRen.UI;
+using ObveRa.TalbeRen.UI.Gameplay;
 using TalbeRen.Boats;
+using TalbeRen.CameraRig;
 using TalbeRen.Modes;
+using TalbeRen.Obstacles;
 using TalbeRen.Players;
 using TalbeRen.Systems;
 using TalbeRen.Track;
@@ -17,6 +20,8 @@ using TMPro;
 using UnityEngine;
 using UnityEngine.InputSystem;
 using UnityEngine.SceneManagement;
+using UnityEngine.UI;
+using Unity.Cinemachine;
 
 namespace TalbeRen.Networking
 {
@@ -111,6 +116,49 @@ namespace TalbeRen.Networking
             rules.AddComponent<ParkurRules>();
             rules.AddComponent<YarisRules>();
             rules.AddComponent<FutbolRules>();
+            var obstacles = new GameObject(nameof(ObstacleSystem));
+            SceneManager.MoveGameObjectToScene(obstacles, scene);
+            obstacles.AddComponent<NetworkObject>();
+            obstacles.AddComponent<ObstacleSystem>();
+
+            var meadow = new GameObject(nameof(StudyMeadow));
+            SceneManager.MoveGameObjectToScene(meadow, scene);
+            meadow.AddComponent<StudyMeadow>();
+
+            var camera = new GameObject("Main Camera") { tag = "MainCamera" };
+            SceneManager.MoveGameObjectToScene(camera, scene);
+            camera.AddComponent<Camera>();
+            var rig = new GameObject(nameof(BoatCameraRig));
+            SceneManager.MoveGameObjectToScene(rig, scene);
+            rig.AddComponent<CinemachineCamera>();
+            rig.AddComponent<CinemachineFollow>();
+            rig.AddComponent<CinemachineRotationComposer>();
+            rig.AddComponent<BoatCameraRig>();
+
+            SceneManager.MoveGameObjectToScene(PausePanel(), scene);
+        }
+
+        // The pause page: its buttons, named for what they do; the leave button ends the session.
+        private static GameObject PausePanel()
+        {
+            var canvas = new GameObject("Gameplay UI");
+            canvas.SetActive(false);
+            canvas.AddComponent<Canvas>().renderMode = RenderMode.ScreenSpaceOverlay;
+            canvas.AddComponent<GraphicRaycaster>();
+            var root = new GameObject("Pause", typeof(RectTransform));
+            root.transform.SetParent(canvas.transform, false);
+            var panel = canvas.AddComponent<GameplayPausePanel>();
+            Serialize(panel, "_pauseRoot", root);
+            foreach (var (field, name) in new[] { ("_continueButton", "Continue"), ("_settingsButton", "Settings"),
+                ("_leaveButton", "Leave"), ("_exitButton", "Exit"), ("_dcButton", "Discord"), ("_bugRepButton", "Bug Report") })
+            {
+                var button = new GameObject(name, typeof(RectTransform));
+                button.transform.SetParent(root.transform, false);
+                button.AddComponent<Image>();
+                Serialize(panel, field, button.AddComponent<Button>());
+            }
+            canvas.SetActive(true);
+            return canvas;
         }
 
         // The boat: its network body and physics, tuned by a physics config asset; the hull model stays empty.
