@@ -170,6 +170,8 @@ namespace FishNet.Managing.Server
             if (nob == null || nob.IsSpawned) return;
             if (scene.IsValid() && nob.transform.parent == null)
                 UnityEngine.SceneManagement.SceneManager.MoveGameObjectToScene(nob.gameObject, scene);
+            // A global object lives in the DontDestroyOnLoad scene, so scene loads keep it.
+            if (nob.IsGlobal && nob.transform.parent == null) UnityEngine.Object.DontDestroyOnLoad(nob.gameObject);
             if (!nob.gameObject.activeSelf) nob.gameObject.SetActive(true);
             int id = _nextObjectId++;
             Spawned[id] = nob;
