@@ -1,0 +1,55 @@
+using System.Linq;
+using System.Reflection;
+using ObveRa.TalbeRen;
+using TalbeRen.Networking;
+using TalbeRen.Systems;
+using TalbeRen.Track;
+using UnityEngine;
+using UnityEngine.EventSystems;
+using UnityEngine.InputSystem;
+using UnityEngine.SceneManagement;
+using UnityEngine.UI;
+using Xunit;
+
+namespace Game.Tests
+{
+    public class MatchTests : EngineTest
+    {
+        public override void Dispose()
+        {
+            StudyLocalMode.AutoStart = false;
+            base.Dispose();
+        }
+
+        [Fact]
+        public void A_local_match_builds_the_race_seats_the_player_on_a_boat_and_leaving_returns_to_the_menu()
+        {
+            // The host's switch: the boot hands over to the local driver instead of the menu.
+            StudyLocalMode.AutoStart = true;
+            StandInPlayer.Boot(Assembly.Load("Game"));
+            StepUntil(() => RaceState.Instance && RaceState.Instance.CountdownRemaining > 0f, 1200);
+
+            var connection = CoreSystemHandler.Instance.GetSystem<ConnectionSystem>();
+            Assert.True(connection.IsHost);
+            Assert.Equal("PuffTest", SceneManager.GetActiveScene().name);
+            Assert.True(RaceTrack.Instance.CheckpointCount > 0);
+            Assert.NotNull(connection.LocalBoat);
+            Assert.Equal(0, connection.LocalPirate.BoatIndex);
+            Assert.False(RaceState.Instance.CanMove);
+
+            StepUntil(() => RaceState.Instance.RaceRunning, 600);
+            Assert.Equal(LauncherState.Racing, connection.State);
+
+            // The pause key opens the pause page; its leave button ends the session.
+            StandInInput.PressKey("escape");
+            StandInPlayer.Step();
+            StandInInput.ReleaseKey("escape");
+            Button leave = Object.FindObjectsByType<Button>(FindObjectsSortMode.None).Single(b => b.name == "Leave");
+            Assert.True(leave.gameObject.activeInHierarchy);
+            ExecuteEvents.Execute(leave.gameObject, new PointerEventData(EventSystem.current), ExecuteEvents.pointerClickHandler);
+            StepUntil(() => SceneManager.GetActiveScene().name == "MenuScene" && StudyFrontEnd.Instance != null);
+            Assert.False(connection.IsSessionRunning);
+            Assert.Null(RaceState.Instance);
+        }
+    }
+}
