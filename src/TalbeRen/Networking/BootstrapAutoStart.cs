@@ -1,0 +1,226 @@
+using System.Reflection;
+using FishNet.Managing;
+using FishNet.Object;
+using FishNet.Transporting.Multipass;
+using ObveRa.Audio;
+using ObveRa.Core;
+using ObveRa.Platforms.Steam;
+using ObveRa.TalbeRen;
+using ObveRa.TalbeRen.UI;
+using ObveRa.TalbeRen.UI.Gameplay;
+using TalbeRen.Boats;
+using TalbeRen.CameraRig;
+using TalbeRen.Modes;
+using TalbeRen.Obstacles;
+using TalbeRen.Players;
+using TalbeRen.Systems;
+using TalbeRen.Track;
+using TalbeRen.Water;
+using TMPro;
+using UnityEngine;
+using UnityEngine.InputSystem;
+using UnityEngine.SceneManagement;
+using UnityEngine.UI;
+using Unity.Cinemachine;
+
+namespace TalbeRen.Networking
+{
+    /// <summary>
+    /// Builds what the boot scene held, once its scene has loaded: the <see cref="CoreSystemHandler"/>
+    /// with its system children and the <see cref="Bootstrap"/>. When MenuScene loads, it opens the
+    /// menu (<see cref="StudyFrontEnd"/>, which builds itself), kept across scenes. Scene-set
+    /// references are filled as the scene's serializer did; the art the scene held stays empty.
+    /// </summary>
+    public static class BootstrapAutoStart
+    {
+        const string MenuScene = "MenuScene";
+        const string RaceScene = "PuffTest";
+        static GameObject _prefabs;
+
+        [RuntimeInitializeOnLoadMethod(RuntimeInitializeLoadType.AfterSceneLoad)]
+        private static void Boot()
+        {
+            if (Object.FindFirstObjectByType<CoreSystemHandler>() != null) return;
+            SceneManager.sceneLoaded += OpenMenu;
+            SceneManager.sceneLoaded += BuildRaceScene;
+
+            // Prefabs are assets, not scene objects: they wait inactive, and their clones come out active.
+            var prefabs = _prefabs = new GameObject("~Prefabs");
+            prefabs.SetActive(false);
+            Object.DontDestroyOnLoad(prefabs);
+
+            var network = Prefab("NetworkManager", prefabs);
+            var networkManager = network.AddComponent<NetworkManager>();
+            network.AddComponent<Multipass>();
+            // Multipass order as NetTransportSelector numbers it: SteamIndex 0, LocalIndex 1.
+            network.AddComponent<FishySteamworks.FishySteamworks>();
+            network.AddComponent<StudyMemoryTransport>();
+            var player = Prefab("PiratePlayer", prefabs).AddComponent<NetworkObject>();
+            player.gameObject.AddComponent<PiratePlayer>();
+            Serialize(player.gameObject.AddComponent<PirateGas>(), "_config", ScriptableObject.CreateInstance<PirateGasConfig>());
+            var raceState = Prefab("RaceState", prefabs).AddComponent<NetworkObject>();
+            raceState.gameObject.AddComponent<RaceState>();
+
+            new GameObject(nameof(AudioManager)).AddComponent<AudioManager>();
+
+            var core = new GameObject(nameof(CoreSystemHandler));
+            core.SetActive(false);
+            core.AddComponent<DontDestroyer>();
+            var handler = core.AddComponent<CoreSystemHandler>();
+            TextAsset actions = Resources.Load<TextAsset>("Input/PuffInputActions");
+            Serialize(handler, "_inputActions", InputActionAsset.FromJson(actions.text));
+
+            var connection = System<ConnectionSystem>(core);
+            Serialize(connection, "_networkManagerPrefab", networkManager);
+            Serialize(connection, "_playerPrefab", player);
+            Serialize(connection, "_raceStatePrefab", raceState);
+            var launcher = System<RaceLauncherSystem>(core);
+            Serialize(launcher, "_boatPrefab", Boat(prefabs));
+            Serialize(System<LoadingSystem>(core), "_view", new GameObject(nameof(LoadingCoverView)).AddComponent<LoadingCoverView>());
+            Serialize(System<NotificationSystem>(core), "_stackPrefab", NotificationStack(prefabs));
+            System<CosmeticRelaySystem>(core);
+            handler.OnInitializationDone += result => Debug.Log(
+                $"[Boot] {result.InitializedCount} systems initialised ({result.Outcome}). Steam: " +
+                (handler.TryGetSystem(out SteamSystem steam) && !steam.IsAvailable ? steam.LastInitError : "active"));
+            core.SetActive(true);
+
+            new GameObject(nameof(Bootstrap)).AddComponent<Bootstrap>();
+        }
+
+        private static void OpenMenu(Scene scene, LoadSceneMode mode)
+        {
+            if (scene.name != MenuScene || StudyFrontEnd.Instance != null) return;
+            var menu = new GameObject("Menu");
+            Object.DontDestroyOnLoad(menu);
+            menu.AddComponent<StudyFrontEnd>();
+        }
+
+        /// <summary>
+        /// What the race scene held: the level (its builder lays out the selected map in Awake) and
+        /// the mode rules as scene network objects, which the server spawns after the scene loads.
+        /// </summary>
+        private static void BuildRaceScene(Scene scene, LoadSceneMode mode)
+        {
+            if (scene.name != RaceScene) return;
+            var level = new GameObject("Level");
+            level.SetActive(false);
+            SceneManager.MoveGameObjectToScene(level, scene);
+            var builder = level.AddComponent<LevelBuilder>();
+            Serialize(builder, "_checkpointPrefab", Gate("Checkpoint"));
+            Serialize(builder, "_finishPrefab", Gate("Finish"));
+            level.SetActive(true);
+
+            var rules = new GameObject("Rules");
+            SceneManager.MoveGameObjectToScene(rules, scene);
+            rules.AddComponent<NetworkObject>();
+            rules.AddComponent<ParkurRules>();
+            rules.AddComponent<YarisRules>();
+            rules.AddComponent<FutbolRules>();
+            var obstacles = new GameObject(nameof(ObstacleSystem));
+            SceneManager.MoveGameObjectToScene(obstacles, scene);
+            obstacles.AddComponent<NetworkObject>();
+            obstacles.AddComponent<ObstacleSystem>();
+
+            var meadow = new GameObject(nameof(StudyMeadow));
+            SceneManager.MoveGameObjectToScene(meadow, scene);
+            meadow.AddComponent<StudyMeadow>();
+
+            var camera = new GameObject("Main Camera") { tag = "MainCamera" };
+            SceneManager.MoveGameObjectToScene(camera, scene);
+            camera.AddComponent<Camera>();
+            var rig = new GameObject(nameof(BoatCameraRig));
+            SceneManager.MoveGameObjectToScene(rig, scene);
+            rig.AddComponent<CinemachineCamera>();
+            rig.AddComponent<CinemachineFollow>();
+            rig.AddComponent<CinemachineRotationComposer>();
+            rig.AddComponent<BoatCameraRig>();
+
+            SceneManager.MoveGameObjectToScene(PausePanel(), scene);
+        }
+
+        // The pause page: its buttons, named for what they do; the leave button ends the session.
+        private static GameObject PausePanel()
+        {
+            var canvas = new GameObject("Gameplay UI");
+            canvas.SetActive(false);
+            canvas.AddComponent<Canvas>().renderMode = RenderMode.ScreenSpaceOverlay;
+            canvas.AddComponent<GraphicRaycaster>();
+            var root = new GameObject("Pause", typeof(RectTransform));
+            root.transform.SetParent(canvas.transform, false);
+            var panel = canvas.AddComponent<GameplayPausePanel>();
+            Serialize(panel, "_pauseRoot", root);
+            foreach (var (field, name) in new[] { ("_continueButton", "Continue"), ("_settingsButton", "Settings"),
+                ("_leaveButton", "Leave"), ("_exitButton", "Exit"), ("_dcButton", "Discord"), ("_bugRepButton", "Bug Report") })
+            {
+                var button = new GameObject(name, typeof(RectTransform));
+                button.transform.SetParent(root.transform, false);
+                button.AddComponent<Image>();
+                Serialize(panel, field, button.AddComponent<Button>());
+            }
+            canvas.SetActive(true);
+            return canvas;
+        }
+
+        // The boat: its network body and physics, tuned by a physics config asset; the hull model stays empty.
+        private static NetworkObject Boat(GameObject prefabs)
+        {
+            var boat = Prefab("Boat", prefabs).AddComponent<NetworkObject>();
+            boat.gameObject.AddComponent<NetworkBoat>();
+            Serialize(boat.gameObject.AddComponent<BoatPhysicsController>(), "_config", ScriptableObject.CreateInstance<BoatPhysicsConfig>());
+            boat.gameObject.AddComponent<BuoyantBody>();
+            return boat;
+        }
+
+        // A gate: a trigger box the boats pass, its zone and the two posts the builder spreads.
+        private static GameObject Gate(string name)
+        {
+            var gate = Prefab(name, _prefabs);
+            gate.AddComponent<BoxCollider>().isTrigger = true;
+            gate.AddComponent<RaceZone>();
+            for (int i = 0; i < 2; i++) new GameObject("Post").transform.SetParent(gate.transform, false);
+            return gate;
+        }
+
+        private static GameObject Prefab(string name, GameObject holder)
+        {
+            var prefab = new GameObject(name);
+            prefab.transform.SetParent(holder.transform, false);
+            return prefab;
+        }
+
+        private static T System<T>(GameObject core) where T : Component
+        {
+            var system = new GameObject(typeof(T).Name);
+            system.transform.SetParent(core.transform, false);
+            return system.AddComponent<T>();
+        }
+
+        private static NotificationStackView NotificationStack(GameObject prefabs)
+        {
+            var stack = Prefab(nameof(NotificationStackView), prefabs);
+            stack.AddComponent<Canvas>().renderMode = RenderMode.ScreenSpaceOverlay;
+            var container = new GameObject("Container", typeof(RectTransform));
+            container.transform.SetParent(stack.transform, false);
+
+            var item = Prefab(nameof(NotificationItem), prefabs);
+            var rect = item.AddComponent<RectTransform>();
+            var label = new GameObject("Label").AddComponent<TextMeshProUGUI>();
+            label.transform.SetParent(item.transform, false);
+            var notification = item.AddComponent<NotificationItem>();
+            Serialize(notification, "_canvasGroup", item.AddComponent<CanvasGroup>());
+            Serialize(notification, "_label", label);
+            Serialize(notification, "_rect", rect);
+
+            var view = stack.AddComponent<NotificationStackView>();
+            Serialize(view, "_container", container.GetComponent<RectTransform>());
+            Serialize(view, "_itemPrefab", notification);
+            return view;
+        }
+
+        // What the scene's serializer does for a field the inspector set.
+        private static void Serialize(Object target, string field, object value)
+        {
+            target.GetType().GetField(field, BindingFlags.Instance | BindingFlags.NonPublic).SetValue(target, value);
+        }
+    }
+}
