@@ -184,6 +184,7 @@ namespace Servers
             if (type == "host_ready" && client.Match != null && client.Slot == 0)
             {
                 client.Match.HostReady = true;
+                Console.WriteLine("[relay] host ready: " + client.Name);
                 foreach (Client guest in client.Match.Seats.Skip(1)) guest.Send(new { type = "host_ready" });
                 foreach (Client guest in client.Match.Waiting) Connect(guest);
                 client.Match.Waiting.Clear();
@@ -196,6 +197,7 @@ namespace Servers
 
         static void Connect(Client guest)
         {
+            Console.WriteLine("[relay] seat " + guest.Slot + " connected: " + guest.Name);
             Client host = guest.Match.Seats[0];
             if (host != null) host.Send(new { type = "peer_connect", slot = guest.Slot });
             guest.Send(new { type = "connected", slot = guest.Slot });
@@ -232,6 +234,7 @@ namespace Servers
             }
             room.Members.Add(client);
             client.Room = room;
+            Console.WriteLine("[relay] " + client.Name + (type == "create_private" ? " opened room " : " joined room ") + room.Code);
             Announce(room);
         }
 
@@ -245,6 +248,7 @@ namespace Servers
         /// <summary>Seats the players in order, the first as host (slot 0); bots fill the rest in the game.</summary>
         static void Start(List<Client> players, int mode, int map)
         {
+            Console.WriteLine("[relay] match: " + string.Join(", ", players.Select(player => player.Name)) + " (mode " + mode + ", map " + map + ")");
             var match = new Match();
             match.Seats.AddRange(players);
             int[] humans = Enumerable.Range(0, players.Count).ToArray();
@@ -298,6 +302,7 @@ namespace Servers
 
         void Leave(Client client)
         {
+            if (client.Name != "") Console.WriteLine("[relay] left: " + client.Name);
             clients.Remove(client);
             queue.Remove(client);
             Room room = client.Room;
