@@ -108,6 +108,16 @@ namespace TalbeRen.Networking
             var builder = level.AddComponent<LevelBuilder>();
             Serialize(builder, "_checkpointPrefab", Gate("Checkpoint"));
             Serialize(builder, "_finishPrefab", Gate("Finish"));
+            Serialize(builder, "_boostPrefab", Hazard<BoostPad, BoxCollider>("Boost"));
+            Serialize(builder, "_gustPrefab", Hazard<GustZone, BoxCollider>("Gust"));
+            Serialize(builder, "_waterCurrentPrefab", Hazard<GustZone, BoxCollider>("Water Current"));
+            Serialize(builder, "_electricPrefab", Hazard<ElectricGate, BoxCollider>("Electric Gate"));
+            Serialize(builder, "_rotorPrefab", Hazard<RotorArm, BoxCollider>("Rotor"));
+            Serialize(builder, "_pistonPrefab", Hazard<Piston, BoxCollider>("Piston"));
+            Serialize(builder, "_cavePrefab", Hazard<CaveZone, BoxCollider>("Cave"));
+            var whirlpool = Hazard<Whirlpool, SphereCollider>("Whirlpool");
+            whirlpool.AddComponent<ObstacleZoneSizer>();
+            Serialize(builder, "_whirlpoolPrefab", whirlpool);
             level.SetActive(true);
 
             var rules = new GameObject("Rules");
@@ -135,7 +145,28 @@ namespace TalbeRen.Networking
             rig.AddComponent<CinemachineRotationComposer>();
             rig.AddComponent<BoatCameraRig>();
 
+            SceneManager.MoveGameObjectToScene(Hud(), scene);
             SceneManager.MoveGameObjectToScene(PausePanel(), scene);
+        }
+
+        // The race HUD: the gas gauge (its canvas shows while the race is on), the clock and the deaths counter.
+        private static GameObject Hud()
+        {
+            var canvas = new GameObject("HUD");
+            canvas.SetActive(false);
+            canvas.AddComponent<Canvas>().renderMode = RenderMode.ScreenSpaceOverlay;
+            var hud = canvas.AddComponent<GameplayHudPanel>();
+            var gas = new GameObject("Gas", typeof(RectTransform));
+            gas.transform.SetParent(canvas.transform, false);
+            Serialize(hud, "_gasSlider", gas.AddComponent<Slider>());
+            foreach (var (field, name) in new[] { ("_timerLabel", "Timer"), ("_deathLabel", "Deaths") })
+            {
+                var label = new GameObject(name).AddComponent<TextMeshProUGUI>();
+                label.transform.SetParent(canvas.transform, false);
+                Serialize(hud, field, label);
+            }
+            canvas.SetActive(true);
+            return canvas;
         }
 
         // The pause page: its buttons, named for what they do; the leave button ends the session.
@@ -169,6 +200,15 @@ namespace TalbeRen.Networking
             Serialize(boat.gameObject.AddComponent<BoatPhysicsController>(), "_config", ScriptableObject.CreateInstance<BoatPhysicsConfig>());
             boat.gameObject.AddComponent<BuoyantBody>();
             return boat;
+        }
+
+        // A hazard: its trigger volume and the game's component for it; the model stays empty.
+        private static GameObject Hazard<T, TVolume>(string name) where T : Component where TVolume : Collider
+        {
+            var hazard = Prefab(name, _prefabs);
+            hazard.AddComponent<TVolume>().isTrigger = true;
+            hazard.AddComponent<T>();
+            return hazard;
         }
 
         // A gate: a trigger box the boats pass, its zone and the two posts the builder spreads.
