@@ -8,6 +8,7 @@ using ObveRa.Platforms.Steam;
 using ObveRa.TalbeRen;
 using ObveRa.TalbeRen.UI;
 using ObveRa.TalbeRen.UI.Gameplay;
+using ObveRa.TalbeRen.UI.Lobby;
 using TalbeRen.Boats;
 using TalbeRen.CameraRig;
 using TalbeRen.Modes;
@@ -34,6 +35,7 @@ namespace TalbeRen.Networking
     public static class BootstrapAutoStart
     {
         const string MenuScene = "MenuScene";
+        const string LobbyScene = "LobbyScene";
         const string RaceScene = "PuffTest";
         static GameObject _prefabs;
 
@@ -42,6 +44,7 @@ namespace TalbeRen.Networking
         {
             if (Object.FindFirstObjectByType<CoreSystemHandler>() != null) return;
             SceneManager.sceneLoaded += OpenMenu;
+            SceneManager.sceneLoaded += BuildLobbyScene;
             SceneManager.sceneLoaded += BuildRaceScene;
 
             // Prefabs are assets, not scene objects: they wait inactive, and their clones come out active.
@@ -93,6 +96,19 @@ namespace TalbeRen.Networking
             var menu = new GameObject("Menu");
             Object.DontDestroyOnLoad(menu);
             menu.AddComponent<StudyFrontEnd>();
+        }
+
+        /// <summary>
+        /// What the lobby scene held: the lobby page, which syncs the host's room set-up; its widgets
+        /// and the character stage's models were art and stay empty.
+        /// </summary>
+        private static void BuildLobbyScene(Scene scene, LoadSceneMode mode)
+        {
+            if (scene.name != LobbyScene) return;
+            var canvas = new GameObject("Lobby UI");
+            SceneManager.MoveGameObjectToScene(canvas, scene);
+            canvas.AddComponent<Canvas>().renderMode = RenderMode.ScreenSpaceOverlay;
+            canvas.AddComponent<LobbyPanel>();
         }
 
         /// <summary>
