@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.Reflection;
 using FishNet.Managing;
 using FishNet.Object;
@@ -29,8 +30,9 @@ namespace TalbeRen.Networking
     /// <summary>
     /// Builds what the boot scene held, once its scene has loaded: the <see cref="CoreSystemHandler"/>
     /// with its system children and the <see cref="Bootstrap"/>. When MenuScene loads, it opens the
-    /// menu (<see cref="StudyFrontEnd"/>, which builds itself), kept across scenes. Scene-set
-    /// references are filled as the scene's serializer did; the art the scene held stays empty.
+    /// menu (<see cref="StudyFrontEnd"/>, which builds itself), kept across scenes; when the lobby
+    /// or the race scene loads, it builds what that scene held. Scene-set references are filled as
+    /// the scene's serializer did; the art the scene held stays empty.
     /// </summary>
     public static class BootstrapAutoStart
     {
@@ -38,6 +40,8 @@ namespace TalbeRen.Networking
         const string LobbyScene = "LobbyScene";
         const string RaceScene = "PuffTest";
         static GameObject _prefabs;
+        // The race scene's level builder: its prefab fields and the gate and hazard prefabs they held.
+        static Dictionary<string, GameObject> _levelPrefabs;
 
         [RuntimeInitializeOnLoadMethod(RuntimeInitializeLoadType.AfterSceneLoad)]
         private static void Boot()
@@ -63,6 +67,21 @@ namespace TalbeRen.Networking
             Serialize(player.gameObject.AddComponent<PirateGas>(), "_config", ScriptableObject.CreateInstance<PirateGasConfig>());
             var raceState = Prefab("RaceState", prefabs).AddComponent<NetworkObject>();
             raceState.gameObject.AddComponent<RaceState>();
+            var whirlpool = Hazard<Whirlpool, SphereCollider>("Whirlpool");
+            whirlpool.AddComponent<ObstacleZoneSizer>();
+            _levelPrefabs = new Dictionary<string, GameObject>
+            {
+                ["_checkpointPrefab"] = Gate("Checkpoint"),
+                ["_finishPrefab"] = Gate("Finish"),
+                ["_boostPrefab"] = Hazard<BoostPad, BoxCollider>("Boost"),
+                ["_gustPrefab"] = Hazard<GustZone, BoxCollider>("Gust"),
+                ["_waterCurrentPrefab"] = Hazard<GustZone, BoxCollider>("Water Current"),
+                ["_electricPrefab"] = Hazard<ElectricGate, BoxCollider>("Electric Gate"),
+                ["_rotorPrefab"] = Hazard<RotorArm, BoxCollider>("Rotor"),
+                ["_pistonPrefab"] = Hazard<Piston, BoxCollider>("Piston"),
+                ["_cavePrefab"] = Hazard<CaveZone, BoxCollider>("Cave"),
+                ["_whirlpoolPrefab"] = whirlpool,
+            };
 
             new GameObject(nameof(AudioManager)).AddComponent<AudioManager>();
 
@@ -112,8 +131,9 @@ namespace TalbeRen.Networking
         }
 
         /// <summary>
-        /// What the race scene held: the level (its builder lays out the selected map in Awake) and
-        /// the mode rules as scene network objects, which the server spawns after the scene loads.
+        /// What the race scene held: the level (its builder lays out the selected map in Awake), the
+        /// mode rules and the obstacle system as scene network objects (the server spawns them after
+        /// the scene loads), the meadow, the camera rig, the HUD and the pause page.
         /// </summary>
         private static void BuildRaceScene(Scene scene, LoadSceneMode mode)
         {
@@ -122,18 +142,7 @@ namespace TalbeRen.Networking
             level.SetActive(false);
             SceneManager.MoveGameObjectToScene(level, scene);
             var builder = level.AddComponent<LevelBuilder>();
-            Serialize(builder, "_checkpointPrefab", Gate("Checkpoint"));
-            Serialize(builder, "_finishPrefab", Gate("Finish"));
-            Serialize(builder, "_boostPrefab", Hazard<BoostPad, BoxCollider>("Boost"));
-            Serialize(builder, "_gustPrefab", Hazard<GustZone, BoxCollider>("Gust"));
-            Serialize(builder, "_waterCurrentPrefab", Hazard<GustZone, BoxCollider>("Water Current"));
-            Serialize(builder, "_electricPrefab", Hazard<ElectricGate, BoxCollider>("Electric Gate"));
-            Serialize(builder, "_rotorPrefab", Hazard<RotorArm, BoxCollider>("Rotor"));
-            Serialize(builder, "_pistonPrefab", Hazard<Piston, BoxCollider>("Piston"));
-            Serialize(builder, "_cavePrefab", Hazard<CaveZone, BoxCollider>("Cave"));
-            var whirlpool = Hazard<Whirlpool, SphereCollider>("Whirlpool");
-            whirlpool.AddComponent<ObstacleZoneSizer>();
-            Serialize(builder, "_whirlpoolPrefab", whirlpool);
+            foreach (var prefab in _levelPrefabs) Serialize(builder, prefab.Key, prefab.Value);
             level.SetActive(true);
 
             var rules = new GameObject("Rules");
