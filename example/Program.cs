@@ -107,8 +107,8 @@ namespace Example
 
         static string Label(Component c)
         {
-            var text = c.GetComponentInChildren<TMP_Text>();
-            return text != null ? text.GetParsedText().Trim() : c.name;
+            var text = c.GetComponentsInChildren<TMP_Text>().Select(t => t.GetParsedText().Trim()).FirstOrDefault(t => t.Length > 0);
+            return text ?? c.name;
         }
 
         static IEnumerable<T> Visible<T>() where T : Selectable =>
