@@ -125,14 +125,17 @@ namespace Example
             return true;
         }
 
-        // Into the selected input field, else the first empty one on screen; ends the edit as leaving the field does.
+        // Into the selected input field while it is empty, else the first empty one on screen, else the selected one;
+        // ends the edit as leaving the field does.
         public static bool Type(string value)
         {
             var selected = EventSystem.current != null ? EventSystem.current.currentSelectedGameObject : null;
             var field = selected != null ? selected.GetComponent<TMP_InputField>() : null;
-            if (field == null || !field.IsActive())
-                field = Visible<TMP_InputField>().FirstOrDefault(f => string.IsNullOrEmpty(f.text)) ?? Visible<TMP_InputField>().FirstOrDefault();
+            if (field != null && !field.IsActive()) field = null;
+            if (field == null || !string.IsNullOrEmpty(field.text))
+                field = Visible<TMP_InputField>().FirstOrDefault(f => string.IsNullOrEmpty(f.text)) ?? field;
             if (field == null) return false;
+            field.Select();
             field.text = value;
             field.onEndEdit.Invoke(field.text);
             return true;

@@ -91,9 +91,9 @@ public sealed partial class StudyFrontEnd : MonoBehaviour
         // Each form action is ignored while a sign-in request is in flight.
         if (loginBusy) return;
         creatingAccount = false;
-        UpdateEmailForm();
         loginNotice.text = "";
         loginEmail.SetActive(true);
+        UpdateEmailForm();
         loginChoices.SetActive(false);
         loginEmailInput.Select();
     }

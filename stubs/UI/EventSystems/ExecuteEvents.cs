@@ -40,10 +40,15 @@ namespace UnityEngine.EventSystems
         }
 
         // Calls the handler on every enabled component of the object that implements T; true when one was found.
+        // A handler that throws is logged, and the others still run.
         public static bool Execute<T>(GameObject target, BaseEventData eventData, EventFunction<T> functor) where T : IEventSystemHandler
         {
             var handlers = GetHandlers<T>(target);
-            foreach (var h in handlers) functor(h, eventData);
+            foreach (var h in handlers)
+            {
+                try { functor(h, eventData); }
+                catch (System.Exception e) { Debug.LogException(e); }
+            }
             return handlers.Count > 0;
         }
 
