@@ -4,6 +4,7 @@ using FishNet.Object;
 using TalbeRen.Boats;
 using TalbeRen.Modes;
 using TalbeRen.Networking;
+using TalbeRen.Players;
 using TalbeRen.Track;
 using ObveRa.TalbeRen;
 using ObveRa.TalbeRen.UI;
@@ -99,6 +100,20 @@ namespace Game.Tests
             Assert.Equal(1, boat.Deaths);
             StepUntil(() => !boat.IsDead);
             Assert.Equal(new Vector3(10f, 1.5f, 20f), boat.transform.position);
+        }
+
+        [Fact]
+        public void A_team_request_in_the_lobby_moves_the_player_to_that_team()
+        {
+            StandInPlayer.Boot(Assembly.Load("Game"));
+            StepUntil(() => CoreSystemHandler.Instance != null && CoreSystemHandler.Instance.IsInitialized);
+            CoreSystemHandler.Instance.GetSystem<ConnectionSystem>().StartSolo();
+            StepUntil(() => RaceState.Instance != null && RaceState.Instance.InLobby && PiratePlayer.Local != null
+                            && PiratePlayer.Local.TeamId == 0, 1200);
+
+            PiratePlayer.Local.RpcRequestTeam(1);
+
+            Assert.Equal(1, PiratePlayer.Local.TeamId);
         }
     }
 }
