@@ -1,6 +1,7 @@
 using UnityEngine;
 using TalbeRen.Boats;
 using TalbeRen.Networking;
+using TalbeRen.World;
 
 public sealed class StudyBoatDiagnostics : MonoBehaviour
 {

@@ -2,17 +2,20 @@ using TalbeRen.Boats;
 using TalbeRen.Networking;
 using UnityEngine;
 
-/// <summary>
-/// Map diagnostics of a study session: every event (a checkpoint, a death, a contact) becomes
-/// one line with the time, map, boat and position, written to the log.
-/// </summary>
-public sealed class StudyMapDiagnostics : MonoBehaviour
+namespace TalbeRen.World
 {
-    public void Write(string kind, NetworkBoat boat, string detail)
+    /// <summary>
+    /// Map diagnostics of a study session: every event (a checkpoint, a death, a contact) becomes
+    /// one line with the time, map, boat and position, written to the log.
+    /// </summary>
+    public sealed class StudyMapDiagnostics : MonoBehaviour
     {
-        RaceState race = RaceState.Instance;
-        string line = string.Format("{0:F2}s mapa={1} evento={2} barco={3} pos={4} {5}", Time.time, race ? race.MapId : -1, kind,
-            boat ? boat.BoatIndex : -1, boat ? boat.transform.position.ToString("F2") : "-", detail);
-        Debug.Log("[StudyMapDiagnostics] " + line);
+        public void Write(string kind, NetworkBoat boat, string detail)
+        {
+            RaceState race = RaceState.Instance;
+            string line = string.Format("{0:F2}s mapa={1} evento={2} barco={3} pos={4} {5}", Time.time, race ? race.MapId : -1, kind,
+                boat ? boat.BoatIndex : -1, boat ? boat.transform.position.ToString("F2") : "-", detail);
+            Debug.Log("[StudyMapDiagnostics] " + line);
+        }
     }
 }

@@ -1,5 +1,6 @@
 using UnityEngine;
 using TalbeRen.Boats;
+using TalbeRen.World;
 
 namespace TalbeRen.Track
 {
