@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.Reflection;
 using FishNet.Managing;
 using FishNet.Object;
@@ -8,6 +9,7 @@ using ObveRa.Platforms.Steam;
 using ObveRa.TalbeRen;
 using ObveRa.TalbeRen.UI;
 using ObveRa.TalbeRen.UI.Gameplay;
+using ObveRa.TalbeRen.UI.Lobby;
 using TalbeRen.Boats;
 using TalbeRen.CameraRig;
 using TalbeRen.Modes;
@@ -28,20 +30,25 @@ namespace TalbeRen.Networking
     /// <summary>
     /// Builds what the boot scene held, once its scene has loaded: the <see cref="CoreSystemHandler"/>
     /// with its system children and the <see cref="Bootstrap"/>. When MenuScene loads, it opens the
-    /// menu (<see cref="StudyFrontEnd"/>, which builds itself), kept across scenes. Scene-set
-    /// references are filled as the scene's serializer did; the art the scene held stays empty.
+    /// menu (<see cref="StudyFrontEnd"/>, which builds itself), kept across scenes; when the lobby
+    /// or the race scene loads, it builds what that scene held. Scene-set references are filled as
+    /// the scene's serializer did; the art the scene held stays empty.
     /// </summary>
     public static class BootstrapAutoStart
     {
         const string MenuScene = "MenuScene";
+        const string LobbyScene = "LobbyScene";
         const string RaceScene = "PuffTest";
         static GameObject _prefabs;
+        // The race scene's level builder: its prefab fields and the gate and hazard prefabs they held.
+        static Dictionary<string, GameObject> _levelPrefabs;
 
         [RuntimeInitializeOnLoadMethod(RuntimeInitializeLoadType.AfterSceneLoad)]
         private static void Boot()
         {
             if (Object.FindFirstObjectByType<CoreSystemHandler>() != null) return;
             SceneManager.sceneLoaded += OpenMenu;
+            SceneManager.sceneLoaded += BuildLobbyScene;
             SceneManager.sceneLoaded += BuildRaceScene;
 
             // Prefabs are assets, not scene objects: they wait inactive, and their clones come out active.
@@ -60,6 +67,21 @@ namespace TalbeRen.Networking
             Serialize(player.gameObject.AddComponent<PirateGas>(), "_config", ScriptableObject.CreateInstance<PirateGasConfig>());
             var raceState = Prefab("RaceState", prefabs).AddComponent<NetworkObject>();
             raceState.gameObject.AddComponent<RaceState>();
+            var whirlpool = Hazard<Whirlpool, SphereCollider>("Whirlpool");
+            whirlpool.AddComponent<ObstacleZoneSizer>();
+            _levelPrefabs = new Dictionary<string, GameObject>
+            {
+                ["_checkpointPrefab"] = Gate("Checkpoint"),
+                ["_finishPrefab"] = Gate("Finish"),
+                ["_boostPrefab"] = Hazard<BoostPad, BoxCollider>("Boost"),
+                ["_gustPrefab"] = Hazard<GustZone, BoxCollider>("Gust"),
+                ["_waterCurrentPrefab"] = Hazard<GustZone, BoxCollider>("Water Current"),
+                ["_electricPrefab"] = Hazard<ElectricGate, BoxCollider>("Electric Gate"),
+                ["_rotorPrefab"] = Hazard<RotorArm, BoxCollider>("Rotor"),
+                ["_pistonPrefab"] = Hazard<Piston, BoxCollider>("Piston"),
+                ["_cavePrefab"] = Hazard<CaveZone, BoxCollider>("Cave"),
+                ["_whirlpoolPrefab"] = whirlpool,
+            };
 
             new GameObject(nameof(AudioManager)).AddComponent<AudioManager>();
 
@@ -96,8 +118,22 @@ namespace TalbeRen.Networking
         }
 
         /// <summary>
-        /// What the race scene held: the level (its builder lays out the selected map in Awake) and
-        /// the mode rules as scene network objects, which the server spawns after the scene loads.
+        /// What the lobby scene held: the lobby page, which syncs the host's room set-up; its widgets
+        /// and the character stage's models were art and stay empty.
+        /// </summary>
+        private static void BuildLobbyScene(Scene scene, LoadSceneMode mode)
+        {
+            if (scene.name != LobbyScene) return;
+            var canvas = new GameObject("Lobby UI");
+            SceneManager.MoveGameObjectToScene(canvas, scene);
+            canvas.AddComponent<Canvas>().renderMode = RenderMode.ScreenSpaceOverlay;
+            canvas.AddComponent<LobbyPanel>();
+        }
+
+        /// <summary>
+        /// What the race scene held: the level (its builder lays out the selected map in Awake), the
+        /// mode rules and the obstacle system as scene network objects (the server spawns them after
+        /// the scene loads), the meadow, the camera rig, the HUD and the pause page.
         /// </summary>
         private static void BuildRaceScene(Scene scene, LoadSceneMode mode)
         {
@@ -106,8 +142,7 @@ namespace TalbeRen.Networking
             level.SetActive(false);
             SceneManager.MoveGameObjectToScene(level, scene);
             var builder = level.AddComponent<LevelBuilder>();
-            Serialize(builder, "_checkpointPrefab", Gate("Checkpoint"));
-            Serialize(builder, "_finishPrefab", Gate("Finish"));
+            foreach (var prefab in _levelPrefabs) Serialize(builder, prefab.Key, prefab.Value);
             level.SetActive(true);
 
             var rules = new GameObject("Rules");
@@ -135,7 +170,28 @@ namespace TalbeRen.Networking
             rig.AddComponent<CinemachineRotationComposer>();
             rig.AddComponent<BoatCameraRig>();
 
+            SceneManager.MoveGameObjectToScene(Hud(), scene);
             SceneManager.MoveGameObjectToScene(PausePanel(), scene);
+        }
+
+        // The race HUD: the gas gauge (its canvas shows while the race is on), the clock and the deaths counter.
+        private static GameObject Hud()
+        {
+            var canvas = new GameObject("HUD");
+            canvas.SetActive(false);
+            canvas.AddComponent<Canvas>().renderMode = RenderMode.ScreenSpaceOverlay;
+            var hud = canvas.AddComponent<GameplayHudPanel>();
+            var gas = new GameObject("Gas", typeof(RectTransform));
+            gas.transform.SetParent(canvas.transform, false);
+            Serialize(hud, "_gasSlider", gas.AddComponent<Slider>());
+            foreach (var (field, name) in new[] { ("_timerLabel", "Timer"), ("_deathLabel", "Deaths") })
+            {
+                var label = new GameObject(name).AddComponent<TextMeshProUGUI>();
+                label.transform.SetParent(canvas.transform, false);
+                Serialize(hud, field, label);
+            }
+            canvas.SetActive(true);
+            return canvas;
         }
 
         // The pause page: its buttons, named for what they do; the leave button ends the session.
@@ -169,6 +225,15 @@ namespace TalbeRen.Networking
             Serialize(boat.gameObject.AddComponent<BoatPhysicsController>(), "_config", ScriptableObject.CreateInstance<BoatPhysicsConfig>());
             boat.gameObject.AddComponent<BuoyantBody>();
             return boat;
+        }
+
+        // A hazard: its trigger volume and the game's component for it; the model stays empty.
+        private static GameObject Hazard<T, TVolume>(string name) where T : Component where TVolume : Collider
+        {
+            var hazard = Prefab(name, _prefabs);
+            hazard.AddComponent<TVolume>().isTrigger = true;
+            hazard.AddComponent<T>();
+            return hazard;
         }
 
         // A gate: a trigger box the boats pass, its zone and the two posts the builder spreads.
