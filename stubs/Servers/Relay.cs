@@ -68,8 +68,12 @@ namespace Servers
         static int Number(JsonElement body, string name) =>
             body.ValueKind == JsonValueKind.Object && body.TryGetProperty(name, out JsonElement value) && value.ValueKind == JsonValueKind.Number && value.TryGetInt32(out int number) ? number : 0;
 
+        CancellationToken stopping;
+
         public void Map(WebApplication app)
         {
+            // Stopping the program ends every socket and the matchmaking clock.
+            stopping = app.Lifetime.ApplicationStopping;
             app.Map("/", async context =>
             {
                 if (!context.WebSockets.IsWebSocketRequest) { context.Response.StatusCode = 400; return; }
@@ -78,7 +82,7 @@ namespace Servers
             });
             app.MapPost("/directory/register", async context => await context.Response.WriteAsJsonAsync(Register(await Body(context))));
             app.MapPost("/directory/search", async context => await context.Response.WriteAsJsonAsync(Search(await Body(context))));
-            _ = Tick();
+            _ = Task.Run(Tick);
         }
 
         static async Task<JsonElement> Body(HttpContext context)
@@ -136,7 +140,7 @@ namespace Servers
                     int count = 0; WebSocketReceiveResult result;
                     do
                     {
-                        result = await client.Socket.ReceiveAsync(new ArraySegment<byte>(buffer, count, buffer.Length - count), CancellationToken.None);
+                        result = await client.Socket.ReceiveAsync(new ArraySegment<byte>(buffer, count, buffer.Length - count), stopping);
                         count += result.Count;
                     } while (!result.EndOfMessage && count < buffer.Length);
                     if (result.MessageType == WebSocketMessageType.Close || !result.EndOfMessage) break;
@@ -148,19 +152,21 @@ namespace Servers
                 }
             }
             catch (WebSocketException) { }
+            catch (OperationCanceledException) { }
             lock (gate) Leave(client);
             client.Outgoing.Writer.TryComplete();
             await sending;
         }
 
-        static async Task SendLoop(Client client)
+        async Task SendLoop(Client client)
         {
             try
             {
-                await foreach (var (data, type) in client.Outgoing.Reader.ReadAllAsync())
-                    await client.Socket.SendAsync(data, type, true, CancellationToken.None);
+                await foreach (var (data, type) in client.Outgoing.Reader.ReadAllAsync(stopping))
+                    await client.Socket.SendAsync(data, type, true, stopping);
             }
             catch (WebSocketException) { }
+            catch (OperationCanceledException) { }
             catch (ObjectDisposedException) { }
         }
 
@@ -277,9 +283,10 @@ namespace Servers
 
         async Task Tick()
         {
-            while (true)
+            while (!stopping.IsCancellationRequested)
             {
-                await Task.Delay(1000);
+                try { await Task.Delay(1000, stopping); }
+                catch (OperationCanceledException) { return; }
                 lock (gate) foreach (int mode in queue.Select(client => client.Mode).Distinct().ToList()) Searching(mode);
             }
         }
