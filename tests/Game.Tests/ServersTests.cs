@@ -1,8 +1,12 @@
 using System;
 using System.Diagnostics;
+using System.Linq;
+using System.Reflection;
 using System.Threading;
 using Servers;
+using TMPro;
 using UnityEngine;
+using UnityEngine.UI;
 using Xunit;
 
 namespace Game.Tests
@@ -36,19 +40,60 @@ namespace Game.Tests
         }
 
         [Fact]
-        public void Guest_sign_in_gets_an_account_session()
+        public void Guest_gets_a_session_and_the_preparation_room_gets_its_code_from_the_relay()
+        {
+            using var servers = new StandInServers(StudyContentUpdates.Settings.api, "http" + StudyServiceEndpoints.Rooms.Substring(2));
+            StandInPlayer.Boot(Assembly.Load("Game"));
+            StepFor(() => StudyFrontEnd.Instance && StudyFrontEnd.Instance.IsLogin);
+            StudyFrontEnd menu = StudyFrontEnd.Instance;
+            menu.ContinueAsGuest();
+            StepFor(() => !menu.IsLogin);
+            Assert.NotEqual("", menu.RelayAccessToken);
+            Assert.False(menu.BillingCanBuy);
+
+            Click(menu, "JOGAR");
+            StepFor(() => menu.FriendsRoomCode != "");
+            Assert.Matches("^[A-HJ-NP-Z2-9]{6}$", menu.FriendsRoomCode);
+            Assert.Equal(1, menu.FriendsMemberCount);
+        }
+
+        static void Click(StudyFrontEnd menu, string label) => menu.GetComponentsInChildren<Button>()
+            .First(b => b.GetComponentInChildren<TMP_Text>() is TMP_Text t && t.text == label).onClick.Invoke();
+
+        static void Fill(StudyFrontEnd menu, string field, string text) =>
+            menu.GetComponentsInChildren<TMP_InputField>().First(f => f.name == field).text = text;
+
+        static StudyFrontEnd EmailSignIn(string button, string password)
+        {
+            var menu = new GameObject("Menu").AddComponent<StudyFrontEnd>();
+            StandInPlayer.Step();
+            Click(menu, "ENTRAR COM E-MAIL");
+            if (button == "CRIAR CONTA") Click(menu, "CRIAR UMA CONTA");
+            Fill(menu, "E-mail da conta", "ana@example.com");
+            Fill(menu, "Senha da conta", password);
+            Click(menu, button);
+            return menu;
+        }
+
+        [Fact]
+        public void Email_account_registers_then_refuses_a_wrong_password_and_signs_in()
         {
             using var servers = new StandInServers(StudyServiceEndpoints.Accounts);
             StudyContentUpdates.AllowLogin();
-            var menu = new GameObject("Menu").AddComponent<StudyFrontEnd>();
-            StandInPlayer.Step();
-            menu.ContinueAsGuest();
-
+            StudyFrontEnd menu = EmailSignIn("CRIAR CONTA", "uma senha bem longa");
             StepFor(() => !menu.IsLogin);
-            Assert.NotEqual("", menu.RelayAccessToken);
-            Assert.NotEqual("", menu.BillingAccountId);
-            Assert.NotEqual("", StudyFrontEnd.PlayerIdentity);
-            Assert.False(menu.BillingCanBuy);
+            Assert.True(menu.BillingCanBuy);
+            string account = menu.BillingAccountId;
+            UnityEngine.Object.DestroyImmediate(menu.gameObject);
+
+            menu = EmailSignIn("ENTRAR", "uma senha errada qualquer");
+            StepFor(() => menu.GetComponentsInChildren<TMP_Text>().Any(t => t.text == "E-mail ou senha incorretos."));
+            Assert.True(menu.IsLogin);
+
+            Fill(menu, "Senha da conta", "uma senha bem longa");
+            Click(menu, "ENTRAR");
+            StepFor(() => !menu.IsLogin);
+            Assert.Equal(account, menu.BillingAccountId);
         }
 
         [Fact]
