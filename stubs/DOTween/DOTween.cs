@@ -51,13 +51,6 @@ namespace DG.Tweening
             return n;
         }
 
-        public static int KillAll(bool complete = false)
-        {
-            var all = TweenManager.Active.ToArray();
-            foreach (var t in all) t.Kill(complete);
-            return all.Length;
-        }
-
         public static bool IsTweening(object targetOrId, bool alsoCheckIfIsPlaying = false)
         {
             foreach (var t in TweenManager.Active)
@@ -108,9 +101,6 @@ namespace DG.Tweening
         public static Sequence Join(this Sequence s, Tween t) { s.Add(s.LastInsert, t, null); return s; }
         public static Sequence Insert(this Sequence s, float atPosition, Tween t) { s.Add(atPosition, t, null); return s; }
         public static Sequence AppendInterval(this Sequence s, float interval) { s.Add(s.duration + interval, null, null); return s; }
-        public static Sequence PrependInterval(this Sequence s, float interval) { s.Prepend(interval); return s; }
-        public static Sequence AppendCallback(this Sequence s, TweenCallback callback) { s.Add(s.duration, null, callback); return s; }
-        public static Sequence InsertCallback(this Sequence s, float atPosition, TweenCallback callback) { s.Add(atPosition, null, callback); return s; }
     }
 
     public static class TweenExtensions
@@ -155,18 +145,6 @@ namespace DG.Tweening
             if (t.started) t.Goto(0f);
             t.fullElapsed = 0f;
             t.isPlaying = true;
-        }
-
-        public static void Rewind(this Tween t, bool includeDelay = true)
-        {
-            if (t == null || !t.active) return;
-            t.delayElapsed = includeDelay ? 0f : t.delay;
-            t.completedLoops = 0;
-            if (t.started) t.Goto(0f);
-            t.fullElapsed = 0f;
-            t.isComplete = false;
-            t.isPlaying = false;
-            Tween.Safe(t.onRewind);
         }
 
         // A task that ends when the tween completes or is killed.

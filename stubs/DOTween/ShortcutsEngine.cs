@@ -13,9 +13,6 @@ namespace DG.Tweening
         public static TweenerCore<float, float, FloatOptions> DOFade(this AudioSource target, float endValue, float duration) =>
             ShortcutExtensions.Make<float, float, FloatOptions>(target, () => target.volume, v => target.volume = v, endValue, duration, Lerp);
 
-        public static TweenerCore<float, float, FloatOptions> DOPitch(this AudioSource target, float endValue, float duration) =>
-            ShortcutExtensions.Make<float, float, FloatOptions>(target, () => target.pitch, v => target.pitch = v, endValue, duration, Lerp);
-
         public static TweenerCore<Color, Color, ColorOptions> DOColor(this SpriteRenderer target, Color endValue, float duration) =>
             ShortcutExtensions.Make<Color, Color, ColorOptions>(target, () => target.color, c => target.color = c, endValue, duration, Lerp);
 

@@ -14,7 +14,6 @@ namespace FishNet.Object
     [AttributeUsage(AttributeTargets.Method)]
     public class ServerRpcAttribute : Attribute
     {
-        public bool RequireOwnership = true;
         public bool RunLocally;
         public int DataLength = -1;
     }
@@ -24,7 +23,6 @@ namespace FishNet.Object
     {
         public bool ExcludeOwner;
         public bool ExcludeServer;
-        public bool BufferLast;
         public bool RunLocally;
         public int DataLength = -1;
     }
@@ -33,7 +31,6 @@ namespace FishNet.Object
     public class TargetRpcAttribute : Attribute
     {
         public bool ExcludeServer;
-        public bool ValidateTarget = true;
         public bool RunLocally;
         public int DataLength = -1;
     }
@@ -41,7 +38,6 @@ namespace FishNet.Object
     [AttributeUsage(AttributeTargets.Method)]
     public class ReplicateAttribute : Attribute
     {
-        public bool AllowServerControl;
     }
 
     [AttributeUsage(AttributeTargets.Method)]

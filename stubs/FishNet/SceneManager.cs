@@ -51,7 +51,6 @@ namespace FishNet.Managing.Scened
 
     public class LoadOptions
     {
-        public bool AutomaticallyUnload = true;
         public bool AllowStacking;
         public bool Addressables;
     }
@@ -205,17 +204,6 @@ namespace FishNet.Managing.Scened
             }
             if (sceneLoadData == null || sceneLoadData.SceneLookupDatas.Length == 0) return;
             Enqueue(LoadRoutine(sceneLoadData));
-        }
-
-        public void UnloadGlobalScenes(SceneUnloadData sceneUnloadData)
-        {
-            if (!NetworkManager.IsServerStarted)
-            {
-                Debug.LogWarning("[FishNet] Global scenes can only be unloaded while the server is started.");
-                return;
-            }
-            if (sceneUnloadData == null || sceneUnloadData.SceneLookupDatas.Length == 0) return;
-            Enqueue(UnloadRoutine(sceneUnloadData));
         }
 
         private void Enqueue(IEnumerator work)

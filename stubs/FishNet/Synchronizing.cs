@@ -64,16 +64,8 @@ namespace FishNet.Object.Synchronizing
             }
         }
 
-        public void SetInitialValues(T value)
-        {
-            _initialValue = value;
-            _value = value;
-        }
-
         /// <summary>Sets the value locally without raising the change event.</summary>
         public void SetValue(T nextValue, bool calledByUser = true) { _value = nextValue; }
-
-        public void ResetToInitial() { _value = _initialValue; }
 
         /// <summary>The value changed in place (a mutable type): raise the change event again.</summary>
         public void Dirty()

@@ -45,14 +45,6 @@ namespace FishNet.Managing.Timing
         public double TicksToTime(uint ticks) => ticks * TickDelta;
         public double TicksToTime(TickType tickType = TickType.LocalTick) => TicksToTime(Tick);
 
-        public uint TimeToTicks(double time, TickRounding rounding = TickRounding.RoundNearest)
-        {
-            double ticks = time / TickDelta;
-            if (rounding == TickRounding.RoundDown) return (uint)Math.Floor(ticks);
-            if (rounding == TickRounding.RoundUp) return (uint)Math.Ceiling(ticks);
-            return (uint)Math.Round(ticks);
-        }
-
         /// <summary>How far the current frame is between the last tick and the next, 0..1.</summary>
         public double GetTickPercentAsDouble() => Math.Max(0d, Math.Min(1d, _elapsed / TickDelta));
 

@@ -121,10 +121,7 @@ namespace FishNet.Transporting
         private ushort _port = 7770;
 
         public virtual void SetClientAddress(string address) { _clientAddress = address; }
-        public virtual string GetClientAddress() => _clientAddress;
         public virtual void SetServerBindAddress(string address, IPAddressType addressType) { _serverBindAddress = address; }
-        public virtual string GetServerBindAddress(IPAddressType addressType) => _serverBindAddress;
         public virtual void SetPort(ushort port) { _port = port; }
-        public virtual ushort GetPort() => _port;
     }
 }

@@ -48,7 +48,6 @@ namespace UnityEngine.InputSystem
         public InputActionMap actionMap => m_Map;
         public bool enabled => m_Enabled;
         public InputActionPhase phase => m_Phase;
-        public InputControl activeControl => m_ActiveControl;
         public bool triggered => WasPerformedThisFrame();
         public ReadOnlyArray<InputBinding> bindings => m_Map.BindingsOf(this);
 
@@ -278,7 +277,6 @@ namespace UnityEngine.InputSystem
             public double time => m_Time;
             public TValue ReadValue<TValue>() where TValue : struct => ConvertValue<TValue>(m_Value, m_Action);
             public object ReadValueAsObject() => m_Value;
-            public bool ReadValueAsButton() => m_Value != null && Processing.Magnitude(m_Value) >= PressPoint;
             public override string ToString() => $"{m_Action} {m_Phase}";
         }
 

@@ -32,7 +32,6 @@ namespace UnityEngine.InputSystem
         public bool isPartOfComposite { get; set; }
 
         public string effectivePath => overridePath ?? path;
-        public string effectiveInteractions => overrideInteractions ?? interactions;
         public string effectiveProcessors => overrideProcessors ?? processors;
         public bool hasOverrides => overridePath != null || overrideInteractions != null || overrideProcessors != null;
 
@@ -52,9 +51,6 @@ namespace UnityEngine.InputSystem
 
         /// <summary>A mask that keeps the bindings of one binding group (a control scheme's).</summary>
         public static InputBinding MaskByGroup(string group) => new InputBinding { groups = group };
-
-        public static InputBinding MaskByGroups(params string[] groups) =>
-            new InputBinding { groups = string.Join(Separator.ToString(), groups) };
 
         /// <summary>Used as a mask: true when every property set on this binding agrees with the given binding.</summary>
         public bool Matches(InputBinding binding)
@@ -119,7 +115,6 @@ namespace UnityEngine.InputSystem
             public string controlPath { get; set; }
             public bool isOptional { get; set; }
             public bool isOR { get; set; }
-            public bool isAND { get => !isOR; set => isOR = !value; }
         }
     }
 }

@@ -100,11 +100,9 @@ namespace UnityEngine.InputSystem.Controls
     public class ButtonControl : AxisControl
     {
         internal const float DefaultPressPoint = 0.5f;
-        public float pressPoint = -1f;
         public ButtonControl() { layout = "Button"; }
         public bool isPressed => m_Value >= DefaultPressPoint;
         public bool wasPressedThisFrame => m_PressFrame == InputState.frame && m_PressFrame >= 0;
-        public bool wasReleasedThisFrame => m_ReleaseFrame == InputState.frame && m_ReleaseFrame >= 0;
     }
 
     public class KeyControl : ButtonControl

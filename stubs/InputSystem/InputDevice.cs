@@ -26,17 +26,6 @@ namespace UnityEngine.InputSystem
         public bool added => m_Added;
         public bool enabled => m_Added;
         public double lastUpdateTime { get; internal set; }
-        public bool wasUpdatedThisFrame => m_UpdatedFrame == InputState.frame;
-
-        public ReadOnlyArray<InputControl> allControls
-        {
-            get
-            {
-                var all = new List<InputControl>();
-                CollectAll(all);
-                return new ReadOnlyArray<InputControl>(all.ToArray());
-            }
-        }
 
         public override object ReadValueAsObject() => null;
 
@@ -105,10 +94,6 @@ namespace UnityEngine.InputSystem
 
         public KeyControl this[Key key] => (int)key > 0 && (int)key <= KeyCount ? m_Keys[(int)key] : null;
         public ButtonControl anyKey { get; }
-        public KeyControl spaceKey => this[Key.Space];
-        public KeyControl enterKey => this[Key.Enter];
-        public KeyControl escapeKey => this[Key.Escape];
-        public KeyControl tabKey => this[Key.Tab];
         public KeyControl leftArrowKey => this[Key.LeftArrow];
         public KeyControl rightArrowKey => this[Key.RightArrow];
         public KeyControl upArrowKey => this[Key.UpArrow];

@@ -301,9 +301,6 @@ namespace UnityEngine.InputSystem
             Set(control, value);
             return true;
         }
-
-        /// <summary>The rumble motor speeds last set on a gamepad.</summary>
-        public static Vector2 GetMotorSpeeds(Gamepad gamepad) => new Vector2(gamepad.m_LowMotor, gamepad.m_HighMotor);
     }
 }
 

@@ -49,7 +49,6 @@ namespace UnityEngine.InputSystem.Users
         public int index => s_Users.IndexOf(Data);
         public InputControlScheme? controlScheme => Data?.Scheme;
         public ReadOnlyArray<InputDevice> pairedDevices => new ReadOnlyArray<InputDevice>(Data?.Devices.ToArray() ?? Array.Empty<InputDevice>());
-        public ReadOnlyArray<InputDevice> lostDevices => new ReadOnlyArray<InputDevice>(Data?.Lost.ToArray() ?? Array.Empty<InputDevice>());
 
         public static ReadOnlyArray<InputUser> all
         {

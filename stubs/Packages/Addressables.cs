@@ -151,7 +151,6 @@ namespace UnityEngine.AddressableAssets
         public AssetReference(string guid) { m_AssetGUID = guid; }
 
         public string AssetGUID => m_AssetGUID;
-        public string SubObjectName { get => m_SubObjectName; set => m_SubObjectName = value; }
         public virtual object RuntimeKey => string.IsNullOrEmpty(m_SubObjectName) ? m_AssetGUID : $"{m_AssetGUID}[{m_SubObjectName}]";
         public AsyncOperationHandle OperationHandle { get; internal set; }
         public virtual Object Asset => OperationHandle.Result as Object;
@@ -173,12 +172,6 @@ namespace UnityEngine.AddressableAssets
             var h = Addressables.LoadSceneAsync(RuntimeKey, loadMode, activateOnLoad, priority);
             OperationHandle = h;
             return h;
-        }
-
-        public virtual void ReleaseAsset()
-        {
-            Addressables.Release(OperationHandle);
-            OperationHandle = default;
         }
 
         public override string ToString() => $"[{m_AssetGUID}]";

@@ -60,9 +60,7 @@ namespace UnityEngine.Playables
 
         public bool IsValid() => graph != null && graph.valid;
         public bool IsPlaying() => IsValid() && graph.playing;
-        public string GetEditorName() => graph?.name;
         public void SetTimeUpdateMode(DirectorUpdateMode value) => graph.mode = value;
-        public DirectorUpdateMode GetTimeUpdateMode() => graph.mode;
         public void Play() => graph.Play();
         public void Stop() => graph.Stop();
         public void Destroy() => graph?.Destroy();
@@ -103,16 +101,10 @@ namespace UnityEngine.Animations
         }
 
         public bool IsValid() => state != null;
-        public AnimationClip GetAnimationClip() => state.clip;
         public void SetTime(double value) => state.time = value;
-        public double GetTime() => state.time;
-        public void SetSpeed(double value) => state.speed = value;
-        public double GetSpeed() => state.speed;
         public void Play() => state.playing = true;
         public void Pause() => state.playing = false;
-        public PlayState GetPlayState() => state.playing ? PlayState.Playing : PlayState.Paused;
         public void SetApplyFootIK(bool value) => state.footIK = value;
-        public bool GetApplyFootIK() => state.footIK;
     }
 
     public struct AnimationPlayableOutput : IPlayableOutput
@@ -128,7 +120,5 @@ namespace UnityEngine.Animations
 
         public void SetSourcePlayable(AnimationClipPlayable value) =>
             _graph.outputs[_index] = (_graph.outputs[_index].animator, value.state);
-
-        public Animator GetTarget() => _graph.outputs[_index].animator;
     }
 }

@@ -23,8 +23,5 @@ namespace UnityEngine.Rendering.Universal
         [SerializeField] float m_ShadowDistance = 50f;
 
         public float renderScale { get => m_RenderScale; set => m_RenderScale = Mathf.Clamp(value, 0.1f, 2f); }
-        public int msaaSampleCount { get => m_MSAA; set => m_MSAA = value; }
-        public bool supportsHDR { get => m_SupportsHDR; set => m_SupportsHDR = value; }
-        public float shadowDistance { get => m_ShadowDistance; set => m_ShadowDistance = Mathf.Max(0f, value); }
     }
 }

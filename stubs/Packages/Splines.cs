@@ -37,7 +37,6 @@ namespace UnityEngine.Splines
 
         public int Count => m_Knots.Count;
         public bool Closed { get => m_Closed; set { m_Closed = value; _cumulative = null; } }
-        public IEnumerable<BezierKnot> Knots => m_Knots;
         public BezierKnot this[int index] { get => m_Knots[index]; set { m_Knots[index] = value; _cumulative = null; } }
         public void Add(BezierKnot knot) { m_Knots.Add(knot); _cumulative = null; }
         public void Clear() { m_Knots.Clear(); _cumulative = null; }
@@ -155,6 +154,5 @@ namespace UnityEngine.Splines
         // World-space position at a fraction t of the spline's length.
         public Vector3 EvaluatePosition(float t) => transform.TransformPoint(m_Spline.EvaluatePosition(t));
         public Vector3 EvaluateTangent(float t) => transform.TransformDirection(m_Spline.EvaluateTangent(t));
-        public float CalculateLength() => m_Spline.GetLength();
     }
 }

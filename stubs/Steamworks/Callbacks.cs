@@ -26,7 +26,6 @@ namespace Steamworks
     public struct UserAchievementStored_t
     {
         public ulong m_nGameID;
-        public bool m_bGroupAchievement;
         public string m_rgchAchievementName;
         public uint m_nCurProgress;
         public uint m_nMaxProgress;
@@ -38,7 +37,6 @@ namespace Steamworks
     {
         public ulong m_nGameID;
         public string m_rgchAchievementName;
-        public bool m_bAchieved;
         public int m_nIconHandle;
     }
 
@@ -67,16 +65,12 @@ namespace Steamworks
     public struct LobbyEnter_t
     {
         public ulong m_ulSteamIDLobby;
-        public uint m_rgfChatPermissions;
-        public bool m_bLocked;
         public uint m_EChatRoomEnterResponse;
     }
 
     public struct LobbyChatMsg_t
     {
         public ulong m_ulSteamIDLobby;
-        public ulong m_ulSteamIDUser;
-        public byte m_eChatEntryType;
         public uint m_iChatID;
     }
 }

@@ -64,12 +64,6 @@ namespace Cysharp.Threading.Tasks
         public static UniTask NextFrame(CancellationToken cancellationToken, bool cancelImmediately = false) =>
             NextFrame(PlayerLoopTiming.Update, cancellationToken);
 
-        public static UniTask DelayFrame(int delayFrameCount, PlayerLoopTiming delayTiming = PlayerLoopTiming.Update, CancellationToken cancellationToken = default, bool cancelImmediately = false)
-        {
-            int seen = 0;
-            return LoopRunner.Poll(delayTiming, cancellationToken, () => ++seen >= delayFrameCount);
-        }
-
         public static UniTask Delay(int millisecondsDelay, bool ignoreTimeScale = false, PlayerLoopTiming delayTiming = PlayerLoopTiming.Update, CancellationToken cancellationToken = default, bool cancelImmediately = false) =>
             Delay(TimeSpan.FromMilliseconds(millisecondsDelay), ignoreTimeScale ? DelayType.UnscaledDeltaTime : DelayType.DeltaTime, delayTiming, cancellationToken);
 
@@ -100,14 +94,6 @@ namespace Cysharp.Threading.Tasks
 
         public static UniTask WaitWhile(Func<bool> predicate, PlayerLoopTiming timing = PlayerLoopTiming.Update, CancellationToken cancellationToken = default, bool cancelImmediately = false) =>
             LoopRunner.Poll(timing, cancellationToken, () => !predicate());
-
-        public static UniTask SwitchToMainThread(CancellationToken cancellationToken = default)
-        {
-            if (StandInPlayer.IsMainThread) return CompletedTask;
-            var p = new VoidPromise();
-            StandInPlayer.Post(() => { if (cancellationToken.IsCancellationRequested) p.TrySetCanceled(cancellationToken); else p.TrySetResult(); });
-            return new UniTask(p);
-        }
 
         public static UniTask WhenAll(params UniTask[] tasks) => WhenAll((IEnumerable<UniTask>)tasks);
 

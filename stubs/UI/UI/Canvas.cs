@@ -46,7 +46,6 @@ namespace UnityEngine
         public void SetMaterial(Material m, Texture t) { _material = m; _texture = t; }
         // The mesh the graphic on this object was last rebuilt into.
         public void SetMesh(Mesh mesh) { _mesh = mesh; }
-        public Mesh GetMesh() { return _mesh; }
         public void Clear() { _mesh = null; }
     }
 
@@ -71,7 +70,6 @@ namespace UnityEngine.UI
 
         public ScaleMode uiScaleMode { get; set; } = ScaleMode.ConstantPixelSize;
         public Vector2 referenceResolution { get; set; } = new Vector2(800, 600);
-        public ScreenMatchMode screenMatchMode { get; set; } = ScreenMatchMode.MatchWidthOrHeight;
         public float matchWidthOrHeight { get; set; }
     }
 

@@ -82,8 +82,6 @@ namespace UnityEngine.UI
         [SerializeField] private SliderEvent m_OnValueChanged = new SliderEvent();
 
         public Direction direction { get; set; }
-        public RectTransform fillRect { get; set; }
-        public RectTransform handleRect { get; set; }
         public SliderEvent onValueChanged { get { return m_OnValueChanged; } set { m_OnValueChanged = value; } }
 
         public float minValue { get { return m_MinValue; } set { m_MinValue = value; Set(m_Value, true); } }
@@ -138,12 +136,6 @@ namespace UnityEngine.UI
         {
             get { return _normalizedPosition; }
             set { if (_normalizedPosition.x == value.x && _normalizedPosition.y == value.y) return; _normalizedPosition = value; onValueChanged.Invoke(value); }
-        }
-
-        public float horizontalNormalizedPosition
-        {
-            get { return _normalizedPosition.x; }
-            set { normalizedPosition = new Vector2(value, _normalizedPosition.y); }
         }
 
         public float verticalNormalizedPosition

@@ -38,7 +38,6 @@ namespace UnityEngine.UI
         private readonly List<int> _indices = new List<int>();
 
         public int currentVertCount { get { return _positions.Count; } }
-        public int currentIndexCount { get { return _indices.Count; } }
 
         public void Clear()
         {
@@ -71,31 +70,6 @@ namespace UnityEngine.UI
         }
 
         // Four vertices as two triangles (0,1,2) and (2,3,0).
-        public void AddUIVertexQuad(UIVertex[] verts)
-        {
-            int start = currentVertCount;
-            for (int i = 0; i < 4; i++) AddVert(verts[i]);
-            AddTriangle(start, start + 1, start + 2);
-            AddTriangle(start + 2, start + 3, start);
-        }
-
-        public void PopulateUIVertex(ref UIVertex vertex, int i)
-        {
-            vertex.position = _positions[i];
-            vertex.color = _colors[i];
-            vertex.uv0 = _uv0[i]; vertex.uv1 = _uv1[i]; vertex.uv2 = _uv2[i]; vertex.uv3 = _uv3[i];
-            vertex.normal = _normals[i];
-            vertex.tangent = _tangents[i];
-        }
-
-        public void SetUIVertex(UIVertex vertex, int i)
-        {
-            _positions[i] = vertex.position;
-            _colors[i] = vertex.color;
-            _uv0[i] = vertex.uv0; _uv1[i] = vertex.uv1; _uv2[i] = vertex.uv2; _uv3[i] = vertex.uv3;
-            _normals[i] = vertex.normal;
-            _tangents[i] = vertex.tangent;
-        }
 
         public void FillMesh(Mesh mesh)
         {

@@ -44,7 +44,6 @@ namespace UnityEngine
         }
         public static string unityVersion => "6000.2.0f1";
         public static string dataPath => StandInPlayer.GameDirectory;
-        public static string streamingAssetsPath => Path.Combine(StandInPlayer.GameDirectory, "StreamingAssets");
 
         public static RuntimePlatform platform =>
             RuntimeInformation.IsOSPlatform(OSPlatform.Windows) ? RuntimePlatform.WindowsPlayer

@@ -46,7 +46,6 @@ namespace UnityEngine
         internal TextAsset(byte[] bytes) { data = bytes; }
         public string text => Encoding.UTF8.GetString(data).TrimStart('\uFEFF');
         public byte[] bytes => (byte[])data.Clone();
-        public long dataSize => data.Length;
         public override string ToString() => text;
     }
 

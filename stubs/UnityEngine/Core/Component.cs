@@ -68,10 +68,6 @@ namespace UnityEngine
     {
         CancellationTokenSource destroyCts;
 
-        public bool useGUILayout { get; set; } = true;
-        public bool didAwake => awoken;
-        public bool didStart => started;
-
         public CancellationToken destroyCancellationToken
         {
             get
@@ -112,7 +108,6 @@ namespace UnityEngine
 
         // ---- Invoke ----
         public void Invoke(string methodName, float time) => Coroutines.AddInvoke(this, methodName, time, -1f);
-        public void InvokeRepeating(string methodName, float time, float repeatRate) => Coroutines.AddInvoke(this, methodName, time, repeatRate);
         public void CancelInvoke() => Coroutines.CancelInvoke(this, null);
         public void CancelInvoke(string methodName) => Coroutines.CancelInvoke(this, methodName);
         public bool IsInvoking() => Coroutines.IsInvoking(this, null);

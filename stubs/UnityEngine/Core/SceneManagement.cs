@@ -29,7 +29,6 @@ namespace UnityEngine.SceneManagement
         public string path => D != null ? "Assets/Scenes/" + D.name + ".unity" : null;
         public int buildIndex => D?.buildIndex ?? -1;
         public bool isLoaded => D != null && D.loaded;
-        public int rootCount => D?.roots.Count ?? 0;
         public bool IsValid() => D != null;
         public GameObject[] GetRootGameObjects() => D?.roots.Where(g => g).ToArray() ?? new GameObject[0];
         public void GetRootGameObjects(List<GameObject> roots) { roots.Clear(); roots.AddRange(GetRootGameObjects()); }
@@ -230,8 +229,6 @@ namespace UnityEngine.SceneManagement
         }
 
         public static int sceneCount => loadedOrder.Count;
-        public static int loadedSceneCount => loadedOrder.Count;
-        public static int sceneCountInBuildSettings => buildNames.Count;
         public static Scene GetSceneAt(int index) => new Scene(loadedOrder[index].handle);
         public static Scene GetSceneByName(string name) => new Scene(loadedOrder.FirstOrDefault(d => d.name == name)?.handle ?? 0);
         public static Scene GetSceneByBuildIndex(int buildIndex) => new Scene(loadedOrder.FirstOrDefault(d => d.buildIndex == buildIndex)?.handle ?? 0);
@@ -250,12 +247,6 @@ namespace UnityEngine.SceneManagement
         {
             var n = SceneManager.NameOf(buildIndex);
             return n == null ? "" : "Assets/Scenes/" + n + ".unity";
-        }
-        public static int GetBuildIndexByScenePath(string scenePath)
-        {
-            for (int i = 0; SceneManager.NameOf(i) != null; i++)
-                if (GetScenePathByBuildIndex(i) == scenePath || SceneManager.NameOf(i) == scenePath) return i;
-            return -1;
         }
     }
 }

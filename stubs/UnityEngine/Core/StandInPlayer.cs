@@ -29,7 +29,6 @@ namespace UnityEngine
         static readonly List<Object> doomed = new List<Object>();
         static double lastFrameReal = -1;
 
-        public static SynchronizationContext MainContext => context;
         public static bool IsMainThread => Thread.CurrentThread.ManagedThreadId == mainThreadId;
         public static void Post(Action a) => context.Post(_ => a(), null);
 

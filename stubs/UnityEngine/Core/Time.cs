@@ -30,14 +30,9 @@ namespace UnityEngine
         public static double unscaledTimeAsDouble => inFixed ? fixedUnscaledTimeValue : unscaledTimeValue;
         public static float deltaTime => inFixed ? fixedDeltaTime : delta;
         public static float unscaledDeltaTime => inFixed ? fixedDeltaTime : unscaledDelta;
-        public static float smoothDeltaTime => delta;
-        public static float fixedTime => (float)fixedTimeValue;
-        public static float fixedUnscaledTime => (float)fixedUnscaledTimeValue;
         public static float fixedDeltaTime { get; set; } = 1f / 60f;
         public static float maximumDeltaTime { get; set; } = 1f / 3f;
-        public static bool inFixedTimeStep => inFixed;
         public static int frameCount { get; internal set; }
-        public static float timeSinceLevelLoad => (float)(scaledTime - levelLoadTime);
         public static float timeScale { get => scale; set => scale = Math.Max(0f, value); }
 
         // Paced: the real clock. Unpaced: advances with the frames, so a wait in real time takes the same frames.

@@ -35,7 +35,6 @@ namespace UnityEngine
         public Vector3 localScale { get => localScl; set { localScl = value; hasChanged = true; } }
         public Vector3 localEulerAngles { get => localRotation.eulerAngles; set => localRotation = Quaternion.Euler(value); }
         public void SetLocalPositionAndRotation(Vector3 p, Quaternion r) { localPosition = p; localRotation = r; }
-        public void GetLocalPositionAndRotation(out Vector3 p, out Quaternion r) { p = localPosition; r = localRotation; }
 
         // ---- world ----
         public Vector3 position
@@ -51,7 +50,6 @@ namespace UnityEngine
         public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
         public Vector3 lossyScale => parentTransform == null ? localScl : Vector3.Scale(parentTransform.lossyScale, localScl);
         public void SetPositionAndRotation(Vector3 p, Quaternion r) { position = p; rotation = r; }
-        public void GetPositionAndRotation(out Vector3 p, out Quaternion r) { p = position; r = rotation; }
 
         public Vector3 forward { get => rotation * Vector3.forward; set => rotation = Quaternion.LookRotation(value); }
         public Vector3 right { get => rotation * Vector3.right; set => rotation = Quaternion.FromToRotation(Vector3.right, value); }
@@ -119,12 +117,6 @@ namespace UnityEngine
             if (relativeTo == Space.Self) localRotation = localRot * Quaternion.AngleAxis(angle, axis);
             else rotation = Quaternion.AngleAxis(angle, axis) * rotation;
         }
-        public void RotateAround(Vector3 point, Vector3 axis, float angle)
-        {
-            var q = Quaternion.AngleAxis(angle, axis);
-            position = point + q * (position - point);
-            rotation = q * rotation;
-        }
         public void LookAt(Transform target) => LookAt(target.position, Vector3.up);
         public void LookAt(Transform target, Vector3 worldUp) => LookAt(target.position, worldUp);
         public void LookAt(Vector3 worldPosition) => LookAt(worldPosition, Vector3.up);
@@ -149,13 +141,11 @@ namespace UnityEngine
             list.Insert(Math.Max(0, Math.Min(index, list.Count)), this);
         }
         public void SetAsFirstSibling() => SetSiblingIndex(0);
-        public void SetAsLastSibling() => SetSiblingIndex(int.MaxValue);
         public bool IsChildOf(Transform parent)
         {
             for (var t = this; t != null; t = t.parentTransform) if (t == parent) return true;
             return false;
         }
-        public void DetachChildren() { foreach (var ch in children.ToArray()) ch.SetParent(null, true); }
 
         public Transform Find(string n)
         {
@@ -277,26 +267,6 @@ namespace UnityEngine
             }
         }
 
-        public void SetSizeWithCurrentAnchors(Axis axis, float size)
-        {
-            var pr = ParentRect;
-            var s = sizeDelta;
-            if (axis == Axis.Horizontal) s.x = size - pr.width * (anchorMax.x - anchorMin.x);
-            else s.y = size - pr.height * (anchorMax.y - anchorMin.y);
-            sizeDelta = s;
-        }
-
-        public void SetInsetAndSizeFromParentEdge(Edge edge, float inset, float size)
-        {
-            bool horizontal = edge == Edge.Left || edge == Edge.Right;
-            bool far = edge == Edge.Right || edge == Edge.Top;
-            float anchor = far ? 1f : 0f;
-            var min = anchorMin; var max = anchorMax; var s = sizeDelta; var p = anchoredPos;
-            if (horizontal) { min.x = max.x = anchor; s.x = size; p.x = far ? -inset - size * (1f - pivot.x) : inset + size * pivot.x; }
-            else { min.y = max.y = anchor; s.y = size; p.y = far ? -inset - size * (1f - pivot.y) : inset + size * pivot.y; }
-            anchorMin = min; anchorMax = max; sizeDelta = s; anchoredPos = p;
-        }
-
         public void GetLocalCorners(Vector3[] corners)
         {
             var r = rect;
@@ -310,6 +280,5 @@ namespace UnityEngine
             GetLocalCorners(corners);
             for (int i = 0; i < 4; i++) corners[i] = TransformPoint(corners[i]);
         }
-        public void ForceUpdateRectTransforms() { }
     }
 }

@@ -8,8 +8,8 @@ namespace UnityEngine
     [Serializable]
     public struct BoneWeight
     {
-        public float weight0, weight1, weight2, weight3;
-        public int boneIndex0, boneIndex1, boneIndex2, boneIndex3;
+        public float weight0, weight1, weight2;
+        public int boneIndex0, boneIndex1, boneIndex2;
     }
 
     public sealed class Mesh : Object

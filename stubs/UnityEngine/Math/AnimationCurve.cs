@@ -82,21 +82,6 @@ namespace UnityEngine
 
         static float Slope(Keyframe a, Keyframe b) => b.time != a.time ? (b.value - a.value) / (b.time - a.time) : 0f;
 
-        public int MoveKey(int index, Keyframe key)
-        {
-            var list = new System.Collections.Generic.List<Keyframe>(m_Keys);
-            list.RemoveAt(index);
-            m_Keys = list.ToArray();
-            return AddKey(key);
-        }
-
-        public void RemoveKey(int index)
-        {
-            var list = new System.Collections.Generic.List<Keyframe>(m_Keys);
-            list.RemoveAt(index);
-            m_Keys = list.ToArray();
-        }
-
         public float Evaluate(float time)
         {
             int n = m_Keys.Length;

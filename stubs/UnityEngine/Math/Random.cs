@@ -30,8 +30,6 @@ namespace UnityEngine
 
         public static State state { get => s_State; set => s_State = value; }
 
-        public static void InitState(int seed) { s_State = Seeded(seed); }
-
         static uint NextUInt()
         {
             uint t = s_State.s0 ^ (s_State.s0 << 11);
@@ -82,7 +80,6 @@ namespace UnityEngine
                 return new Quaternion(a * Mathf.Sin(u2), a * Mathf.Cos(u2), b * Mathf.Sin(u3), b * Mathf.Cos(u3));
             }
         }
-        public static Quaternion rotationUniform => rotation;
 
         public static Color ColorHSV() => ColorHSV(0f, 1f, 0f, 1f, 0f, 1f, 1f, 1f);
         public static Color ColorHSV(float hueMin, float hueMax) => ColorHSV(hueMin, hueMax, 0f, 1f, 0f, 1f, 1f, 1f);

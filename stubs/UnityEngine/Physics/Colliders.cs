@@ -14,7 +14,6 @@ namespace UnityEngine
 
         public bool enabled { get => m_Enabled; set => m_Enabled = value; }
         public bool isTrigger { get => m_IsTrigger; set => m_IsTrigger = value; }
-        public float contactOffset { get => m_ContactOffset; set => m_ContactOffset = value; }
         public PhysicsMaterial sharedMaterial { get => m_Material; set { m_Material = value; materialInstanced = false; } }
 
         // Like Unity: the first read makes this collider's own copy of the shared material.

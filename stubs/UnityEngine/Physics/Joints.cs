@@ -13,7 +13,6 @@ namespace UnityEngine
         public float positionSpring { get; set; }
         public float positionDamper { get; set; }
         public float maximumForce { get; set; }
-        public bool useAcceleration { get; set; }
     }
 
     [Serializable]
@@ -21,7 +20,6 @@ namespace UnityEngine
     {
         public float limit { get; set; }
         public float bounciness { get; set; }
-        public float contactDistance { get; set; }
     }
 
     [Serializable]
@@ -38,10 +36,6 @@ namespace UnityEngine
         public Vector3 connectedAnchor { get; set; }
         public Vector3 axis { get; set; } = Vector3.right;
         public bool autoConfigureConnectedAnchor { get; set; } = true;
-        public float breakForce { get; set; } = float.PositiveInfinity;
-        public float breakTorque { get; set; } = float.PositiveInfinity;
-        public bool enableCollision { get; set; }
-        public bool enablePreprocessing { get; set; } = true;
     }
 
     public class ConfigurableJoint : Joint
@@ -63,18 +57,14 @@ namespace UnityEngine
         public SoftJointLimit linearLimit { get; set; }
         public SoftJointLimit lowAngularXLimit { get; set; }
         public SoftJointLimit highAngularXLimit { get; set; }
-        public SoftJointLimit angularYLimit { get; set; }
         public SoftJointLimit angularZLimit { get; set; }
         public SoftJointLimitSpring angularXLimitSpring { get; set; }
         public SoftJointLimitSpring angularYZLimitSpring { get; set; }
-        public SoftJointLimitSpring linearLimitSpring { get; set; }
         public JointProjectionMode projectionMode { get; set; }
         public float projectionDistance { get; set; } = 0.1f;
         public float projectionAngle { get; set; } = 180f;
         public Quaternion targetRotation { get; set; } = Quaternion.identity;
         public Vector3 targetPosition { get; set; }
-        public Vector3 targetVelocity { get; set; }
         public bool configuredInWorldSpace { get; set; }
-        public bool swapBodies { get; set; }
     }
 }

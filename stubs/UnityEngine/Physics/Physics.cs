@@ -28,8 +28,6 @@ namespace UnityEngine
 
         public static Vector3 gravity { get; set; } = DefaultGravity;
         public static bool queriesHitTriggers { get; set; } = true;
-        public static bool autoSyncTransforms { get; set; }
-        public static float defaultContactOffset { get; set; } = 0.01f;
 
         internal static void Register(Collider c) { lock (colliders) colliders.Add(c); }
 
@@ -132,8 +130,6 @@ namespace UnityEngine
             if (ignore) { ignoredPairs.Add((collider1, collider2)); ignoredPairs.Add((collider2, collider1)); }
             else { ignoredPairs.Remove((collider1, collider2)); ignoredPairs.Remove((collider2, collider1)); }
         }
-
-        public static bool GetIgnoreCollision(Collider collider1, Collider collider2) => ignoredPairs.Contains((collider1, collider2));
 
         // Transforms are read directly by the queries, so there is nothing to push.
         public static void SyncTransforms() { }

@@ -36,9 +36,7 @@ namespace UnityEngine
         internal Collider m_This, m_Other;
         public Vector3 point { get; internal set; }
         public Vector3 normal { get; internal set; }
-        public float separation { get; internal set; }
         public Collider thisCollider => m_This;
-        public Collider otherCollider => m_Other;
     }
 
     // What a collision message hands over; the stand-in engine has no solver, so only a caller that builds one raises it.
@@ -80,19 +78,6 @@ namespace UnityEngine
             for (int i = 0; i < 32; i++) if (Names[i] != null && Names[i] == layerName) return i;
             return -1;
         }
-
-        public static string LayerToName(int layer) => layer >= 0 && layer < 32 ? Names[layer] ?? "" : "";
-
-        public static int GetMask(params string[] layerNames)
-        {
-            int mask = 0;
-            foreach (var n in layerNames)
-            {
-                int layer = NameToLayer(n);
-                if (layer != -1) mask |= 1 << layer;
-            }
-            return mask;
-        }
     }
 
     public class PhysicsMaterial : Object
@@ -102,7 +87,5 @@ namespace UnityEngine
         public float dynamicFriction { get; set; } = 0.6f;
         public float staticFriction { get; set; } = 0.6f;
         public float bounciness { get; set; }
-        public PhysicsMaterialCombine frictionCombine { get; set; } = PhysicsMaterialCombine.Average;
-        public PhysicsMaterialCombine bounceCombine { get; set; } = PhysicsMaterialCombine.Average;
     }
 }

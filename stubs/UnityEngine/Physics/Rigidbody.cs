@@ -19,22 +19,17 @@ namespace UnityEngine
         public Vector3 velocity { get => linearVelocity; set => linearVelocity = value; }
         public Vector3 angularVelocity { get => m_AngularVelocity; set { m_AngularVelocity = value; sleeping = false; } }
         public float mass { get => m_Mass; set => m_Mass = value; }
-        public float linearDamping { get => m_LinearDamping; set => m_LinearDamping = value; }
         public float drag { get => m_LinearDamping; set => m_LinearDamping = value; }
         public float angularDamping { get => m_AngularDamping; set => m_AngularDamping = value; }
-        public float angularDrag { get => m_AngularDamping; set => m_AngularDamping = value; }
         public bool isKinematic { get => m_IsKinematic; set => m_IsKinematic = value; }
         public bool useGravity { get => m_UseGravity; set => m_UseGravity = value; }
-        public bool detectCollisions { get => m_DetectCollisions; set => m_DetectCollisions = value; }
         public RigidbodyInterpolation interpolation { get => m_Interpolation; set => m_Interpolation = value; }
         public RigidbodyConstraints constraints { get => m_Constraints; set => m_Constraints = value; }
         public CollisionDetectionMode collisionDetectionMode { get => m_CollisionDetection; set => m_CollisionDetection = value; }
         public Vector3 centerOfMass { get => m_CenterOfMass; set => m_CenterOfMass = value; }
         public Vector3 worldCenterOfMass => transform.TransformPoint(m_CenterOfMass);
-        public Vector3 inertiaTensor { get => m_InertiaTensor; set => m_InertiaTensor = value; }
         public Quaternion inertiaTensorRotation { get => m_InertiaTensorRotation; set => m_InertiaTensorRotation = value; }
         public float maxAngularVelocity { get => m_MaxAngularVelocity; set => m_MaxAngularVelocity = value; }
-        public float maxDepenetrationVelocity { get => m_MaxDepenetrationVelocity; set => m_MaxDepenetrationVelocity = value; }
         public float sleepThreshold { get => m_SleepThreshold; set => m_SleepThreshold = value; }
         public int solverIterations { get => m_SolverIterations; set => m_SolverIterations = value; }
         public int solverVelocityIterations { get => m_SolverVelocityIterations; set => m_SolverVelocityIterations = value; }
@@ -48,18 +43,14 @@ namespace UnityEngine
         public void ResetInertiaTensor() { m_InertiaTensor = Vector3.one; m_InertiaTensorRotation = Quaternion.identity; }
 
         public Vector3 GetPointVelocity(Vector3 worldPoint) => m_Velocity + Vector3.Cross(m_AngularVelocity, worldPoint - worldCenterOfMass);
-        public Vector3 GetRelativePointVelocity(Vector3 relativePoint) => GetPointVelocity(transform.TransformPoint(relativePoint));
 
         // Forces wake the body; without a solver step they change nothing else.
         public void AddForce(Vector3 force, ForceMode mode = ForceMode.Force) { sleeping = false; }
         public void AddForce(float x, float y, float z, ForceMode mode = ForceMode.Force) { sleeping = false; }
-        public void AddRelativeForce(Vector3 force, ForceMode mode = ForceMode.Force) { sleeping = false; }
         public void AddTorque(Vector3 torque, ForceMode mode = ForceMode.Force) { sleeping = false; }
-        public void AddRelativeTorque(Vector3 torque, ForceMode mode = ForceMode.Force) { sleeping = false; }
         public void AddForceAtPosition(Vector3 force, Vector3 position, ForceMode mode = ForceMode.Force) { sleeping = false; }
 
         public void Sleep() { sleeping = true; }
         public void WakeUp() { sleeping = false; }
-        public bool IsSleeping() => sleeping;
     }
 }
