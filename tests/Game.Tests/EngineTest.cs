@@ -38,6 +38,14 @@ namespace Game.Tests
             Assert.True(done(), "the condition did not hold within " + maxFrames + " frames");
         }
 
+        /// <summary>Steps frames until the condition holds, giving real requests up to ten seconds.</summary>
+        protected static void StepFor(Func<bool> done)
+        {
+            var clock = System.Diagnostics.Stopwatch.StartNew();
+            while (!done() && clock.Elapsed < TimeSpan.FromSeconds(10)) { StandInPlayer.Step(); System.Threading.Thread.Sleep(1); }
+            Assert.True(done(), "the condition did not hold within ten seconds");
+        }
+
         protected static T Await<T>(UniTask<T> task)
         {
             StepUntil(() => task.Status != UniTaskStatus.Pending);

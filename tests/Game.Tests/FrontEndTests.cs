@@ -12,14 +12,6 @@ namespace Game.Tests
 {
     public class FrontEndTests : EngineTest
     {
-        /// <summary>Steps frames until the condition holds, giving real requests up to ten seconds.</summary>
-        static void StepFor(Func<bool> done)
-        {
-            var clock = Stopwatch.StartNew();
-            while (!done() && clock.Elapsed < TimeSpan.FromSeconds(10)) { StandInPlayer.Step(); Thread.Sleep(1); }
-            Assert.True(done(), "the menu did not get there in time");
-        }
-
         /// <summary>On screen: active and on the open page (hidden pages take no input).</summary>
         static bool Open(Button button) => button.gameObject.activeInHierarchy && button.IsInteractable();
 

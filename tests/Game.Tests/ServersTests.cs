@@ -17,14 +17,6 @@ namespace Game.Tests
     /// </summary>
     public class ServersTests : EngineTest
     {
-        /// <summary>Steps frames until the condition holds, giving real requests up to ten seconds.</summary>
-        static void StepFor(Func<bool> done)
-        {
-            var clock = Stopwatch.StartNew();
-            while (!done() && clock.Elapsed < TimeSpan.FromSeconds(10)) { StandInPlayer.Step(); Thread.Sleep(1); }
-            Assert.True(done(), "the client did not get there in time");
-        }
-
         [Fact]
         public void Update_check_accepts_the_signed_manifest_and_opens_sign_in()
         {
