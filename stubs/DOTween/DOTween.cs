@@ -132,7 +132,7 @@ namespace DG.Tweening
 
         public static T Pause<T>(this T t) where T : Tween
         {
-            if (t != null && t.active && t.isPlaying) { t.isPlaying = false; Tween.Safe(t.onPause); }
+            if (t != null && t.active && t.isPlaying) { t.isPlaying = false; }
             return t;
         }
 

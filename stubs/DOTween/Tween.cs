@@ -12,7 +12,7 @@ namespace DG.Tweening
         public object id;
         public object target;
         public float timeScale = 1f;
-        public TweenCallback onPlay, onPause, onRewind, onUpdate, onStepComplete, onComplete, onKill;
+        public TweenCallback onPlay, onUpdate, onStepComplete, onComplete, onKill;
         internal TweenCallback onStart;
 
         internal Ease easeType = Ease.OutQuad;
