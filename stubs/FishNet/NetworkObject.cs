@@ -1,4 +1,4 @@
-// Stand-in for FishNet's NetworkObject and NetworkBehaviour: spawning on the host runs the server and client callbacks of the object's behaviours at once; RPC, replicate and reconcile methods are plain calls that run where they are called.
+// Stand-in for FishNet's NetworkObject and NetworkBehaviour: spawning on the host runs the server and client callbacks of the object's behaviours at once; RPC, replicate and reconcile methods go through NetworkRouting (Routing.cs), as the build step routes them.
 using System;
 using System.Collections.Generic;
 using UnityEngine;
@@ -14,6 +14,7 @@ namespace FishNet.Object
     [AttributeUsage(AttributeTargets.Method)]
     public class ServerRpcAttribute : Attribute
     {
+        public bool RequireOwnership = true;
         public bool RunLocally;
         public int DataLength = -1;
     }
@@ -205,6 +206,9 @@ namespace FishNet.Object
     public abstract class NetworkBehaviour : MonoBehaviour
     {
         private NetworkObject _networkObject;
+        /// <summary>Replicate data that arrived from another process, oldest first, and (on a client) the controller's own data kept to replay.</summary>
+        internal readonly Queue<object> Arrived = new Queue<object>();
+        internal readonly List<(uint Tick, System.Reflection.MethodBase Logic, object[] Args)> Replicated = new List<(uint, System.Reflection.MethodBase, object[])>();
 
         /// <summary>The nearest NetworkObject on this GameObject or above it.</summary>
         public NetworkObject NetworkObject

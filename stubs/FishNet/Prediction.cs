@@ -1,4 +1,4 @@
-// Stand-in for FishNet's prediction types: the replicate state flags and the data interfaces; a [Replicate]/[Reconcile] method is a plain call here.
+// Stand-in for FishNet's prediction types: the replicate state flags and the data interfaces; [Replicate]/[Reconcile] methods are routed by NetworkRouting (Routing.cs).
 using System;
 
 namespace FishNet.Object.Prediction

@@ -51,5 +51,23 @@ namespace Game.Tests
             Assert.False(connection.IsSessionRunning);
             Assert.Null(RaceState.Instance);
         }
+
+        [Fact]
+        public void The_local_pirate_gasses_its_boat_while_the_gas_key_is_held()
+        {
+            StudyLocalMode.AutoStart = true;
+            StandInPlayer.Boot(Assembly.Load("Game"));
+            StepUntil(() => RaceState.Instance && RaceState.Instance.RaceRunning, 1800);
+            var connection = CoreSystemHandler.Instance.GetSystem<ConnectionSystem>();
+            var gas = connection.LocalPirate.Gas;
+            float full = gas.GasEnergy;
+
+            // The owner's input reaches Simulate as created data, so the server keeps it and the boat applies it.
+            StandInInput.PressKey("space");
+            StepUntil(() => gas.IsGassing && gas.GasEnergy < full, 120);
+
+            connection.Leave();
+            StepUntil(() => SceneManager.GetActiveScene().name == "MenuScene");
+        }
     }
 }
