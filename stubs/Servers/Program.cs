@@ -53,8 +53,8 @@ namespace Servers
 
         /// <summary>
         /// Listens where the game's settings point (the update API, the accounts server and the
-        /// relay). "--bundle FILE RESOURCE=ASSET[,RESOURCE=ASSET...]" publishes a bundle file as
-        /// the next revision.
+        /// relay). "--bundle FILE RESOURCE=ASSET[,RESOURCE=ASSET...]" publishes a bundle file (in
+        /// the asset-bundle stand-in's format: a zip of images named by asset) as the next revision.
         /// </summary>
         public static void Main(string[] args)
         {

@@ -1,5 +1,8 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
+using System.IO;
+using System.IO.Compression;
 using System.Linq;
 using System.Reflection;
 using System.Threading;
@@ -29,6 +32,34 @@ namespace Game.Tests
             Assert.True(StudyContentUpdates.Ready);
             Assert.True(StudyContentUpdates.Verify(StudyContentUpdates.CachedEnvelope(), out StudyContentUpdates.Release release));
             Assert.Equal(StudyContentUpdates.Settings.bundledRevision, release.revision);
+        }
+
+        [Fact]
+        public void Published_bundle_is_downloaded_applied_and_its_art_replaces_the_shipped_one_until_restart()
+        {
+            using var servers = new StandInServers(StudyContentUpdates.Settings.api);
+            var bundle = new MemoryStream();
+            using (var zip = new ZipArchive(bundle, ZipArchiveMode.Create, true))
+            using (var entry = zip.CreateEntry("Mode0Art.png").Open()) entry.Write(new Texture2D(8, 4).EncodeToPNG());
+            int revision = servers.Updates.Publish(bundle.ToArray(), new Dictionary<string, string> { ["MenuModes/Mode0"] = "Mode0Art" });
+
+            StudyContentUpdates.BeginCheck();
+            StandInPlayer.Boot(Assembly.Load("Game"));
+            StepFor(() => StudyFrontEnd.Instance && StudyFrontEnd.Instance.GetComponentsInChildren<Button>().Any(b => b.GetComponentInChildren<TMP_Text>().text == "ATUALIZAR"));
+            StudyFrontEnd first = StudyFrontEnd.Instance;
+            Click(first, "ATUALIZAR");
+            StepFor(() => !first && StudyFrontEnd.Instance && StudyFrontEnd.Instance.IsLogin);
+            Texture2D art = StudyContentUpdates.Load<Texture2D>("MenuModes/Mode0");
+            Assert.Equal(("Mode0Art", 8, 4), (art.name, art.width, art.height));
+
+            // A restart finds the revision cached and applies it with no prompt.
+            StandInPlayer.Reset();
+            StudyContentUpdates.BeginCheck();
+            StandInPlayer.Boot(Assembly.Load("Game"));
+            StepFor(() => StudyFrontEnd.Instance && StudyFrontEnd.Instance.IsLogin);
+            Assert.Equal("Mode0Art", StudyContentUpdates.Load<Texture2D>("MenuModes/Mode0").name);
+            Assert.True(StudyContentUpdates.Verify(StudyContentUpdates.CachedEnvelope(), out StudyContentUpdates.Release release));
+            Assert.Equal(revision, release.revision);
         }
 
         [Fact]
