@@ -153,8 +153,10 @@ public sealed partial class StudyFrontEnd : MonoBehaviour
     }
     void UpdateFriends()
     {
-        // Nothing to track without a link, or once it has been assigned.
-        if (!friendLink || friendLink.Assigned) return;
+        // Nothing to track without a link. Once it has been assigned a match, a guest still on the
+        // room page goes to the loading page, as the host did when it started the match.
+        if (!friendLink) return;
+        if (friendLink.Assigned) { if (state == Page.Room && !friendLink.PrivateHost) ShowOnlineLoading("Procurando partida..."); return; }
         if (friendLink.Failed)
         {
             // Read Status before LeaveFriendsRoom, because that call destroys the link and

@@ -16,7 +16,14 @@ public sealed class StudyLocalDriver : MonoBehaviour
     /// <summary>Human guests of a relay match get this long to join before bots take the race.</summary>
     const float GuestWait = 15f;
 
+    /// <summary>The driver is kept across scene loads (the menu scene goes once the lobby loads) and goes itself once its session is set up.</summary>
     IEnumerator Start()
+    {
+        yield return Run();
+        Destroy(gameObject);
+    }
+
+    IEnumerator Run()
     {
         ConnectionSystem connection = null;
         while (!(connection = Connection())) yield return null;

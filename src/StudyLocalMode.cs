@@ -15,6 +15,9 @@ public static class StudyLocalMode
     public static void StartFromMenu()
     {
         if (Object.FindFirstObjectByType<StudyLocalDriver>()) return;
-        new GameObject("Study local session").AddComponent<StudyLocalDriver>();
+        var driver = new GameObject("Study local session");
+        // The menu scene goes once the lobby loads, while the host may still wait for its guests.
+        Object.DontDestroyOnLoad(driver);
+        driver.AddComponent<StudyLocalDriver>();
     }
 }

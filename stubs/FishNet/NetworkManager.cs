@@ -1,7 +1,8 @@
-// Stand-in for FishNet's NetworkManager: one process is host; it holds the managers, drives the transport every frame (incoming, ticks, outgoing) and hands connection changes to the server and client managers.
+// Stand-in for FishNet's NetworkManager: it holds the managers and the spawnable prefabs, drives the transport every frame (incoming, ticks, outgoing) and hands connection changes to the server and client managers.
 using System.Collections.Generic;
 using UnityEngine;
 using FishNet.Managing.Client;
+using FishNet.Managing.Object;
 using FishNet.Managing.Scened;
 using FishNet.Managing.Server;
 using FishNet.Managing.Timing;
@@ -22,6 +23,14 @@ namespace FishNet.Managing
         public TimeManager TimeManager { get; private set; }
         public SceneManager SceneManager { get; private set; }
         public TransportManager TransportManager { get; private set; }
+
+        [SerializeField] private PrefabObjects _spawnablePrefabs;
+        /// <summary>The prefabs this network spawns, named on the wire by their place in the list.</summary>
+        public PrefabObjects SpawnablePrefabs
+        {
+            get => _spawnablePrefabs;
+            set => _spawnablePrefabs = value;
+        }
 
         public bool IsServerStarted => ServerManager != null && ServerManager.Started;
         public bool IsClientStarted => ClientManager != null && ClientManager.Started;
@@ -77,6 +86,8 @@ namespace FishNet.Managing
         {
             if (!Initialized) return;
             TimeManager.RaiseLateUpdate();
+            if (IsServerStarted) ServerManager.Flush();
+            ClientManager.Flush();
             TransportManager.Transport.IterateOutgoing(true);
             TransportManager.Transport.IterateOutgoing(false);
         }
@@ -92,6 +103,28 @@ namespace FishNet.Managing
             }
         }
     }
+}
+
+namespace FishNet.Managing.Object
+{
+    /// <summary>The network's spawnable prefabs, each numbered by its place as it is added.</summary>
+    public abstract class PrefabObjects : ScriptableObject
+    {
+        private readonly List<NetworkObject> _prefabs = new List<NetworkObject>();
+
+        public int GetObjectCount() => _prefabs.Count;
+
+        public NetworkObject GetObject(bool asServer, int id) => id >= 0 && id < _prefabs.Count ? _prefabs[id] : null;
+
+        public void AddObject(NetworkObject networkObject, bool checkForDuplicates = false)
+        {
+            if (checkForDuplicates && _prefabs.Contains(networkObject)) return;
+            networkObject.PrefabId = (ushort)_prefabs.Count;
+            _prefabs.Add(networkObject);
+        }
+    }
+
+    public sealed class DefaultPrefabObjects : PrefabObjects { }
 }
 
 namespace FishNet.Managing.Transporting

@@ -1,6 +1,8 @@
-// Stand-in for FishNet's NetworkObject and NetworkBehaviour: spawning on the host runs the server and client callbacks of the object's behaviours at once; RPC, replicate and reconcile methods go through NetworkRouting (Routing.cs), as the build step routes them.
+// Stand-in for FishNet's NetworkObject and NetworkBehaviour: spawning on the host runs the server and client callbacks of the object's behaviours at once, a remote client runs its own when the server's spawn reaches it; RPC, replicate and reconcile methods go through NetworkRouting (Routing.cs), as the build step routes them.
 using System;
 using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
 using UnityEngine;
 using FishNet.Connection;
 using FishNet.Managing;
@@ -8,6 +10,7 @@ using FishNet.Managing.Client;
 using FishNet.Managing.Scened;
 using FishNet.Managing.Server;
 using FishNet.Managing.Timing;
+using FishNet.Object.Synchronizing;
 
 namespace FishNet.Object
 {
@@ -51,7 +54,17 @@ namespace FishNet.Object
     [DisallowMultipleComponent]
     public sealed class NetworkObject : MonoBehaviour
     {
+        public const ushort UNSET_PREFABID_VALUE = ushort.MaxValue;
+
         public int ObjectId { get; private set; } = -1;
+        /// <summary>The prefab's place in the network manager's spawnable prefabs; a clone keeps it.</summary>
+        public ushort PrefabId { get; internal set; } = UNSET_PREFABID_VALUE;
+        /// <summary>A scene object's place among its scene's network objects, in build order.</summary>
+        internal int SceneIndex { get; set; } = -1;
+        /// <summary>The remote clients this server has sent the object to.</summary>
+        public HashSet<NetworkConnection> Observers { get; private set; } = new HashSet<NetworkConnection>();
+        /// <summary>The object's behaviours as they were when it spawned; messages name a behaviour by its place here.</summary>
+        internal List<NetworkBehaviour> Behaviours { get; private set; } = new List<NetworkBehaviour>();
         public bool IsSpawned { get; private set; }
         public bool IsGlobal { get; private set; }
         public bool IsServerInitialized { get; private set; }
@@ -132,18 +145,27 @@ namespace FishNet.Object
 
         public void RemoveOwnership() => GiveOwnership(null);
 
-        internal void Spawned(NetworkManager manager, int objectId, NetworkConnection owner)
+        /// <summary>Takes the object onto the network before its callbacks run; its behaviours and their sync types are numbered.</summary>
+        internal List<NetworkBehaviour> Initialize(NetworkManager manager, int objectId, NetworkConnection owner)
         {
             NetworkManager = manager;
             ObjectId = objectId;
-            IsSpawned = true;
             Owner = owner;
             if (owner != null && owner.IsValid)
             {
                 owner.Objects.Add(this);
                 if (owner.FirstObject == null) owner.FirstObject = this;
             }
-            List<NetworkBehaviour> behaviours = NetworkBehaviours;
+            Observers = new HashSet<NetworkConnection>();
+            Behaviours = NetworkBehaviours;
+            for (int i = 0; i < Behaviours.Count; i++) Behaviours[i].InitializeNetwork(i);
+            return Behaviours;
+        }
+
+        internal void Spawned(NetworkManager manager, int objectId, NetworkConnection owner)
+        {
+            List<NetworkBehaviour> behaviours = Initialize(manager, objectId, owner);
+            IsSpawned = true;
             NetworkConnection none = null;
 
             IsServerInitialized = true;
@@ -151,6 +173,7 @@ namespace FishNet.Object
             foreach (NetworkBehaviour nb in behaviours) Call(nb.OnStartNetwork);
             foreach (NetworkBehaviour nb in behaviours) Call(nb.OnStartServer);
             foreach (NetworkBehaviour nb in behaviours) Call(nb.OnOwnershipServer, none);
+            manager.ServerManager.RebuildObservers(this);
             foreach (NetworkConnection observer in new List<NetworkConnection>(manager.ServerManager.Clients.Values))
                 foreach (NetworkBehaviour nb in behaviours) Call(nb.OnSpawnServer, observer);
 
@@ -162,17 +185,33 @@ namespace FishNet.Object
             }
         }
 
+        /// <summary>A remote client's side of a spawn: Initialize ran and the sync values were read.</summary>
+        internal void ClientSpawned()
+        {
+            IsSpawned = true;
+            IsClientInitialized = true;
+            NetworkConnection none = null;
+            foreach (NetworkBehaviour nb in Behaviours) nb.StartNetworkInternal();
+            foreach (NetworkBehaviour nb in Behaviours) Call(nb.OnStartNetwork);
+            foreach (NetworkBehaviour nb in Behaviours) Call(nb.OnStartClient);
+            foreach (NetworkBehaviour nb in Behaviours) Call(nb.OnOwnershipClient, none);
+        }
+
         internal void Despawned()
         {
             if (!IsSpawned) return;
             IsDeinitializing = true;
-            List<NetworkBehaviour> behaviours = NetworkBehaviours;
-            if (NetworkManager != null)
+            List<NetworkBehaviour> behaviours = Behaviours;
+            if (NetworkManager != null && IsServerInitialized)
+            {
+                NetworkManager.ServerManager.SendDespawn(this);
                 foreach (NetworkConnection observer in new List<NetworkConnection>(NetworkManager.ServerManager.Clients.Values))
                     foreach (NetworkBehaviour nb in behaviours) Call(nb.OnDespawnServer, observer);
+            }
             if (IsClientInitialized)
                 foreach (NetworkBehaviour nb in behaviours) Call(nb.OnStopClient);
-            foreach (NetworkBehaviour nb in behaviours) Call(nb.OnStopServer);
+            if (IsServerInitialized)
+                foreach (NetworkBehaviour nb in behaviours) Call(nb.OnStopServer);
             foreach (NetworkBehaviour nb in behaviours) Call(nb.OnStopNetwork);
             foreach (NetworkBehaviour nb in behaviours) nb.StopNetworkInternal();
             if (Owner != null) Owner.Objects.Remove(this);
@@ -187,6 +226,7 @@ namespace FishNet.Object
         {
             if (!IsSpawned) return;
             NetworkManager?.ServerManager?.Forget(this);
+            NetworkManager?.ClientManager?.Forget(this);
             Despawned();
         }
 
@@ -206,9 +246,30 @@ namespace FishNet.Object
     public abstract class NetworkBehaviour : MonoBehaviour
     {
         private NetworkObject _networkObject;
-        /// <summary>Replicate data that arrived from another process, oldest first, and (on a client) the controller's own data kept to replay.</summary>
-        internal readonly Queue<object> Arrived = new Queue<object>();
-        internal readonly List<(uint Tick, System.Reflection.MethodBase Logic, object[] Args)> Replicated = new List<(uint, System.Reflection.MethodBase, object[])>();
+        /// <summary>Replicate data that arrived from another process, oldest first, and (on a client) the controller's own data kept to replay; new for each spawn.</summary>
+        internal Queue<object> Arrived = new Queue<object>();
+        internal List<(uint Tick, MethodBase Logic, object[] Args)> Replicated = new List<(uint, MethodBase, object[])>();
+        /// <summary>This behaviour's place in its object's behaviours, and its SyncVar/SyncList fields in declaration order (base class first).</summary>
+        internal int BehaviourIndex;
+        internal List<SyncBase> SyncTypes = new List<SyncBase>();
+
+        internal void InitializeNetwork(int index)
+        {
+            BehaviourIndex = index;
+            Arrived = new Queue<object>();
+            Replicated = new List<(uint, MethodBase, object[])>();
+            SyncTypes = new List<SyncBase>();
+            var types = new List<Type>();
+            for (Type t = GetType(); t != typeof(NetworkBehaviour); t = t.BaseType) types.Insert(0, t);
+            foreach (Type t in types)
+                foreach (FieldInfo f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly).OrderBy(f => f.MetadataToken))
+                    if (typeof(SyncBase).IsAssignableFrom(f.FieldType) && f.GetValue(this) is SyncBase sync)
+                    {
+                        sync.Behaviour = this;
+                        sync.Index = SyncTypes.Count;
+                        SyncTypes.Add(sync);
+                    }
+        }
 
         /// <summary>The nearest NetworkObject on this GameObject or above it.</summary>
         public NetworkObject NetworkObject

@@ -1,11 +1,13 @@
-// Stand-in for the code FishNet generates for RPC, replicate and reconcile methods: the build step (stubs/CodeGen) points each such method of the game at NetworkRouting.Call, which runs the original body where and how FishNet would; a call bound for another process is handed to the transport (Send).
+// Stand-in for the code FishNet generates for RPC, replicate and reconcile methods: the build step (stubs/CodeGen) points each such method of the game at NetworkRouting.Call, which runs the original body where and how FishNet would; a call bound for another process is written for the transport (Send) and read back there (Read).
 using System;
 using System.Collections.Generic;
 using System.Reflection;
 using UnityEngine;
 using FishNet.Connection;
 using FishNet.Managing;
+using FishNet.Managing.Transporting;
 using FishNet.Object.Prediction;
+using FishNet.Serializing;
 
 namespace FishNet.Object
 {
@@ -128,12 +130,35 @@ namespace FishNet.Object
         }
 
         /// <summary>
-        /// The transport's part: a call for the server (to is null) or for one client of this server. Serializing it
-        /// (object id, behaviour, method, arguments) onto the transport's SendToServer/SendToClient is the next step;
-        /// until then it reaches no other process.
+        /// The transport's part: a call for the server (to is null) or for a remote client that observes the object,
+        /// written as the object, the behaviour, the method and its arguments.
         /// </summary>
         private static void Send(NetworkManager nm, NetworkConnection to, NetworkBehaviour nb, MethodBase logic, object[] args)
         {
+            Writer w;
+            if (to == null) w = nm.ClientManager.Begin(PacketId.Rpc);
+            else w = nb.NetworkObject.Observers.Contains(to) ? to.Stream?.Begin(PacketId.Rpc) : null;
+            if (w == null) return;
+            w.WriteInt32(nb.ObjectId);
+            w.WriteInt32(nb.BehaviourIndex);
+            w.WriteInt32(logic.MetadataToken);
+            ParameterInfo[] parameters = logic.GetParameters();
+            for (int i = 0; i < parameters.Length; i++) w.Write(args[i], parameters[i].ParameterType);
+            if (to == null) nm.ClientManager.End();
+            else to.Stream.End();
+        }
+
+        /// <summary>A call that came over the transport: from the client sender, or (sender null) from the server.</summary>
+        internal static void Read(NetworkConnection sender, Reader r)
+        {
+            Dictionary<int, NetworkObject> objects = r.AsServer ? r.NetworkManager.ServerManager.Spawned : r.NetworkManager.ClientManager.Objects;
+            if (!objects.TryGetValue(r.ReadInt32(), out NetworkObject nob) || nob == null) return;
+            NetworkBehaviour nb = nob.Behaviours[r.ReadInt32()];
+            MethodBase logic = nb.GetType().Module.ResolveMethod(r.ReadInt32());
+            ParameterInfo[] parameters = logic.GetParameters();
+            var args = new object[parameters.Length];
+            for (int i = 0; i < args.Length; i++) args[i] = r.Read(parameters[i].ParameterType);
+            Receive(sender, nb, logic, args);
         }
 
         private static void Run(NetworkBehaviour nb, MethodBase logic, object[] args) => logic.Invoke(nb, BindingFlags.DoNotWrapExceptions, null, args, null);

@@ -1,11 +1,13 @@
-// Stand-in for FishNet's scene manager: global scenes load and unload through the engine's SceneManager, on the server and then on the host's own client, with FishNet's load events; a client that connects has the start scenes loaded.
+// Stand-in for FishNet's scene manager: global scenes load and unload through the engine's SceneManager, on the server and then on the host's own client, with FishNet's load events; a remote client loads what the server tells it (the global scenes when it connects, each later load) and reports back.
 using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
 using FishNet.Connection;
+using FishNet.Managing.Transporting;
 using FishNet.Object;
+using FishNet.Serializing;
 using UnityScene = UnityEngine.SceneManagement.Scene;
 using UnitySceneManager = UnityEngine.SceneManagement.SceneManager;
 using LoadSceneMode = UnityEngine.SceneManagement.LoadSceneMode;
@@ -189,6 +191,54 @@ namespace FishNet.Managing.Scened
             };
         }
 
+        internal string[] GlobalScenes => _globalScenes.ToArray();
+
+        /// <summary>A load as the wire carries it: the scene names, the replace option and the active scene's name.</summary>
+        internal static void WriteLoad(Writer w, IList<string> names, ReplaceOption replace, string activeScene)
+        {
+            w.WriteInt32(names.Count);
+            foreach (string name in names) w.WriteString(name);
+            w.WriteUInt8Unpacked((byte)replace);
+            w.WriteString(activeScene);
+        }
+
+        internal static string[] ReadNames(Reader r)
+        {
+            var names = new string[r.ReadInt32()];
+            for (int i = 0; i < names.Length; i++) names[i] = r.ReadString();
+            return names;
+        }
+
+        /// <summary>A remote client loads what the server sent (on connecting, the global scenes; none yet is reported at once).</summary>
+        internal void ClientLoad(Reader r)
+        {
+            string[] names = ReadNames(r);
+            var replace = (ReplaceOption)r.ReadUInt8Unpacked();
+            string active = r.ReadString();
+            if (names.Length == 0) { NetworkManager.ClientManager.SendScenesLoaded(); return; }
+            var data = new SceneLoadData(names) { ReplaceScenes = replace };
+            if (names.Contains(active)) data.PreferredActiveScene = new PreferredScene(new SceneLookupData(active));
+            Enqueue(LoadRoutine(data, false));
+        }
+
+        internal void ClientStopped()
+        {
+            if (!NetworkManager.IsServerStarted) _globalScenes.Clear();
+        }
+
+        /// <summary>A scene's network objects with none above them that are not spawned prefabs, in build order: how server and client name a scene object.</summary>
+        internal static List<NetworkObject> SceneObjects(UnityScene scene)
+        {
+            var found = new List<NetworkObject>();
+            foreach (GameObject root in scene.GetRootGameObjects())
+                foreach (NetworkObject nob in root.GetComponentsInChildren<NetworkObject>(true))
+                {
+                    Transform parent = nob.transform.parent;
+                    if (nob.PrefabId == NetworkObject.UNSET_PREFABID_VALUE && (parent == null || parent.GetComponentInParent<NetworkObject>() == null)) found.Add(nob);
+                }
+            return found.OrderBy(n => n.GetInstanceID()).ToList();
+        }
+
         internal void ClientLoadedStartScenes(NetworkConnection conn, bool asServer)
         {
             if (asServer) conn.LoadedStartScenes = true;
@@ -203,7 +253,7 @@ namespace FishNet.Managing.Scened
                 return;
             }
             if (sceneLoadData == null || sceneLoadData.SceneLookupDatas.Length == 0) return;
-            Enqueue(LoadRoutine(sceneLoadData));
+            Enqueue(LoadRoutine(sceneLoadData, true));
         }
 
         private void Enqueue(IEnumerator work)
@@ -247,10 +297,11 @@ namespace FishNet.Managing.Scened
             AsServer = asServer,
         };
 
-        private IEnumerator LoadRoutine(SceneLoadData data)
+        /// <summary>The server's load (then the host's own client's, and the remote clients are told), or a remote client's.</summary>
+        private IEnumerator LoadRoutine(SceneLoadData data, bool asServer)
         {
-            LoadQueueData serverQueue = QueueData(data, true);
-            Raise(() => OnLoadStart?.Invoke(new SceneLoadStartEventArgs(serverQueue)));
+            LoadQueueData queue = QueueData(data, asServer);
+            Raise(() => OnLoadStart?.Invoke(new SceneLoadStartEventArgs(queue)));
 
             // Scenes to replace are chosen before loading: with OnlineOnly, the global scenes loaded before; with All, every loaded scene.
             var newNames = new HashSet<string>(data.SceneLookupDatas.Select(l => l.Name));
@@ -284,7 +335,7 @@ namespace FishNet.Managing.Scened
                 }
                 index++;
                 float percent = (float)index / data.SceneLookupDatas.Length;
-                Raise(() => OnLoadPercentChange?.Invoke(new SceneLoadPercentEventArgs(serverQueue, percent)));
+                Raise(() => OnLoadPercentChange?.Invoke(new SceneLoadPercentEventArgs(queue, percent)));
             }
 
             foreach (NetworkObject nob in data.MovedNetworkObjects)
@@ -302,9 +353,18 @@ namespace FishNet.Managing.Scened
                 _globalScenes.Remove(name);
             }
 
+            if (!asServer)
+            {
+                SetActiveScene(data.PreferredActiveScene?.Client, loaded);
+                foreach (UnityScene scene in loaded) NetworkManager.ClientManager.RegisterSceneObjects(scene);
+                Raise(() => OnLoadEnd?.Invoke(new SceneLoadEndEventArgs(queue, skipped.ToArray(), loaded.ToArray(), unloadedNames.ToArray())));
+                NetworkManager.ClientManager.SendScenesLoaded();
+                yield break;
+            }
             SetActiveScene(data.PreferredActiveScene?.Server, loaded);
             NetworkManager.ServerManager.SpawnSceneObjects();
-            Raise(() => OnLoadEnd?.Invoke(new SceneLoadEndEventArgs(serverQueue, skipped.ToArray(), loaded.ToArray(), unloadedNames.ToArray())));
+            Raise(() => OnLoadEnd?.Invoke(new SceneLoadEndEventArgs(queue, skipped.ToArray(), loaded.ToArray(), unloadedNames.ToArray())));
+            NetworkManager.ServerManager.SendLoad(data.SceneLookupDatas.Select(l => l.Name).ToArray(), data.ReplaceScenes, data.PreferredActiveScene?.Client?.Name ?? "");
 
             // The host's own client: the scenes are already loaded by the server, so its load finishes at once.
             if (NetworkManager.IsClientStarted)

@@ -1,7 +1,9 @@
-// Stand-in for FishNet's synchronized types: on a host the server's value is the client's value, so a SyncVar/SyncList holds its value and raises its change event for the server side and then the client side.
+// Stand-in for FishNet's synchronized types: on a host the server's value is the client's value, so a SyncVar/SyncList holds its value and raises its change event for the server side and then the client side; the server sends changes to its remote clients (a SyncVar's latest value each frame, a SyncList's operations in order).
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using FishNet.Managing.Transporting;
+using FishNet.Serializing;
 using FishNet.Transporting;
 
 namespace FishNet.Object.Synchronizing
@@ -33,6 +35,20 @@ namespace FishNet.Object.Synchronizing
     {
         public SyncTypeSettings Settings;
         protected SyncBase(SyncTypeSettings settings) { Settings = settings; }
+
+        /// <summary>The behaviour holding this field, and the field's place among its sync types; set when the object spawns.</summary>
+        internal NetworkBehaviour Behaviour;
+        internal int Index;
+
+        /// <summary>Whether the change events run for the server side and the client side: on a spawned object, the sides it is initialized on; else both, as on a host.</summary>
+        protected bool AsServer => Behaviour == null || !Behaviour.IsSpawned || Behaviour.IsServerInitialized;
+        protected bool AsClient => Behaviour == null || !Behaviour.IsSpawned || Behaviour.IsClientInitialized;
+
+        /// <summary>The whole value, as a spawn carries it; read back without change events.</summary>
+        internal abstract void WriteFull(Writer writer);
+        internal abstract void ReadFull(Reader reader);
+        /// <summary>A change from the server, applied on a client with its change event.</summary>
+        internal abstract void ReadChange(Reader reader);
     }
 
     public class SyncVar<T> : SyncBase
@@ -59,20 +75,32 @@ namespace FishNet.Object.Synchronizing
                 T prev = _value;
                 if (EqualityComparer<T>.Default.Equals(prev, value)) return;
                 _value = value;
-                OnChange?.Invoke(prev, value, true);
-                OnChange?.Invoke(prev, value, false);
+                Changed(prev, value);
             }
+        }
+
+        private void Changed(T prev, T next)
+        {
+            if (AsServer) OnChange?.Invoke(prev, next, true);
+            if (AsClient) OnChange?.Invoke(prev, next, false);
+            if (Behaviour != null && Behaviour.IsServerInitialized) Behaviour.NetworkManager.ServerManager.SyncVarDirty(this);
+        }
+
+        internal override void WriteFull(Writer writer) => writer.Write(_value, typeof(T));
+        internal override void ReadFull(Reader reader) { _value = (T)reader.Read(typeof(T)); }
+
+        internal override void ReadChange(Reader reader)
+        {
+            T prev = _value;
+            _value = (T)reader.Read(typeof(T));
+            if (!EqualityComparer<T>.Default.Equals(prev, _value)) OnChange?.Invoke(prev, _value, false);
         }
 
         /// <summary>Sets the value locally without raising the change event.</summary>
         public void SetValue(T nextValue, bool calledByUser = true) { _value = nextValue; }
 
         /// <summary>The value changed in place (a mutable type): raise the change event again.</summary>
-        public void Dirty()
-        {
-            OnChange?.Invoke(_value, _value, true);
-            OnChange?.Invoke(_value, _value, false);
-        }
+        public void Dirty() => Changed(_value, _value);
 
         public override string ToString() => _value?.ToString() ?? string.Empty;
     }
@@ -96,8 +124,44 @@ namespace FishNet.Object.Synchronizing
 
         private void Changed(SyncListOperation op, int index, T oldItem, T newItem)
         {
-            OnChange?.Invoke(op, index, oldItem, newItem, true);
-            OnChange?.Invoke(op, index, oldItem, newItem, false);
+            if (AsServer) OnChange?.Invoke(op, index, oldItem, newItem, true);
+            if (AsClient) OnChange?.Invoke(op, index, oldItem, newItem, false);
+            if (Behaviour == null || !Behaviour.IsServerInitialized) return;
+            foreach (Writer writer in Behaviour.NetworkManager.ServerManager.SyncMessages(this, PacketId.SyncList))
+            {
+                writer.WriteUInt8Unpacked((byte)op);
+                writer.WriteInt32(index);
+                writer.Write(newItem, typeof(T));
+            }
+        }
+
+        internal override void WriteFull(Writer writer)
+        {
+            writer.WriteInt32(_list.Count);
+            foreach (T item in _list) writer.Write(item, typeof(T));
+        }
+
+        internal override void ReadFull(Reader reader)
+        {
+            _list.Clear();
+            for (int count = reader.ReadInt32(); count > 0; count--) _list.Add((T)reader.Read(typeof(T)));
+        }
+
+        internal override void ReadChange(Reader reader)
+        {
+            var op = (SyncListOperation)reader.ReadUInt8Unpacked();
+            int index = reader.ReadInt32();
+            T item = (T)reader.Read(typeof(T));
+            T old = index >= 0 && index < _list.Count ? _list[index] : default;
+            switch (op)
+            {
+                case SyncListOperation.Add: _list.Add(item); break;
+                case SyncListOperation.Insert: _list.Insert(index, item); break;
+                case SyncListOperation.Set: _list[index] = item; break;
+                case SyncListOperation.RemoveAt: _list.RemoveAt(index); break;
+                case SyncListOperation.Clear: _list.Clear(); break;
+            }
+            OnChange?.Invoke(op, index, old, item, false);
         }
 
         public T this[int index]

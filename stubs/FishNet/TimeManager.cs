@@ -1,4 +1,4 @@
-// Stand-in for FishNet's TimeManager: counts network ticks from the player loop at TickRate while the server or client runs, raising OnPreTick/OnTick/(physics step)/OnPostTick per tick and OnUpdate/OnLateUpdate/OnFixedUpdate per frame.
+// Stand-in for FishNet's TimeManager: counts network ticks from the player loop at TickRate while the server or client runs (a remote client keeping to the server's tick), raising OnPreTick/OnTick/(physics step)/OnPostTick per tick and OnUpdate/OnLateUpdate/OnFixedUpdate per frame.
 using System;
 using UnityEngine;
 
@@ -38,6 +38,12 @@ namespace FishNet.Managing.Timing
         private double _elapsed;
 
         internal void InitializeOnce(NetworkManager manager) { NetworkManager = manager; }
+
+        /// <summary>A remote client keeps to the server's tick, which comes with the server's traffic each frame.</summary>
+        internal void FollowServer(uint serverTick)
+        {
+            if (Math.Abs((long)serverTick - Tick) > 2) Tick = serverTick;
+        }
 
         public void SetTickRate(ushort value) { _tickRate = value == 0 ? (ushort)1 : value; }
         public void SetPhysicsMode(PhysicsMode mode) { _physicsMode = mode; }

@@ -1,6 +1,8 @@
 using System.Collections.Generic;
 using System.Reflection;
+using FishNet.Component.Transforming;
 using FishNet.Managing;
+using FishNet.Managing.Object;
 using FishNet.Object;
 using FishNet.Transporting.Multipass;
 using ObveRa.Audio;
@@ -101,6 +103,10 @@ namespace TalbeRen.Networking
             Serialize(System<LoadingSystem>(core), "_view", new GameObject(nameof(LoadingCoverView)).AddComponent<LoadingCoverView>());
             Serialize(System<NotificationSystem>(core), "_stackPrefab", NotificationStack(prefabs));
             System<CosmeticRelaySystem>(core);
+            // The network manager's prefab list asset: every network prefab built above, in that order.
+            var spawnable = ScriptableObject.CreateInstance<DefaultPrefabObjects>();
+            foreach (var prefab in prefabs.GetComponentsInChildren<NetworkObject>(true)) spawnable.AddObject(prefab);
+            networkManager.SpawnablePrefabs = spawnable;
             handler.OnInitializationDone += result => Debug.Log(
                 $"[Boot] {result.InitializedCount} systems initialised ({result.Outcome}). Steam: " +
                 (handler.TryGetSystem(out SteamSystem steam) && !steam.IsAvailable ? steam.LastInitError : "active"));
@@ -217,11 +223,12 @@ namespace TalbeRen.Networking
             return canvas;
         }
 
-        // The boat: its network body and physics, tuned by a physics config asset; the hull model stays empty.
+        // The boat: its network body, its pose synchronized, and physics, tuned by a physics config asset; the hull model stays empty.
         private static NetworkObject Boat(GameObject prefabs)
         {
             var boat = Prefab("Boat", prefabs).AddComponent<NetworkObject>();
             boat.gameObject.AddComponent<NetworkBoat>();
+            boat.gameObject.AddComponent<NetworkTransform>();
             Serialize(boat.gameObject.AddComponent<BoatPhysicsController>(), "_config", ScriptableObject.CreateInstance<BoatPhysicsConfig>());
             boat.gameObject.AddComponent<BuoyantBody>();
             return boat;

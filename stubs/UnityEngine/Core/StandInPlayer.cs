@@ -157,7 +157,8 @@ namespace UnityEngine
             TakeMainThread();
             foreach (var go in Object.Snapshot().OfType<GameObject>().Where(g => g.transform.parent == null).ToArray())
                 Object.DestroyImmediate(go);
-            foreach (var o in Object.Snapshot()) o.DestroyNow();
+            // What is left (a child that a teardown unparented, so its old root's pass missed it); a transform goes with its object.
+            foreach (var o in Object.Snapshot()) if (!(o is Transform)) o.DestroyNow();
             lock (Object.Live) Object.Live.Clear();
             Lifecycle.Running.Clear();
             Coroutines.Clear();
