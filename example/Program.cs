@@ -1,5 +1,5 @@
 // The host's part: plays the Unity player's role for the game assembly. Standard input stands in for the
-// screen, mouse and keyboard: screen, click <label>, type <text>, key <name>, wait <seconds>, quit.
+// screen, mouse and keyboard: screen, click <label>, type <text>, key <name>, hold <key>, release <key>, wait <seconds>, quit.
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -51,6 +51,10 @@ namespace Example
                         case "key":
                             if (!StandInInput.PressKey(arg)) { Console.WriteLine($"no key \"{arg}\""); break; }
                             releaseKey = arg;
+                            return true;
+                        case "hold":
+                        case "release":
+                            if (!(parts[0] == "hold" ? StandInInput.PressKey(arg) : StandInInput.ReleaseKey(arg))) Console.WriteLine($"no key \"{arg}\"");
                             return true;
                         case "wait":
                             if (double.TryParse(arg, NumberStyles.Float, CultureInfo.InvariantCulture, out var s))

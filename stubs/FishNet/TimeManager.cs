@@ -40,7 +40,12 @@ namespace FishNet.Managing.Timing
         internal void InitializeOnce(NetworkManager manager) { NetworkManager = manager; }
 
         public void SetTickRate(ushort value) { _tickRate = value == 0 ? (ushort)1 : value; }
-        public void SetPhysicsMode(PhysicsMode mode) { _physicsMode = mode; }
+        /// <summary>Outside PhysicsMode.Unity the engine no longer steps physics on its own.</summary>
+        public void SetPhysicsMode(PhysicsMode mode)
+        {
+            _physicsMode = mode;
+            Physics.simulationMode = mode == PhysicsMode.Unity ? SimulationMode.FixedUpdate : SimulationMode.Script;
+        }
 
         public double TicksToTime(uint ticks) => ticks * TickDelta;
         public double TicksToTime(TickType tickType = TickType.LocalTick) => TicksToTime(Tick);

@@ -217,10 +217,12 @@ namespace TalbeRen.Networking
             return canvas;
         }
 
-        // The boat: its network body and physics, tuned by a physics config asset; the hull model stays empty.
+        // The boat: its network body and physics, tuned by a physics config asset; the hull model stays empty, so the
+        // hull is the root box NetworkBoat sizes when it has no model to build one from.
         private static NetworkObject Boat(GameObject prefabs)
         {
             var boat = Prefab("Boat", prefabs).AddComponent<NetworkObject>();
+            boat.gameObject.AddComponent<BoxCollider>();
             boat.gameObject.AddComponent<NetworkBoat>();
             Serialize(boat.gameObject.AddComponent<BoatPhysicsController>(), "_config", ScriptableObject.CreateInstance<BoatPhysicsConfig>());
             boat.gameObject.AddComponent<BuoyantBody>();

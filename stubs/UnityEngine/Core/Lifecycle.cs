@@ -30,12 +30,19 @@ namespace UnityEngine
             return null;
         }
 
+        // Messages by name, found once per type (the physics step sends them every fixed step).
+        static readonly Dictionary<(Type, string, bool), MethodInfo> byName = new Dictionary<(Type, string, bool), MethodInfo>();
+
         internal static MethodInfo FindMethod(Type type, string name, bool withArgument)
         {
-            for (var t = type; t != null && t != typeof(MonoBehaviour) && t != typeof(object); t = t.BaseType)
-                foreach (var m in t.GetMethods(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
-                    if (m.Name == name && m.GetParameters().Length == (withArgument ? 1 : 0)) return m;
-            return null;
+            lock (byName)
+            {
+                if (byName.TryGetValue((type, name, withArgument), out var found)) return found;
+                for (var t = type; t != null && t != typeof(MonoBehaviour) && t != typeof(object) && found == null; t = t.BaseType)
+                    foreach (var m in t.GetMethods(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+                        if (m.Name == name && m.GetParameters().Length == (withArgument ? 1 : 0)) { found = m; break; }
+                return byName[(type, name, withArgument)] = found;
+            }
         }
 
         internal static Messages Of(Type type)

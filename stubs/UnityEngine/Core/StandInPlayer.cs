@@ -1,4 +1,5 @@
-// Stand-in for the Unity player itself (not a Unity API): boots the game assembly and runs the frames.
+// Stand-in for the Unity player itself (not a Unity API): boots the game assembly and runs the frames (fixed steps with the
+// physics step, Update, coroutines, LateUpdate, end of frame).
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -88,6 +89,8 @@ namespace UnityEngine
                 {
                     Lifecycle.RunPhase(m => m.FixedUpdate);
                     Raise(OnFixedUpdate);
+                    // Unity's own step, unless the game simulates physics itself.
+                    if (Physics.simulationMode == SimulationMode.FixedUpdate) Physics.Simulate(Time.fixedDeltaTime);
                     Coroutines.Tick(Coroutines.PhaseFixed);
                 }
                 finally { Time.inFixed = false; }
@@ -157,7 +160,8 @@ namespace UnityEngine
             TakeMainThread();
             foreach (var go in Object.Snapshot().OfType<GameObject>().Where(g => g.transform.parent == null).ToArray())
                 Object.DestroyImmediate(go);
-            foreach (var o in Object.Snapshot()) o.DestroyNow();
+            // Objects a teardown set loose (crew unparented from a despawned boat) go whole, before any loose component.
+            foreach (var o in Object.Snapshot().OrderBy(o => o is GameObject ? 0 : 1)) o.DestroyNow();
             lock (Object.Live) Object.Live.Clear();
             Lifecycle.Running.Clear();
             Coroutines.Clear();

@@ -1,4 +1,5 @@
-// Stand-in for UnityEngine.Collider and the primitive colliders: shapes in world space answering ray casts, closest points and bounds (no solver, no contacts).
+// Stand-in for UnityEngine.Collider and the primitive colliders: shapes in world space answering ray casts, closest points and bounds;
+// boxes, spheres and capsules also take part in the physics step's contacts (Simulation.cs).
 using System;
 
 namespace UnityEngine
@@ -37,6 +38,29 @@ namespace UnityEngine
         public Vector3 ClosestPointOnBounds(Vector3 position) => bounds.ClosestPoint(position);
         public Vector3 ClosestPoint(Vector3 position) => ClosestPointOnShape(position);
         internal virtual Vector3 ClosestPointOnShape(Vector3 position) => ClosestPointOnBounds(position);
+
+        // Boxes, spheres and capsules touch in the physics step; other shapes answer queries and triggers only.
+        internal virtual bool Solid => false;
+        // The shape as an oriented box in world units (trigger overlaps of other shapes, a body's inertia).
+        internal virtual void OrientedBox(out Vector3 center, out Quaternion rotation, out Vector3 half)
+        {
+            Bounds b = bounds;
+            center = b.center; rotation = Quaternion.identity; half = b.extents;
+        }
+        // Spheres and capsules: their core segment and radius in world space.
+        internal virtual bool Round(out Vector3 p0, out Vector3 p1, out float radius)
+        {
+            p0 = p1 = default; radius = 0f;
+            return false;
+        }
+
+        internal static Vector3 OnSegment(Vector3 p, Vector3 a, Vector3 b)
+        {
+            Vector3 ab = b - a;
+            float len = ab.sqrMagnitude;
+            float t = len > 0f ? Mathf.Clamp01(Vector3.Dot(p - a, ab) / len) : 0f;
+            return a + ab * t;
+        }
 
         internal bool InWorld => this && m_Enabled && gameObject != null && gameObject.activeInHierarchy;
 
@@ -105,6 +129,12 @@ namespace UnityEngine
             }
         }
 
+        internal override bool Solid => true;
+        internal override void OrientedBox(out Vector3 center, out Quaternion rotation, out Vector3 half)
+        {
+            center = WorldCenter; rotation = transform.rotation; half = WorldHalf;
+        }
+
         internal override Vector3 ClosestPointOnShape(Vector3 position)
         {
             Quaternion r = transform.rotation;
@@ -159,6 +189,17 @@ namespace UnityEngine
 
         public override Bounds bounds => new Bounds(WorldCenter, Vector3.one * (WorldRadius * 2f));
 
+        internal override bool Solid => true;
+        internal override bool Round(out Vector3 p0, out Vector3 p1, out float radius)
+        {
+            p0 = p1 = WorldCenter; radius = WorldRadius;
+            return true;
+        }
+        internal override void OrientedBox(out Vector3 center, out Quaternion rotation, out Vector3 half)
+        {
+            center = WorldCenter; rotation = transform.rotation; half = Vector3.one * WorldRadius;
+        }
+
         internal override Vector3 ClosestPointOnShape(Vector3 position)
         {
             Vector3 c = WorldCenter, to = position - c;
@@ -206,12 +247,18 @@ namespace UnityEngine
             p0 = c - w * half; p1 = c + w * half;
         }
 
-        static Vector3 OnSegment(Vector3 p, Vector3 a, Vector3 b)
+        internal override bool Solid => true;
+        internal override bool Round(out Vector3 p0, out Vector3 p1, out float radius)
         {
-            Vector3 ab = b - a;
-            float len = ab.sqrMagnitude;
-            float t = len > 0f ? Mathf.Clamp01(Vector3.Dot(p - a, ab) / len) : 0f;
-            return a + ab * t;
+            World(out p0, out p1, out radius);
+            return true;
+        }
+        internal override void OrientedBox(out Vector3 center, out Quaternion rotation, out Vector3 half)
+        {
+            World(out var p0, out var p1, out var r);
+            center = (p0 + p1) * 0.5f; rotation = transform.rotation;
+            half = Vector3.one * r;
+            half[m_Direction] = (p1 - p0).magnitude * 0.5f + r;
         }
 
         public override Bounds bounds

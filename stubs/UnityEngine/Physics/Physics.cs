@@ -1,9 +1,13 @@
-// Stand-in for UnityEngine.Physics: scene queries (ray and sphere casts, sphere overlaps) answered against the colliders in the world, layer and collision-ignore tables; no simulation.
+// Stand-in for UnityEngine.Physics: scene queries (ray and sphere casts, sphere overlaps) answered against the colliders in the world,
+// layer and collision-ignore tables, and Simulate, the physics step (Simulation.cs); the player runs it in its fixed update
+// while simulationMode is FixedUpdate.
 using System;
 using System.Collections.Generic;
 
 namespace UnityEngine
 {
+    public enum SimulationMode { FixedUpdate = 0, Script = 2 }
+
     public static class Physics
     {
         public const int IgnoreRaycastLayer = 4;
@@ -11,6 +15,7 @@ namespace UnityEngine
         public const int AllLayers = ~0;
 
         static readonly List<Collider> colliders = new List<Collider>();
+        static readonly List<Rigidbody> bodies = new List<Rigidbody>();
         static readonly uint[] ignoredLayers = new uint[32];
         static readonly HashSet<(Collider, Collider)> ignoredPairs = new HashSet<(Collider, Collider)>();
         static readonly Vector3 DefaultGravity = new Vector3(0f, -9.81f, 0f);
@@ -20,6 +25,9 @@ namespace UnityEngine
         static void Reset()
         {
             lock (colliders) colliders.Clear();
+            lock (bodies) bodies.Clear();
+            Simulation.Reset();
+            simulationMode = SimulationMode.FixedUpdate;
             Array.Clear(ignoredLayers, 0, ignoredLayers.Length);
             ignoredPairs.Clear();
             gravity = DefaultGravity;
@@ -28,11 +36,23 @@ namespace UnityEngine
 
         public static Vector3 gravity { get; set; } = DefaultGravity;
         public static bool queriesHitTriggers { get; set; } = true;
+        public static SimulationMode simulationMode { get; set; } = SimulationMode.FixedUpdate;
 
         internal static void Register(Collider c) { lock (colliders) colliders.Add(c); }
+        internal static void Register(Rigidbody b) { lock (bodies) bodies.Add(b); }
+
+        // The bodies in the world: alive, on active objects.
+        internal static List<Rigidbody> Bodies()
+        {
+            lock (bodies)
+            {
+                bodies.RemoveAll(b => !b);
+                return bodies.FindAll(b => b.gameObject != null && b.gameObject.activeInHierarchy);
+            }
+        }
 
         // The colliders a query sees: alive, enabled, active, on a layer in the mask, triggers as asked.
-        static List<Collider> Candidates(int layerMask, QueryTriggerInteraction triggers)
+        internal static List<Collider> Candidates(int layerMask, QueryTriggerInteraction triggers)
         {
             var result = new List<Collider>();
             bool hitTriggers = triggers == QueryTriggerInteraction.Collide || (triggers == QueryTriggerInteraction.UseGlobal && queriesHitTriggers);
@@ -133,6 +153,9 @@ namespace UnityEngine
 
         // Transforms are read directly by the queries, so there is nothing to push.
         public static void SyncTransforms() { }
-        public static void Simulate(float step) { }
+        public static void Simulate(float step) => Simulation.Step(step);
+
+        internal static bool Ignored(Collider a, Collider b) =>
+            GetIgnoreLayerCollision(a.gameObject.layer, b.gameObject.layer) || ignoredPairs.Contains((a, b));
     }
 }

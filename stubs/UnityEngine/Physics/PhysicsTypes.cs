@@ -39,7 +39,7 @@ namespace UnityEngine
         public Collider thisCollider => m_This;
     }
 
-    // What a collision message hands over; the stand-in engine has no solver, so only a caller that builds one raises it.
+    // What a collision message hands over (the physics step fills it with one contact point; an exit has none).
     public class Collision
     {
         internal ContactPoint[] m_Contacts = new ContactPoint[0];

@@ -1,0 +1,79 @@
+using System.Linq;
+using System.Reflection;
+using TalbeRen.Boats;
+using TalbeRen.Networking;
+using TalbeRen.Track;
+using TalbeRen.Water;
+using UnityEngine;
+using Xunit;
+
+namespace Game.Tests
+{
+    /// <summary>The physics step under a local adventure from the program's start: the crew's bots gas the one boat.</summary>
+    public class PhysicsTests : EngineTest
+    {
+        public override void Dispose()
+        {
+            StudyLocalMode.AutoStart = false;
+            base.Dispose();
+        }
+
+        static NetworkBoat StartRace()
+        {
+            StudyLocalMode.AutoStart = true;
+            StudyGameModes.SelectedMode = 0;
+            StandInPlayer.Boot(Assembly.Load("Game"));
+            StepUntil(() => RaceState.Instance && RaceState.Instance.CanMove, 1200);
+            return NetworkBoat.All.Single();
+        }
+
+        // On the water 3 m short of the gate, off its centre line, heading through it at 6 m/s.
+        static void Cross(NetworkBoat boat, Transform gate)
+        {
+            Vector3 at = gate.position - gate.forward * 3f + gate.right * 4f;
+            at.y = boat.transform.position.y;
+            boat.Teleport(at, gate.rotation);
+            boat.Rigidbody.linearVelocity = gate.forward * 6f;
+        }
+
+        [Fact]
+        public void A_boat_under_its_crews_gas_moves_down_the_river_and_stays_afloat()
+        {
+            NetworkBoat boat = StartRace();
+            float start = boat.transform.position.z;
+            StepUntil(() => boat.transform.position.z > start + 10f, 1200);
+            Assert.InRange(boat.transform.position.y, 0f, 1f);
+            Assert.True(boat.GetComponent<BuoyantBody>().InWater);
+            Assert.True(Vector3.Dot(boat.transform.up, Vector3.up) > 0.9f);
+        }
+
+        [Fact]
+        public void Crossing_a_checkpoint_and_then_the_finish_wins_the_adventure()
+        {
+            NetworkBoat boat = StartRace();
+            Cross(boat, RaceTrack.Instance.GetCheckpoint(1));
+            StepUntil(() => boat.CurrentCheckpointId == 1, 120);
+            Assert.False(RaceState.Instance.HasWinner);
+
+            Cross(boat, RaceTrack.Instance.FinishPoint);
+            StepUntil(() => RaceState.Instance.HasWinner, 120);
+            Assert.Equal(1, boat.FinishRank);
+            Assert.Equal(boat.OwnerTeam + 1, RaceState.Instance.WinnerTeam);
+            Assert.False(RaceState.Instance.CanMove);
+        }
+
+        [Fact]
+        public void A_boat_that_falls_off_the_course_dies_in_the_void_and_respawns_at_its_checkpoint()
+        {
+            NetworkBoat boat = StartRace();
+            boat.Teleport(new Vector3(0f, -20f, 200f), Quaternion.identity);
+            StepUntil(() => boat.IsDead, 300);
+            Assert.Equal(1, boat.Deaths);
+
+            StepUntil(() => !boat.IsDead, 300);
+            Vector3 checkpoint = RaceTrack.Instance.GetCheckpoint(boat.CurrentCheckpointId).position;
+            Assert.True(Vector3.Distance(boat.transform.position, checkpoint) < 10f);
+            Assert.Equal(1, boat.Deaths);
+        }
+    }
+}
