@@ -83,7 +83,14 @@ namespace TalbeRen.Networking
                 ["_whirlpoolPrefab"] = whirlpool,
             };
 
-            new GameObject(nameof(AudioManager)).AddComponent<AudioManager>();
+            // The audio manager with the boot scene's library, and the music controller beside it.
+            var audio = new GameObject(nameof(AudioManager));
+            audio.SetActive(false);
+            Serialize(audio.AddComponent<AudioManager>(), "_libraryReference", new AudioLibraryReference("bc09f03887cd429abde747b41b087a00"));
+            audio.SetActive(true);
+            var music = new GameObject(nameof(TalbeRen.Audio.MusicController));
+            Object.DontDestroyOnLoad(music);
+            Serialize(music.AddComponent<TalbeRen.Audio.MusicController>(), "_gameFinishedSound", Resources.Load<SoundData>("97c1e96fdc314654abf590caa0b347f1"));
 
             var core = new GameObject(nameof(CoreSystemHandler));
             core.SetActive(false);

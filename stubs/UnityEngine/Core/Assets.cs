@@ -1,5 +1,6 @@
 // Stand-in for UnityEngine.ScriptableObject, TextAsset and Resources: assets come from `Resources/` beside the game
-// assembly; a TextAsset from a .json/.txt/.bytes file, a ScriptableObject filled from its JSON file; missing gives null.
+// assembly; a TextAsset from a .json/.txt/.bytes file, a ScriptableObject filled from its JSON file, an AudioClip from
+// its .wav file; missing gives null.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -57,7 +58,7 @@ namespace UnityEngine
 
     public static class Resources
     {
-        static readonly string[] extensions = { ".json", ".txt", ".bytes", ".asset", ".csv", ".xml", "" };
+        static readonly string[] extensions = { ".json", ".txt", ".bytes", ".asset", ".csv", ".xml", ".wav", "" };
         static readonly Dictionary<(string, Type), Object> cache = new Dictionary<(string, Type), Object>();
 
         internal static void Forget() => cache.Clear();
@@ -77,6 +78,8 @@ namespace UnityEngine
         static Object FromFile(string file, Type type)
         {
             string name = Path.GetFileNameWithoutExtension(file);
+            if (file.EndsWith(".wav", StringComparison.OrdinalIgnoreCase))
+                return type.IsAssignableFrom(typeof(AudioClip)) ? AudioClip.FromWav(name, File.ReadAllBytes(file)) : null;
             if (type.IsAssignableFrom(typeof(TextAsset)))
                 return new TextAsset(File.ReadAllBytes(file)) { name = name };
             if (typeof(ScriptableObject).IsAssignableFrom(type) && !type.IsAbstract)

@@ -1,5 +1,6 @@
-// Stand-in for UnityEngine audio: clips keep their samples, sources keep their settings and play for the clip's length on the real clock; no sound is output and no microphone is present.
+// Stand-in for UnityEngine audio: clips keep their samples (an imported clip from a 16-bit PCM .wav), sources keep their settings and play for the clip's length on the real clock; no sound is output and no microphone is present.
 using System;
+using System.Text;
 
 namespace UnityEngine
 {
@@ -24,6 +25,28 @@ namespace UnityEngine
             if (channels <= 0) throw new ArgumentException("Number of channels in created clip must be greater than 0");
             if (frequency <= 0) throw new ArgumentException("Frequency in created clip must be greater than 0");
             return new AudioClip { name = name, m_Samples = lengthSamples, m_Channels = channels, m_Frequency = frequency, m_Data = new float[lengthSamples * channels] };
+        }
+
+        // The audio importer's part for a 16-bit PCM .wav file: its format chunk, then its samples.
+        internal static AudioClip FromWav(string name, byte[] wav)
+        {
+            int channels = 1, frequency = 44100;
+            for (int pos = 12; pos + 8 <= wav.Length;)
+            {
+                string id = Encoding.ASCII.GetString(wav, pos, 4);
+                int size = BitConverter.ToInt32(wav, pos + 4);
+                if (id == "fmt ") { channels = BitConverter.ToInt16(wav, pos + 10); frequency = BitConverter.ToInt32(wav, pos + 12); }
+                else if (id == "data")
+                {
+                    var data = new float[size / 2];
+                    for (int i = 0; i < data.Length; i++) data[i] = BitConverter.ToInt16(wav, pos + 8 + 2 * i) / 32768f;
+                    var clip = Create(name, data.Length / channels, channels, frequency, false);
+                    clip.SetData(data, 0);
+                    return clip;
+                }
+                pos += 8 + size + (size & 1);
+            }
+            return null;
         }
 
         // offsetSamples counts sample frames; the data is interleaved by channel, and reading wraps around the clip.
