@@ -69,7 +69,7 @@ namespace Example
             return StandInPlayer.ExitCode;
         }
 
-        // The active UI, canvas by canvas: texts, [buttons] and {fields} in hierarchy order.
+        // The active UI, canvas by canvas: texts, [buttons and toggles] and {fields} in hierarchy order.
         public static string Screen()
         {
             var sb = new System.Text.StringBuilder();
@@ -95,7 +95,7 @@ namespace Example
                 sb.AppendLine($"{{{field.name}: {field.text}}}");
                 return;
             }
-            if (t.TryGetComponent(out Button button))
+            if (t.TryGetComponent(out Selectable button) && Clickable(button))
             {
                 if (button.interactable) sb.AppendLine($"[{Label(button)}]");
                 return;
@@ -111,13 +111,16 @@ namespace Example
             return text ?? c.name;
         }
 
+        // Buttons and toggles take a click.
+        static bool Clickable(Selectable s) => s is Button || s is Toggle;
+
         static IEnumerable<T> Visible<T>() where T : Selectable =>
             Canvases().SelectMany(c => c.GetComponentsInChildren<T>())
                 .Where(s => s.IsActive() && s.IsInteractable() && s.GetComponentsInParent<CanvasGroup>().All(g => g.alpha > 0f));
 
         public static bool Click(string label)
         {
-            var buttons = Visible<Button>().ToList();
+            var buttons = Visible<Selectable>().Where(Clickable).ToList();
             var button = buttons.FirstOrDefault(b => string.Equals(Label(b), label, StringComparison.OrdinalIgnoreCase))
                 ?? buttons.FirstOrDefault(b => Label(b).IndexOf(label, StringComparison.OrdinalIgnoreCase) >= 0);
             if (button == null) return false;

@@ -1,3 +1,4 @@
+using System.Collections;
 using System.Collections.Generic;
 using System.Reflection;
 using FishNet.Managing;
@@ -10,6 +11,7 @@ using ObveRa.TalbeRen;
 using ObveRa.TalbeRen.UI;
 using ObveRa.TalbeRen.UI.Gameplay;
 using ObveRa.TalbeRen.UI.Lobby;
+using ObveRa.TalbeRen.UI.Settings;
 using TalbeRen.Boats;
 using TalbeRen.CameraRig;
 using TalbeRen.Modes;
@@ -207,15 +209,125 @@ namespace TalbeRen.Networking
             Serialize(panel, "_pauseRoot", root);
             foreach (var (field, name) in new[] { ("_continueButton", "Continue"), ("_settingsButton", "Settings"),
                 ("_leaveButton", "Leave"), ("_exitButton", "Exit"), ("_dcButton", "Discord"), ("_bugRepButton", "Bug Report") })
-            {
-                var button = new GameObject(name, typeof(RectTransform));
-                button.transform.SetParent(root.transform, false);
-                button.AddComponent<Image>();
-                Serialize(panel, field, button.AddComponent<Button>());
-            }
+                Serialize(panel, field, UIButton(name, root.transform));
+            Serialize(panel, "_settingsPanel", SettingsPanel(canvas.transform));
             canvas.SetActive(true);
             return canvas;
         }
+
+        // The settings page the pause page opens: its title, a tab per settings tab, the scrolled rows, the back
+        // button, the footer links and the row factory.
+        private static SettingsPanelController SettingsPanel(Transform parent)
+        {
+            var page = new GameObject("Settings", typeof(RectTransform));
+            page.transform.SetParent(parent, false);
+            var settings = page.AddComponent<SettingsPanelController>();
+            Serialize(settings, "_titleLabel", Label("Title", page.transform));
+            var tabs = new List<SettingsTabButton>();
+            foreach (SettingsTabType type in global::System.Enum.GetValues(typeof(SettingsTabType)))
+            {
+                var button = UIButton(type.ToString(), page.transform);
+                var tab = button.gameObject.AddComponent<SettingsTabButton>();
+                Serialize(tab, "_type", type);
+                Serialize(tab, "_button", button);
+                Serialize(tab, "_background", button.GetComponent<Image>());
+                Serialize(tab, "_label", Label("Label", button.transform));
+                tabs.Add(tab);
+            }
+            Serialize(settings, "_tabs", tabs);
+            var view = new GameObject("Rows", typeof(RectTransform));
+            view.transform.SetParent(page.transform, false);
+            var content = new GameObject("Content", typeof(RectTransform));
+            content.transform.SetParent(view.transform, false);
+            var scroll = view.AddComponent<ScrollRect>();
+            scroll.content = content.GetComponent<RectTransform>();
+            Serialize(settings, "_scrollRect", scroll);
+            Serialize(settings, "_content", content.transform);
+            Serialize(settings, "_backButton", UIButton("Back", page.transform));
+            foreach (var (button, label, name) in new[] { ("_privacyButton", "_privacyLabel", "Privacy"), ("_termsButton", "_termsLabel", "Terms") })
+            {
+                var link = UIButton(name, page.transform);
+                Serialize(settings, button, link);
+                Serialize(settings, label, Label("Label", link.transform));
+            }
+            Serialize(settings, "_factory", SettingsRows(page));
+            return settings;
+        }
+
+        // The row factory with a prefab per row type: the row's title and the widgets its fields name.
+        private static SettingsRowFactory SettingsRows(GameObject page)
+        {
+            var header = Row<HeaderSettingsRow>(false);
+            var slider = Row<SliderSettingsRow>(true);
+            Serialize(slider, "_slider", Widget<Slider>("Slider", slider.transform));
+            Serialize(slider, "_valueText", Label("Value", slider.transform));
+            var toggle = Row<ToggleSettingsRow>(true);
+            var box = Widget<Toggle>("Toggle", toggle.transform);
+            Serialize(toggle, "_toggle", box);
+            foreach (var (visual, label, name) in new[] { ("_onVisual", "_onLabel", "On"), ("_offVisual", "_offLabel", "Off") })
+            {
+                var shown = new GameObject(name, typeof(RectTransform));
+                shown.transform.SetParent(box.transform, false);
+                Serialize(toggle, visual, shown);
+                Serialize(toggle, label, Label("Label", shown.transform));
+            }
+            var button = Row<ButtonSettingsRow>(true);
+            var press = UIButton("Button", button.transform);
+            Serialize(button, "_button", press);
+            Serialize(button, "_buttonText", Label("Label", press.transform));
+            var choice = Row<NextPreviousSettingsRow>(true);
+            Serialize(choice, "_previousButton", UIButton("<", choice.transform));
+            Serialize(choice, "_valueText", Label("Value", choice.transform));
+            Serialize(choice, "_nextButton", UIButton(">", choice.transform));
+            var keybind = Row<KeybindSettingsRow>(true);
+            Serialize(keybind, "_description", Label("Description", keybind.transform));
+            var key = UIButton("Key", keybind.transform);
+            Serialize(keybind, "_keyButton", key);
+            Serialize(keybind, "_keyButtonImage", key.GetComponent<Image>());
+            Serialize(keybind, "_keyText", Label("Label", key.transform));
+
+            var entry = typeof(SettingsRowFactory).GetNestedType("RowPrefabEntry", BindingFlags.NonPublic);
+            var prefabs = (IList)global::System.Activator.CreateInstance(typeof(List<>).MakeGenericType(entry));
+            foreach (var (type, prefab) in new (SettingsRowType, SettingsRowBase)[] { (SettingsRowType.Header, header),
+                (SettingsRowType.Slider, slider), (SettingsRowType.Toggle, toggle), (SettingsRowType.Button, button),
+                (SettingsRowType.NextPrevious, choice), (SettingsRowType.Keybind, keybind) })
+            {
+                object item = global::System.Activator.CreateInstance(entry);
+                entry.GetField("RowType").SetValue(item, type);
+                entry.GetField("Prefab").SetValue(item, prefab);
+                prefabs.Add(item);
+            }
+            var factory = page.AddComponent<SettingsRowFactory>();
+            Serialize(factory, "_prefabs", prefabs);
+            return factory;
+        }
+
+        // A settings row prefab: the row and its title, and the selectable that takes focus where the row has one.
+        private static T Row<T>(bool selectable) where T : SettingsRowBase
+        {
+            var row = Prefab(typeof(T).Name, _prefabs);
+            row.AddComponent<RectTransform>();
+            var title = Label("Title", row.transform);
+            if (selectable) Serialize(row.AddComponent<SettingsRowSelectable>(), "_title", title);
+            var component = row.AddComponent<T>();
+            typeof(SettingsRowBase).GetField("_title", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(component, title);
+            return component;
+        }
+
+        private static T Widget<T>(string name, Transform parent) where T : Component
+        {
+            var widget = new GameObject(name, typeof(RectTransform));
+            widget.transform.SetParent(parent, false);
+            return widget.AddComponent<T>();
+        }
+
+        private static Button UIButton(string name, Transform parent)
+        {
+            var button = Widget<Image>(name, parent);
+            return button.gameObject.AddComponent<Button>();
+        }
+
+        private static TMP_Text Label(string name, Transform parent) => Widget<TextMeshProUGUI>(name, parent);
 
         // The boat: its network body and physics, tuned by a physics config asset; the hull model stays empty.
         private static NetworkObject Boat(GameObject prefabs)

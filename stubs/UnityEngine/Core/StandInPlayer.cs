@@ -157,7 +157,8 @@ namespace UnityEngine
             TakeMainThread();
             foreach (var go in Object.Snapshot().OfType<GameObject>().Where(g => g.transform.parent == null).ToArray())
                 Object.DestroyImmediate(go);
-            foreach (var o in Object.Snapshot()) o.DestroyNow();
+            // What is left (made while the rest was torn down, or assets): objects before their components.
+            foreach (var o in Object.Snapshot().OrderBy(o => o is Component)) o.DestroyNow();
             lock (Object.Live) Object.Live.Clear();
             Lifecycle.Running.Clear();
             Coroutines.Clear();

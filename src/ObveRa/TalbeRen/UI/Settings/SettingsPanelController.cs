@@ -791,7 +791,7 @@ namespace ObveRa.TalbeRen.UI.Settings
             var rebindHint = Loc.Get("settings.controls.rebind_hint");
 
             // Fixed bindable actions in display order.
-            var actions = new[] { GameAction.HoldToAim, GameAction.MoveGear, GameAction.FireRelease };
+            var actions = new[] { GameAction.MoveLeft, GameAction.MoveRight, GameAction.NormalGas };
 
             foreach (var action in actions)
             {
