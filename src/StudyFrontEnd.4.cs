@@ -108,7 +108,7 @@ public sealed partial class StudyFrontEnd : MonoBehaviour
         EnsurePreparationRoom();
         RefreshPreparationTeam();
     }
-    private static Color Navy { get { return new Color(.015f, .105f, .22f, .98f); } }
+    internal static Color Navy { get { return new Color(.015f, .105f, .22f, .98f); } }
     private static Color Blue { get { return new Color(.005f, .40f, .76f); } }
     /// <summary>
     /// Loads through Resources on each access and falls back to Font if the asset is missing.
@@ -116,7 +116,7 @@ public sealed partial class StudyFrontEnd : MonoBehaviour
     private static TMP_FontAsset BodyFont { get { return Resources.Load<TMP_FontAsset>("MenuFonts/Body") ?? Font; } }
     private static Texture2D Illustration(int id) { return ModeTexture(id); }
 
-    private TMP_Text Copy(Transform parent, string value, int size, Vector2 position, Vector2 bounds, bool body = false)
+    internal static TMP_Text Copy(Transform parent, string value, int size, Vector2 position, Vector2 bounds, bool body = false)
     {
         TMP_Text text = Text(parent, value, size, Vector2.one * .5f, position, bounds);
         if (body) text.font = BodyFont;

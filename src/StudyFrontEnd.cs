@@ -492,7 +492,7 @@ public sealed partial class StudyFrontEnd : MonoBehaviour
         Image image = R(name, parent, Vector2.one * .5f, Vector2.one * .5f, position, size).gameObject.AddComponent<Image>();
         image.color = new Color(.035f, .12f, .24f, .94f); image.raycastTarget = false; return image.gameObject;
     }
-    Button Choice(Transform parent, string label, Vector2 position, Vector2 size, UnityEngine.Events.UnityAction action, bool primary = false)
+    internal static Button Choice(Transform parent, string label, Vector2 position, Vector2 size, UnityEngine.Events.UnityAction action, bool primary = false)
     {
         return ActionButton(parent, label, Vector2.one * .5f, position, size, action, primary ? Pink : Teal);
     }

@@ -83,5 +83,37 @@ namespace Game.Tests
             Assert.Equal("CONCLUÍDO", done.GetComponentInChildren<TMP_Text>().text);
             Assert.Equal(1, PlayerPrefs.GetInt("Study.Capybara.Skin", 0));
         }
+
+        [Fact]
+        public void Donating_from_the_support_panel_reaches_the_store_and_unlocks_nothing()
+        {
+            StudyContentUpdates.AllowLogin();
+            var menu = new GameObject("Menu").AddComponent<StudyFrontEnd>();
+            StandInPlayer.Step();
+            Click(Labelled(menu, "JOGAR COMO CONVIDADO"));
+            StepFor(() => Open(Named(menu, "Apoiar o jogo")));
+            Click(Named(menu, "Apoiar o jogo"));
+            StudySupportAds panel = StudySupportAds.Ensure();
+            Assert.True(panel.IsOpen);
+            Button PanelButton(string label) => panel.GetComponentsInChildren<Button>()
+                .Single(b => b.GetComponentInChildren<TMP_Text>().text.StartsWith(label));
+            bool PanelShows(string text) => panel.GetComponentsInChildren<TMP_Text>().Any(t => t.text == text);
+
+            Click(PanelButton("R$ 10,00"));
+            Click(PanelButton("DOAR"));
+            StudyRemoveAdsStore store = StudyRemoveAdsStore.Instance;
+            Assert.Equal(1, store.SelectedSupport);
+            Assert.Equal("DOAR R$ 10,00", PanelButton("DOAR").GetComponentInChildren<TMP_Text>().text);
+            // This player has no store of its own: the store says so, and the panel shows it.
+            Assert.True(PanelShows("A loja está disponível nas versões para celular e web."));
+            Click(PanelButton("RESTAURAR COMPRAS"));
+            Assert.True(PanelShows("A loja ainda não está disponível."));
+            Assert.False(store.NoAds);
+            Assert.False(StudyCapybaraSkin.IsUnlocked(6));
+
+            Click(PanelButton("FECHAR"));
+            Assert.False(panel.IsOpen);
+            Assert.True(Open(Labelled(menu, "JOGAR")));
+        }
     }
 }
