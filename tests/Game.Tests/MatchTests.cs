@@ -1,5 +1,6 @@
 using System.Linq;
 using System.Reflection;
+using TMPro;
 using ObveRa.TalbeRen;
 using TalbeRen.Networking;
 using TalbeRen.Systems;
@@ -50,6 +51,35 @@ namespace Game.Tests
             StepUntil(() => SceneManager.GetActiveScene().name == "MenuScene" && StudyFrontEnd.Instance != null);
             Assert.False(connection.IsSessionRunning);
             Assert.Null(RaceState.Instance);
+        }
+
+        [Fact]
+        public void The_hud_options_overlay_sets_an_option_and_holds_the_boat_while_open()
+        {
+            StudyLocalMode.AutoStart = true;
+            StandInPlayer.Boot(Assembly.Load("Game"));
+            StepUntil(() => RaceState.Instance && RaceState.Instance.RaceRunning, 1800);
+            var input = CoreSystemHandler.Instance.GetSystem<PlayerInputSystem>();
+            StandInInput.PressKey("space");
+            StepUntil(() => input.LocalGasHeld);
+            static void Click(string label) => ExecuteEvents.Execute(Object.FindObjectsByType<Button>(FindObjectsSortMode.None)
+                .Single(b => b.name == label || b.GetComponentInChildren<TMP_Text>()?.text == label).gameObject,
+                new PointerEventData(EventSystem.current), ExecuteEvents.pointerClickHandler);
+
+            Click("Options");
+            Assert.True(StudySettingsMenu.IsOpen);
+            StepUntil(() => !input.LocalGasHeld);
+            Click("60 FPS");
+            Assert.Equal(60, PlayerPrefs.GetInt("Study.Options.Fps"));
+            Assert.Equal(60, Application.targetFrameRate);
+            Click("RESTAURAR GRÁFICOS");
+            Assert.Equal(StudyGameOptions.DefaultFps, Application.targetFrameRate);
+
+            Click("FECHAR");
+            StandInPlayer.Step();
+            Assert.False(StudySettingsMenu.IsOpen);
+            StepUntil(() => input.LocalGasHeld);
+            StandInInput.ReleaseKey("space");
         }
     }
 }

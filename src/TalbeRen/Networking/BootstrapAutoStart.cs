@@ -190,6 +190,12 @@ namespace TalbeRen.Networking
                 label.transform.SetParent(canvas.transform, false);
                 Serialize(hud, field, label);
             }
+            // The options button: the in-game options overlay opens from here.
+            var options = new GameObject("Options", typeof(RectTransform));
+            options.transform.SetParent(canvas.transform, false);
+            options.AddComponent<Image>();
+            options.AddComponent<Button>().onClick.AddListener(StudySettingsMenu.Open);
+            canvas.AddComponent<GraphicRaycaster>();
             canvas.SetActive(true);
             return canvas;
         }
