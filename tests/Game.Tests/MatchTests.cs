@@ -1,9 +1,13 @@
 using System.Linq;
 using System.Reflection;
 using ObveRa.TalbeRen;
+using Servers;
+using TalbeRen.Boats;
+using TalbeRen.Modes;
 using TalbeRen.Networking;
 using TalbeRen.Systems;
 using TalbeRen.Track;
+using TMPro;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.InputSystem;
@@ -18,6 +22,7 @@ namespace Game.Tests
         public override void Dispose()
         {
             StudyLocalMode.AutoStart = false;
+            StudyGameModes.SelectedMode = 0;
             base.Dispose();
         }
 
@@ -50,6 +55,54 @@ namespace Game.Tests
             StepUntil(() => SceneManager.GetActiveScene().name == "MenuScene" && StudyFrontEnd.Instance != null);
             Assert.False(connection.IsSessionRunning);
             Assert.Null(RaceState.Instance);
+        }
+        static Button Labelled(Component root, string label) => root.GetComponentsInChildren<Button>()
+            .First(b => b.GetComponentInChildren<TMP_Text>() is TMP_Text t && t.text == label);
+
+        static bool Shows(Component root, string text) => root.GetComponentsInChildren<TMP_Text>().Any(t => t.text == text);
+
+        static void Click(Button button) =>
+            ExecuteEvents.Execute(button.gameObject, new PointerEventData(EventSystem.current), ExecuteEvents.pointerClickHandler);
+
+        [Fact]
+        public void A_rumble_decided_by_its_rules_shows_the_result_and_its_button_returns_to_the_menu_with_a_new_room()
+        {
+            using var servers = new StandInServers(StudyContentUpdates.Settings.api, "http" + StudyServiceEndpoints.Rooms.Substring(2));
+            StandInPlayer.Boot(Assembly.Load("Game"));
+            StepFor(() => StudyFrontEnd.Instance && StudyFrontEnd.Instance.IsLogin);
+            StudyFrontEnd menu = StudyFrontEnd.Instance;
+            menu.ContinueAsGuest();
+            StepFor(() => !menu.IsLogin);
+            menu.SelectMode(3);
+            Click(Labelled(menu, "JOGAR"));
+            StepFor(() => Shows(menu, "INICIAR PARTIDA"));
+            string room = menu.FriendsRoomCode;
+            Click(Labelled(menu, "INICIAR PARTIDA"));
+            StepFor(() => StudyOnlineLink.Active);
+            StepUntil(() => RaceState.Instance && RaceState.Instance.CanMove, 1200);
+
+            // The rules knock the player's boat out first: the match goes on, the player is out.
+            var rules = RaftRumbleRules.Instance;
+            NetworkBoat mine = CoreSystemHandler.Instance.GetSystem<ConnectionSystem>().LocalBoat;
+            rules.Damage(mine, 1000, DeathCause.Void);
+            StandInPlayer.Step();
+            var result = Object.FindFirstObjectByType<StudyEliminationScreen>();
+            Assert.True(Shows(result, "VOCÊ FOI ELIMINADO"));
+            Assert.False(RaceState.Instance.HasWinner);
+
+            // Then every team but one: the last team afloat wins.
+            int last = NetworkBoat.All.First(b => b.OwnerTeam != mine.OwnerTeam).OwnerTeam;
+            foreach (NetworkBoat boat in NetworkBoat.All.ToList()) if (boat.OwnerTeam != last) rules.Damage(boat, 1000, DeathCause.Void);
+            StepUntil(() => RaceState.Instance.HasWinner);
+            StandInPlayer.Step();
+            Assert.True(Shows(result, "EQUIPE " + StudyArenaTeamColors.Names[last].ToUpper() + " VENCEU!"));
+            Assert.True(Shows(result, "Sua equipe perdeu. Fica para a próxima!"));
+
+            // Its button leaves the session; the menu comes back and JOGAR opens a new room.
+            Click(Labelled(result, "VOLTAR AO MENU"));
+            StepUntil(() => SceneManager.GetActiveScene().name == "MenuScene" && StudyFrontEnd.Visible);
+            Click(Labelled(menu, "JOGAR"));
+            StepFor(() => menu.FriendsCanStart && menu.FriendsRoomCode != room);
         }
     }
 }

@@ -172,6 +172,7 @@ namespace TalbeRen.Networking
 
             SceneManager.MoveGameObjectToScene(Hud(), scene);
             SceneManager.MoveGameObjectToScene(PausePanel(), scene);
+            SceneManager.MoveGameObjectToScene(new GameObject(nameof(StudyEliminationScreen), typeof(StudyEliminationScreen)), scene);
         }
 
         // The race HUD: the gas gauge (its canvas shows while the race is on), the clock and the deaths counter.
