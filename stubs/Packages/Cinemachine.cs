@@ -1,5 +1,6 @@
-// Stand-in for Cinemachine 3 (Unity.Cinemachine): the virtual camera keeps its lens and targets and, with CinemachineFollow and CinemachineRotationComposer, places itself at the follow offset and faces its look-at target each LateUpdate (damping is not modelled).
+// Stand-in for Cinemachine 3 (Unity.Cinemachine): the brain on the Unity camera updates the active virtual cameras each LateUpdate (with CinemachineFollow and CinemachineRotationComposer one places itself at the follow offset and faces its look-at target; damping is not modelled) and gives its Camera the live one's position, rotation and lens.
 using System;
+using System.Collections.Generic;
 using Unity.Cinemachine.TargetTracking;
 using UnityEngine;
 
@@ -45,7 +46,14 @@ namespace Unity.Cinemachine
         public Transform Follow;
         public Transform LookAt;
 
-        void LateUpdate()
+        // The enabled virtual cameras, in the order they were enabled: every one has the default priority, so the
+        // most recently enabled is live.
+        internal static readonly List<CinemachineCamera> Enabled = new List<CinemachineCamera>();
+
+        void OnEnable() => Enabled.Add(this);
+        void OnDisable() => Enabled.Remove(this);
+
+        internal void UpdateState()
         {
             var follow = GetComponent<CinemachineFollow>();
             if (Follow != null && follow != null && follow.enabled)
@@ -59,6 +67,25 @@ namespace Unity.Cinemachine
                 Vector3 dir = LookAt.position + composer.TargetOffset - transform.position;
                 if (dir.sqrMagnitude > 1e-8f) transform.rotation = Quaternion.LookRotation(dir, Vector3.up);
             }
+        }
+    }
+
+    // Runs after the game's LateUpdates (which move the targets and set the offsets) and before the late ones that
+    // read Camera.main.
+    [DefaultExecutionOrder(1000)]
+    public class CinemachineBrain : MonoBehaviour
+    {
+        void LateUpdate()
+        {
+            if (CinemachineCamera.Enabled.Count == 0) return;
+            foreach (var vcam in CinemachineCamera.Enabled.ToArray()) vcam.UpdateState();
+            var live = CinemachineCamera.Enabled[CinemachineCamera.Enabled.Count - 1];
+            transform.SetPositionAndRotation(live.transform.position, live.transform.rotation);
+            var camera = GetComponent<Camera>();
+            if (camera == null) return;
+            camera.fieldOfView = live.Lens.FieldOfView;
+            camera.nearClipPlane = live.Lens.NearClipPlane;
+            camera.farClipPlane = live.Lens.FarClipPlane;
         }
     }
 

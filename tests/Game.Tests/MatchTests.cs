@@ -1,6 +1,7 @@
 using System.Linq;
 using System.Reflection;
 using ObveRa.TalbeRen;
+using TalbeRen.Boats;
 using TalbeRen.Networking;
 using TalbeRen.Systems;
 using TalbeRen.Track;
@@ -50,6 +51,26 @@ namespace Game.Tests
             StepUntil(() => SceneManager.GetActiveScene().name == "MenuScene" && StudyFrontEnd.Instance != null);
             Assert.False(connection.IsSessionRunning);
             Assert.Null(RaceState.Instance);
+        }
+
+        [Fact]
+        public void The_main_camera_looks_down_at_the_local_boat_and_follows_it_when_it_moves()
+        {
+            StudyLocalMode.AutoStart = true;
+            StandInPlayer.Boot(Assembly.Load("Game"));
+            StepUntil(() => RaceState.Instance && RaceState.Instance.CountdownRemaining > 0f, 1200);
+            NetworkBoat boat = CoreSystemHandler.Instance.GetSystem<ConnectionSystem>().LocalBoat;
+            bool BehindAndAbove()
+            {
+                Transform view = Camera.main.transform;
+                Vector3 toBoat = boat.transform.position - view.position;
+                float across = new Vector2(toBoat.x, toBoat.z).magnitude;
+                return toBoat.y < -3f && across > 5f && across < 20f && Vector3.Angle(view.forward, toBoat) < 10f;
+            }
+            StepUntil(BehindAndAbove, 120);
+
+            boat.RespawnAt(boat.transform.position + new Vector3(30f, 0f, 40f), Quaternion.identity, 0f, DeathCause.None);
+            StepUntil(BehindAndAbove, 2);
         }
     }
 }

@@ -163,6 +163,7 @@ namespace TalbeRen.Networking
             var camera = new GameObject("Main Camera") { tag = "MainCamera" };
             SceneManager.MoveGameObjectToScene(camera, scene);
             camera.AddComponent<Camera>();
+            camera.AddComponent<CinemachineBrain>();
             var rig = new GameObject(nameof(BoatCameraRig));
             SceneManager.MoveGameObjectToScene(rig, scene);
             rig.AddComponent<CinemachineCamera>();

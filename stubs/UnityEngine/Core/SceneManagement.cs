@@ -1,5 +1,5 @@
 // Stand-in for UnityEngine.SceneManagement: scenes are named containers of root objects; loading one makes an empty
-// scene of that name and raises the events; Single mode destroys what is not kept with DontDestroyOnLoad.
+// scene of that name and raises the events; Single mode destroys what is not kept with DontDestroyOnLoad or DontSave.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -155,7 +155,10 @@ namespace UnityEngine.SceneManagement
         static void DoUnload(Data d)
         {
             if (!d.loaded) return;
-            foreach (var go in d.roots.ToArray()) Object.DestroyImmediate(go);
+            // Objects flagged DontSave outlive their scene, as in Unity: they move to the hidden scene.
+            foreach (var go in d.roots.ToArray())
+                if ((go.hideFlags & HideFlags.DontSave) == HideFlags.DontSave) go.MoveToScene(DontDestroyScene);
+                else Object.DestroyImmediate(go);
             d.loaded = false;
             loadedOrder.Remove(d);
             Raise(() => sceneUnloaded?.Invoke(new Scene(d.handle)));

@@ -157,6 +157,8 @@ namespace UnityEngine
             TakeMainThread();
             foreach (var go in Object.Snapshot().OfType<GameObject>().Where(g => g.transform.parent == null).ToArray())
                 Object.DestroyImmediate(go);
+            // Objects that pass missed (unparented during its teardown, as despawned players are) go the same way.
+            foreach (var go in Object.Snapshot().OfType<GameObject>().ToArray()) Object.DestroyImmediate(go);
             foreach (var o in Object.Snapshot()) o.DestroyNow();
             lock (Object.Live) Object.Live.Clear();
             Lifecycle.Running.Clear();
