@@ -160,7 +160,7 @@ namespace UnityEngine
             TakeMainThread();
             foreach (var go in Object.Snapshot().OfType<GameObject>().Where(g => g.transform.parent == null).ToArray())
                 Object.DestroyImmediate(go);
-            // Objects a teardown set loose (crew unparented from a despawned boat) go whole, before any loose component.
+            // Objects that a teardown took off their root go whole, before the loose components.
             foreach (var o in Object.Snapshot().OrderBy(o => o is GameObject ? 0 : 1)) o.DestroyNow();
             lock (Object.Live) Object.Live.Clear();
             Lifecycle.Running.Clear();
