@@ -47,6 +47,9 @@ namespace Example
                         case "quit": return false;
                         case "screen": Console.Write(Screen()); break;
                         case "click": Console.WriteLine(Click(arg) ? $"clicked {arg}" : $"no button \"{arg}\""); return true;
+                        case "touch": Console.WriteLine(Touch(arg, true) ? $"touched {arg}" : $"nothing to touch \"{arg}\""); return true;
+                        case "untouch": Console.WriteLine(Touch(arg, false) ? $"untouched {arg}" : $"nothing to touch \"{arg}\""); return true;
+                        case "drag": Console.WriteLine(Drag(arg) ? $"dragged {arg}" : "usage: drag <label> <dx> <dy> (on something to touch)"); return true;
                         case "type": Console.WriteLine(Type(arg) ? $"typed {arg}" : "no input field"); return true;
                         case "key":
                             if (!StandInInput.PressKey(arg)) { Console.WriteLine($"no key \"{arg}\""); break; }
@@ -122,6 +125,58 @@ namespace Example
                 ?? buttons.FirstOrDefault(b => Label(b).IndexOf(label, StringComparison.OrdinalIgnoreCase) >= 0);
             if (button == null) return false;
             ExecuteEvents.Execute(button.gameObject, new PointerEventData(EventSystem.current), ExecuteEvents.pointerClickHandler);
+            return true;
+        }
+
+        // Pointers the host holds down, one per element: touch presses it, drag presses it first, untouch lifts it.
+        static readonly Dictionary<GameObject, PointerEventData> held = new Dictionary<GameObject, PointerEventData>();
+        static int pointers;
+
+        // The visible element with a pointer handler whose text is the label (accents and case aside), else whose
+        // name is, else whose text or name holds it.
+        static GameObject Touchable(string label)
+        {
+            var compare = CultureInfo.InvariantCulture.CompareInfo;
+            var options = CompareOptions.IgnoreCase | CompareOptions.IgnoreNonSpace;
+            var targets = Canvases().SelectMany(c => c.GetComponentsInChildren<Behaviour>())
+                .Where(b => b.isActiveAndEnabled && (b is IPointerDownHandler || b is IDragHandler)).Select(b => b.gameObject).Distinct().ToList();
+            return targets.FirstOrDefault(g => compare.Compare(g.GetComponentsInChildren<TMP_Text>().Select(t => t.GetParsedText().Trim()).FirstOrDefault(t => t.Length > 0), label, options) == 0)
+                ?? targets.FirstOrDefault(g => compare.Compare(g.name, label, options) == 0)
+                ?? targets.FirstOrDefault(g => compare.IndexOf(Label(g.transform), label, options) >= 0);
+        }
+
+        static PointerEventData Press(GameObject target)
+        {
+            if (held.TryGetValue(target, out var pointer)) return pointer;
+            pointer = held[target] = new PointerEventData(EventSystem.current)
+            {
+                pointerId = pointers++, pointerPress = target, position = RectTransformUtility.WorldToScreenPoint(null, target.transform.position)
+            };
+            ExecuteEvents.Execute(target, pointer, ExecuteEvents.pointerDownHandler);
+            return pointer;
+        }
+
+        public static bool Touch(string label, bool down)
+        {
+            var target = Touchable(label);
+            if (target == null) return false;
+            if (down) Press(target);
+            else if (held.Remove(target, out var pointer)) ExecuteEvents.Execute(target, pointer, ExecuteEvents.pointerUpHandler);
+            return true;
+        }
+
+        // drag <label> <dx> <dy>: moves the element's pointer by (dx, dy) screen pixels; it stays down until untouch.
+        public static bool Drag(string arg)
+        {
+            var parts = arg.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+            if (parts.Length < 3 || !float.TryParse(parts[^2], NumberStyles.Float, CultureInfo.InvariantCulture, out var dx)
+                || !float.TryParse(parts[^1], NumberStyles.Float, CultureInfo.InvariantCulture, out var dy)) return false;
+            var target = Touchable(string.Join(" ", parts.Take(parts.Length - 2)));
+            if (target == null) return false;
+            var pointer = Press(target);
+            pointer.delta = new Vector2(dx, dy);
+            pointer.position += pointer.delta;
+            ExecuteEvents.Execute(target, pointer, ExecuteEvents.dragHandler);
             return true;
         }
 

@@ -108,7 +108,7 @@ public sealed partial class StudyFrontEnd : MonoBehaviour
         EnsurePreparationRoom();
         RefreshPreparationTeam();
     }
-    private static Color Navy { get { return new Color(.015f, .105f, .22f, .98f); } }
+    internal static Color Navy { get { return new Color(.015f, .105f, .22f, .98f); } }
     private static Color Blue { get { return new Color(.005f, .40f, .76f); } }
     /// <summary>
     /// Loads through Resources on each access and falls back to Font if the asset is missing.

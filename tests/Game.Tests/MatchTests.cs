@@ -4,6 +4,7 @@ using ObveRa.TalbeRen;
 using TalbeRen.Networking;
 using TalbeRen.Systems;
 using TalbeRen.Track;
+using TMPro;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.InputSystem;
@@ -68,6 +69,35 @@ namespace Game.Tests
 
             connection.Leave();
             StepUntil(() => SceneManager.GetActiveScene().name == "MenuScene");
+        }
+
+        [Fact]
+        public void On_a_phone_the_joystick_and_the_gas_button_drive_the_local_pirate()
+        {
+            System.Environment.SetEnvironmentVariable("PROGRAM_PLATFORM", "Android");
+            try
+            {
+                StudyLocalMode.AutoStart = true;
+                StandInPlayer.Boot(Assembly.Load("Game"));
+                StepUntil(() => RaceState.Instance && RaceState.Instance.RaceRunning, 1800);
+                var pirate = CoreSystemHandler.Instance.GetSystem<ConnectionSystem>().LocalPirate;
+                var hud = Object.FindFirstObjectByType<StudyMobileControls>();
+                GameObject Control(string label) => hud.GetComponentsInChildren<TMP_Text>().Single(t => t.text == label).transform.parent.gameObject;
+
+                // A finger holds the gas button while another pushes the joystick to the right.
+                ExecuteEvents.Execute(Control("GÁS"), new PointerEventData(EventSystem.current), ExecuteEvents.pointerDownHandler);
+                var stick = new PointerEventData(EventSystem.current) { pointerId = 1 };
+                ExecuteEvents.Execute(Control("DIREÇÃO"), stick, ExecuteEvents.pointerDownHandler);
+                stick.position = new Vector2(120, 0);
+                ExecuteEvents.Execute(Control("DIREÇÃO"), stick, ExecuteEvents.dragHandler);
+                PirateInput input = default;
+                StepUntil(() => pirate.TryGetServerInput(out input) && input.NormalGas && pirate.Gas.IsGassing, 120);
+                Assert.True(input.CircularMovement < 0f);
+
+                ExecuteEvents.Execute(Control("GÁS"), new PointerEventData(EventSystem.current), ExecuteEvents.pointerUpHandler);
+                StepUntil(() => pirate.TryGetServerInput(out input) && !input.NormalGas, 120);
+            }
+            finally { System.Environment.SetEnvironmentVariable("PROGRAM_PLATFORM", null); }
         }
     }
 }

@@ -188,6 +188,7 @@ namespace TalbeRen.Networking
             canvas.SetActive(false);
             canvas.AddComponent<Canvas>().renderMode = RenderMode.ScreenSpaceOverlay;
             var hud = canvas.AddComponent<GameplayHudPanel>();
+            canvas.AddComponent<StudyMobileControls>();
             var gas = new GameObject("Gas", typeof(RectTransform));
             gas.transform.SetParent(canvas.transform, false);
             Serialize(hud, "_gasSlider", gas.AddComponent<Slider>());

@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine.Application: a desktop player's answers; persistentDataPath from PROGRAM_DATA_DIR; Quit ends the stand-in player.
+// Stand-in for UnityEngine.Application: a desktop player's answers, or a phone's when PROGRAM_PLATFORM names one (Android); persistentDataPath from PROGRAM_DATA_DIR; Quit ends the stand-in player.
 using System;
 using System.Globalization;
 using System.IO;
@@ -27,7 +27,7 @@ namespace UnityEngine
     {
         public static bool isPlaying => true;
         public static bool isEditor => false;
-        public static bool isMobilePlatform => false;
+        public static bool isMobilePlatform => platform == RuntimePlatform.Android || platform == RuntimePlatform.IPhonePlayer;
         public static bool isFocused { get; private set; } = true;
         public static bool runInBackground { get; set; } = true;
         public static int targetFrameRate { get; set; } = -1;
@@ -45,8 +45,10 @@ namespace UnityEngine
         public static string unityVersion => "6000.2.0f1";
         public static string dataPath => StandInPlayer.GameDirectory;
 
+        // The host may name the player's platform (PROGRAM_PLATFORM=Android plays a phone); else the desktop it runs on.
         public static RuntimePlatform platform =>
-            RuntimeInformation.IsOSPlatform(OSPlatform.Windows) ? RuntimePlatform.WindowsPlayer
+            Enum.TryParse(Environment.GetEnvironmentVariable("PROGRAM_PLATFORM"), out RuntimePlatform named) ? named
+            : RuntimeInformation.IsOSPlatform(OSPlatform.Windows) ? RuntimePlatform.WindowsPlayer
             : RuntimeInformation.IsOSPlatform(OSPlatform.OSX) ? RuntimePlatform.OSXPlayer : RuntimePlatform.LinuxPlayer;
 
         public static SystemLanguage systemLanguage
