@@ -34,7 +34,6 @@ public sealed class StudyMobileControls : MonoBehaviour
     void Awake()
     {
         if (!Enabled) return;
-        gameObject.AddComponent<GraphicRaycaster>();
         RectTransform area = StudyFrontEnd.R("Camera", transform, Vector2.zero, Vector2.one, Vector2.zero, Vector2.zero);
         area.SetAsFirstSibling();
         area.gameObject.AddComponent<Image>().color = Color.clear;
