@@ -230,6 +230,9 @@ namespace Game.Tests
             Click(menu, "ENTRAR COM CÓDIGO");
             menu.GetComponentsInChildren<TMP_InputField>().First(f => f.name == "Codigo para entrar").text = code;
             Click(menu, "ENTRAR NA SALA");
+            // The relay may still count this profile in the room it just left: the player tries again.
+            Until(() => menu.FriendsMemberCount == 2 || menu.PreparationJoinMessage.Contains("já está conectado"), 10, () => menu.PreparationJoinMessage);
+            if (menu.FriendsMemberCount != 2) Click(menu, "ENTRAR NA SALA");
             Until(() => menu.FriendsMemberCount == 2, 10, () => menu.PreparationJoinMessage);
             host.Send("click INICIAR PARTIDA");
 
@@ -258,6 +261,12 @@ namespace Game.Tests
             float guestSeconds = RaceState.Instance.RunElapsedSeconds;
             TimeSpan hostTime = TimeSpan.ParseExact(hostClock, @"mm\:ss\.ff", null);
             Assert.InRange(guestSeconds - (float)hostTime.TotalSeconds, -1f, 1f);
+
+            // Leaving takes this player back to its menu; the host is told it is gone.
+            connection.Leave();
+            Until(() => SceneManager.GetActiveScene().name == "MenuScene", 10);
+            host.Send(Enumerable.Repeat("screen\nwait 0.5", 8).ToArray());
+            Until(() => host.Find(@"== NotificationStackView\n(\w+) lost connection\.") == StudyFrontEnd.PlayerName, 10);
         }
 
         /// <summary>Runs frames at the real clock until the condition holds.</summary>
