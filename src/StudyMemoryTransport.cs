@@ -139,6 +139,8 @@ public sealed class StudyMemoryTransport : Transport
             serverState = LocalConnectionState.Stopped;
             HandleServerConnectionState(new ServerConnectionStateArgs(serverState, Index));
             Clear(toServer);
+            // The guests of this session are gone with it; the same seats connect anew in the next one.
+            peers.Clear();
         }
         else
         {

@@ -209,14 +209,20 @@ namespace Servers
             guest.Send(new { type = "connected", slot = guest.Slot });
         }
 
-        void Join(Client client, string type, JsonElement message)
+        void Join(Client client, string type, JsonElement message, bool retried = false)
         {
             if (client.Room != null || client.Match != null || queue.Contains(client)) return;
             client.Identity = Text(message, "identity");
             client.Account = accounts.Session(Text(message, "accessToken"));
             client.Name = Text(message, "playerName");
             if (client.Identity != "" && clients.Any(other => other != client && other.Identity == client.Identity && (other.Room != null || other.Match != null || queue.Contains(other))))
-            { client.Send(new { type = "error", message = "identity_in_use" }); return; }
+            {
+                // A player who leaves one room for another closes its old connection as it opens the new one: the
+                // join waits a moment for the old one to go before it is refused.
+                if (!retried) _ = Task.Delay(500, stopping).ContinueWith(_ => { lock (gate) if (clients.Contains(client)) Join(client, type, message.Clone(), true); }, TaskContinuationOptions.OnlyOnRanToCompletion);
+                else client.Send(new { type = "error", message = "identity_in_use" });
+                return;
+            }
             client.Mode = Number(message, "mode"); client.Map = Number(message, "map");
             if (type == "queue") { client.Queued = DateTime.UtcNow; queue.Add(client); Searching(client.Mode); return; }
             // Friend rooms are for players registered in the directory, under their registered name.

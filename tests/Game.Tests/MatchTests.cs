@@ -230,9 +230,6 @@ namespace Game.Tests
             Click(menu, "ENTRAR COM CÓDIGO");
             menu.GetComponentsInChildren<TMP_InputField>().First(f => f.name == "Codigo para entrar").text = code;
             Click(menu, "ENTRAR NA SALA");
-            // The relay may still count this profile in the room it just left: the player tries again.
-            Until(() => menu.FriendsMemberCount == 2 || menu.PreparationJoinMessage.Contains("já está conectado"), 10, () => menu.PreparationJoinMessage);
-            if (menu.FriendsMemberCount != 2) Click(menu, "ENTRAR NA SALA");
             Until(() => menu.FriendsMemberCount == 2, 10, () => menu.PreparationJoinMessage);
             host.Send("click INICIAR PARTIDA");
 
