@@ -65,6 +65,7 @@ namespace TalbeRen.Networking
             var player = Prefab("PiratePlayer", prefabs).AddComponent<NetworkObject>();
             player.gameObject.AddComponent<PiratePlayer>();
             Serialize(player.gameObject.AddComponent<PirateGas>(), "_config", ScriptableObject.CreateInstance<PirateGasConfig>());
+            Cosmetics(player.gameObject);
             var raceState = Prefab("RaceState", prefabs).AddComponent<NetworkObject>();
             raceState.gameObject.AddComponent<RaceState>();
             var whirlpool = Hazard<Whirlpool, SphereCollider>("Whirlpool");
@@ -225,6 +226,16 @@ namespace TalbeRen.Networking
             Serialize(boat.gameObject.AddComponent<BoatPhysicsController>(), "_config", ScriptableObject.CreateInstance<BoatPhysicsConfig>());
             boat.gameObject.AddComponent<BuoyantBody>();
             return boat;
+        }
+
+        // The pirate's cosmetics, synced to every peer, and the floating name tag they show over other pirates.
+        private static void Cosmetics(GameObject pirate)
+        {
+            pirate.AddComponent<PirateCosmetics>();
+            var tag = new GameObject("NameTag");
+            tag.transform.SetParent(pirate.transform, false);
+            tag.transform.localPosition = Vector3.up * 2f;
+            new GameObject("Label").AddComponent<TextMeshPro>().transform.SetParent(tag.transform, false);
         }
 
         // A hazard: its trigger volume and the game's component for it; the model stays empty.
