@@ -69,5 +69,18 @@ namespace Game.Tests
             connection.Leave();
             StepUntil(() => SceneManager.GetActiveScene().name == "MenuScene");
         }
+
+        [Fact]
+        public void The_coat_chosen_on_the_profile_page_is_the_local_pirates_coat_in_the_match()
+        {
+            // The profile page keeps the chosen coat here.
+            PlayerPrefs.SetInt("Study.Capybara.Skin", 2);
+            StudyLocalMode.AutoStart = true;
+            StandInPlayer.Boot(Assembly.Load("Game"));
+            StepUntil(() => RaceState.Instance && RaceState.Instance.CountdownRemaining > 0f, 1200);
+
+            var pirate = CoreSystemHandler.Instance.GetSystem<ConnectionSystem>().LocalPirate;
+            StepUntil(() => pirate.Cosmetics.SkinId == StudyBotAppearance.HumanNetworkSkin(2), 60);
+        }
     }
 }

@@ -171,6 +171,9 @@ namespace TalbeRen.Networking
             rig.AddComponent<CinemachineRotationComposer>();
             rig.AddComponent<BoatCameraRig>();
 
+            // The wardrobe: it puts the coat chosen on the profile page on the local pirate.
+            SceneManager.MoveGameObjectToScene(new GameObject(nameof(StudyCapybaraWardrobe), typeof(StudyCapybaraWardrobe)), scene);
+
             SceneManager.MoveGameObjectToScene(Hud(), scene);
             SceneManager.MoveGameObjectToScene(PausePanel(), scene);
         }
