@@ -83,6 +83,7 @@ namespace TalbeRen.Networking
                 ["_cavePrefab"] = Hazard<CaveZone, BoxCollider>("Cave"),
                 ["_whirlpoolPrefab"] = whirlpool,
             };
+            _levelPrefabs["_spikePrefab"] = Spike();
 
             new GameObject(nameof(AudioManager)).AddComponent<AudioManager>();
 
@@ -248,6 +249,14 @@ namespace TalbeRen.Networking
             hazard.AddComponent<TVolume>().isTrigger = true;
             hazard.AddComponent<T>();
             return hazard;
+        }
+
+        // A spike: a hazard whose touch kills the boat, which comes back at its own checkpoint as on the builder's obstacles.
+        private static GameObject Spike()
+        {
+            var spike = Hazard<BarrierKill, CapsuleCollider>("Spike");
+            spike.GetComponent<BarrierKill>().Configure(false);
+            return spike;
         }
 
         // A gate: a trigger box the boats pass, its zone and the two posts the builder spreads.
