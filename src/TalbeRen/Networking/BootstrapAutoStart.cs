@@ -5,6 +5,7 @@ using FishNet.Object;
 using FishNet.Transporting.Multipass;
 using ObveRa.Audio;
 using ObveRa.Core;
+using ObveRa.Particles;
 using ObveRa.Platforms.Steam;
 using ObveRa.TalbeRen;
 using ObveRa.TalbeRen.UI;
@@ -84,6 +85,7 @@ namespace TalbeRen.Networking
                 ["_whirlpoolPrefab"] = whirlpool,
             };
             _levelPrefabs["_spikePrefab"] = Spike();
+            Particles(prefabs);
 
             new GameObject(nameof(AudioManager)).AddComponent<AudioManager>();
 
@@ -240,6 +242,20 @@ namespace TalbeRen.Networking
             tag.transform.SetParent(pirate.transform, false);
             tag.transform.localPosition = Vector3.up * 2f;
             new GameObject("Label").AddComponent<TextMeshPro>().transform.SetParent(tag.transform, false);
+        }
+
+        // The particle manager, kept across scenes beside the audio manager. Its library maps the boat's impact effect
+        // to a blank particle system, where the effect's art was.
+        private static void Particles(GameObject prefabs)
+        {
+            var data = ScriptableObject.CreateInstance<ParticleData>();
+            Serialize(data, "prefab", Prefab(nameof(CommonParticle.CollisionParticle), prefabs).AddComponent<ParticleSystem>());
+            var library = ScriptableObject.CreateInstance<ParticleLibrary>();
+            Serialize(library, "entries", new[] { new CommonParticleEntry { type = CommonParticle.CollisionParticle, data = data } });
+            var manager = new GameObject(nameof(ParticleManager));
+            manager.SetActive(false);
+            Serialize(manager.AddComponent<ParticleManager>(), "_library", library);
+            manager.SetActive(true);
         }
 
         // A hazard: its trigger volume and the game's component for it; the model stays empty.
