@@ -105,6 +105,7 @@ namespace TalbeRen.Networking
             Serialize(System<LoadingSystem>(core), "_view", new GameObject(nameof(LoadingCoverView)).AddComponent<LoadingCoverView>());
             Serialize(System<NotificationSystem>(core), "_stackPrefab", NotificationStack(prefabs));
             System<CosmeticRelaySystem>(core);
+            Toasts(core);
             handler.OnInitializationDone += result => Debug.Log(
                 $"[Boot] {result.InitializedCount} systems initialised ({result.Outcome}). Steam: " +
                 (handler.TryGetSystem(out SteamSystem steam) && !steam.IsAvailable ? steam.LastInitError : "active"));
@@ -319,6 +320,14 @@ namespace TalbeRen.Networking
             Serialize(view, "_container", container.GetComponent<RectTransform>());
             Serialize(view, "_itemPrefab", notification);
             return view;
+        }
+
+        // The scene's toast listener: the connection's and the cosmetics relay's toasts show as notifications.
+        private static void Toasts(GameObject core)
+        {
+            var notifications = core.GetComponentInChildren<NotificationSystem>(true);
+            core.GetComponentInChildren<ConnectionSystem>(true).Toast += text => notifications.Show(text, true);
+            core.GetComponentInChildren<CosmeticRelaySystem>(true).Toast += text => notifications.Show(text, true);
         }
 
         // What the scene's serializer does for a field the inspector set.
