@@ -157,7 +157,8 @@ namespace UnityEngine
             TakeMainThread();
             foreach (var go in Object.Snapshot().OfType<GameObject>().Where(g => g.transform.parent == null).ToArray())
                 Object.DestroyImmediate(go);
-            foreach (var o in Object.Snapshot()) o.DestroyNow();
+            // Objects that a teardown took off their root go whole, before the loose components.
+            foreach (var o in Object.Snapshot().OrderBy(o => o is GameObject ? 0 : 1)) o.DestroyNow();
             lock (Object.Live) Object.Live.Clear();
             Lifecycle.Running.Clear();
             Coroutines.Clear();
