@@ -18,6 +18,7 @@ namespace Game.Tests
         public override void Dispose()
         {
             StudyLocalMode.AutoStart = false;
+            StudyGameModes.SelectedMode = StudyModeCourses.Variant = 0;
             base.Dispose();
         }
 
@@ -81,6 +82,24 @@ namespace Game.Tests
 
             var pirate = CoreSystemHandler.Instance.GetSystem<ConnectionSystem>().LocalPirate;
             StepUntil(() => pirate.Cosmetics.SkinId == StudyBotAppearance.HumanNetworkSkin(2), 60);
+        }
+
+        [Fact]
+        public void A_sprint_on_map_6_shows_its_timed_hud_and_builds_its_three_validation_gates()
+        {
+            // The competition mode's third course, as the menu's mode and map buttons choose it.
+            StudyGameModes.SelectedMode = 1;
+            StudyModeCourses.Variant = 2;
+            StudyLocalMode.AutoStart = true;
+            StandInPlayer.Boot(Assembly.Load("Game"));
+            StepUntil(() => RaceState.Instance && RaceState.Instance.RaceRunning, 1800);
+
+            Assert.Equal(6, RaceState.Instance.MapId);
+            Assert.Equal(4, RaceTrack.Instance.CheckpointCount);
+            for (int gate = 1; gate <= 3; gate++)
+                Assert.Equal("Deserto - validacao " + gate, RaceTrack.Instance.GetCheckpoint(gate).name);
+            var hud = Object.FindFirstObjectByType<StudyTimedRaceHud>();
+            StepUntil(() => hud.Label.StartsWith("Validacao 0/3"), 10);
         }
     }
 }

@@ -314,6 +314,8 @@ namespace TalbeRen.Track
                 case 0: BuildParkurFbx(); break;
                 default: BuildNarrowStraits(); break;
             }
+            // What a level plate's Apply prepares: the sprint's timed HUD and map 6's validation gates.
+            StudySprintRace.Prepare(transform, _track);
             BuildVoidKill();
         }
 
