@@ -5,6 +5,8 @@ using FishNet.Object;
 using FishNet.Transporting.Multipass;
 using ObveRa.Audio;
 using ObveRa.Core;
+using ObveRa.Inputs;
+using ObveRa.Localization;
 using ObveRa.Particles;
 using ObveRa.Platforms.Steam;
 using ObveRa.TalbeRen;
@@ -16,6 +18,7 @@ using TalbeRen.CameraRig;
 using TalbeRen.Modes;
 using TalbeRen.Obstacles;
 using TalbeRen.Players;
+using TalbeRen.Settings;
 using TalbeRen.Systems;
 using TalbeRen.Track;
 using TalbeRen.Water;
@@ -189,6 +192,7 @@ namespace TalbeRen.Networking
             canvas.SetActive(false);
             canvas.AddComponent<Canvas>().renderMode = RenderMode.ScreenSpaceOverlay;
             var hud = canvas.AddComponent<GameplayHudPanel>();
+            ControlHints(canvas.transform);
             var gas = new GameObject("Gas", typeof(RectTransform));
             gas.transform.SetParent(canvas.transform, false);
             Serialize(hud, "_gasSlider", gas.AddComponent<Slider>());
@@ -200,6 +204,39 @@ namespace TalbeRen.Networking
             }
             canvas.SetActive(true);
             return canvas;
+        }
+
+        // The control hints: a row per action with its key (following the device and a rebinding), its name and its
+        // prompt, whose glyph was art.
+        private static void ControlHints(Transform hud)
+        {
+            var panel = new GameObject("Controls", typeof(RectTransform));
+            panel.transform.SetParent(hud, false);
+            var actions = new[] { (GameAction.MoveLeft, "Pirate/Turn", "negative", "action.move_left"),
+                (GameAction.MoveRight, "Pirate/Turn", "positive", "action.move_right"), (GameAction.NormalGas, "Pirate/Gas", null, "action.normal_gas") };
+            var rowType = typeof(ControlHintsPanel).GetNestedType("HintBinding", BindingFlags.NonPublic);
+            var rows = global::System.Array.CreateInstance(rowType, actions.Length);
+            for (int i = 0; i < actions.Length; i++)
+            {
+                var (action, inputAction, part, name) = actions[i];
+                var row = new GameObject(action.ToString(), typeof(RectTransform));
+                row.transform.SetParent(panel.transform, false);
+                var key = new GameObject("Key").AddComponent<TextMeshProUGUI>();
+                key.transform.SetParent(row.transform, false);
+                var label = new GameObject("Action").AddComponent<TextMeshProUGUI>();
+                label.transform.SetParent(row.transform, false);
+                label.gameObject.AddComponent<LocalizedText>().SetKey(name);
+                var icon = new GameObject("Prompt").AddComponent<Image>();
+                icon.transform.SetParent(row.transform, false);
+                var prompt = icon.gameObject.AddComponent<InputPromptView>();
+                Serialize(prompt, "_icon", icon);
+                prompt.SetAction(inputAction, part);
+                object hint = global::System.Activator.CreateInstance(rowType, true);
+                rowType.GetField("KeyText").SetValue(hint, key);
+                rowType.GetField("Actions").SetValue(hint, new[] { action });
+                rows.SetValue(hint, i);
+            }
+            Serialize(panel.AddComponent<ControlHintsPanel>(), "_bindings", rows);
         }
 
         // The pause page: its buttons, named for what they do; the leave button ends the session.
