@@ -70,6 +70,7 @@ namespace TalbeRen.Networking
             player.gameObject.AddComponent<PiratePlayer>();
             Serialize(player.gameObject.AddComponent<PirateGas>(), "_config", ScriptableObject.CreateInstance<PirateGasConfig>());
             Cosmetics(player.gameObject);
+            GasEffects(player.gameObject);
             var raceState = Prefab("RaceState", prefabs).AddComponent<NetworkObject>();
             raceState.gameObject.AddComponent<RaceState>();
             var whirlpool = Hazard<Whirlpool, SphereCollider>("Whirlpool");
@@ -112,6 +113,7 @@ namespace TalbeRen.Networking
             Serialize(connection, "_raceStatePrefab", raceState);
             var launcher = System<RaceLauncherSystem>(core);
             Serialize(launcher, "_boatPrefab", Boat(prefabs));
+            BoatEffects(prefabs.transform.Find("Boat").gameObject);
             Serialize(System<LoadingSystem>(core), "_view", new GameObject(nameof(LoadingCoverView)).AddComponent<LoadingCoverView>());
             Serialize(System<NotificationSystem>(core), "_stackPrefab", NotificationStack(prefabs));
             System<CosmeticRelaySystem>(core);
@@ -287,6 +289,25 @@ namespace TalbeRen.Networking
             tag.transform.SetParent(pirate.transform, false);
             tag.transform.localPosition = Vector3.up * 2f;
             new GameObject("Label").AddComponent<TextMeshPro>().transform.SetParent(tag.transform, false);
+        }
+
+        // The pirate's gas flame and gas sounds, tuned by their config asset; the sounds' clips and the flame were art.
+        private static void GasEffects(GameObject pirate)
+        {
+            var config = ScriptableObject.CreateInstance<GasVisualsConfig>();
+            foreach (var sound in new[] { "GasHigh", "GasLow", "GasDamping", "GasTap", "SputterClick" })
+                Serialize(config, "_" + char.ToLower(sound[0]) + sound.Substring(1) + "Sound", Resources.Load<SoundData>("Gas/" + sound));
+            Serialize(pirate.AddComponent<GasVisuals>(), "_config", config);
+        }
+
+        // The boat's water effects: its wake, bow wave, surface drag, ripples and splashes; their prefabs and textures were art.
+        private static void BoatEffects(GameObject boat)
+        {
+            boat.AddComponent<BoatWakeVisual>();
+            boat.AddComponent<BoatBowWaveFx>();
+            boat.AddComponent<BoatSurfaceDragFx>();
+            boat.AddComponent<BoatRippleTrail>();
+            boat.AddComponent<BoatSplashFx>();
         }
 
         // The particle manager, kept across scenes beside the audio manager. Its library maps the boat's impact effect
