@@ -387,11 +387,12 @@ namespace TalbeRen.Networking
             return view;
         }
 
-        // The scene's toast listener: the connection's and the cosmetics relay's toasts show as notifications.
+        // The scene's toast listener: the connection's toasts (a player leaving among them) show as bad alerts, the
+        // cosmetics relay's as good ones.
         private static void Toasts(GameObject core)
         {
             var notifications = core.GetComponentInChildren<NotificationSystem>(true);
-            core.GetComponentInChildren<ConnectionSystem>(true).Toast += text => notifications.Show(text, true);
+            core.GetComponentInChildren<ConnectionSystem>(true).Toast += text => notifications.Show(text);
             core.GetComponentInChildren<CosmeticRelaySystem>(true).Toast += text => notifications.Show(text, true);
         }
 

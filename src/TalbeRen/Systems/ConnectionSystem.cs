@@ -72,7 +72,6 @@ namespace TalbeRen.Systems
         /// the reconnect path joins it again.</summary>
         private string _lastRoomCode;
         private PuffSteamPresence _presence;
-        private NotificationSystem _notifications;
         private bool _starting;
         private bool _leaving;
 
@@ -134,7 +133,6 @@ namespace TalbeRen.Systems
 
         public UniTask Initialize()
         {
-            this.TryGetSystem<NotificationSystem, CoreSystemHandler>(out _notifications);
             // While a RaceState exists, the notice goes through it; otherwise it is shown only on
             // this machine.
             _lobby.VersionMismatchReported += theirVersion =>
@@ -423,7 +421,6 @@ namespace TalbeRen.Systems
                 _ => Loc.Get("net.toast.player_left", ("name", playerName)),
             };
             Toast?.Invoke(text);
-            _notifications?.Show(text);
         }
 
         /// <summary>
