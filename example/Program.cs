@@ -1,5 +1,5 @@
 // The host's part: plays the Unity player's role for the game assembly. Standard input stands in for the
-// screen, mouse and keyboard: screen, click <label>, type <text>, key <name>, wait <seconds>, quit.
+// screen, mouse and keyboard: screen, click <label>, type <text>, key <name>, hold <key>, release <key>, wait <seconds>, quit.
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -52,6 +52,10 @@ namespace Example
                             if (!StandInInput.PressKey(arg)) { Console.WriteLine($"no key \"{arg}\""); break; }
                             releaseKey = arg;
                             return true;
+                        case "hold":
+                        case "release":
+                            if (!(parts[0] == "hold" ? StandInInput.PressKey(arg) : StandInInput.ReleaseKey(arg))) Console.WriteLine($"no key \"{arg}\"");
+                            return true;
                         case "wait":
                             if (double.TryParse(arg, NumberStyles.Float, CultureInfo.InvariantCulture, out var s))
                             {
@@ -69,7 +73,7 @@ namespace Example
             return StandInPlayer.ExitCode;
         }
 
-        // The active UI, canvas by canvas: texts, [buttons] and {fields} in hierarchy order.
+        // The active UI, canvas by canvas: texts, [buttons and toggles] and {fields} in hierarchy order.
         public static string Screen()
         {
             var sb = new System.Text.StringBuilder();
@@ -95,7 +99,7 @@ namespace Example
                 sb.AppendLine($"{{{field.name}: {field.text}}}");
                 return;
             }
-            if (t.TryGetComponent(out Button button))
+            if (t.TryGetComponent(out Selectable button) && Clickable(button))
             {
                 if (button.interactable) sb.AppendLine($"[{Label(button)}]");
                 return;
@@ -111,13 +115,16 @@ namespace Example
             return text ?? c.name;
         }
 
+        // Buttons and toggles take a click.
+        static bool Clickable(Selectable s) => s is Button || s is Toggle;
+
         static IEnumerable<T> Visible<T>() where T : Selectable =>
             Canvases().SelectMany(c => c.GetComponentsInChildren<T>())
                 .Where(s => s.IsActive() && s.IsInteractable() && s.GetComponentsInParent<CanvasGroup>().All(g => g.alpha > 0f));
 
         public static bool Click(string label)
         {
-            var buttons = Visible<Button>().ToList();
+            var buttons = Visible<Selectable>().Where(Clickable).ToList();
             var button = buttons.FirstOrDefault(b => string.Equals(Label(b), label, StringComparison.OrdinalIgnoreCase))
                 ?? buttons.FirstOrDefault(b => Label(b).IndexOf(label, StringComparison.OrdinalIgnoreCase) >= 0);
             if (button == null) return false;

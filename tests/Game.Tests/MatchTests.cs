@@ -1,9 +1,14 @@
 using System.Linq;
 using System.Reflection;
+using TMPro;
 using ObveRa.TalbeRen;
+using Servers;
+using TalbeRen.Boats;
+using TalbeRen.Modes;
 using TalbeRen.Networking;
 using TalbeRen.Systems;
 using TalbeRen.Track;
+using TMPro;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.InputSystem;
@@ -53,6 +58,75 @@ namespace Game.Tests
             Assert.Null(RaceState.Instance);
         }
 
+        static Button Labelled(Component root, string label) => root.GetComponentsInChildren<Button>()
+            .First(b => b.GetComponentInChildren<TMP_Text>() is TMP_Text t && t.text == label);
+
+        static bool Shows(Component root, string text) => root.GetComponentsInChildren<TMP_Text>().Any(t => t.text == text);
+
+        static void Click(Button button) =>
+            ExecuteEvents.Execute(button.gameObject, new PointerEventData(EventSystem.current), ExecuteEvents.pointerClickHandler);
+
+        [Fact]
+        public void A_rumble_decided_by_its_rules_shows_the_result_and_its_button_returns_to_the_menu_with_a_new_room()
+        {
+            using var servers = new StandInServers(StudyContentUpdates.Settings.api, "http" + StudyServiceEndpoints.Rooms.Substring(2));
+            StandInPlayer.Boot(Assembly.Load("Game"));
+            StepFor(() => StudyFrontEnd.Instance && StudyFrontEnd.Instance.IsLogin);
+            StudyFrontEnd menu = StudyFrontEnd.Instance;
+            menu.ContinueAsGuest();
+            StepFor(() => !menu.IsLogin);
+            menu.SelectMode(3);
+            Click(Labelled(menu, "JOGAR"));
+            StepFor(() => Shows(menu, "INICIAR PARTIDA"));
+            string room = menu.FriendsRoomCode;
+            Click(Labelled(menu, "INICIAR PARTIDA"));
+            StepFor(() => StudyOnlineLink.Active);
+            StepUntil(() => RaceState.Instance && RaceState.Instance.CanMove, 1200);
+
+            // The rules knock the player's boat out first: the match goes on, the player is out.
+            var rules = RaftRumbleRules.Instance;
+            NetworkBoat mine = CoreSystemHandler.Instance.GetSystem<ConnectionSystem>().LocalBoat;
+            rules.Damage(mine, 1000, DeathCause.Void);
+            StandInPlayer.Step();
+            var result = Object.FindFirstObjectByType<StudyEliminationScreen>();
+            Assert.True(Shows(result, "VOCÊ FOI ELIMINADO"));
+            Assert.False(RaceState.Instance.HasWinner);
+
+            // Then every team but one: the last team afloat wins.
+            int last = NetworkBoat.All.First(b => b.OwnerTeam != mine.OwnerTeam).OwnerTeam;
+            foreach (NetworkBoat boat in NetworkBoat.All.ToList()) if (boat.OwnerTeam != last) rules.Damage(boat, 1000, DeathCause.Void);
+            StepUntil(() => RaceState.Instance.HasWinner);
+            StandInPlayer.Step();
+            Assert.True(Shows(result, "EQUIPE " + StudyArenaTeamColors.Names[last].ToUpper() + " VENCEU!"));
+            Assert.True(Shows(result, "Sua equipe perdeu. Fica para a próxima!"));
+
+            // Its button leaves the session; the menu comes back and JOGAR opens a new room.
+            Click(Labelled(result, "VOLTAR AO MENU"));
+            StepUntil(() => SceneManager.GetActiveScene().name == "MenuScene" && StudyFrontEnd.Visible);
+            Click(Labelled(menu, "JOGAR"));
+            StepFor(() => menu.FriendsCanStart && menu.FriendsRoomCode != room);
+        }
+
+        [Fact]
+        public void The_main_camera_looks_down_at_the_local_boat_and_follows_it_when_it_moves()
+        {
+            StudyLocalMode.AutoStart = true;
+            StandInPlayer.Boot(Assembly.Load("Game"));
+            StepUntil(() => RaceState.Instance && RaceState.Instance.CountdownRemaining > 0f, 1200);
+            NetworkBoat boat = CoreSystemHandler.Instance.GetSystem<ConnectionSystem>().LocalBoat;
+            bool BehindAndAbove()
+            {
+                Transform view = Camera.main.transform;
+                Vector3 toBoat = boat.transform.position - view.position;
+                float across = new Vector2(toBoat.x, toBoat.z).magnitude;
+                return toBoat.y < -3f && across > 5f && across < 20f && Vector3.Angle(view.forward, toBoat) < 10f;
+            }
+            StepUntil(BehindAndAbove, 120);
+
+            boat.RespawnAt(boat.transform.position + new Vector3(30f, 0f, 40f), Quaternion.identity, 0f, DeathCause.None);
+            StepUntil(BehindAndAbove, 2);
+        }
+
         [Fact]
         public void The_local_pirate_gasses_its_boat_while_the_gas_key_is_held()
         {
@@ -69,6 +143,35 @@ namespace Game.Tests
 
             connection.Leave();
             StepUntil(() => SceneManager.GetActiveScene().name == "MenuScene");
+        }
+
+        [Fact]
+        public void The_hud_options_overlay_sets_an_option_and_holds_the_boat_while_open()
+        {
+            StudyLocalMode.AutoStart = true;
+            StandInPlayer.Boot(Assembly.Load("Game"));
+            StepUntil(() => RaceState.Instance && RaceState.Instance.RaceRunning, 1800);
+            var input = CoreSystemHandler.Instance.GetSystem<PlayerInputSystem>();
+            StandInInput.PressKey("space");
+            StepUntil(() => input.LocalGasHeld);
+            static void Click(string label) => ExecuteEvents.Execute(Object.FindObjectsByType<Button>(FindObjectsSortMode.None)
+                .Single(b => b.name == label || b.GetComponentInChildren<TMP_Text>()?.text == label).gameObject,
+                new PointerEventData(EventSystem.current), ExecuteEvents.pointerClickHandler);
+
+            Click("Options");
+            Assert.True(StudySettingsMenu.IsOpen);
+            StepUntil(() => !input.LocalGasHeld);
+            Click("60 FPS");
+            Assert.Equal(60, PlayerPrefs.GetInt("Study.Options.Fps"));
+            Assert.Equal(60, Application.targetFrameRate);
+            Click("RESTAURAR GRÁFICOS");
+            Assert.Equal(StudyGameOptions.DefaultFps, Application.targetFrameRate);
+
+            Click("FECHAR");
+            StandInPlayer.Step();
+            Assert.False(StudySettingsMenu.IsOpen);
+            StepUntil(() => input.LocalGasHeld);
+            StandInInput.ReleaseKey("space");
         }
 
         [Fact]

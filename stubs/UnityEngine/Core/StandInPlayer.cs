@@ -1,4 +1,5 @@
-// Stand-in for the Unity player itself (not a Unity API): boots the game assembly and runs the frames.
+// Stand-in for the Unity player itself (not a Unity API): boots the game assembly and runs the frames (fixed steps with the
+// physics step, Update, coroutines, LateUpdate, end of frame).
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -88,6 +89,8 @@ namespace UnityEngine
                 {
                     Lifecycle.RunPhase(m => m.FixedUpdate);
                     Raise(OnFixedUpdate);
+                    // Unity's own step, unless the game simulates physics itself.
+                    if (Physics.simulationMode == SimulationMode.FixedUpdate) Physics.Simulate(Time.fixedDeltaTime);
                     Coroutines.Tick(Coroutines.PhaseFixed);
                 }
                 finally { Time.inFixed = false; }
