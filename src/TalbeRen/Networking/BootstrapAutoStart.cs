@@ -206,6 +206,7 @@ namespace TalbeRen.Networking
             canvas.AddComponent<Canvas>().renderMode = RenderMode.ScreenSpaceOverlay;
             var hud = canvas.AddComponent<GameplayHudPanel>();
             ControlHints(canvas.transform);
+            canvas.AddComponent<StudyMobileControls>();
             var gas = new GameObject("Gas", typeof(RectTransform));
             gas.transform.SetParent(canvas.transform, false);
             Serialize(hud, "_gasSlider", gas.AddComponent<Slider>());
