@@ -29,7 +29,7 @@ namespace Game.Tests
         public override void Dispose()
         {
             StudyLocalMode.AutoStart = false;
-            StudyGameModes.SelectedMode = 0;
+            StudyGameModes.SelectedMode = StudyModeCourses.Variant = 0;
             base.Dispose();
         }
 
@@ -210,6 +210,37 @@ namespace Game.Tests
         }
 
         [Fact]
+        public void The_coat_chosen_on_the_profile_page_is_the_local_pirates_coat_in_the_match()
+        {
+            // The profile page keeps the chosen coat here.
+            PlayerPrefs.SetInt("Study.Capybara.Skin", 2);
+            StudyLocalMode.AutoStart = true;
+            StandInPlayer.Boot(Assembly.Load("Game"));
+            StepUntil(() => RaceState.Instance && RaceState.Instance.CountdownRemaining > 0f, 1200);
+
+            var pirate = CoreSystemHandler.Instance.GetSystem<ConnectionSystem>().LocalPirate;
+            StepUntil(() => pirate.Cosmetics.SkinId == StudyBotAppearance.HumanNetworkSkin(2), 60);
+        }
+
+        [Fact]
+        public void A_sprint_on_map_6_shows_its_timed_hud_and_builds_its_three_validation_gates()
+        {
+            // The competition mode's third course, as the menu's mode and map buttons choose it.
+            StudyGameModes.SelectedMode = 1;
+            StudyModeCourses.Variant = 2;
+            StudyLocalMode.AutoStart = true;
+            StandInPlayer.Boot(Assembly.Load("Game"));
+            StepUntil(() => RaceState.Instance && RaceState.Instance.RaceRunning, 1800);
+
+            Assert.Equal(6, RaceState.Instance.MapId);
+            Assert.Equal(4, RaceTrack.Instance.CheckpointCount);
+            for (int gate = 1; gate <= 3; gate++)
+                Assert.Equal("Deserto - validacao " + gate, RaceTrack.Instance.GetCheckpoint(gate).name);
+            var hud = Object.FindFirstObjectByType<StudyTimedRaceHud>();
+            StepUntil(() => hud.Label.StartsWith("Validacao 0/3"), 10);
+        }
+
+        [Fact]
         public void A_friend_joins_the_hosts_room_by_code_and_plays_its_race_from_another_process()
         {
             using var servers = new StandInServers(StudyContentUpdates.Settings.api, "http" + StudyServiceEndpoints.Rooms.Substring(2));
@@ -254,7 +285,7 @@ namespace Game.Tests
             // Both read the same race clock.
             host.Send("screen");
             string hostClock = null;
-            Until(() => (hostClock = host.Find(@"== HUD\n(\d\d:\d\d\.\d\d)\n")) != null, 10);
+            Until(() => (hostClock = host.Find(@"== HUD\n(?:.*\n)*?(\d\d:\d\d\.\d\d)\n")) != null, 10);
             float guestSeconds = RaceState.Instance.RunElapsedSeconds;
             TimeSpan hostTime = TimeSpan.ParseExact(hostClock, @"mm\:ss\.ff", null);
             Assert.InRange(guestSeconds - (float)hostTime.TotalSeconds, -1f, 1f);

@@ -8,6 +8,9 @@ using FishNet.Object;
 using FishNet.Transporting.Multipass;
 using ObveRa.Audio;
 using ObveRa.Core;
+using ObveRa.Inputs;
+using ObveRa.Localization;
+using ObveRa.Particles;
 using ObveRa.Platforms.Steam;
 using ObveRa.TalbeRen;
 using ObveRa.TalbeRen.UI;
@@ -19,6 +22,7 @@ using TalbeRen.CameraRig;
 using TalbeRen.Modes;
 using TalbeRen.Obstacles;
 using TalbeRen.Players;
+using TalbeRen.Settings;
 using TalbeRen.Systems;
 using TalbeRen.Track;
 using TalbeRen.Water;
@@ -69,6 +73,8 @@ namespace TalbeRen.Networking
             var player = Prefab("PiratePlayer", prefabs).AddComponent<NetworkObject>();
             player.gameObject.AddComponent<PiratePlayer>();
             Serialize(player.gameObject.AddComponent<PirateGas>(), "_config", ScriptableObject.CreateInstance<PirateGasConfig>());
+            Cosmetics(player.gameObject);
+            GasEffects(player.gameObject);
             var raceState = Prefab("RaceState", prefabs).AddComponent<NetworkObject>();
             raceState.gameObject.AddComponent<RaceState>();
             var whirlpool = Hazard<Whirlpool, SphereCollider>("Whirlpool");
@@ -86,6 +92,8 @@ namespace TalbeRen.Networking
                 ["_cavePrefab"] = Hazard<CaveZone, BoxCollider>("Cave"),
                 ["_whirlpoolPrefab"] = whirlpool,
             };
+            _levelPrefabs["_spikePrefab"] = Spike();
+            Particles(prefabs);
 
             // The audio manager with the boot scene's library, and the music controller beside it.
             var audio = new GameObject(nameof(AudioManager));
@@ -109,9 +117,11 @@ namespace TalbeRen.Networking
             Serialize(connection, "_raceStatePrefab", raceState);
             var launcher = System<RaceLauncherSystem>(core);
             Serialize(launcher, "_boatPrefab", Boat(prefabs));
+            BoatEffects(prefabs.transform.Find("Boat").gameObject);
             Serialize(System<LoadingSystem>(core), "_view", new GameObject(nameof(LoadingCoverView)).AddComponent<LoadingCoverView>());
             Serialize(System<NotificationSystem>(core), "_stackPrefab", NotificationStack(prefabs));
             System<CosmeticRelaySystem>(core);
+            Toasts(core);
             // The network manager's prefab list asset: every network prefab built above, in that order.
             var spawnable = ScriptableObject.CreateInstance<DefaultPrefabObjects>();
             foreach (var prefab in prefabs.GetComponentsInChildren<NetworkObject>(true)) spawnable.AddObject(prefab);
@@ -186,6 +196,9 @@ namespace TalbeRen.Networking
             rig.AddComponent<CinemachineRotationComposer>();
             rig.AddComponent<BoatCameraRig>();
 
+            // The wardrobe: it puts the coat chosen on the profile page on the local pirate.
+            SceneManager.MoveGameObjectToScene(new GameObject(nameof(StudyCapybaraWardrobe), typeof(StudyCapybaraWardrobe)), scene);
+
             SceneManager.MoveGameObjectToScene(Hud(), scene);
             SceneManager.MoveGameObjectToScene(PausePanel(), scene);
             SceneManager.MoveGameObjectToScene(new GameObject(nameof(StudyEliminationScreen), typeof(StudyEliminationScreen)), scene);
@@ -198,6 +211,7 @@ namespace TalbeRen.Networking
             canvas.SetActive(false);
             canvas.AddComponent<Canvas>().renderMode = RenderMode.ScreenSpaceOverlay;
             var hud = canvas.AddComponent<GameplayHudPanel>();
+            ControlHints(canvas.transform);
             canvas.AddComponent<StudyMobileControls>();
             var gas = new GameObject("Gas", typeof(RectTransform));
             gas.transform.SetParent(canvas.transform, false);
@@ -216,6 +230,39 @@ namespace TalbeRen.Networking
             canvas.AddComponent<GraphicRaycaster>();
             canvas.SetActive(true);
             return canvas;
+        }
+
+        // The control hints: a row per action with its key (following the device and a rebinding), its name and its
+        // prompt, whose glyph was art.
+        private static void ControlHints(Transform hud)
+        {
+            var panel = new GameObject("Controls", typeof(RectTransform));
+            panel.transform.SetParent(hud, false);
+            var actions = new[] { (GameAction.MoveLeft, "Pirate/Turn", "negative", "action.move_left"),
+                (GameAction.MoveRight, "Pirate/Turn", "positive", "action.move_right"), (GameAction.NormalGas, "Pirate/Gas", null, "action.normal_gas") };
+            var rowType = typeof(ControlHintsPanel).GetNestedType("HintBinding", BindingFlags.NonPublic);
+            var rows = global::System.Array.CreateInstance(rowType, actions.Length);
+            for (int i = 0; i < actions.Length; i++)
+            {
+                var (action, inputAction, part, name) = actions[i];
+                var row = new GameObject(action.ToString(), typeof(RectTransform));
+                row.transform.SetParent(panel.transform, false);
+                var key = new GameObject("Key").AddComponent<TextMeshProUGUI>();
+                key.transform.SetParent(row.transform, false);
+                var label = new GameObject("Action").AddComponent<TextMeshProUGUI>();
+                label.transform.SetParent(row.transform, false);
+                label.gameObject.AddComponent<LocalizedText>().SetKey(name);
+                var icon = new GameObject("Prompt").AddComponent<Image>();
+                icon.transform.SetParent(row.transform, false);
+                var prompt = icon.gameObject.AddComponent<InputPromptView>();
+                Serialize(prompt, "_icon", icon);
+                prompt.SetAction(inputAction, part);
+                object hint = global::System.Activator.CreateInstance(rowType, true);
+                rowType.GetField("KeyText").SetValue(hint, key);
+                rowType.GetField("Actions").SetValue(hint, new[] { action });
+                rows.SetValue(hint, i);
+            }
+            Serialize(panel.AddComponent<ControlHintsPanel>(), "_bindings", rows);
         }
 
         // The pause page: its buttons, named for what they do; the leave button ends the session.
@@ -364,6 +411,49 @@ namespace TalbeRen.Networking
             return boat;
         }
 
+        // The pirate's cosmetics, synced to every peer, and the floating name tag they show over other pirates.
+        private static void Cosmetics(GameObject pirate)
+        {
+            pirate.AddComponent<PirateCosmetics>();
+            var tag = new GameObject("NameTag");
+            tag.transform.SetParent(pirate.transform, false);
+            tag.transform.localPosition = Vector3.up * 2f;
+            new GameObject("Label").AddComponent<TextMeshPro>().transform.SetParent(tag.transform, false);
+        }
+
+        // The pirate's gas flame and gas sounds, tuned by their config asset; the sounds' clips and the flame were art.
+        private static void GasEffects(GameObject pirate)
+        {
+            var config = ScriptableObject.CreateInstance<GasVisualsConfig>();
+            foreach (var sound in new[] { "GasHigh", "GasLow", "GasDamping", "GasTap", "SputterClick" })
+                Serialize(config, "_" + char.ToLower(sound[0]) + sound.Substring(1) + "Sound", Resources.Load<SoundData>("Gas/" + sound));
+            Serialize(pirate.AddComponent<GasVisuals>(), "_config", config);
+        }
+
+        // The boat's water effects: its wake, bow wave, surface drag, ripples and splashes; their prefabs and textures were art.
+        private static void BoatEffects(GameObject boat)
+        {
+            boat.AddComponent<BoatWakeVisual>();
+            boat.AddComponent<BoatBowWaveFx>();
+            boat.AddComponent<BoatSurfaceDragFx>();
+            boat.AddComponent<BoatRippleTrail>();
+            boat.AddComponent<BoatSplashFx>();
+        }
+
+        // The particle manager, kept across scenes beside the audio manager. Its library maps the boat's impact effect
+        // to a blank particle system, where the effect's art was.
+        private static void Particles(GameObject prefabs)
+        {
+            var data = ScriptableObject.CreateInstance<ParticleData>();
+            Serialize(data, "prefab", Prefab(nameof(CommonParticle.CollisionParticle), prefabs).AddComponent<ParticleSystem>());
+            var library = ScriptableObject.CreateInstance<ParticleLibrary>();
+            Serialize(library, "entries", new[] { new CommonParticleEntry { type = CommonParticle.CollisionParticle, data = data } });
+            var manager = new GameObject(nameof(ParticleManager));
+            manager.SetActive(false);
+            Serialize(manager.AddComponent<ParticleManager>(), "_library", library);
+            manager.SetActive(true);
+        }
+
         // A hazard: its trigger volume and the game's component for it; the model stays empty.
         private static GameObject Hazard<T, TVolume>(string name) where T : Component where TVolume : Collider
         {
@@ -371,6 +461,14 @@ namespace TalbeRen.Networking
             hazard.AddComponent<TVolume>().isTrigger = true;
             hazard.AddComponent<T>();
             return hazard;
+        }
+
+        // A spike: a hazard whose touch kills the boat, which comes back at its own checkpoint as on the builder's obstacles.
+        private static GameObject Spike()
+        {
+            var spike = Hazard<BarrierKill, CapsuleCollider>("Spike");
+            spike.GetComponent<BarrierKill>().Configure(false);
+            return spike;
         }
 
         // A gate: a trigger box the boats pass, its zone and the two posts the builder spreads.
@@ -417,6 +515,15 @@ namespace TalbeRen.Networking
             Serialize(view, "_container", container.GetComponent<RectTransform>());
             Serialize(view, "_itemPrefab", notification);
             return view;
+        }
+
+        // The scene's toast listener: the connection's toasts (a player leaving among them) show as bad alerts, the
+        // cosmetics relay's as good ones.
+        private static void Toasts(GameObject core)
+        {
+            var notifications = core.GetComponentInChildren<NotificationSystem>(true);
+            core.GetComponentInChildren<ConnectionSystem>(true).Toast += text => notifications.Show(text);
+            core.GetComponentInChildren<CosmeticRelaySystem>(true).Toast += text => notifications.Show(text, true);
         }
 
         // What the scene's serializer does for a field the inspector set.
