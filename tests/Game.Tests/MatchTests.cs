@@ -244,16 +244,20 @@ namespace Game.Tests
         public void A_friend_joins_the_hosts_room_by_code_and_plays_its_race_from_another_process()
         {
             using var servers = new StandInServers(StudyContentUpdates.Settings.api, "http" + StudyServiceEndpoints.Rooms.Substring(2));
+            // The host opens its room and reads out its code.
             using var host = new OtherPlayer(Path.Combine(DataDir, "host"));
-            host.Send("wait 2", "click JOGAR COMO CONVIDADO", "wait 2", "click JOGAR", "wait 2", "screen");
+            host.Look(@"\[(JOGAR COMO CONVIDADO)\]");
+            host.Send("click JOGAR COMO CONVIDADO");
+            host.Look(@"\[(JOGAR)\]");
+            host.Send("click JOGAR");
+            string code = host.Look(@"CÓDIGO DA SALA\n([A-Z0-9]{6})\n");
+
             StandInPlayer.Paced = true;
             StandInPlayer.Boot(Assembly.Load("Game"));
             Until(() => StudyFrontEnd.Instance && StudyFrontEnd.Instance.IsLogin, 20);
             StudyFrontEnd menu = StudyFrontEnd.Instance;
             menu.ContinueAsGuest();
             Until(() => !menu.IsLogin, 10);
-            string code = null;
-            Until(() => (code = host.Find(@"CÓDIGO DA SALA\n([A-Z0-9]{6})\n")) != null, 30);
 
             // The guest's own room page, then the code of the host's room.
             Click(menu, "JOGAR");
@@ -332,6 +336,20 @@ namespace Game.Tests
             public void Send(params string[] lines)
             {
                 foreach (string line in lines) process.StandardInput.WriteLine(line);
+            }
+
+            /// <summary>Looks at the program's screen every half second until the pattern shows; its first group.</summary>
+            public string Look(string pattern)
+            {
+                var clock = Stopwatch.StartNew();
+                string found;
+                while ((found = Find(pattern)) == null && clock.Elapsed < TimeSpan.FromSeconds(30))
+                {
+                    Send("screen");
+                    System.Threading.Thread.Sleep(500);
+                }
+                Assert.True(found != null, "the other player's screen never showed " + pattern);
+                return found;
             }
 
             /// <summary>The last match of the pattern's first group in what the program printed, or null.</summary>
