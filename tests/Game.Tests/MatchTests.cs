@@ -279,6 +279,8 @@ namespace Game.Tests
             Assert.NotEmpty(NetworkBoat.All);
             Assert.NotNull(connection.LocalBoat);
             Assert.False(menu.GetComponentInChildren<Canvas>().enabled);
+            // The name this player sent the host comes back on its pirate.
+            Until(() => pirate.PlayerName == StudyFrontEnd.PlayerName, 10);
 
             // This player's input turns its seat on the host; the host's angle comes back.
             float angle = pirate.AttachmentAngle;
