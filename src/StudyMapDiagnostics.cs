@@ -1,3 +1,5 @@
+using FishNet;
+using FishNet.Managing.Timing;
 using TalbeRen.Boats;
 using TalbeRen.Networking;
 using UnityEngine;
@@ -6,10 +8,36 @@ namespace TalbeRen.World
 {
     /// <summary>
     /// Map diagnostics of a study session: every event (a checkpoint, a death, a contact) becomes
-    /// one line with the time, map, boat and position, written to the log.
+    /// one line with the time, map, boat and position, written to the log. Each boat gets its
+    /// <see cref="StudyBoatDiagnostics"/>, sampled after every network tick, when the boats' race
+    /// state and physics move on.
     /// </summary>
     public sealed class StudyMapDiagnostics : MonoBehaviour
     {
+        TimeManager ticks;
+
+        void OnEnable()
+        {
+            ticks = InstanceFinder.TimeManager;
+            if (ticks != null) ticks.OnPostTick += Sample;
+        }
+
+        void OnDisable()
+        {
+            if (ticks != null) ticks.OnPostTick -= Sample;
+        }
+
+        void Sample()
+        {
+            foreach (NetworkBoat boat in NetworkBoat.All)
+            {
+                if (!boat) continue;
+                var diagnostics = boat.GetComponent<StudyBoatDiagnostics>();
+                if (!diagnostics) (diagnostics = boat.gameObject.AddComponent<StudyBoatDiagnostics>()).Owner = this;
+                diagnostics.Sample();
+            }
+        }
+
         public void Write(string kind, NetworkBoat boat, string detail)
         {
             RaceState race = RaceState.Instance;

@@ -53,8 +53,10 @@ public sealed class StudyObstacleMotionMetrics : MonoBehaviour
         var text = new System.Text.StringBuilder("FPS medido=" + (frames / elapsed).ToString("F1") + "; janela=" + elapsed.ToString("F1") + "s\n");
         // For example, 480 moving frames over an 8 s window give 60.0 updates per second.
         foreach (var sample in samples) if (sample.source) text.AppendLine(sample.source.name + "; clip=" + sample.source.Clip?.name + "; atualizacoesPorSegundo=" + (sample.changes / elapsed).ToString("F1") + "; quadrosComMovimento=" + sample.changes + "/" + frames);
-        // Each window overwrites the same file, so only the latest report survives.
-        File.WriteAllText(Path.Combine(Application.dataPath, "../../relatorios/obstaculos-fluidez.txt"), text.ToString());
+        // Each window overwrites the same file, so only the latest report survives; its folder is made when missing.
+        string report = Path.Combine(Application.dataPath, "../../relatorios/obstaculos-fluidez.txt");
+        Directory.CreateDirectory(Path.GetDirectoryName(report));
+        File.WriteAllText(report, text.ToString());
         if (++windows >= 3) enabled = false;
         else
         {

@@ -1,9 +1,12 @@
+using System;
+using System.IO;
 using System.Linq;
 using System.Reflection;
 using TalbeRen.Boats;
 using TalbeRen.Networking;
 using TalbeRen.Track;
 using TalbeRen.Water;
+using TalbeRen.World;
 using UnityEngine;
 using Xunit;
 
@@ -74,6 +77,29 @@ namespace Game.Tests
             Vector3 checkpoint = RaceTrack.Instance.GetCheckpoint(boat.CurrentCheckpointId).position;
             Assert.True(Vector3.Distance(boat.transform.position, checkpoint) < 10f);
             Assert.Equal(1, boat.Deaths);
+        }
+
+        [Fact]
+        public void Under_the_map_diagnostics_a_boats_checkpoint_and_death_become_lines()
+        {
+            NetworkBoat boat = StartRace();
+            // What -study-map-diagnostics puts in the race scene.
+            new GameObject(nameof(StudyMapDiagnostics), typeof(StudyMapDiagnostics));
+            TextWriter console = Console.Out;
+            var log = new StringWriter();
+            Console.SetOut(log);
+            try
+            {
+                Cross(boat, RaceTrack.Instance.GetCheckpoint(1));
+                StepUntil(() => boat.CurrentCheckpointId == 1, 120);
+                boat.Teleport(new Vector3(0f, -20f, 200f), Quaternion.identity);
+                StepUntil(() => log.ToString().Contains("evento=morte "), 300);
+            }
+            finally { Console.SetOut(console); }
+            var events = log.ToString().Split('\n').Where(l => l.StartsWith("[StudyMapDiagnostics]") && l.Contains(" barco=0 "))
+                .Select(l => l.Split(" evento=")[1].Split(' ')[0]).Where(e => e == "checkpoint" || e.StartsWith("morte"));
+            // The first sample takes the boat's start as its checkpoint; the kill zone logs its contact before the death.
+            Assert.Equal(new[] { "checkpoint", "checkpoint", "morte_contato", "morte" }, events);
         }
     }
 }

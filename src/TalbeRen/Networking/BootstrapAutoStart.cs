@@ -24,6 +24,7 @@ using TalbeRen.Settings;
 using TalbeRen.Systems;
 using TalbeRen.Track;
 using TalbeRen.Water;
+using TalbeRen.World;
 using TMPro;
 using UnityEngine;
 using UnityEngine.InputSystem;
@@ -126,6 +127,8 @@ namespace TalbeRen.Networking
             core.SetActive(true);
 
             new GameObject(nameof(Bootstrap)).AddComponent<Bootstrap>();
+            // The study's network measurement, over the whole session when asked on the command line.
+            if (StudyTestSession.NetworkMetrics) Object.DontDestroyOnLoad(new GameObject(nameof(StudyNetworkMetrics), typeof(StudyNetworkMetrics)));
         }
 
         private static void OpenMenu(Scene scene, LoadSceneMode mode)
@@ -152,7 +155,8 @@ namespace TalbeRen.Networking
         /// <summary>
         /// What the race scene held: the level (its builder lays out the selected map in Awake), the
         /// mode rules and the obstacle system as scene network objects (the server spawns them after
-        /// the scene loads), the meadow, the camera rig, the HUD and the pause page.
+        /// the scene loads), the meadow, the camera rig, the HUD and the pause page, and the study's
+        /// per-race measurements when the command line asks for them.
         /// </summary>
         private static void BuildRaceScene(Scene scene, LoadSceneMode mode)
         {
@@ -196,6 +200,10 @@ namespace TalbeRen.Networking
             SceneManager.MoveGameObjectToScene(Hud(), scene);
             SceneManager.MoveGameObjectToScene(PausePanel(), scene);
             SceneManager.MoveGameObjectToScene(new GameObject(nameof(StudyEliminationScreen), typeof(StudyEliminationScreen)), scene);
+
+            // The study's per-race measurements, when asked on the command line.
+            if (StudyTestSession.MapDiagnostics) SceneManager.MoveGameObjectToScene(new GameObject(nameof(StudyMapDiagnostics), typeof(StudyMapDiagnostics)), scene);
+            if (StudyTestSession.ObstacleMetrics) SceneManager.MoveGameObjectToScene(new GameObject(nameof(StudyObstacleMotionMetrics), typeof(StudyObstacleMotionMetrics)), scene);
         }
 
         // The race HUD: the gas gauge (its canvas shows while the race is on), the clock and the deaths counter.
