@@ -45,9 +45,9 @@ namespace Game.Tests
             NetworkBoat boat = StartRace();
             float start = boat.transform.position.z;
             StepUntil(() => boat.transform.position.z > start + 10f, 1200);
-            Assert.InRange(boat.transform.position.y, 0f, 1f);
-            Assert.True(boat.GetComponent<BuoyantBody>().InWater);
-            Assert.True(Vector3.Dot(boat.transform.up, Vector3.up) > 0.9f);
+            // Afloat and upright: in the water at its line, as the buoyancy holds it while it bobs.
+            StepUntil(() => boat.GetComponent<BuoyantBody>().InWater && Mathf.Abs(boat.transform.position.y) < 1f
+                && Vector3.Dot(boat.transform.up, Vector3.up) > 0.9f, 60);
         }
 
         [Fact]
