@@ -116,7 +116,6 @@ namespace TalbeRen.Networking
             Serialize(connection, "_raceStatePrefab", raceState);
             var launcher = System<RaceLauncherSystem>(core);
             Serialize(launcher, "_boatPrefab", Boat(prefabs));
-            BoatEffects(prefabs.transform.Find("Boat").gameObject);
             Serialize(System<LoadingSystem>(core), "_view", new GameObject(nameof(LoadingCoverView)).AddComponent<LoadingCoverView>());
             Serialize(System<NotificationSystem>(core), "_stackPrefab", NotificationStack(prefabs));
             System<CosmeticRelaySystem>(core);
@@ -225,10 +224,7 @@ namespace TalbeRen.Networking
                 Serialize(hud, field, label);
             }
             // The options button: the in-game options overlay opens from here.
-            var options = new GameObject("Options", typeof(RectTransform));
-            options.transform.SetParent(canvas.transform, false);
-            options.AddComponent<Image>();
-            options.AddComponent<Button>().onClick.AddListener(StudySettingsMenu.Open);
+            UIButton("Options", canvas.transform).onClick.AddListener(StudySettingsMenu.Open);
             canvas.AddComponent<GraphicRaycaster>();
             canvas.SetActive(true);
             return canvas;
@@ -409,6 +405,7 @@ namespace TalbeRen.Networking
             boat.gameObject.AddComponent<NetworkBoat>();
             Serialize(boat.gameObject.AddComponent<BoatPhysicsController>(), "_config", ScriptableObject.CreateInstance<BoatPhysicsConfig>());
             boat.gameObject.AddComponent<BuoyantBody>();
+            BoatEffects(boat.gameObject);
             return boat;
         }
 
