@@ -26,6 +26,7 @@ using TalbeRen.Settings;
 using TalbeRen.Systems;
 using TalbeRen.Track;
 using TalbeRen.Water;
+using TalbeRen.World;
 using TMPro;
 using UnityEngine;
 using UnityEngine.InputSystem;
@@ -117,7 +118,6 @@ namespace TalbeRen.Networking
             Serialize(connection, "_raceStatePrefab", raceState);
             var launcher = System<RaceLauncherSystem>(core);
             Serialize(launcher, "_boatPrefab", Boat(prefabs));
-            BoatEffects(prefabs.transform.Find("Boat").gameObject);
             Serialize(System<LoadingSystem>(core), "_view", new GameObject(nameof(LoadingCoverView)).AddComponent<LoadingCoverView>());
             Serialize(System<NotificationSystem>(core), "_stackPrefab", NotificationStack(prefabs));
             System<CosmeticRelaySystem>(core);
@@ -132,6 +132,8 @@ namespace TalbeRen.Networking
             core.SetActive(true);
 
             new GameObject(nameof(Bootstrap)).AddComponent<Bootstrap>();
+            // The study's network measurement, over the whole session when asked on the command line.
+            if (StudyTestSession.NetworkMetrics) Object.DontDestroyOnLoad(new GameObject(nameof(StudyNetworkMetrics), typeof(StudyNetworkMetrics)));
         }
 
         private static void OpenMenu(Scene scene, LoadSceneMode mode)
@@ -158,7 +160,8 @@ namespace TalbeRen.Networking
         /// <summary>
         /// What the race scene held: the level (its builder lays out the selected map in Awake), the
         /// mode rules and the obstacle system as scene network objects (the server spawns them after
-        /// the scene loads), the meadow, the camera rig, the HUD and the pause page.
+        /// the scene loads), the meadow, the camera rig, the HUD and the pause page, and the study's
+        /// per-race measurements when the command line asks for them.
         /// </summary>
         private static void BuildRaceScene(Scene scene, LoadSceneMode mode)
         {
@@ -202,6 +205,10 @@ namespace TalbeRen.Networking
             SceneManager.MoveGameObjectToScene(Hud(), scene);
             SceneManager.MoveGameObjectToScene(PausePanel(), scene);
             SceneManager.MoveGameObjectToScene(new GameObject(nameof(StudyEliminationScreen), typeof(StudyEliminationScreen)), scene);
+
+            // The study's per-race measurements, when asked on the command line.
+            if (StudyTestSession.MapDiagnostics) SceneManager.MoveGameObjectToScene(new GameObject(nameof(StudyMapDiagnostics), typeof(StudyMapDiagnostics)), scene);
+            if (StudyTestSession.ObstacleMetrics) SceneManager.MoveGameObjectToScene(new GameObject(nameof(StudyObstacleMotionMetrics), typeof(StudyObstacleMotionMetrics)), scene);
         }
 
         // The race HUD: the gas gauge (its canvas shows while the race is on), the clock and the deaths counter.
@@ -223,10 +230,7 @@ namespace TalbeRen.Networking
                 Serialize(hud, field, label);
             }
             // The options button: the in-game options overlay opens from here.
-            var options = new GameObject("Options", typeof(RectTransform));
-            options.transform.SetParent(canvas.transform, false);
-            options.AddComponent<Image>();
-            options.AddComponent<Button>().onClick.AddListener(StudySettingsMenu.Open);
+            UIButton("Options", canvas.transform).onClick.AddListener(StudySettingsMenu.Open);
             canvas.AddComponent<GraphicRaycaster>();
             canvas.SetActive(true);
             return canvas;
@@ -408,6 +412,7 @@ namespace TalbeRen.Networking
             boat.gameObject.AddComponent<NetworkTransform>();
             Serialize(boat.gameObject.AddComponent<BoatPhysicsController>(), "_config", ScriptableObject.CreateInstance<BoatPhysicsConfig>());
             boat.gameObject.AddComponent<BuoyantBody>();
+            BoatEffects(boat.gameObject);
             return boat;
         }
 
