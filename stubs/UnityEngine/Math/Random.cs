@@ -11,10 +11,11 @@ namespace UnityEngine
             internal uint s0, s1, s2, s3;
         }
 
-        static State s_State = Seeded(Environment.TickCount);
+        // Seeded from the clock and the process, so that two players started together draw differently.
+        static State s_State = Seeded(Environment.TickCount ^ Environment.ProcessId << 16);
 
         // A reset engine starts from a fresh seed, as a new player does.
-        static Random() { StandInPlayer.OnReset += () => s_State = Seeded(Environment.TickCount); }
+        static Random() { StandInPlayer.OnReset += () => s_State = Seeded(Environment.TickCount ^ Environment.ProcessId << 16); }
 
         static State Seeded(int seed)
         {
