@@ -30,10 +30,11 @@ namespace Game.Tests
             return NetworkBoat.All.Single();
         }
 
-        // On the water 3 m short of the gate, off its centre line, heading through it at 6 m/s.
+        // On the water 2 m short of the gate, off its centre line, heading through it at 6 m/s: it is in the gate within
+        // a few ticks, before the crew's bots, who steer for their next gate, can turn it back.
         static void Cross(NetworkBoat boat, Transform gate)
         {
-            Vector3 at = gate.position - gate.forward * 3f + gate.right * 4f;
+            Vector3 at = gate.position - gate.forward * 2f + gate.right * 4f;
             at.y = boat.transform.position.y;
             boat.Teleport(at, gate.rotation);
             boat.Rigidbody.linearVelocity = gate.forward * 6f;
