@@ -1,7 +1,11 @@
 using System;
 using System.IO;
+using System.Linq;
 using Cysharp.Threading.Tasks;
+using TMPro;
 using UnityEngine;
+using UnityEngine.EventSystems;
+using UnityEngine.UI;
 using Xunit;
 
 namespace Game.Tests
@@ -38,13 +42,29 @@ namespace Game.Tests
             Assert.True(done(), "the condition did not hold within " + maxFrames + " frames");
         }
 
-        /// <summary>Steps frames until the condition holds, giving real requests up to ten seconds.</summary>
-        protected static void StepFor(Func<bool> done)
+        /// <summary>Steps frames until the condition holds, giving real requests the seconds given; why tells what it saw.</summary>
+        protected static void StepFor(Func<bool> done, int seconds = 10, Func<string> why = null)
         {
             var clock = System.Diagnostics.Stopwatch.StartNew();
-            while (!done() && clock.Elapsed < TimeSpan.FromSeconds(10)) { StandInPlayer.Step(); System.Threading.Thread.Sleep(1); }
-            Assert.True(done(), "the condition did not hold within ten seconds");
+            while (!done() && clock.Elapsed < TimeSpan.FromSeconds(seconds)) { StandInPlayer.Step(); System.Threading.Thread.Sleep(1); }
+            Assert.True(done(), $"the condition did not hold within {seconds} seconds {why?.Invoke()}");
         }
+
+        /// <summary>On screen: active and on the open page (hidden pages take no input).</summary>
+        protected static bool Open(Button button) => button.gameObject.activeInHierarchy && button.IsInteractable();
+
+        /// <summary>The button under root showing this label, one on the open page first.</summary>
+        protected static Button Labelled(Component root, string label) => root.GetComponentsInChildren<Button>(true)
+            .OrderByDescending(Open)
+            .FirstOrDefault(b => b.GetComponentInChildren<TMP_Text>(true) is TMP_Text t && t.text == label);
+
+        protected static bool Shows(Component root, string text) => root.GetComponentsInChildren<TMP_Text>().Any(t => t.text == text);
+
+        /// <summary>Clicks as the pointer does: an inactive or locked button ignores it.</summary>
+        protected static void Click(Button button) =>
+            ExecuteEvents.Execute(button.gameObject, new PointerEventData(EventSystem.current), ExecuteEvents.pointerClickHandler);
+
+        protected static void Click(Component root, string label) => Click(Labelled(root, label));
 
         protected static T Await<T>(UniTask<T> task)
         {

@@ -12,21 +12,7 @@ namespace Game.Tests
 {
     public class FrontEndTests : EngineTest
     {
-        /// <summary>On screen: active and on the open page (hidden pages take no input).</summary>
-        static bool Open(Button button) => button.gameObject.activeInHierarchy && button.IsInteractable();
-
-        /// <summary>The button showing this label, one on the open page first.</summary>
-        static Button Labelled(StudyFrontEnd menu, string label) => menu.GetComponentsInChildren<Button>(true)
-            .OrderByDescending(Open)
-            .FirstOrDefault(b => b.GetComponentInChildren<TMP_Text>(true) is TMP_Text t && t.text == label);
-
-        static bool Shows(StudyFrontEnd menu, string text) => menu.GetComponentsInChildren<TMP_Text>().Any(t => t.text == text);
-
         static Button Named(StudyFrontEnd menu, string name) => menu.GetComponentsInChildren<Button>(true).First(b => b.name == name);
-
-        /// <summary>Clicks as the pointer does: an inactive or locked button ignores it.</summary>
-        static void Click(Button button) =>
-            ExecuteEvents.Execute(button.gameObject, new PointerEventData(EventSystem.current), ExecuteEvents.pointerClickHandler);
 
         [Fact]
         public void Bare_menu_builds_its_pages_and_offers_a_retry_when_no_update_server_answers()

@@ -20,6 +20,7 @@ using UnityEngine.InputSystem;
 using UnityEngine.SceneManagement;
 using UnityEngine.UI;
 using Xunit;
+using Host = Example.Program;
 using Object = UnityEngine.Object;
 
 namespace Game.Tests
@@ -63,14 +64,6 @@ namespace Game.Tests
             Assert.False(connection.IsSessionRunning);
             Assert.Null(RaceState.Instance);
         }
-
-        static Button Labelled(Component root, string label) => root.GetComponentsInChildren<Button>()
-            .First(b => b.GetComponentInChildren<TMP_Text>() is TMP_Text t && t.text == label);
-
-        static bool Shows(Component root, string text) => root.GetComponentsInChildren<TMP_Text>().Any(t => t.text == text);
-
-        static void Click(Button button) =>
-            ExecuteEvents.Execute(button.gameObject, new PointerEventData(EventSystem.current), ExecuteEvents.pointerClickHandler);
 
         [Fact]
         public void A_rumble_decided_by_its_rules_shows_the_result_and_its_button_returns_to_the_menu_with_a_new_room()
@@ -160,20 +153,16 @@ namespace Game.Tests
             var input = CoreSystemHandler.Instance.GetSystem<PlayerInputSystem>();
             StandInInput.PressKey("space");
             StepUntil(() => input.LocalGasHeld);
-            static void Click(string label) => ExecuteEvents.Execute(Object.FindObjectsByType<Button>(FindObjectsSortMode.None)
-                .Single(b => b.name == label || b.GetComponentInChildren<TMP_Text>()?.text == label).gameObject,
-                new PointerEventData(EventSystem.current), ExecuteEvents.pointerClickHandler);
-
-            Click("Options");
+            Assert.True(Host.Click("Options"));
             Assert.True(StudySettingsMenu.IsOpen);
             StepUntil(() => !input.LocalGasHeld);
-            Click("60 FPS");
+            Assert.True(Host.Click("60 FPS"));
             Assert.Equal(60, PlayerPrefs.GetInt("Study.Options.Fps"));
             Assert.Equal(60, Application.targetFrameRate);
-            Click("RESTAURAR GRÁFICOS");
+            Assert.True(Host.Click("RESTAURAR GRÁFICOS"));
             Assert.Equal(StudyGameOptions.DefaultFps, Application.targetFrameRate);
 
-            Click("FECHAR");
+            Assert.True(Host.Click("FECHAR"));
             StandInPlayer.Step();
             Assert.False(StudySettingsMenu.IsOpen);
             StepUntil(() => input.LocalGasHeld);
@@ -254,22 +243,22 @@ namespace Game.Tests
 
             StandInPlayer.Paced = true;
             StandInPlayer.Boot(Assembly.Load("Game"));
-            Until(() => StudyFrontEnd.Instance && StudyFrontEnd.Instance.IsLogin, 20);
+            StepFor(() => StudyFrontEnd.Instance && StudyFrontEnd.Instance.IsLogin, 20);
             StudyFrontEnd menu = StudyFrontEnd.Instance;
             menu.ContinueAsGuest();
-            Until(() => !menu.IsLogin, 10);
+            StepFor(() => !menu.IsLogin, 10);
 
             // The guest's own room page, then the code of the host's room.
             Click(menu, "JOGAR");
-            Until(() => menu.FriendsRoomCode != "", 10);
+            StepFor(() => menu.FriendsRoomCode != "", 10);
             Click(menu, "ENTRAR COM CÓDIGO");
             menu.GetComponentsInChildren<TMP_InputField>().First(f => f.name == "Codigo para entrar").text = code;
             Click(menu, "ENTRAR NA SALA");
-            Until(() => menu.FriendsMemberCount == 2, 10, () => menu.PreparationJoinMessage);
+            StepFor(() => menu.FriendsMemberCount == 2, 10, () => menu.PreparationJoinMessage);
             host.Send("click INICIAR PARTIDA");
 
             // The host's match reaches this process: the race scene, the boats, this player's pirate on its seat.
-            Until(() => RaceState.Instance && RaceState.Instance.RaceRunning && PiratePlayer.Local, 60);
+            StepFor(() => RaceState.Instance && RaceState.Instance.RaceRunning && PiratePlayer.Local, 60);
             var connection = CoreSystemHandler.Instance.GetSystem<ConnectionSystem>();
             PiratePlayer pirate = PiratePlayer.Local;
             Assert.False(connection.IsHost);
@@ -280,39 +269,28 @@ namespace Game.Tests
             Assert.NotNull(connection.LocalBoat);
             Assert.False(menu.GetComponentInChildren<Canvas>().enabled);
             // The name this player sent the host comes back on its pirate.
-            Until(() => pirate.PlayerName == StudyFrontEnd.PlayerName, 10);
+            StepFor(() => pirate.PlayerName == StudyFrontEnd.PlayerName, 10);
 
             // This player's input turns its seat on the host; the host's angle comes back.
             float angle = pirate.AttachmentAngle;
             StandInInput.PressKey("d");
-            Until(() => Mathf.Abs(Mathf.DeltaAngle(angle, pirate.AttachmentAngle)) > 10f, 10);
+            StepFor(() => Mathf.Abs(Mathf.DeltaAngle(angle, pirate.AttachmentAngle)) > 10f, 10);
             StandInInput.ReleaseKey("d");
 
             // Both read the same race clock.
             host.Send("screen");
             string hostClock = null;
-            Until(() => (hostClock = host.Find(@"== HUD\n(?:.*\n)*?(\d\d:\d\d\.\d\d)\n")) != null, 10);
+            StepFor(() => (hostClock = host.Find(@"== HUD\n(?:.*\n)*?(\d\d:\d\d\.\d\d)\n")) != null, 10);
             float guestSeconds = RaceState.Instance.RunElapsedSeconds;
             TimeSpan hostTime = TimeSpan.ParseExact(hostClock, @"mm\:ss\.ff", null);
             Assert.InRange(guestSeconds - (float)hostTime.TotalSeconds, -1f, 1f);
 
             // Leaving takes this player back to its menu; the host is told it is gone.
             connection.Leave();
-            Until(() => SceneManager.GetActiveScene().name == "MenuScene", 10);
+            StepFor(() => SceneManager.GetActiveScene().name == "MenuScene", 10);
             host.Send(Enumerable.Repeat("screen\nwait 0.5", 8).ToArray());
-            Until(() => host.Find(@"== NotificationStackView\n(\w+) lost connection\.") == StudyFrontEnd.PlayerName, 10);
+            StepFor(() => host.Find(@"== NotificationStackView\n(\w+) lost connection\.") == StudyFrontEnd.PlayerName, 10);
         }
-
-        /// <summary>Runs frames at the real clock until the condition holds.</summary>
-        static void Until(Func<bool> done, int seconds, Func<string> why = null)
-        {
-            var clock = Stopwatch.StartNew();
-            while (!done() && clock.Elapsed < TimeSpan.FromSeconds(seconds)) StandInPlayer.Step();
-            Assert.True(done(), $"the condition did not hold within {seconds} seconds {why?.Invoke()}");
-        }
-
-        static void Click(StudyFrontEnd menu, string label) => menu.GetComponentsInChildren<Button>()
-            .First(b => b.GetComponentInChildren<TMP_Text>() is TMP_Text t && t.text == label).onClick.Invoke();
 
         /// <summary>Another player: the example program in a process of its own, driven on its standard input.</summary>
         sealed class OtherPlayer : IDisposable

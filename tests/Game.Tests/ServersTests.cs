@@ -80,9 +80,6 @@ namespace Game.Tests
             Assert.Equal(1, menu.FriendsMemberCount);
         }
 
-        static void Click(StudyFrontEnd menu, string label) => menu.GetComponentsInChildren<Button>()
-            .First(b => b.GetComponentInChildren<TMP_Text>() is TMP_Text t && t.text == label).onClick.Invoke();
-
         static void Fill(StudyFrontEnd menu, string field, string text) =>
             menu.GetComponentsInChildren<TMP_InputField>().First(f => f.name == field).text = text;
 
