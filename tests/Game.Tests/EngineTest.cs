@@ -66,6 +66,17 @@ namespace Game.Tests
 
         protected static void Click(Component root, string label) => Click(Labelled(root, label));
 
+        /// <summary>The program's start, signed in as a guest (the stand-in servers running): the menu's home page.</summary>
+        protected static StudyFrontEnd StartAsGuest()
+        {
+            StandInPlayer.Boot(System.Reflection.Assembly.Load("Game"));
+            StepFor(() => StudyFrontEnd.Instance && StudyFrontEnd.Instance.IsLogin, 20);
+            StudyFrontEnd menu = StudyFrontEnd.Instance;
+            menu.ContinueAsGuest();
+            StepFor(() => !menu.IsLogin);
+            return menu;
+        }
+
         protected static T Await<T>(UniTask<T> task)
         {
             StepUntil(() => task.Status != UniTaskStatus.Pending);

@@ -69,11 +69,7 @@ namespace Game.Tests
         public void A_rumble_decided_by_its_rules_shows_the_result_and_its_button_returns_to_the_menu_with_a_new_room()
         {
             using var servers = new StandInServers(StudyContentUpdates.Settings.api, "http" + StudyServiceEndpoints.Rooms.Substring(2));
-            StandInPlayer.Boot(Assembly.Load("Game"));
-            StepFor(() => StudyFrontEnd.Instance && StudyFrontEnd.Instance.IsLogin);
-            StudyFrontEnd menu = StudyFrontEnd.Instance;
-            menu.ContinueAsGuest();
-            StepFor(() => !menu.IsLogin);
+            StudyFrontEnd menu = StartAsGuest();
             menu.SelectMode(3);
             Click(Labelled(menu, "JOGAR"));
             StepFor(() => Shows(menu, "INICIAR PARTIDA"));
@@ -242,11 +238,7 @@ namespace Game.Tests
             string code = host.Look(@"CÓDIGO DA SALA\n([A-Z0-9]{6})\n");
 
             StandInPlayer.Paced = true;
-            StandInPlayer.Boot(Assembly.Load("Game"));
-            StepFor(() => StudyFrontEnd.Instance && StudyFrontEnd.Instance.IsLogin, 20);
-            StudyFrontEnd menu = StudyFrontEnd.Instance;
-            menu.ContinueAsGuest();
-            StepFor(() => !menu.IsLogin, 10);
+            StudyFrontEnd menu = StartAsGuest();
 
             // The guest's own room page, then the code of the host's room.
             Click(menu, "JOGAR");

@@ -66,11 +66,7 @@ namespace Game.Tests
         public void Guest_gets_a_session_and_the_preparation_room_gets_its_code_from_the_relay()
         {
             using var servers = new StandInServers(StudyContentUpdates.Settings.api, "http" + StudyServiceEndpoints.Rooms.Substring(2));
-            StandInPlayer.Boot(Assembly.Load("Game"));
-            StepFor(() => StudyFrontEnd.Instance && StudyFrontEnd.Instance.IsLogin);
-            StudyFrontEnd menu = StudyFrontEnd.Instance;
-            menu.ContinueAsGuest();
-            StepFor(() => !menu.IsLogin);
+            StudyFrontEnd menu = StartAsGuest();
             Assert.NotEqual("", menu.RelayAccessToken);
             Assert.False(menu.BillingCanBuy);
 
