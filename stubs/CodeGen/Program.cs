@@ -1,4 +1,4 @@
-// Stand-in for FishNet's code generator: rewrites a built game assembly so that each call of a [ServerRpc], [ObserversRpc], [TargetRpc], [Replicate] or [Reconcile] method enters FishNet.Object.NetworkRouting, which runs the original body where FishNet would.
+// Stand-in for FishNet's code generator: rewrites a built game assembly so that each call of a [ServerRpc], [ObserversRpc], [Replicate] or [Reconcile] method enters FishNet.Object.NetworkRouting, which runs the original body where FishNet would.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -9,7 +9,7 @@ using Mono.Cecil.Cil;
 internal static class Program
 {
     private const string LogicSuffix = "___Logic";
-    private static readonly string[] Routed = { "ServerRpcAttribute", "ObserversRpcAttribute", "TargetRpcAttribute", "ReplicateAttribute", "ReconcileAttribute" };
+    private static readonly string[] Routed = { "ServerRpcAttribute", "ObserversRpcAttribute", "ReplicateAttribute", "ReconcileAttribute" };
 
     private static int Main(string[] args)
     {

@@ -112,13 +112,10 @@ namespace FishNet.Managing.Object
     {
         private readonly List<NetworkObject> _prefabs = new List<NetworkObject>();
 
-        public int GetObjectCount() => _prefabs.Count;
-
         public NetworkObject GetObject(bool asServer, int id) => id >= 0 && id < _prefabs.Count ? _prefabs[id] : null;
 
-        public void AddObject(NetworkObject networkObject, bool checkForDuplicates = false)
+        public void AddObject(NetworkObject networkObject)
         {
-            if (checkForDuplicates && _prefabs.Contains(networkObject)) return;
             networkObject.PrefabId = (ushort)_prefabs.Count;
             _prefabs.Add(networkObject);
         }

@@ -17,7 +17,6 @@ namespace FishNet.Object
     [AttributeUsage(AttributeTargets.Method)]
     public class ServerRpcAttribute : Attribute
     {
-        public bool RequireOwnership = true;
         public bool RunLocally;
         public int DataLength = -1;
     }

@@ -52,13 +52,6 @@ namespace FishNet.Object
                         else if (!rpc.ExcludeServer && !rpc.RunLocally) Receive(null, nb, logic, args);
                     }
                     return;
-                case TargetRpcAttribute rpc:
-                    if (!nm.IsServerStarted) { Debug.LogWarning("[FishNet] A TargetRpc needs the server to be started."); return; }
-                    if (rpc.RunLocally) Run(nb, logic, args);
-                    if (!(args[0] is NetworkConnection target)) return;
-                    if (!target.IsLocalClient) Send(nm, target, nb, logic, args);
-                    else if (!rpc.ExcludeServer && !rpc.RunLocally) Receive(null, nb, logic, args);
-                    return;
                 case ReplicateAttribute _:
                     uint tick = nm.TimeManager.Tick;
                     ReplicateState state = ReplicateState.Ticked;
@@ -101,9 +94,9 @@ namespace FishNet.Object
             Route route = RouteOf(logic);
             switch (route.Kind)
             {
-                case ServerRpcAttribute rpc:
+                case ServerRpcAttribute _:
                     if (!nb.IsServerInitialized) return;
-                    if (rpc.RequireOwnership && nb.Owner != sender)
+                    if (nb.Owner != sender)
                     {
                         Debug.LogWarning($"[FishNet] ServerRpc {Name(logic)} refused: connection {sender?.ClientId} does not own {nb.name}.");
                         return;
@@ -176,7 +169,7 @@ namespace FishNet.Object
             if (Routes.TryGetValue(logic, out Route route)) return route;
             route = new Route();
             foreach (Attribute a in logic.GetCustomAttributes())
-                if (a is ServerRpcAttribute || a is ObserversRpcAttribute || a is TargetRpcAttribute || a is ReplicateAttribute || a is ReconcileAttribute)
+                if (a is ServerRpcAttribute || a is ObserversRpcAttribute || a is ReplicateAttribute || a is ReconcileAttribute)
                     route.Kind = a;
             ParameterInfo[] parameters = logic.GetParameters();
             route.State = Array.FindIndex(parameters, p => p.ParameterType == typeof(ReplicateState));

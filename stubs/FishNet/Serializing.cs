@@ -1,13 +1,11 @@
-// Stand-in for FishNet.Serializing: the stand-in's own wire format, a plain little-endian binary writer and reader of the values the game sends (numbers, bool, string, vectors, quaternions, enums, structs field by field; network objects, behaviours and connections as ids).
+// Stand-in for FishNet.Serializing: the stand-in's own wire format, a plain little-endian binary writer and reader of the values the game sends (numbers, bool, string, vectors, enums, structs field by field).
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 using System.Text;
 using UnityEngine;
-using FishNet.Connection;
 using FishNet.Managing;
-using FishNet.Object;
 
 namespace FishNet.Serializing
 {
@@ -34,7 +32,8 @@ namespace FishNet.Serializing
         public void WriteInt32(int value)
         {
             Ensure(4);
-            for (int i = 0; i < 4; i++) _buffer[Length++] = (byte)(value >> (8 * i));
+            PatchInt32(Length, value);
+            Length += 4;
         }
 
         internal void PatchInt32(int position, int value)
@@ -42,22 +41,15 @@ namespace FishNet.Serializing
             for (int i = 0; i < 4; i++) _buffer[position + i] = (byte)(value >> (8 * i));
         }
 
-        public void WriteInt64(long value) { WriteInt32((int)value); WriteInt32((int)(value >> 32)); }
-
         /// <summary>A string is its UTF-8 byte count then the bytes; null is -1.</summary>
         public void WriteString(string value)
         {
             if (value == null) { WriteInt32(-1); return; }
             byte[] bytes = Encoding.UTF8.GetBytes(value);
             WriteInt32(bytes.Length);
-            WriteBytes(bytes, 0, bytes.Length);
-        }
-
-        public void WriteBytes(byte[] bytes, int offset, int count)
-        {
-            Ensure(count);
-            Buffer.BlockCopy(bytes, offset, _buffer, Length, count);
-            Length += count;
+            Ensure(bytes.Length);
+            Buffer.BlockCopy(bytes, 0, _buffer, Length, bytes.Length);
+            Length += bytes.Length;
         }
 
         /// <summary>Writes a value of the given type: what the game syncs and passes to its network methods.</summary>
@@ -69,22 +61,8 @@ namespace FishNet.Serializing
             else if (type == typeof(float)) WriteSingle((float)value);
             else if (type == typeof(bool)) WriteBoolean((bool)value);
             else if (type == typeof(byte)) WriteUInt8Unpacked((byte)value);
-            else if (type == typeof(ushort) || type == typeof(short)) WriteInt32(Convert.ToInt32(value));
-            else if (type == typeof(long) || type == typeof(ulong)) WriteInt64(Convert.ToInt64(value));
-            else if (type == typeof(double)) WriteInt64(BitConverter.DoubleToInt64Bits((double)value));
             else if (type == typeof(string)) WriteString((string)value);
             else if (type == typeof(Vector3)) WriteVector3((Vector3)value);
-            else if (type == typeof(Quaternion)) WriteQuaternion((Quaternion)value);
-            else if (type == typeof(Vector2)) { var v = (Vector2)value; WriteSingle(v.x); WriteSingle(v.y); }
-            else if (typeof(NetworkObject).IsAssignableFrom(type)) WriteInt32(value is NetworkObject nob && nob != null && nob.IsSpawned ? nob.ObjectId : -1);
-            else if (typeof(NetworkBehaviour).IsAssignableFrom(type))
-            {
-                var nb = value as NetworkBehaviour;
-                bool live = nb != null && nb.IsSpawned;
-                WriteInt32(live ? nb.ObjectId : -1);
-                if (live) WriteInt32(nb.NetworkObject.NetworkBehaviours.IndexOf(nb));
-            }
-            else if (typeof(NetworkConnection).IsAssignableFrom(type)) WriteInt32(value is NetworkConnection c ? c.ClientId : NetworkConnection.UNSET_CLIENTID_VALUE);
             else if (type.IsValueType)
                 foreach (FieldInfo f in Fields(type)) Write(f.GetValue(value), f.FieldType);
             else throw new NotSupportedException($"[FishNet] The stand-in's wire format has no writer for {type}.");
@@ -105,7 +83,7 @@ namespace FishNet.Serializing
     {
         private readonly byte[] _buffer;
         private readonly int _end;
-        public int Position { get; private set; }
+        private int _position;
         /// <summary>The manager whose objects and connections ids are read against.</summary>
         public NetworkManager NetworkManager { get; }
         /// <summary>Read on the server side (ids name the server's objects and clients).</summary>
@@ -114,26 +92,23 @@ namespace FishNet.Serializing
         public Reader(ArraySegment<byte> data, NetworkManager networkManager, bool asServer)
         {
             _buffer = data.Array;
-            Position = data.Offset;
+            _position = data.Offset;
             _end = data.Offset + data.Count;
             NetworkManager = networkManager;
             AsServer = asServer;
         }
 
-        public int Remaining => _end - Position;
-
-        public byte ReadUInt8Unpacked() => _buffer[Position++];
+        public byte ReadUInt8Unpacked() => _buffer[_position++];
         public bool ReadBoolean() => ReadUInt8Unpacked() != 0;
         public uint ReadUInt32() => (uint)ReadInt32();
         public float ReadSingle() => BitConverter.Int32BitsToSingle(ReadInt32());
         public Vector3 ReadVector3() => new Vector3(ReadSingle(), ReadSingle(), ReadSingle());
         public Quaternion ReadQuaternion() => new Quaternion(ReadSingle(), ReadSingle(), ReadSingle(), ReadSingle());
-        public long ReadInt64() => (uint)ReadInt32() | ((long)ReadInt32() << 32);
 
         public int ReadInt32()
         {
-            int value = _buffer[Position] | _buffer[Position + 1] << 8 | _buffer[Position + 2] << 16 | _buffer[Position + 3] << 24;
-            Position += 4;
+            int value = _buffer[_position] | _buffer[_position + 1] << 8 | _buffer[_position + 2] << 16 | _buffer[_position + 3] << 24;
+            _position += 4;
             return value;
         }
 
@@ -141,8 +116,8 @@ namespace FishNet.Serializing
         {
             int count = ReadInt32();
             if (count < 0) return null;
-            string value = Encoding.UTF8.GetString(_buffer, Position, count);
-            Position += count;
+            string value = Encoding.UTF8.GetString(_buffer, _position, count);
+            _position += count;
             return value;
         }
 
@@ -154,28 +129,8 @@ namespace FishNet.Serializing
             if (type == typeof(float)) return ReadSingle();
             if (type == typeof(bool)) return ReadBoolean();
             if (type == typeof(byte)) return ReadUInt8Unpacked();
-            if (type == typeof(ushort) || type == typeof(short)) return Convert.ChangeType(ReadInt32(), type);
-            if (type == typeof(long) || type == typeof(ulong)) return Convert.ChangeType(ReadInt64(), type);
-            if (type == typeof(double)) return BitConverter.Int64BitsToDouble(ReadInt64());
             if (type == typeof(string)) return ReadString();
             if (type == typeof(Vector3)) return ReadVector3();
-            if (type == typeof(Quaternion)) return ReadQuaternion();
-            if (type == typeof(Vector2)) return new Vector2(ReadSingle(), ReadSingle());
-            if (typeof(NetworkObject).IsAssignableFrom(type)) return ReadNetworkObject(ReadInt32());
-            if (typeof(NetworkBehaviour).IsAssignableFrom(type))
-            {
-                NetworkObject nob = ReadNetworkObject(ReadInt32());
-                if (nob == null) return null;
-                int index = ReadInt32();
-                List<NetworkBehaviour> behaviours = nob.NetworkBehaviours;
-                return index >= 0 && index < behaviours.Count ? behaviours[index] : null;
-            }
-            if (typeof(NetworkConnection).IsAssignableFrom(type))
-            {
-                int clientId = ReadInt32();
-                if (!AsServer) return NetworkManager.ClientManager.GetConnection(clientId);
-                return NetworkManager.ServerManager.Clients.TryGetValue(clientId, out NetworkConnection conn) ? conn : null;
-            }
             if (type.IsValueType)
             {
                 object value = Activator.CreateInstance(type);
@@ -183,13 +138,6 @@ namespace FishNet.Serializing
                 return value;
             }
             throw new NotSupportedException($"[FishNet] The stand-in's wire format has no reader for {type}.");
-        }
-
-        private NetworkObject ReadNetworkObject(int id)
-        {
-            if (id < 0 || NetworkManager == null) return null;
-            Dictionary<int, NetworkObject> objects = AsServer ? NetworkManager.ServerManager.Spawned : NetworkManager.ClientManager.Objects;
-            return objects.TryGetValue(id, out NetworkObject nob) ? nob : null;
         }
     }
 }
