@@ -15,7 +15,7 @@ namespace UnityEngine
         public static AssetBundleCreateRequest LoadFromFileAsync(string path)
         {
             var request = new AssetBundleCreateRequest();
-            StandInPlayer.Post(() => { request.bundle = Read(path); request.Complete(); });
+            StandInPlayer.Post(() => { request.assetBundle = Read(path); request.Complete(); });
             return request;
         }
 
@@ -52,8 +52,7 @@ namespace UnityEngine
 
     public class AssetBundleCreateRequest : AsyncOperation
     {
-        internal AssetBundle bundle;
-        public AssetBundle assetBundle => bundle;
+        public AssetBundle assetBundle { get; internal set; }
     }
 
     public interface ISerializationCallbackReceiver
