@@ -128,9 +128,7 @@ namespace FishNet.Managing.Server
                 if (!candidates.Contains(nob)) candidates.Add(nob);
             foreach (NetworkObject nob in candidates)
             {
-                if (nob == null || nob.IsSpawned || nob.IsDeinitializing) continue;
-                Transform parent = nob.transform.parent;
-                if (parent != null && parent.GetComponentInParent<NetworkObject>() != null) continue;
+                if (nob == null || nob.IsSpawned || nob.IsDeinitializing || nob.IsNested) continue;
                 if (!_sceneObjects.Contains(nob)) _sceneObjects.Add(nob);
                 nob.IsSceneObject = true;
                 nob.SceneIndex = Scened.SceneManager.SceneObjects(nob.gameObject.scene).IndexOf(nob);

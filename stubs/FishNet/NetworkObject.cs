@@ -71,6 +71,8 @@ namespace FishNet.Object
         public bool IsDeinitializing { get; private set; }
         /// <summary>Was in a loaded scene when the server spawned it, rather than instantiated and spawned by code.</summary>
         public bool IsSceneObject { get; internal set; }
+        /// <summary>Under another NetworkObject, which spawns it with itself.</summary>
+        internal bool IsNested => transform.parent != null && transform.parent.GetComponentInParent<NetworkObject>() != null;
         public NetworkManager NetworkManager { get; private set; }
         public NetworkConnection Owner { get; private set; }
 

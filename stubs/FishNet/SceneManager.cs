@@ -232,10 +232,7 @@ namespace FishNet.Managing.Scened
             var found = new List<NetworkObject>();
             foreach (GameObject root in scene.GetRootGameObjects())
                 foreach (NetworkObject nob in root.GetComponentsInChildren<NetworkObject>(true))
-                {
-                    Transform parent = nob.transform.parent;
-                    if (nob.PrefabId == NetworkObject.UNSET_PREFABID_VALUE && (parent == null || parent.GetComponentInParent<NetworkObject>() == null)) found.Add(nob);
-                }
+                    if (nob.PrefabId == NetworkObject.UNSET_PREFABID_VALUE && !nob.IsNested) found.Add(nob);
             return found.OrderBy(n => n.GetInstanceID()).ToList();
         }
 
