@@ -31,16 +31,9 @@ public sealed class StudyEliminationScreen : MonoBehaviour
 
     void Awake()
     {
-        RectTransform root = StudyFrontEnd.R("Resultado", transform, Vector2.zero, Vector2.zero, Vector2.zero, Vector2.zero);
+        Canvas canvas = StudyFrontEnd.Overlay("Resultado", transform, 90);
+        RectTransform root = (RectTransform)canvas.transform;
         page = root.gameObject;
-        Canvas canvas = page.AddComponent<Canvas>();
-        canvas.renderMode = RenderMode.ScreenSpaceOverlay;
-        canvas.sortingOrder = 90;
-        CanvasScaler scaler = page.AddComponent<CanvasScaler>();
-        scaler.uiScaleMode = CanvasScaler.ScaleMode.ScaleWithScreenSize;
-        scaler.referenceResolution = new Vector2(1280, 720);
-        StudyLandscapeCanvasFit.Attach(scaler);
-        page.AddComponent<GraphicRaycaster>();
         // The race stays in sight under the dim backdrop, which keeps clicks off the game.
         Image backdrop = StudyFrontEnd.R("Fundo", root, Vector2.zero, Vector2.one, Vector2.zero, Vector2.zero).gameObject.AddComponent<Image>();
         backdrop.color = new Color(.01f, .07f, .15f, .82f);
