@@ -4,13 +4,13 @@ using UnityEngine.UI;
 
 /// <summary>
 /// The maps each mode offers, in menu order. A variant is an index into its mode's list. Mode 0
-/// (adventure) runs the river course, mode 1 (competition) the two timed team loops on map 5 and
+/// (adventure) runs the study's river (map 1), mode 1 (competition) the two timed team loops on map 5 and
 /// the sprints on maps 6 and 7, mode 2 (football) and mode 3 (rumble) the arena.
 /// </summary>
 public static class StudyMapCatalog
 {
     public const int TimedMap = 5;
-    static readonly int[][] maps = { new[] { 7 }, new[] { 5, 5, 6, 7 }, new[] { 4 }, new[] { 4, 4 } };
+    static readonly int[][] maps = { new[] { 1 }, new[] { 5, 5, 6, 7 }, new[] { 4 }, new[] { 4, 4 } };
     static readonly string[][] names =
     {
         new[] { "Rio da aventura" },

@@ -61,7 +61,7 @@ namespace Game.Tests
             StudyModeCourses.Variant = 2;
             Assert.Equal(6, StudyGameModes.MapForMode(1));
             // Adventure has one map, so any variant gives it.
-            Assert.Equal(7, StudyGameModes.MapForMode(0));
+            Assert.Equal(1, StudyGameModes.MapForMode(0));
             StudyModeCourses.Variant = 9;
             Assert.Equal(7, StudyGameModes.MapForMode(1));
             Assert.Equal(3, StudyMapCatalog.Clamp(1, 9));

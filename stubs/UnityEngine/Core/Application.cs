@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine.Application: a desktop player's answers, or a phone's when PROGRAM_PLATFORM names one (Android); persistentDataPath from PROGRAM_DATA_DIR; Quit ends the stand-in player.
+// Stand-in for UnityEngine.Application: a desktop player's answers, or a phone's when PROGRAM_PLATFORM is Android; persistentDataPath from PROGRAM_DATA_DIR; Quit ends the stand-in player.
 using System;
 using System.Globalization;
 using System.IO;
@@ -45,9 +45,9 @@ namespace UnityEngine
         public static string unityVersion => "6000.2.0f1";
         public static string dataPath => StandInPlayer.GameDirectory;
 
-        // The host may name the player's platform (PROGRAM_PLATFORM=Android plays a phone); else the desktop it runs on.
+        // The host may have the player play a phone (PROGRAM_PLATFORM=Android); else, whatever it names, the desktop it runs on.
         public static RuntimePlatform platform =>
-            Enum.TryParse(Environment.GetEnvironmentVariable("PROGRAM_PLATFORM"), out RuntimePlatform named) ? named
+            Environment.GetEnvironmentVariable("PROGRAM_PLATFORM") == "Android" ? RuntimePlatform.Android
             : RuntimeInformation.IsOSPlatform(OSPlatform.Windows) ? RuntimePlatform.WindowsPlayer
             : RuntimeInformation.IsOSPlatform(OSPlatform.OSX) ? RuntimePlatform.OSXPlayer : RuntimePlatform.LinuxPlayer;
 
