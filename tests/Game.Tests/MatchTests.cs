@@ -226,6 +226,26 @@ namespace Game.Tests
         }
 
         [Fact]
+        public void A_boat_crossing_the_gust_of_the_river_race_is_pushed_along_the_gust()
+        {
+            // The competition mode's fourth course, map 7, where the builder places a gust over the course at y 2.
+            StudyGameModes.SelectedMode = 1;
+            StudyModeCourses.Variant = 3;
+            StudyLocalMode.AutoStart = true;
+            StandInPlayer.Boot(Assembly.Load("Game"));
+            StepUntil(() => RaceState.Instance && RaceState.Instance.CanMove, 1800);
+
+            var gust = Object.FindObjectsByType<TalbeRen.Obstacles.GustZone>(FindObjectsSortMode.None).Single(g => g.name == "Gust");
+            NetworkBoat boat = CoreSystemHandler.Instance.GetSystem<ConnectionSystem>().LocalBoat;
+            // On the water 6 m short of the gust, heading through it at 6 m/s.
+            Vector3 start = gust.transform.position - Vector3.forward * 6f;
+            start.y = boat.transform.position.y;
+            boat.Teleport(start, Quaternion.identity);
+            boat.Rigidbody.linearVelocity = Vector3.forward * 6f;
+            StepUntil(() => Vector3.Dot(boat.transform.position - start, gust.WorldDirection) > 2f, 120);
+        }
+
+        [Fact]
         public void A_friend_joins_the_hosts_room_by_code_and_plays_its_race_from_another_process()
         {
             using var servers = new StandInServers(StudyContentUpdates.Settings.api, "http" + StudyServiceEndpoints.Rooms.Substring(2));

@@ -85,11 +85,11 @@ namespace TalbeRen.Networking
                 ["_checkpointPrefab"] = Gate("Checkpoint"),
                 ["_finishPrefab"] = Gate("Finish"),
                 ["_boostPrefab"] = Hazard<BoostPad, BoxCollider>("Boost"),
-                ["_gustPrefab"] = Hazard<GustZone, BoxCollider>("Gust"),
-                ["_waterCurrentPrefab"] = Hazard<GustZone, BoxCollider>("Water Current"),
-                ["_electricPrefab"] = Hazard<ElectricGate, BoxCollider>("Electric Gate"),
-                ["_rotorPrefab"] = Hazard<RotorArm, BoxCollider>("Rotor"),
-                ["_pistonPrefab"] = Hazard<Piston, BoxCollider>("Piston"),
+                ["_gustPrefab"] = Field<GustZone>("Gust"),
+                ["_waterCurrentPrefab"] = Field<GustZone>("Water Current"),
+                ["_electricPrefab"] = Field<ElectricGate>("Electric Gate"),
+                ["_rotorPrefab"] = Mover<RotorArm>("Rotor", new Vector3(14f, 6f, 1.2f)),
+                ["_pistonPrefab"] = Mover<Piston>("Piston", new Vector3(2f, 6f, 3f)),
                 ["_cavePrefab"] = Hazard<CaveZone, BoxCollider>("Cave"),
                 ["_whirlpoolPrefab"] = whirlpool,
             };
@@ -466,6 +466,28 @@ namespace TalbeRen.Networking
             hazard.AddComponent<TVolume>().isTrigger = true;
             hazard.AddComponent<T>();
             return hazard;
+        }
+
+        // A field hazard: a trigger box as wide as the game's sizer makes it (8 × 8 unless the builder sizes it) and 6 m
+        // tall, so that from where the builder places it (1 to 2 m up) it reaches down through the water to the hulls.
+        private static GameObject Field<T>(string name) where T : Component
+        {
+            var field = Hazard<T, BoxCollider>(name);
+            field.GetComponent<BoxCollider>().size = new Vector3(1f, 6f, 1f);
+            field.AddComponent<ObstacleZoneSizer>();
+            return field;
+        }
+
+        // A moving hazard: a solid box (the rotor's arm, as long as the arm the river draws on it, or the piston's pusher) on
+        // the kinematic body its obstacle drives, reaching from where the builder places it (1.2 to 1.4 m up) down past the
+        // hulls, so it pushes the boats it meets.
+        private static GameObject Mover<T>(string name, Vector3 size) where T : MovingObstacle
+        {
+            var mover = Hazard<T, BoxCollider>(name);
+            var box = mover.GetComponent<BoxCollider>();
+            box.isTrigger = false;
+            box.size = size;
+            return mover;
         }
 
         // A spike: a hazard whose touch kills the boat, which comes back at its own checkpoint as on the builder's obstacles.
