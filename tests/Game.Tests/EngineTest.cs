@@ -5,6 +5,7 @@ using Cysharp.Threading.Tasks;
 using TMPro;
 using UnityEngine;
 using UnityEngine.EventSystems;
+using UnityEngine.InputSystem;
 using UnityEngine.UI;
 using Xunit;
 
@@ -65,6 +66,15 @@ namespace Game.Tests
             ExecuteEvents.Execute(button.gameObject, new PointerEventData(EventSystem.current), ExecuteEvents.pointerClickHandler);
 
         protected static void Click(Component root, string label) => Click(Labelled(root, label));
+
+        /// <summary>Presses and releases a key, a frame each.</summary>
+        protected static void Press(string key)
+        {
+            StandInInput.PressKey(key);
+            StandInPlayer.Step();
+            StandInInput.ReleaseKey(key);
+            StandInPlayer.Step();
+        }
 
         /// <summary>The program's start, signed in as a guest (the stand-in servers running): the menu's home page.</summary>
         protected static StudyFrontEnd StartAsGuest()

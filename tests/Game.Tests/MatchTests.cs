@@ -53,16 +53,39 @@ namespace Game.Tests
             StepUntil(() => RaceState.Instance.RaceRunning, 600);
             Assert.Equal(LauncherState.Racing, connection.State);
 
-            // The pause key opens the pause page; its leave button ends the session.
-            StandInInput.PressKey("escape");
+            // The pause key opens the pause page; its leave button, once confirmed, ends the session.
+            Press("escape");
+            Assert.True(Host.Click("Leave"));
             StandInPlayer.Step();
-            StandInInput.ReleaseKey("escape");
-            Button leave = Object.FindObjectsByType<Button>(FindObjectsSortMode.None).Single(b => b.name == "Leave");
-            Assert.True(leave.gameObject.activeInHierarchy);
-            ExecuteEvents.Execute(leave.gameObject, new PointerEventData(EventSystem.current), ExecuteEvents.pointerClickHandler);
+            Assert.True(Host.Click("Leave"));
             StepUntil(() => SceneManager.GetActiveScene().name == "MenuScene" && StudyFrontEnd.Instance != null);
             Assert.False(connection.IsSessionRunning);
             Assert.Null(RaceState.Instance);
+        }
+
+        [Fact]
+        public void The_arrow_keys_walk_the_pause_page_and_enter_on_leave_asks_first()
+        {
+            using var servers = new StandInServers(StudyContentUpdates.Settings.api, "http" + StudyServiceEndpoints.Rooms.Substring(2));
+            StudyFrontEnd menu = StartAsGuest();
+            Click(Labelled(menu, "JOGAR"));
+            StepFor(() => Shows(menu, "INICIAR PARTIDA"));
+            Click(Labelled(menu, "INICIAR PARTIDA"));
+            StepUntil(() => RaceState.Instance && RaceState.Instance.CanMove, 1200);
+
+            // The page opens on Continue; down and up move along its buttons to Leave, whose confirmation opens on Cancel.
+            Press("escape");
+            Press("down");
+            Assert.Equal("Settings", EventSystem.current.currentSelectedGameObject.name);
+            Press("up");
+            Assert.Equal("Continue", EventSystem.current.currentSelectedGameObject.name);
+            Press("down");
+            Press("down");
+            Press("enter");
+            Assert.Contains("Leave Race\nDo you want to leave the race?\n[Leave]\n[Cancel]\n", Host.Screen());
+            Press("enter");
+            Assert.Equal("Leave", EventSystem.current.currentSelectedGameObject.name);
+            Assert.True(CoreSystemHandler.Instance.GetSystem<ConnectionSystem>().IsSessionRunning);
         }
 
         [Fact]

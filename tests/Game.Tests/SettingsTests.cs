@@ -39,14 +39,6 @@ namespace Game.Tests
             return panel;
         }
 
-        static void Press(string key)
-        {
-            StandInInput.PressKey(key);
-            StandInPlayer.Step();
-            StandInInput.ReleaseKey(key);
-            StandInPlayer.Step();
-        }
-
         [Fact]
         public void The_settings_panel_from_the_pause_page_changes_the_quality_and_keeps_it()
         {

@@ -74,6 +74,8 @@ namespace TalbeRen.Networking
             var player = Prefab("PiratePlayer", prefabs).AddComponent<NetworkObject>();
             player.gameObject.AddComponent<PiratePlayer>();
             Serialize(player.gameObject.AddComponent<PirateGas>(), "_config", ScriptableObject.CreateInstance<PirateGasConfig>());
+            // Its autopilot: it drives a bot's seat, and a human's only once switched on.
+            player.gameObject.AddComponent<StudyBot>();
             Cosmetics(player.gameObject);
             GasEffects(player.gameObject);
             var raceState = Prefab("RaceState", prefabs).AddComponent<NetworkObject>();
@@ -222,7 +224,10 @@ namespace TalbeRen.Networking
             canvas.AddComponent<StudyMobileControls>();
             var gas = new GameObject("Gas", typeof(RectTransform));
             gas.transform.SetParent(canvas.transform, false);
-            Serialize(hud, "_gasSlider", gas.AddComponent<Slider>());
+            // The gauge and the options button are no stops for the arrow keys, which walk the pause page over the HUD.
+            var gauge = gas.AddComponent<Slider>();
+            gauge.navigation = new Navigation { mode = Navigation.Mode.None };
+            Serialize(hud, "_gasSlider", gauge);
             foreach (var (field, name) in new[] { ("_timerLabel", "Timer"), ("_deathLabel", "Deaths") })
             {
                 var label = new GameObject(name).AddComponent<TextMeshProUGUI>();
@@ -230,7 +235,9 @@ namespace TalbeRen.Networking
                 Serialize(hud, field, label);
             }
             // The options button: the in-game options overlay opens from here.
-            UIButton("Options", canvas.transform).onClick.AddListener(StudySettingsMenu.Open);
+            var options = UIButton("Options", canvas.transform);
+            options.navigation = gauge.navigation;
+            options.onClick.AddListener(StudySettingsMenu.Open);
             canvas.AddComponent<GraphicRaycaster>();
             canvas.SetActive(true);
             return canvas;
@@ -269,7 +276,8 @@ namespace TalbeRen.Networking
             Serialize(panel.AddComponent<ControlHintsPanel>(), "_bindings", rows);
         }
 
-        // The pause page: its buttons, named for what they do; the leave button ends the session.
+        // The pause page: its buttons, named for what they do, one under another so the arrow keys and the D-pad move
+        // between them; the leave button ends the session once its confirmation is answered.
         private static GameObject PausePanel()
         {
             var canvas = new GameObject("Gameplay UI");
@@ -282,10 +290,38 @@ namespace TalbeRen.Networking
             Serialize(panel, "_pauseRoot", root);
             foreach (var (field, name) in new[] { ("_continueButton", "Continue"), ("_settingsButton", "Settings"),
                 ("_leaveButton", "Leave"), ("_exitButton", "Exit"), ("_dcButton", "Discord"), ("_bugRepButton", "Bug Report") })
-                Serialize(panel, field, UIButton(name, root.transform));
+            {
+                var button = UIButton(name, root.transform);
+                button.GetComponent<RectTransform>().anchoredPosition = new Vector2(0f, -100f * button.transform.GetSiblingIndex());
+                Serialize(panel, field, button);
+            }
             Serialize(panel, "_settingsPanel", SettingsPanel(canvas.transform));
+            Serialize(panel, "_confirmPopup", Confirmation(canvas.transform, root));
             canvas.SetActive(true);
             return canvas;
+        }
+
+        // The confirmation Leave and Exit ask first: its title, its description and its two answers, whose labels take
+        // the keys it is shown with; the pause page under it takes no input while it shows.
+        private static ConfirmPopup Confirmation(Transform parent, GameObject page)
+        {
+            var popup = new GameObject("Confirm", typeof(RectTransform));
+            popup.transform.SetParent(parent, false);
+            var confirm = popup.AddComponent<ConfirmPopup>();
+            var animator = popup.GetComponent<UIPopupAnimator>();
+            Serialize(animator, "_canvasGroup", popup.GetComponent<CanvasGroup>());
+            Serialize(animator, "_blockedWhileOpen", new[] { page.AddComponent<CanvasGroup>() });
+            Serialize(confirm, "_animator", animator);
+            foreach (var (field, name) in new[] { ("_title", "Title"), ("_description", "Description") })
+                Serialize(confirm, field, Label(name, popup.transform).gameObject.AddComponent<LocalizedText>());
+            foreach (var (field, label, name, x) in new[] { ("_confirmButton", "_confirmLabel", "Confirm", -100f), ("_cancelButton", "_cancelLabel", "Cancel", 100f) })
+            {
+                var answer = UIButton(name, popup.transform);
+                answer.GetComponent<RectTransform>().anchoredPosition = new Vector2(x, -200f);
+                Serialize(confirm, field, answer);
+                Serialize(confirm, label, Label("Label", answer.transform).gameObject.AddComponent<LocalizedText>());
+            }
+            return confirm;
         }
 
         // The settings page the pause page opens: its title, a tab per settings tab, the scrolled rows, the back
