@@ -4,8 +4,9 @@ using UnityEngine;
 
 /// <summary>
 /// Invisible bank walls for the generated landscape: the water surfaces' outer edges (welded by
-/// position, so seams between surfaces don't count) become vertical walls from 1 m below to 2.5 m
-/// above the water, in one MeshCollider. Edges on an open bank are left out.
+/// position, and less the stretches where two surfaces meet along a line, so seams between
+/// surfaces don't count) become vertical walls from 1 m below to 2.5 m above the water, in one
+/// MeshCollider. Edges on an open bank are left out.
 /// </summary>
 public sealed class StudyBankCollision
 {
@@ -23,7 +24,7 @@ public sealed class StudyBankCollision
     public GameObject Build(GameObject root, List<Mesh> owned, Func<Vector3, bool> openBank)
     {
         var walls = new StudyForest.Geometry(1);
-        foreach (KeyValuePair<Vector3, Vector3> edge in OuterEdges(vertices, triangles))
+        foreach (KeyValuePair<Vector3, Vector3> edge in Unshared(OuterEdges(vertices, triangles)))
         {
             Vector3 a = edge.Key, b = edge.Value;
             if (openBank != null && openBank((a + b) * .5f)) continue;
@@ -36,6 +37,36 @@ public sealed class StudyBankCollision
         holder.transform.SetParent(root.transform, false);
         holder.AddComponent<MeshCollider>().sharedMesh = mesh;
         return holder;
+    }
+
+    /// <summary>
+    /// The stretches of each edge that no edge running the other way along the same line (within
+    /// 1 cm) covers: surfaces that meet without sharing corners, as river segments of different
+    /// widths do, meet there.
+    /// </summary>
+    static IEnumerable<KeyValuePair<Vector3, Vector3>> Unshared(List<KeyValuePair<Vector3, Vector3>> edges)
+    {
+        foreach (KeyValuePair<Vector3, Vector3> edge in edges)
+        {
+            Vector3 a = edge.Key, d = (edge.Value - a).normalized;
+            float length = Vector3.Distance(a, edge.Value), from = 0f;
+            var covered = new List<Vector2>();
+            foreach (KeyValuePair<Vector3, Vector3> other in edges)
+            {
+                Vector3 p = other.Key - a, q = other.Value - a;
+                if (Vector3.Dot(q - p, d) >= 0f || (p - d * Vector3.Dot(p, d)).sqrMagnitude > 1e-4f
+                    || (q - d * Vector3.Dot(q, d)).sqrMagnitude > 1e-4f) continue;
+                covered.Add(new Vector2(Vector3.Dot(q, d), Vector3.Dot(p, d)));
+            }
+            covered.Sort((x, y) => x.x.CompareTo(y.x));
+            foreach (Vector2 stretch in covered)
+            {
+                if (stretch.x > from + .01f && from < length)
+                    yield return new KeyValuePair<Vector3, Vector3>(a + d * from, a + d * Mathf.Min(stretch.x, length));
+                from = Mathf.Max(from, stretch.y);
+            }
+            if (from < length - .01f) yield return new KeyValuePair<Vector3, Vector3>(a + d * from, edge.Value);
+        }
     }
 
     /// <summary>

@@ -52,6 +52,23 @@ namespace Game.Tests
         }
 
         [Fact]
+        public void A_boat_driven_against_a_bank_wall_stops_there_and_stays_on_the_water()
+        {
+            NetworkBoat boat = StartRace();
+            StepUntil(() => GameObject.Find("Colisao das margens"), 1200);
+            var walls = GameObject.Find("Colisao das margens").GetComponent<MeshCollider>();
+            Assert.True(walls.Raycast(new Ray(boat.transform.position, Vector3.right), out RaycastHit wall, 50f));
+            boat.Teleport(boat.transform.position + Vector3.right * (wall.distance - 3f), boat.transform.rotation);
+            for (int i = 0; i < 120; i++)
+            {
+                boat.Rigidbody.linearVelocity = Vector3.right * 4f;
+                StandInPlayer.Step();
+            }
+            Assert.True(Vector3.Dot(boat.transform.position - wall.point, wall.normal) > 0f);
+            Assert.True(boat.GetComponent<BuoyantBody>().InWater && !boat.IsDead);
+        }
+
+        [Fact]
         public void Crossing_a_checkpoint_and_then_the_finish_wins_the_adventure()
         {
             NetworkBoat boat = StartRace();

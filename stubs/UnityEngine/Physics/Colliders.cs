@@ -39,7 +39,8 @@ namespace UnityEngine
         public Vector3 ClosestPoint(Vector3 position) => ClosestPointOnShape(position);
         internal virtual Vector3 ClosestPointOnShape(Vector3 position) => ClosestPointOnBounds(position);
 
-        // Boxes, spheres and capsules touch in the physics step; other shapes answer queries and triggers only.
+        // Boxes, spheres and capsules touch in the physics step (and meet a static mesh collider's triangles there); other
+        // shapes answer queries and triggers only.
         internal virtual bool Solid => false;
         // The shape as an oriented box in world units (trigger overlaps of other shapes, a body's inertia).
         internal virtual void OrientedBox(out Vector3 center, out Quaternion rotation, out Vector3 half)

@@ -1,6 +1,6 @@
 // Stand-in for UnityEngine.MeshCollider: ray casts against the shared mesh's triangles (front faces, like Unity's default; a box tree
 // baked with the mesh keeps them quick), bounds and closest points from the mesh's box;
-// in the physics step it meets triggers as that box and makes no contacts.
+// in the physics step it meets triggers as that box, and without a rigidbody hands the triangles near a body's shape to its contacts.
 using System;
 using System.Collections.Generic;
 
@@ -118,6 +118,37 @@ namespace UnityEngine
             hit.triangleIndex = bestTri;
             hit.barycentricCoordinate = new Vector3(1f - bu - bv, bu, bv);
             return true;
+        }
+
+        // The world corners of the triangles whose boxes meet the area (three points a triangle), found through the box tree.
+        internal List<Vector3> Near(Bounds area)
+        {
+            var found = new List<Vector3>();
+            if (m_Mesh == null) return found;
+            Bake();
+            if (bakedVertices == null || bakedTriangles == null || nodes.Count == 0) return found;
+            Matrix4x4 toLocal = transform.worldToLocalMatrix, toWorld = transform.localToWorldMatrix;
+            var local = new Bounds(toLocal.MultiplyPoint3x4(area.center), Vector3.zero);
+            Vector3 lo = area.min, hi = area.max;
+            for (int i = 0; i < 8; i++)
+                local.Encapsulate(toLocal.MultiplyPoint3x4(new Vector3((i & 1) == 0 ? lo.x : hi.x, (i & 2) == 0 ? lo.y : hi.y, (i & 4) == 0 ? lo.z : hi.z)));
+            var stack = new Stack<int>();
+            stack.Push(0);
+            while (stack.Count > 0)
+            {
+                Node node = nodes[stack.Pop()];
+                if (!local.Intersects(new Bounds((node.min + node.max) * 0.5f, node.max - node.min))) continue;
+                if (node.count == 0) { stack.Push(node.first); stack.Push(node.first + 1); continue; }
+                for (int i = node.first; i < node.first + node.count; i++)
+                {
+                    int t = order[i] * 3;
+                    Vector3 a = bakedVertices[bakedTriangles[t]], b = bakedVertices[bakedTriangles[t + 1]], c = bakedVertices[bakedTriangles[t + 2]];
+                    Vector3 min = Vector3.Min(a, Vector3.Min(b, c)), max = Vector3.Max(a, Vector3.Max(b, c));
+                    if (!local.Intersects(new Bounds((min + max) * 0.5f, max - min))) continue;
+                    found.Add(toWorld.MultiplyPoint3x4(a)); found.Add(toWorld.MultiplyPoint3x4(b)); found.Add(toWorld.MultiplyPoint3x4(c));
+                }
+            }
+            return found;
         }
 
         // A box of triangles: a leaf holds order[first .. first + count), an inner node's children are nodes[first] and nodes[first + 1].

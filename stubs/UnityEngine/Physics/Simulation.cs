@@ -1,7 +1,10 @@
 // Stand-in for the engine's physics step (not a Unity API; Physics.Simulate runs it): integrates the bodies, then finds the
 // pairs that touch, where at least one collider has a rigidbody. A trigger overlapping another collider gives
 // OnTriggerEnter/Stay/Exit; two solid shapes (box, sphere, capsule) with a body that is not kinematic are pushed apart, the
-// approaching velocity along the contact normal taken out (no friction, no bounce), and give OnCollisionEnter/Stay/Exit.
+// approaching velocity along the contact normal taken out (no friction, no bounce), and give OnCollisionEnter/Stay/Exit. A mesh
+// collider without a rigidbody is solid for such a body's shape: each of its triangles (near the shape, through the mesh's box
+// tree) that the shape overlaps pushes it off along the triangle's front normal; a shape whose centre is behind a triangle
+// passes it, as in Unity.
 // Messages go to both colliders' objects and their bodies' objects (disabled scripts too); a pair gets its exit when
 // both colliders are still in the world and no longer touch, not when one is switched off or destroyed, as in Unity.
 // Layer and pair ignores hold for both.
@@ -67,10 +70,36 @@ namespace UnityEngine
         // Solid shapes with a body that moves: pushed apart by their inverse masses, the closing speed taken out.
         static Contact Touch(Entry a, Entry b)
         {
-            if (!a.collider.Solid || !b.collider.Solid) return null;
+            var mesh = b.body == null ? b.collider as MeshCollider : null;
+            if (!a.collider.Solid || !b.collider.Solid && mesh == null) return null;
             Rigidbody ra = a.body != null && a.body.Dynamic ? a.body : null, rb = b.body != null && b.body.Dynamic ? b.body : null;
             if (ra == null && rb == null) return null;
+            if (mesh != null) return Touch(a, b, ra, mesh);
             if (!Penetration(a.collider, b.collider, out var n, out float depth, out var point)) return null;
+            return Push(a, b, ra, rb, n, depth, point);
+        }
+
+        // A body's shape against a static mesh: each triangle it overlaps pushes it out in turn. The contact is the deepest
+        // triangle's, with the velocity the body came in with and the impulses summed.
+        static Contact Touch(Entry a, Entry b, Rigidbody ra, MeshCollider mesh)
+        {
+            Contact deepest = null;
+            float most = 0f;
+            Vector3 velocity = ra.linearVelocity, impulse = Vector3.zero;
+            List<Vector3> near = mesh.Near(a.bounds);
+            for (int t = 0; t < near.Count; t += 3)
+            {
+                if (!Penetration(a.collider, near[t], near[t + 1], near[t + 2], out var n, out float depth, out var point)) continue;
+                Contact contact = Push(a, b, ra, null, n, depth, point);
+                impulse += contact.impulse;
+                if (depth > most) { most = depth; deepest = contact; }
+            }
+            if (deepest != null) { deepest.relativeVelocity = velocity; deepest.impulse = impulse; }
+            return deepest;
+        }
+
+        static Contact Push(Entry a, Entry b, Rigidbody ra, Rigidbody rb, Vector3 n, float depth, Vector3 point)
+        {
             float ia = ra != null ? 1f / ra.mass : 0f, ib = rb != null ? 1f / rb.mass : 0f;
             Vector3 va = a.body != null ? a.body.linearVelocity : Vector3.zero, vb = b.body != null ? b.body.linearVelocity : Vector3.zero;
             Vector3 relative = va - vb;
@@ -149,6 +178,64 @@ namespace UnityEngine
             Vector3 onB = b.ClosestPointOnShape(ca), onA = a.ClosestPointOnShape(onB);
             point = (onA + onB) * 0.5f;
             return true;
+        }
+
+        // A shape against one triangle: whether they overlap (separating axes for a box, the closest points for a round shape), and
+        // how far the shape must move along the triangle's front normal to leave its plane. A shape whose centre is behind the
+        // triangle passes it (one-sided, as Unity's mesh colliders are).
+        static bool Penetration(Collider a, Vector3 t0, Vector3 t1, Vector3 t2, out Vector3 n, out float depth, out Vector3 point)
+        {
+            n = Vector3.Cross(t1 - t0, t2 - t0);
+            depth = 0f; point = default;
+            if (n.sqrMagnitude < 1e-12f) return false;
+            n.Normalize();
+            Vector3 centre;
+            float reach;
+            if (a.Round(out var p0, out var p1, out float r))
+            {
+                Vector3 p = (p0 + p1) * 0.5f, q = t0;
+                for (int i = 0; i < 8; i++) { q = OnTriangle(p, t0, t1, t2); p = Collider.OnSegment(q, p0, p1); }
+                if ((p - q).sqrMagnitude >= r * r) return false;
+                centre = (p0 + p1) * 0.5f;
+                reach = r + Math.Abs(Vector3.Dot(p1 - p0, n)) * 0.5f;
+                point = q;
+            }
+            else
+            {
+                a.OrientedBox(out centre, out var rot, out var half);
+                Vector3[] A = { rot * Vector3.right, rot * Vector3.up, rot * Vector3.forward }, E = { t1 - t0, t2 - t1, t0 - t2 };
+                bool Separates(Vector3 axis)
+                {
+                    if (axis.sqrMagnitude < 1e-10f) return false;
+                    float extent = 0f;
+                    for (int k = 0; k < 3; k++) extent += half[k] * Math.Abs(Vector3.Dot(A[k], axis));
+                    float d0 = Vector3.Dot(t0 - centre, axis), d1 = Vector3.Dot(t1 - centre, axis), d2 = Vector3.Dot(t2 - centre, axis);
+                    return Math.Min(d0, Math.Min(d1, d2)) > extent || Math.Max(d0, Math.Max(d1, d2)) < -extent;
+                }
+                if (Separates(n)) return false;
+                for (int k = 0; k < 3; k++) if (Separates(A[k])) return false;
+                for (int k = 0; k < 3; k++)
+                    for (int m = 0; m < 3; m++)
+                        if (Separates(Vector3.Cross(A[k], E[m]))) return false;
+                reach = 0f;
+                for (int k = 0; k < 3; k++) reach += half[k] * Math.Abs(Vector3.Dot(A[k], n));
+                point = OnTriangle(centre, t0, t1, t2);
+            }
+            float side = Vector3.Dot(centre - t0, n);
+            depth = reach - side;
+            return side >= 0f && depth > 0f;
+        }
+
+        // The point of the triangle nearest to p: its projection on the plane when that falls inside, else the nearest on an edge.
+        static Vector3 OnTriangle(Vector3 p, Vector3 a, Vector3 b, Vector3 c)
+        {
+            Vector3 n = Vector3.Cross(b - a, c - a), q = p - n * (Vector3.Dot(p - a, n) / n.sqrMagnitude);
+            if (Vector3.Dot(Vector3.Cross(b - a, q - a), n) >= 0f && Vector3.Dot(Vector3.Cross(c - b, q - b), n) >= 0f
+                && Vector3.Dot(Vector3.Cross(a - c, q - c), n) >= 0f) return q;
+            Vector3 best = Collider.OnSegment(p, a, b), bc = Collider.OnSegment(p, b, c), ca = Collider.OnSegment(p, c, a);
+            if ((bc - p).sqrMagnitude < (best - p).sqrMagnitude) best = bc;
+            if ((ca - p).sqrMagnitude < (best - p).sqrMagnitude) best = ca;
+            return best;
         }
 
         static bool Apart(Vector3 d, float reach, Collider a, Collider b, out Vector3 n, out float depth)
