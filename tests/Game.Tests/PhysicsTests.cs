@@ -4,6 +4,7 @@ using System.Linq;
 using System.Reflection;
 using TalbeRen.Boats;
 using TalbeRen.Networking;
+using TalbeRen.Obstacles;
 using TalbeRen.Track;
 using TalbeRen.Water;
 using TalbeRen.World;
@@ -44,6 +45,15 @@ namespace Game.Tests
         public void A_boat_under_its_crews_gas_moves_down_the_river_and_stays_afloat()
         {
             NetworkBoat boat = StartRace();
+            // The bots' water route from the spawn to the first gate keeps clear of the river's first eddy.
+            Vector3 point = boat.transform.position, gate = RaceTrack.Instance.GetCheckpoint(1).position;
+            Transform eddy = GameObject.Find("Remanso 0").transform;
+            float reach = eddy.GetComponent<Whirlpool>().Radius;
+            for (int i = 0; i < 40 && point != gate; i++)
+            {
+                point = StudyWaterRoute.Current.Next(point, gate, 1);
+                Assert.True(Vector2.Distance(new Vector2(point.x, point.z), new Vector2(eddy.position.x, eddy.position.z)) > reach);
+            }
             float start = boat.transform.position.z;
             StepUntil(() => boat.transform.position.z > start + 10f, 1200);
             // Afloat and upright: in the water at its line, as the buoyancy holds it while it bobs.
