@@ -134,7 +134,11 @@ namespace ObveRa.Core
                 GameLogger.Error("Initialization failed unexpectedly", exception, GetType().Name);
                 // The coordinator's own type name stands as the halting system, so
                 // OnInitializationDone listeners are still answered.
-                FinishBoot(SystemInitializationResult.HaltedBy(GetType().Name, exception, 0, 0, 0));
+                if (InitializationResult == null)
+                {
+                    IsInitialized = false;
+                    FinishBoot(SystemInitializationResult.HaltedBy(GetType().Name, exception, 0, 0, 0));
+                }
             }
         }
 
