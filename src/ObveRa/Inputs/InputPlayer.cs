@@ -467,9 +467,11 @@ namespace ObveRa.Inputs
             if (_isDisposed) return;
 
             string previousScheme = ActiveControlScheme;
+            bool wasConnected = _isConnected;
             // The list is copied before unpairing clears _devices, so passing this player's own
             // Devices back in still works.
             PairDevices(new List<InputDevice>(devices), controlScheme);
+            _isConnected = wasConnected;
             RefreshConnectionState();
 
             // OnControlSchemeChanged fires only when the effective scheme differs from before,
