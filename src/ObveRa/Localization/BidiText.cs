@@ -446,6 +446,14 @@ namespace ObveRa.Localization
                 // A dropped mark becomes an empty piece rather than being removed, which keeps
                 // piece indices aligned with token positions for the swap below.
                 pieces[i] = token.Text ?? (token.Drop ? "" : token.Char.ToString());
+                // A surrogate pair stays in its original order so the character is kept whole.
+                if (i > 0 && token.Text == null && char.IsHighSurrogate(token.Char)
+                    && pieces[i - 1].Length == 1 && char.IsLowSurrogate(pieces[i - 1][0]))
+                {
+                    string pair = pieces[i - 1];
+                    pieces[i - 1] = pieces[i];
+                    pieces[i] = pair;
+                }
             }
 
             // Reversing puts a pair's closing tag before its opening one, so
