@@ -133,7 +133,7 @@ namespace ObveRa.Localization
 
             string wanted = Canonical(requested);
             for (int i = 0; i < available.Count; i++)
-                if (string.Equals(available[i], wanted, StringComparison.OrdinalIgnoreCase)) return available[i];
+                if (string.Equals(Canonical(available[i]), wanted, StringComparison.OrdinalIgnoreCase)) return available[i];
 
             // In the base step, list order decides. "pt-PT" against ["pt-BR", "pt"] gives "pt-BR",
             // because that entry's base is "pt" and it comes first.
