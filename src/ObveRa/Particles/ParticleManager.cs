@@ -500,7 +500,7 @@ namespace ObveRa.Particles
             // A reused instance gets the prefab's local scale back, whatever parent it had last.
             root.localScale = entry.Snapshot.RootLocalScale;
 
-            ApplyIntensity(entry.Snapshot, intensity);
+            ApplyIntensity(BindSnapshot(entry.Snapshot, ps), intensity);
 
             ps.gameObject.SetActive(true);
             // Clear runs after SetActive so no particles from an earlier use remain when Play
@@ -694,6 +694,20 @@ namespace ObveRa.Particles
                 Systems = out0,
                 RootLocalScale = root.transform.localScale
             };
+        }
+
+        /// <summary>Copies the snapshot values onto the matching systems of a pooled instance,
+        /// which shares the prefab's hierarchy and so its system order.</summary>
+        private static Snapshot BindSnapshot(Snapshot source, ParticleSystem instance)
+        {
+            var systems = instance.GetComponentsInChildren<ParticleSystem>(true);
+            var copy = new SystemSnapshot[source.Systems.Length];
+            for (int i = 0; i < copy.Length; i++)
+            {
+                copy[i] = source.Systems[i];
+                copy[i].System = i < systems.Length ? systems[i] : null;
+            }
+            return new Snapshot { Systems = copy, RootLocalScale = source.RootLocalScale };
         }
 
         private static void ApplyIntensity(Snapshot snap, float intensity)
