@@ -146,7 +146,11 @@ namespace ObveRa.Platforms.Steam
                 }
 
                 // Covers both 0, meaning no avatar set, and a -1 still left after the retries.
-                if (image <= 0) return null;
+                if (image <= 0)
+                {
+                    _cache.Remove((steamId, size));
+                    return null;
+                }
 
                 // The image stays in Steam's RAM; everything we need is in the
                 // texture afterwards.
