@@ -26,7 +26,10 @@ namespace ObveRa.TalbeRen.UI
 
         public void Show()
         {
-            Hide();
+            if (_root != null)
+            {
+                _root.SetActive(true);
+            }
         }
 
         public void Hide()
