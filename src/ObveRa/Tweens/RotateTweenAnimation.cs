@@ -13,7 +13,7 @@ namespace ObveRa.Tweens
         [Header("Rotation")]
         [SerializeField] private Vector3 startRotation = Vector3.zero;
         [SerializeField] private Vector3 targetRotation = new Vector3(0, 360, 0);
-        [SerializeField] private RotateMode rotateMode = RotateMode.Fast;
+        [SerializeField] private RotateMode rotateMode = RotateMode.FastBeyond360;
         [SerializeField] private bool isLocal = true;
 
         // CreateTween
