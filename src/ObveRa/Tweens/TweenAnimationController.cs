@@ -85,6 +85,7 @@ namespace ObveRa.Tweens
 
             do
             {
+                int passFrame = Time.frameCount;
                 for (int i = 0; i < steps.Count; i++)
                 {
                     var step = steps[i];
@@ -117,6 +118,10 @@ namespace ObveRa.Tweens
                 // Raised once per pass. With loopSequence on, the coroutine never gets past the
                 // loop.
                 OnSequenceComplete?.Invoke();
+
+                // A pass that waited on nothing hands back one frame before repeating.
+                if (loopSequence && Time.frameCount == passFrame)
+                    yield return null;
             }
             while (loopSequence);
 
