@@ -113,6 +113,7 @@ namespace Cysharp.Threading.Tasks
             CancelAfterSlim(cts, TimeSpan.FromMilliseconds(millisecondsDelay), delayType, delayTiming);
 
         public static async UniTask ContinueWith<T>(this UniTask<T> task, Action<T> continuation) => continuation(await task);
+        public static async UniTask ContinueWith(this UniTask task, Action continuation) { await task; continuation(); }
     }
 
     public static class UnityAsyncExtensions

@@ -84,7 +84,9 @@ namespace ObveRa.UI
                     // Every item gets the same floored share except the last one, which takes the
                     // remainder.
                     float value = config.GetItemValue(i, visualCount);
-                    flyTasks.Add(FlyToTarget(config, items[i], i, value, ct));
+                    int index = i;
+                    flyTasks.Add(FlyToTarget(config, items[i], i, value, ct)
+                        .ContinueWith(() => { if (index < items.Count) items[index] = null; }));
 
                     if (i < visualCount - 1 && config.FlyStagger > 0f)
                         await UniTask.Delay(TimeSpan.FromSeconds(config.FlyStagger), cancellationToken: ct);
@@ -191,9 +193,15 @@ namespace ObveRa.UI
 
             var tcs = new UniTaskCompletionSource();
             tween.OnComplete(() => tcs.TrySetResult());
-            // A kill also resolves the task. Cancelling the token kills the tween, so this task
-            // completes normally instead of throwing.
-            tween.OnKill(() => tcs.TrySetResult());
+            // A kill also resolves the task. Cancelling the token kills the tween, and then this
+            // task is cancelled instead of completing normally.
+            tween.OnKill(() =>
+            {
+                if (ct.IsCancellationRequested)
+                    tcs.TrySetCanceled(ct);
+                else
+                    tcs.TrySetResult();
+            });
 
             if (ct.CanBeCanceled)
             {
