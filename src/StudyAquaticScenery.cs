@@ -22,7 +22,7 @@ public sealed class StudyAquaticScenery : MonoBehaviour
     /// <summary>
     /// One matrix list per fish model index; a school's model picks its list.
     /// </summary>
-    private readonly List<Matrix4x4>[] fishMatrices = new[] { new List<Matrix4x4>(), new List<Matrix4x4>(), new List<Matrix4x4>() };
+    private List<Matrix4x4>[] fishMatrices = new[] { new List<Matrix4x4>(), new List<Matrix4x4>(), new List<Matrix4x4>() };
     /// <summary>
     /// The fixed seed repeats the same layout when Build runs with the same channels, zones and
     /// boats.
@@ -169,9 +169,15 @@ public sealed class StudyAquaticScenery : MonoBehaviour
         if (plantProperties == null) plantProperties = new MaterialPropertyBlock();
         StudyOriginalForestCatalog catalog = Resources.Load<StudyOriginalForestCatalog>("AquaticScenery");
         if (!catalog) { Debug.LogWarning("[StudyAquatic] Catalogo ausente"); return; }
+        patches.Clear();
+        schools.Clear();
+        pads = 0;
+        plants = 0;
         StudyOriginalForest.Model[] plant = Array.FindAll(catalog.models, m => m.category == 0);
         StudyOriginalForest.Model[] leaves = Array.FindAll(catalog.models, m => m.category == 1);
         fish = Array.FindAll(catalog.models, m => m.category == 2);
+        fishMatrices = new List<Matrix4x4>[fish.Length];
+        for (int index = 0; index < fishMatrices.Length; index++) fishMatrices[index] = new List<Matrix4x4>();
         if (plant.Length == 0 || fish.Length == 0) return;
         StudySceneryMeshMemory.Prepare(catalog.models);
         Track.RaceZone[] zones = FindObjectsByType<Track.RaceZone>(FindObjectsSortMode.None);
