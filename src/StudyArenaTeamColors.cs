@@ -16,9 +16,9 @@ public sealed class StudyArenaTeamColors:MonoBehaviour
     {
         if(capacity==2&&two)return two;if(capacity==3&&three)return three;if(capacity>=4&&four)return four;
         var mesh=original?original:Resources.Load<Mesh>(capacity>=4?"ArenaBoatHullFour":"ArenaBoatHull");if(!mesh)return null;
-        // Hulls for capacity 3 and up measure height on y. Smaller hulls use −z and measure radius
-        // in x–y.
-        bool topHull=capacity>=3;
+        // Hulls for capacity 4 and up, and supplied capacity 3 hulls, measure height on y. The
+        // default smaller hull uses −z and measures radius in x–y.
+        bool topHull=capacity>=4||(capacity==3&&original!=null);
         var clone=Instantiate(mesh);clone.name="Boia original - "+capacity+" setores - cores por equipe";
         var v=clone.vertices;var c=new Color32[v.Length];
         for(int i=0;i<v.Length;i++)
