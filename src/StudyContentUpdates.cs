@@ -51,6 +51,7 @@ public static class StudyContentUpdates
     private static Config configuration;
     private static readonly Dictionary<string,Tuple<AssetBundle,string>> overrides=new Dictionary<string,Tuple<AssetBundle,string>>();
     private static List<AssetBundle> mounted=new List<AssetBundle>();
+    private static List<string> mountedHashes=new List<string>();
 
     public static Config Settings
     {
@@ -201,9 +202,11 @@ public static class StudyContentUpdates
                 new FileInfo(temporary).Length!=pack.bytes)
                 {if(File.Exists(temporary))File.Delete(temporary);done(false);yield break;}
             }
+            bool matches;
             using(SHA256 hashAlgorithm=SHA256.Create())
             using(FileStream stream=File.OpenRead(temporary))
-            if(BitConverter.ToString(hashAlgorithm.ComputeHash(stream)).Replace("-","").ToLowerInvariant()!=pack.sha256)
+            matches=BitConverter.ToString(hashAlgorithm.ComputeHash(stream)).Replace("-","").ToLowerInvariant()==pack.sha256;
+            if(!matches)
             {File.Delete(temporary);done(false);yield break;}
             // The old file is deleted first, because File.Move fails if the destination exists.
             if(File.Exists(FileFor(pack)))File.Delete(FileFor(pack));
@@ -217,6 +220,7 @@ public static class StudyContentUpdates
     public static IEnumerator Mount(Release release,Action<bool> done)
     {
         List<AssetBundle> next=new List<AssetBundle>();
+        List<string> nextHashes=new List<string>();
         Dictionary<string,Tuple<AssetBundle,string>> map=new Dictionary<string,Tuple<AssetBundle,string>>();
         foreach(Pack pack in release.bundles)
         {
@@ -224,28 +228,31 @@ public static class StudyContentUpdates
             // the current packs and overrides in place.
             if(!ValidFile(pack))
             {
-                foreach(AssetBundle bundle in next)bundle.Unload(false);done(false);yield break;
+                foreach(AssetBundle bundle in next)if(!mounted.Contains(bundle))bundle.Unload(false);done(false);yield break;
             }
-            AssetBundleCreateRequest request=AssetBundle.LoadFromFileAsync(FileFor(pack));
-            yield return request;
-            if(!request.assetBundle)
+            int shared=mountedHashes.IndexOf(pack.sha256);
+            // A bundle unloaded since, as by a restart of the player, is loaded again.
+            if(shared>=0&&!mounted[shared])shared=-1;
+            AssetBundleCreateRequest request=shared>=0?null:AssetBundle.LoadFromFileAsync(FileFor(pack));
+            if(request!=null)yield return request;
+            AssetBundle assetBundle=shared>=0?mounted[shared]:request.assetBundle;
+            if(!assetBundle)
             {
-                foreach(AssetBundle bundle in next)bundle.Unload(false);done(false);yield break;
+                foreach(AssetBundle bundle in next)if(!mounted.Contains(bundle))bundle.Unload(false);done(false);yield break;
             }
-            AssetBundle assetBundle=request.assetBundle;
-            next.Add(assetBundle);
+            next.Add(assetBundle);nextHashes.Add(pack.sha256);
             foreach(Asset item in pack.assets)
             {
                 if(!assetBundle.Contains(item.asset))
                 {
-                    foreach(AssetBundle bundle in next)bundle.Unload(false);done(false);yield break;
+                    foreach(AssetBundle bundle in next)if(!mounted.Contains(bundle))bundle.Unload(false);done(false);yield break;
                 }
                 map.Add(item.resource,Tuple.Create(assetBundle,item.asset));
             }
         }
         // The old bundles are replaced only after every pack has loaded.
-        foreach(AssetBundle bundle in mounted)bundle.Unload(false);
-        mounted=next;overrides.Clear();
+        foreach(AssetBundle bundle in mounted)if(!next.Contains(bundle))bundle.Unload(false);
+        mounted=next;mountedHashes=nextHashes;overrides.Clear();
         foreach(KeyValuePair<string,Tuple<AssetBundle,string>> pair in map)overrides.Add(pair.Key,pair.Value);
         done(true);
     }
