@@ -94,9 +94,9 @@ namespace TalbeRen.Backend
         {
             if (Api == null) Api = new FartTogetherApi();
             var resp = await Api.LoginUsernameAsync(username, password);
-            // A reply without an access token leaves Token untouched, so HasToken is checked as
-            // well as the response.
-            if (resp == null || !Api.HasToken)
+            // A reply without an access token leaves Token untouched, so the reply's own token is
+            // checked; an earlier Token cannot count.
+            if (resp == null || resp.token == null || string.IsNullOrEmpty(resp.token.accessToken))
                 return Api.LastError != null
                     ? ObveRa.Localization.Loc.Get("auth.error.server", ("error", Api.LastError))
                     : ObveRa.Localization.Loc.Get("backend.error.login_failed");
