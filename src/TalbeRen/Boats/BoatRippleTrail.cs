@@ -83,7 +83,7 @@ namespace TalbeRen.Boats
                 psr.sharedMaterial = mat;
             }
 
-            go.SetActive(false);
+            go.SetActive(true);
         }
 
         private void Update()
