@@ -99,6 +99,7 @@ namespace TalbeRen.Modes
             foreach (NetworkBoat boat in NetworkBoat.All) if (boat && boat.IsServerInitialized) boat.StudyEliminatorBoat.Value = 0;
             started = -1; lastStage = -1; Radius = 185f; Center = Vector3.zero; NextCenter = Vector3.zero;
             NextRadius = 117f; Phase = 0; Punctures = 0;
+            foreach (Transform pin in pins.Values) if (pin) Destroy(pin.gameObject);
             health.Clear(); eliminators.Clear(); cooldown.Clear(); previousTips.Clear(); pins.Clear(); hulls.Clear(); hullPoses.Clear(); contacts.Clear();
             DrawZone();
         }
