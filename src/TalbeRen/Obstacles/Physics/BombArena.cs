@@ -179,41 +179,49 @@ namespace TalbeRen.Obstacles.Physics
 
             // The cycle index drives both the once-per-cycle guards and the random draws, so the
             // same time always gives the same cycle.
-            int cycleIndex = Mathf.FloorToInt(localTime / interval);
-            float cycleStart = offset + cycleIndex * interval;
-            float rng = RandRange(cycleIndex, JitterSalt(cannonIndex), -_fireJitter, _fireJitter);
-            float halfInterval = interval * 0.5f; // ateşleme anı için baz: aralığın ortası
-            // Fires near mid-cycle plus jitter. For example, interval 6 with jitter 1.5 fires
-            // 1.5–4.5 s into the cycle. The clamp keeps the moment inside the cycle with a 0.05 s
-            // margin.
-            float fireMoment = cycleStart + Mathf.Clamp(halfInterval + rng, 0.05f, interval - 0.05f);
-            if (time < fireMoment) return;
-
-            // Landing comes the longer of the two durations after the fire moment, so neither the
-            // warning nor the launch starts before it. For example, flight 1.6 and warning 2.2 put
-            // the warning at fire, the launch at fire+0.6 and the landing at fire+2.2.
-            float totalTime = Mathf.Max(_flightTime, _warningDuration);
-            float landingTime = fireMoment + totalTime;
-            float cycleLaunchTime = landingTime - _flightTime;
-            float warnStart = landingTime - _warningDuration;
-
-            // The warning and the bomb start at different times, so each has its own guard and
-            // each spawns at most once per cycle.
-            if (_lastWarnCycle[cannonIndex] != cycleIndex && time >= warnStart)
+            int currentCycle = Mathf.FloorToInt(localTime / interval);
+            // A warning or launch may fall after its own cycle has ended, so recent earlier cycles
+            // are processed too, oldest first.
+            int lagCycles = Mathf.CeilToInt(Mathf.Abs(_flightTime - _warningDuration) / interval) + 1;
+            for (int cycleIndex = Mathf.Max(0, currentCycle - lagCycles); cycleIndex <= currentCycle; cycleIndex++)
             {
-                _lastWarnCycle[cannonIndex] = cycleIndex;
-                // The target is recomputed instead of stored. The warning and the bomb call with
-                // the same cycle and cannon, so they share a point only while RandRange depends on
-                // its arguments alone.
-                Vector3 target = RandomArenaPoint(cycleIndex, cannonIndex);
-                SpawnWarning(target, warnStart, landingTime);
-            }
+                float cycleStart = offset + cycleIndex * interval;
+                float rng = RandRange(cycleIndex, JitterSalt(cannonIndex), -_fireJitter, _fireJitter);
+                float halfInterval = interval * 0.5f; // ateşleme anı için baz: aralığın ortası
+                // Fires near mid-cycle plus jitter. For example, interval 6 with jitter 1.5 fires
+                // 1.5–4.5 s into the cycle. The clamp keeps the moment inside the cycle with a 0.05 s
+                // margin.
+                float fireMoment = cycleStart + Mathf.Clamp(halfInterval + rng, 0.05f, interval - 0.05f);
+                if (time < fireMoment) continue;
 
-            if (_lastBombCycle[cannonIndex] != cycleIndex && time >= cycleLaunchTime)
-            {
-                _lastBombCycle[cannonIndex] = cycleIndex;
-                Vector3 target = RandomArenaPoint(cycleIndex, cannonIndex);
-                SpawnBomb(_cannonPositions[cannonIndex], target, cycleLaunchTime, landingTime);
+                // Landing comes the longer of the two durations after the fire moment, so neither the
+                // warning nor the launch starts before it. For example, flight 1.6 and warning 2.2 put
+                // the warning at fire, the launch at fire+0.6 and the landing at fire+2.2.
+                float totalTime = Mathf.Max(_flightTime, _warningDuration);
+                float landingTime = fireMoment + totalTime;
+                float cycleLaunchTime = landingTime - _flightTime;
+                float warnStart = landingTime - _warningDuration;
+                // An earlier cycle whose bomb has already landed is over; it is not replayed.
+                if (cycleIndex < currentCycle && time >= landingTime) continue;
+
+                // The warning and the bomb start at different times, so each has its own guard and
+                // each spawns at most once per cycle.
+                if (_lastWarnCycle[cannonIndex] < cycleIndex && time >= warnStart)
+                {
+                    _lastWarnCycle[cannonIndex] = cycleIndex;
+                    // The target is recomputed instead of stored. The warning and the bomb call with
+                    // the same cycle and cannon, so they share a point only while RandRange depends on
+                    // its arguments alone.
+                    Vector3 target = RandomArenaPoint(cycleIndex, cannonIndex);
+                    SpawnWarning(target, warnStart, landingTime);
+                }
+
+                if (_lastBombCycle[cannonIndex] < cycleIndex && time >= cycleLaunchTime)
+                {
+                    _lastBombCycle[cannonIndex] = cycleIndex;
+                    Vector3 target = RandomArenaPoint(cycleIndex, cannonIndex);
+                    SpawnBomb(_cannonPositions[cannonIndex], target, cycleLaunchTime, landingTime);
+                }
             }
         }
 
