@@ -121,9 +121,10 @@ namespace TalbeRen.Obstacles.Physics
                 _spawnedDisk = null;
             }
 
+            NetworkObject instance = null;
             try
             {
-                NetworkObject instance = Instantiate(_diskPrefab, transform.position, transform.rotation);
+                instance = Instantiate(_diskPrefab, transform.position, transform.rotation);
                 _network.ServerManager.Spawn(instance, null, gameObject.scene);
                 // Throwing sends a failed spawn into the catch, which waits 1 s before the next
                 // attempt.
@@ -151,6 +152,9 @@ namespace TalbeRen.Obstacles.Physics
             }
             catch (Exception exception)
             {
+                if (instance != null && !instance.IsSpawned)
+                    Destroy(instance.gameObject);
+
                 _spawnedDisk = null;
                 _nextSpawnAttemptAt = Time.unscaledTime + 1f;
                 Debug.LogError("[SeesawSpawner] Disk oluşturulamadı; 1 saniye sonra tekrar denenecek. " + exception.Message, this);
