@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using UnityEngine;
 
 namespace TalbeRen.Obstacles.Physics
@@ -10,6 +11,7 @@ namespace TalbeRen.Obstacles.Physics
     {
         private const float MinScale = 0.0001f;
         private const float UnitTolerance = 0.00001f;
+        private static readonly Dictionary<Mesh, Mesh> SourceOf = new Dictionary<Mesh, Mesh>();
 
         public static Mesh Apply(Mesh baseMesh, ref Mesh generatedMesh, Vector3 requestedScale, string generatedName)
         {
@@ -41,6 +43,7 @@ namespace TalbeRen.Obstacles.Physics
         public static void Release(ref Mesh generatedMesh)
         {
             if (generatedMesh == null) return;
+            SourceOf.Remove(generatedMesh);
             // Destroy is unavailable outside play mode, so the editor path frees the mesh
             // immediately.
             if (Application.isPlaying)
@@ -59,8 +62,10 @@ namespace TalbeRen.Obstacles.Physics
 
         private static void EnsureGeneratedMesh(Mesh baseMesh, ref Mesh generatedMesh, string generatedName)
         {
-            if (generatedMesh != null) return;
+            if (generatedMesh != null && SourceOf.TryGetValue(generatedMesh, out Mesh source) && source == baseMesh) return;
+            Release(ref generatedMesh);
             generatedMesh = Object.Instantiate(baseMesh);
+            SourceOf[generatedMesh] = baseMesh;
             generatedMesh.name = generatedName;
             // Kept out of the hierarchy and scene saves, so only Release frees it.
             generatedMesh.hideFlags = HideFlags.HideAndDontSave;
