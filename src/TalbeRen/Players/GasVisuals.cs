@@ -399,8 +399,12 @@ namespace TalbeRen.Players
 
         private void UpdateFlame(bool gas, float force01)
         {
+            if (gas) _gasHoldTime += Time.deltaTime;
+            else _gasHoldTime = 0f;
+
             // Needs both the master switch and a flame root; otherwise a lit flame is put out.
-            bool want = (_flameEnabled && _flameRoot != null) && gas;
+            bool want = (_flameEnabled && _flameRoot != null) && gas
+                && force01 >= _flameMinForce01 && _gasHoldTime >= _flameHoldSeconds;
 
             if (want && !_flameOn) StartFlame();
             else if (!want && _flameOn) StopFlame();
