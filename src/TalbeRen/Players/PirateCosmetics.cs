@@ -283,8 +283,7 @@ namespace TalbeRen.Players
             if (_appliedSkin != SkinId)
             {
                 var r = CosmeticRelay();
-                if (r != null && _bodySmr != null) r.ApplyBodySkin(_bodySmr, SkinId);
-                _appliedSkin = SkinId;
+                if (r != null && _bodySmr != null) { r.ApplyBodySkin(_bodySmr, SkinId); _appliedSkin = SkinId; }
             }
 
             if (!_defCached)
