@@ -34,9 +34,9 @@ namespace TalbeRen.Rendering
             if (_pirate == null) return;
 
             SkinnedMeshRenderer smr = _pirate.GetComponentInChildren<SkinnedMeshRenderer>();
-            // Re-attaches only when the shared mesh changes, for example on a skin swap. With no
-            // SkinnedMeshRenderer nothing happens.
-            if (smr != null && smr.sharedMesh != _charMesh)
+            // Re-attaches when the shared mesh changes, for example on a skin swap, or when the
+            // outline is gone, for example after a respawn. With no SkinnedMeshRenderer nothing happens.
+            if (smr != null && (smr.sharedMesh != _charMesh || _charOutline == null))
             {
                 // DestroyImmediate is used because Destroy is deferred to the end of the frame.
                 // AttachOutline's GetComponent would then find the dying Outline again.
