@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -6,6 +7,7 @@ using System.Reflection;
 using System.Text;
 using System.Text.RegularExpressions;
 using TMPro;
+using ObveRa.Localization;
 using ObveRa.TalbeRen;
 using Servers;
 using TalbeRen.Boats;
@@ -320,9 +322,12 @@ namespace Game.Tests
             TimeSpan hostTime = TimeSpan.ParseExact(hostClock, @"mm\:ss\.ff", null);
             Assert.InRange(guestSeconds - (float)hostTime.TotalSeconds, -1f, 1f);
 
-            // Leaving takes this player back to its menu; the host is told it is gone.
+            // Leaving takes this player back to its menu, with no word that the host left; the host is told it is gone.
+            var toasts = new List<string>();
+            connection.Toast += toasts.Add;
             connection.Leave();
             StepFor(() => SceneManager.GetActiveScene().name == "MenuScene", 10);
+            Assert.DoesNotContain(Loc.Get("net.error.host_left"), toasts);
             host.Send(Enumerable.Repeat("screen\nwait 0.5", 8).ToArray());
             StepFor(() => host.Find(@"== NotificationStackView\n(\w+) lost connection\.") == StudyFrontEnd.PlayerName, 10);
         }

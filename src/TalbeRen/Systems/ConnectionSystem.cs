@@ -1043,8 +1043,9 @@ namespace TalbeRen.Systems
                 DeferredAfterDrop(reconnect: false).Forget();
                 return;
             }
-            // The host gets no toast here, while a client is told the host left.
-            HandleUnexpectedDrop(IsHost ? null : Loc.Get("net.error.host_left"));
+            // The host gets no toast here, nor a client that is leaving; any other client is told
+            // the host left.
+            HandleUnexpectedDrop(IsHost || (_leaving && !_hostClosedRoom) ? null : Loc.Get("net.error.host_left"));
         }
 
         private static LoadingSystem ResolveLoadingSystem()
