@@ -28,8 +28,8 @@ namespace TalbeRen.Systems
 
         public UniTask ShowAsync()
         {
-            // Hides any persisted transition cover.
-            if (_view != null) _view.Hide();
+            // Shows the persisted transition cover.
+            if (_view != null) _view.Show();
             return UniTask.CompletedTask;
         }
 
