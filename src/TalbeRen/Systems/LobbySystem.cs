@@ -318,7 +318,7 @@ namespace TalbeRen.Systems
             pirate.TeamId = -1;
 
             int teams = rs != null ? rs.TeamCount : 2;
-            int capacity = rs != null && !rs.IsFootball ? 4 : TeamCapacity;
+            int capacity = TeamCapacity;
             // Seats the player on the lowest-indexed team with room. Example: team 0 is full, so
             // the player goes to team 1.
             for (int t = 0; t < teams; t++)
