@@ -402,6 +402,8 @@ namespace ObveRa.Platforms.Steam
                 Texture2D tex = SteamImage.ToTexture(handle, "SteamAchievementIcon");
                 if (tex != null)
                     _ownedIcons.Add(tex);
+                else
+                    _icons.Remove((achievement, IsUnlocked(achievement)));
                 return tex;
             }
             catch (OperationCanceledException) when (ct.IsCancellationRequested)
