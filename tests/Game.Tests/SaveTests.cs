@@ -46,6 +46,10 @@ namespace Game.Tests
 
             PlayerPrefs.SetString("gm_broken", "{not json");
             Assert.Equal(7, Await(save.LoadAsync("broken", 7)));
+
+            // Data that no longer converts to the asked type reads as the caller's fallback.
+            Await(save.SaveAsync("laps", "three"));
+            Assert.Equal(3, Await(save.LoadAsync("laps", 3)));
         }
 
         [Fact]

@@ -95,7 +95,7 @@ namespace ObveRa.Save
     {
       var entry = ReadEntry(GetFilePath(key));
       if (entry != null) _tsCache[key] = entry.Timestamp;
-      return UniTask.FromResult(entry != null ? entry.GetData<T>() : defaultValue);
+      return UniTask.FromResult(entry != null ? entry.GetData(defaultValue) : defaultValue);
     }
 
     public UniTask DeleteAsync(string key)
@@ -138,7 +138,7 @@ namespace ObveRa.Save
       string cacheKey = CacheKey(collection, key);
       var entry = ReadEntry(GetFilePath(collection, key));
       if (entry != null) _tsCache[cacheKey] = entry.Timestamp;
-      return UniTask.FromResult(entry != null ? entry.GetData<T>() : defaultValue);
+      return UniTask.FromResult(entry != null ? entry.GetData(defaultValue) : defaultValue);
     }
 
     public UniTask DeleteAsync(string collection, string key)

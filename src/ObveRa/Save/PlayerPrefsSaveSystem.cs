@@ -69,7 +69,7 @@ namespace ObveRa.Save
     {
       var entry = ReadEntry(KeyPrefix + key);
       if (entry != null) _tsCache[key] = entry.Timestamp;
-      return UniTask.FromResult(entry != null ? entry.GetData<T>() : defaultValue);
+      return UniTask.FromResult(entry != null ? entry.GetData(defaultValue) : defaultValue);
     }
 
     public UniTask DeleteAsync(string key)
@@ -113,7 +113,7 @@ namespace ObveRa.Save
       string cacheKey = CacheKey(collection, key);
       var entry = ReadEntry(KeyPrefix + cacheKey);
       if (entry != null) _tsCache[cacheKey] = entry.Timestamp;
-      return UniTask.FromResult(entry != null ? entry.GetData<T>() : defaultValue);
+      return UniTask.FromResult(entry != null ? entry.GetData(defaultValue) : defaultValue);
     }
 
     public UniTask DeleteAsync(string collection, string key)

@@ -31,7 +31,7 @@ namespace ObveRa.Save
       Data = data != null ? JToken.FromObject(data) : JValue.CreateNull()
     };
 
-    internal T GetData<T>()
+    internal T GetData<T>(T fallback = default)
     {
       // Stored null yields default(T), so an int reads back as 0, not null.
       if (Data == null || Data.Type == JTokenType.Null) return default;
@@ -41,8 +41,8 @@ namespace ObveRa.Save
       }
       catch (Exception ex)
       {
-        GameLogger.Warning($"Save entry could not be read as {typeof(T).Name}, discarding it: {ex.Message}", nameof(SaveEntry));
-        return default;
+        GameLogger.Warning($"Save entry could not be read as {typeof(T).Name}, using the fallback: {ex.Message}", nameof(SaveEntry));
+        return fallback;
       }
     }
   }

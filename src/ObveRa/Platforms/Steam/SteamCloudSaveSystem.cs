@@ -148,7 +148,7 @@ namespace ObveRa.Platforms.Steam
             if (_backup == null)
             {
                 var direct = ReadCloud(collection, key);
-                return direct != null ? direct.GetData<T>() : defaultValue;
+                return direct != null ? direct.GetData(defaultValue) : defaultValue;
             }
 
             // A timestamp of -1 means the backup has no entry for the key.
@@ -159,7 +159,7 @@ namespace ObveRa.Platforms.Steam
             bool hasPendingCloudWrite = hasBackup && await IsPendingAsync(collection, key);
             if (hasPendingCloudWrite)
             {
-                var pendingData = await _backup.LoadAsync<T>(collection, key);
+                var pendingData = await _backup.LoadAsync(collection, key, defaultValue);
                 // The marker is cleared only once the cloud accepts the data. Otherwise the next
                 // load retries, and the local data is returned either way.
                 if (WriteCloud(collection, key, SaveEntry.Create(pendingData))) await SetPendingAsync(collection, key, false);
@@ -171,7 +171,7 @@ namespace ObveRa.Platforms.Steam
             // The cloud holds a copy — adopt it and keep the backup in step.
             if (cloudEntry != null)
             {
-                var data = cloudEntry.GetData<T>();
+                var data = cloudEntry.GetData(defaultValue);
                 // The cloud copy wins and overwrites the backup.
                 await _backup.SaveAsync(collection, key, data);
                 return data;
@@ -181,7 +181,7 @@ namespace ObveRa.Platforms.Steam
 
             // Cloud is empty or unreadable — push the backup up so the next
             // machine to sign in gets this save too.
-            var localData = await _backup.LoadAsync<T>(collection, key);
+            var localData = await _backup.LoadAsync(collection, key, defaultValue);
             // A failed push here sets no marker, but the next load finds the backup again and
             // retries.
             if (IsCloudAvailable) WriteCloud(collection, key, SaveEntry.Create(localData));
