@@ -2,12 +2,14 @@ using System.Reflection;
 using FishNet.Managing;
 using FishNet.Object;
 using TalbeRen.Boats;
+using TalbeRen.Cosmetics;
 using TalbeRen.Modes;
 using TalbeRen.Networking;
 using TalbeRen.Players;
 using TalbeRen.Track;
 using ObveRa.TalbeRen;
 using ObveRa.TalbeRen.UI;
+using ObveRa.TalbeRen.UI.Lobby;
 using TalbeRen.Systems;
 using TMPro;
 using UnityEngine;
@@ -114,6 +116,10 @@ namespace Game.Tests
             PiratePlayer.Local.RpcRequestTeam(1);
 
             Assert.Equal(1, PiratePlayer.Local.TeamId);
+            // The previous-character key wraps from the first skin to the last, the ghost.
+            StepUntil(() => Object.FindObjectOfType<LobbyPanel>() != null);
+            Press("left");
+            Assert.Equal(4, CosmeticStore.Equipped(CosmeticSlot.CharacterSkin));
         }
     }
 }

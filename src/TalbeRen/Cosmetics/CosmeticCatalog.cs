@@ -262,6 +262,7 @@ namespace TalbeRen.Cosmetics
             new Color(0.60f, 0.45f, 0.30f),         // 1 = Pirate
             new Color(0.45f, 0.55f, 0.65f),         // 2 = Ninja
             new Color(0.72f, 0.45f, 0.42f),         // 3 = Robot
+            new Color(0.88f, 0.92f, 0.96f),         // 4 = Ghost
         };
 
         private static readonly Color[] _charPaletteColors = new[]
