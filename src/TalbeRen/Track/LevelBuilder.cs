@@ -188,7 +188,8 @@ namespace TalbeRen.Track
         public static bool IsRaceMap(int id)
         {
             LevelDefinition def = AuthoredDefinition(id);
-            return def != null ? def.Looping : id == RaceSceneMap || id == Level1Map;
+            // An authored level is a course with its checkpoints, looping or one-way.
+            return def != null || id == RaceSceneMap || id == Level1Map;
         }
 
         public static bool HidesGround(int id)
