@@ -58,8 +58,7 @@ namespace TalbeRen.Biomes
         public float SunIntensity => _sunIntensity;
         public Vector3 SunEuler => _sunEuler;
 
-        // Faz 2
-        [Header("Hava (Faz 2)")]
+        [Header("Hava")]
         [SerializeField] private WeatherKind _weather = WeatherKind.None;
         [ColorUsage(true, true)] [SerializeField] private Color _weatherColor = new Color(1f, 1f, 1f, 0.5f);
         /// <summary>
@@ -67,9 +66,9 @@ namespace TalbeRen.Biomes
         /// </summary>
         [SerializeField] private float _weatherRate = 600f;
         /// <summary>
-        /// Ruzgar (dunya-uzay) — hava partikul suruklemesi (Faz 2) + bot itisi (Faz 4).
+        /// Ruzgar (dunya-uzay) — hava partikul suruklemesi + bot itisi.
         /// </summary>
-        [Tooltip("Ruzgar (dunya-uzay) — hava partikul suruklemesi (Faz 2) + bot itisi (Faz 4).")]
+        [Tooltip("Ruzgar (dunya-uzay) — hava partikul suruklemesi + bot itisi.")]
         [SerializeField] private Vector3 _wind = Vector3.zero;
         public WeatherKind Weather => _weather;
         public Color WeatherColor => _weatherColor;
@@ -81,8 +80,7 @@ namespace TalbeRen.Biomes
         public Vector3 Wind => _wind;
         public GameObject WeatherPrefab => _weatherPrefab;
 
-        // Faz 3
-        [Header("Dekor (Faz 3)")]
+        [Header("Dekor")]
         [SerializeField] private DecorKind _decor = DecorKind.None;
         /// <summary>
         /// 0 or less means no decor object is built.
@@ -102,7 +100,7 @@ namespace TalbeRen.Biomes
         /// <summary>
         /// Sabit ruzgar KUVVETI (dunya-uzay, ivme) — bot itisi. Host-only. 0 = itis yok.
         /// </summary>
-        [Header("Oynanis fizigi (Faz 4) — Default NOTR")]
+        [Header("Oynanis fizigi — Default NOTR")]
         [Tooltip("Sabit ruzgar KUVVETI (dunya-uzay, ivme) — bot itisi. Host-only. 0 = itis yok.")]
         [SerializeField] private Vector3 _windForce = Vector3.zero;
 

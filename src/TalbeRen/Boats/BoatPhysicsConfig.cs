@@ -88,7 +88,7 @@ namespace TalbeRen.Boats
         /// At Unity's default fixed step of 0.02 s, each tick adds 2600 × 0.02 = 52 impulse. Over
         /// one second that sums to 2600, the same as a continuous 2600 force.
         /// </summary>
-        [Header("Item Box (Task 6)")]
+        [Header("Item Box")]
         [Tooltip("Impulse applied EVERY TICK while SpeedBoostTimer is active — the SAME force pattern as BoostPad.cs (transform.forward * force * dt, ForceMode.Impulse), repeated for the duration instead of a single tick.")]
         [SerializeField] private float _itemBoxBoostForce = 2600f;
 

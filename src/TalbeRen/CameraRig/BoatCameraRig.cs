@@ -135,7 +135,7 @@ namespace TalbeRen.CameraRig
         [Tooltip("Kamera far-clip düzlemi (m). Sisin ötesindeki geometri hiç çizilmez → performans. Fog exp2 d=0.013 ~150m'de tamamen kapanır; 220 güvenli margin (pop olmaz). Sis yoğunluğunu değiştirirsen buna da bak.")]
         [SerializeField] private float _farClip = 220f;
 
-        [Header("Bot Ekseni (Ticket #1)")]
+        [Header("Bot Ekseni")]
         [Tooltip("Kamera botun kendi ekseninde dönerken yumuşatma. Yüksek = anında, düşük = yumuşak gecikmeli.")]
         [SerializeField] private float _boatYawLerp = 8f;
 

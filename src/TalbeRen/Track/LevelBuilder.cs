@@ -60,7 +60,7 @@ namespace TalbeRen.Track
         [SerializeField] private GameObject _op4;
 
         [Header("Yarış")]
-        [Tooltip("Item kutusu prefabı (Task 6). Boşsa kutu kurulmaz.")]
+        [Tooltip("Item kutusu prefabı. Boşsa kutu kurulmaz.")]
         [SerializeField] private GameObject _itemBoxPrefab;
 
         [Header("Zemin")]
