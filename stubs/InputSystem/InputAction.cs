@@ -428,17 +428,17 @@ namespace UnityEngine.InputSystem
                 case "dpad":
                 {
                     int mode = (int)Arg(args, "mode", 0);
-                    float Digital(float f) => mode == 2 ? f : f >= 0.5f ? 1f : 0f;
+                    float Digital(float f) => mode == 2 ? f : f >= Controls.ButtonControl.DefaultPressPoint ? 1f : 0f;
                     var v = new Vector2(Digital(Part(parts, "right")) - Digital(Part(parts, "left")),
                         Digital(Part(parts, "up")) - Digital(Part(parts, "down")));
                     return mode == 0 && v.magnitude > 0f ? v.normalized : v;
                 }
                 case "onemodifier":
                 case "buttonwithonemodifier":
-                    return Part(parts, "modifier") >= 0.5f ? Math.Max(Part(parts, "binding"), Part(parts, "button")) : 0f;
+                    return Part(parts, "modifier") >= Controls.ButtonControl.DefaultPressPoint ? Math.Max(Part(parts, "binding"), Part(parts, "button")) : 0f;
                 case "twomodifiers":
                 case "buttonwithtwomodifiers":
-                    return Part(parts, "modifier1") >= 0.5f && Part(parts, "modifier2") >= 0.5f
+                    return Part(parts, "modifier1") >= Controls.ButtonControl.DefaultPressPoint && Part(parts, "modifier2") >= Controls.ButtonControl.DefaultPressPoint
                         ? Math.Max(Part(parts, "binding"), Part(parts, "button")) : 0f;
                 default:
                 {

@@ -102,7 +102,7 @@ namespace TalbeRen.Systems
         /// <summary>
         /// At least two players are needed unless the session is solo or the editor unlock is set.
         /// </summary>
-        public bool HasEnoughPlayers => _connection.IsSolo || EditorSoloStart || Players.Count >= 2;
+        public bool HasEnoughPlayers => _connection.IsSolo || EditorSoloStart || Players.Count >= ConnectionSystem.MinPlayersToStart;
         /// <summary>
         /// Only the host can see everyone ready; on clients this is always false.
         /// </summary>

@@ -159,7 +159,7 @@ namespace TalbeRen.Systems
             }
             if (!_lobby.HasEnoughPlayers)
             {
-                Toast?.Invoke(Loc.Get("net.toast.need_more_players", ("min", 2)));
+                Toast?.Invoke(Loc.Get("net.toast.need_more_players", ("min", ConnectionSystem.MinPlayersToStart)));
                 return;
             }
 

@@ -93,7 +93,7 @@ namespace ObveRa.Platforms.Steam
 
                 var result = await SteamAsync.CallAsync<LeaderboardScoreUploaded_t>(
                     SteamUserStats.UploadLeaderboardScore(new SteamLeaderboard_t(handle), method, score,
-                        details, details?.Length ?? 0), ct, 30f);
+                        details, details?.Length ?? 0), ct, SteamAsync.DefaultTimeoutSeconds);
 
                 if (result.m_bSuccess == 0)
                 {
@@ -146,7 +146,7 @@ namespace ObveRa.Platforms.Steam
 
                 var downloaded = await SteamAsync.CallAsync<LeaderboardScoresDownloaded_t>(
                     SteamUserStats.DownloadLeaderboardEntries(new SteamLeaderboard_t(handle), request, from, to),
-                    ct, 30f);
+                    ct, SteamAsync.DefaultTimeoutSeconds);
 
                 // One buffer is reused for every row. Each entry copies its own slice, so rows
                 // never share the array.
@@ -246,7 +246,7 @@ namespace ObveRa.Platforms.Steam
                     call = SteamUserStats.FindLeaderboard(board);
                 }
 
-                var result = await SteamAsync.CallAsync<LeaderboardFindResult_t>(call, ct, 30f);
+                var result = await SteamAsync.CallAsync<LeaderboardFindResult_t>(call, ct, SteamAsync.DefaultTimeoutSeconds);
                 if (result.m_bLeaderboardFound != 0)
                     return result.m_hSteamLeaderboard.m_SteamLeaderboard;
 

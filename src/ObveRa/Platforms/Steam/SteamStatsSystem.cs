@@ -249,7 +249,7 @@ namespace ObveRa.Platforms.Steam
             try
             {
                 GlobalAchievementPercentagesReady_t done = await SteamAsync.CallAsync<GlobalAchievementPercentagesReady_t>(
-                    SteamUserStats.RequestGlobalAchievementPercentages(), ct, 30f);
+                    SteamUserStats.RequestGlobalAchievementPercentages(), ct, SteamAsync.DefaultTimeoutSeconds);
                 if (done.m_eResult != EResult.k_EResultOK)
                 {
                     GameLogger.Warning($"Global achievement percentages refused: {done.m_eResult}.", SystemId);

@@ -605,12 +605,12 @@ namespace ObveRa.TalbeRen.UI.Lobby
             }
 
             // Checked before CanStart so a too-small ready lobby gets a toast instead of a silent
-            // return; 2 is passed to the toast as "min".
+            // return; MinPlayersToStart is passed to the toast as "min".
             if (_lobby.EveryoneReady && !_lobby.HasEnoughPlayers)
             {
                 _notifications?.Show(Loc.Get(
                     "net.toast.need_more_players",
-                    ("min", 2)), false);
+                    ("min", ConnectionSystem.MinPlayersToStart)), false);
                 return;
             }
 

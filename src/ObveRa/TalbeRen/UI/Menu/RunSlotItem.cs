@@ -2,6 +2,7 @@ using System;
 using ObveRa.Audio;
 using ObveRa.Localization;
 using TalbeRen.Save;
+using TalbeRen.Track;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
@@ -82,7 +83,7 @@ namespace ObveRa.TalbeRen.UI.Menu
         // Map 7 is the platform map, everything else is the parkour map.
         private static string MapNameKey(int mapId)
         {
-            return mapId == 7 ? "map.platform" : "map.parkur";
+            return mapId == LevelBuilder.PlatformMap ? "map.platform" : "map.parkur";
         }
 
         // Unix ms -> local date.

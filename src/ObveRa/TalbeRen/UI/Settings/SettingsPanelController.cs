@@ -705,8 +705,8 @@ namespace ObveRa.TalbeRen.UI.Settings
                 SettingsRowType.Slider, SettingsTabType.Graphic, "settings.graphic.cameramaxdist.title");
             // Range is 15 to 45 meters, shown as a whole number: 27.6 displays as "28m".
             maxDistance.SetRange(
-                15f,
-                45f,
+                GameSettings.CameraMaxDistMin,
+                GameSettings.CameraMaxDistMax,
                 GameSettings.CameraMaxDistance,
                 v => string.Format("{0:0}m", v));
             maxDistance.OnValueChanged += value =>
@@ -740,7 +740,7 @@ namespace ObveRa.TalbeRen.UI.Settings
         {
             var row = Row<SliderSettingsRow>(SettingsRowType.Slider, SettingsTabType.Sound, titleKey);
             // Volume runs 0 to 1 and shows as a percent: 0.756 displays as "76".
-            row.SetRange(0f, 1f, current, v => Mathf.RoundToInt(v * 100f).ToString());
+            row.SetRange(GameSettings.VolumeMin, GameSettings.VolumeMax, current, v => Mathf.RoundToInt(v * 100f).ToString());
             row.OnValueChanged += value => apply(value);
         }
 
@@ -758,8 +758,8 @@ namespace ObveRa.TalbeRen.UI.Settings
                 SettingsRowType.Slider, SettingsTabType.Control, "settings.sens.mouse.title");
             // Two decimals are shown: 1.234 displays as "1.23".
             mouse.SetRange(
-                0.05f,
-                2f,
+                GameSettings.MouseMin,
+                GameSettings.MouseMax,
                 GameSettings.MouseSensitivity,
                 v => string.Format("{0:0.00}", v));
             mouse.OnValueChanged += value => GameSettings.MouseSensitivity = value;
@@ -777,8 +777,8 @@ namespace ObveRa.TalbeRen.UI.Settings
             var pad = Row<SliderSettingsRow>(
                 SettingsRowType.Slider, SettingsTabType.Control, "settings.sens.pad.title");
             pad.SetRange(
-                0.2f,
-                2f,
+                GameSettings.PadMin,
+                GameSettings.PadMax,
                 GameSettings.PadSensitivity,
                 v => string.Format("{0:0.00}", v));
             pad.OnValueChanged += value => GameSettings.PadSensitivity = value;
