@@ -17,7 +17,7 @@ namespace ObveRa.Inputs
     ///
     /// Each instance owns its own deep copy of the InputActionAsset template, so bindings
     /// made through <see cref="SetBinding"/> / <see cref="RebindAsync"/> are isolated to
-    /// this player. Created and wired by <see cref="InputSystemManager"/> — not meant to be
+    /// this player. Created and wired by <see cref="InputCoreSystem"/> — not meant to be
     /// instantiated directly.
     /// </summary>
     public sealed class InputPlayer
@@ -1254,7 +1254,7 @@ namespace ObveRa.Inputs
         private bool _isDisposed;
 
         /// <summary>
-        /// Created via <see cref="InputSystemManager.AddPlayer"/>. Instantiates a private
+        /// Created via <see cref="InputCoreSystem.AddPlayer"/>. Instantiates a private
         /// copy of <paramref name="template"/> so bindings stay isolated to this player,
         /// pairs the given devices, enables the starting action maps, and hooks the action
         /// and user-change callbacks that power the button buffer and glyph lookups.

@@ -669,7 +669,7 @@ namespace ObveRa.Particles
         private static Snapshot CaptureSnapshot(ParticleSystem root)
         {
             var systems = root.GetComponentsInChildren<ParticleSystem>(true);
-            var out0 = new SystemSnapshot[systems.Length];
+            var snapshots = new SystemSnapshot[systems.Length];
             for (int i = 0; i < systems.Length; i++)
             {
                 var ps = systems[i];
@@ -680,7 +680,7 @@ namespace ObveRa.Particles
                     : Array.Empty<ParticleSystem.Burst>();
                 if (burstCount > 0) emission.GetBursts(bursts);
 
-                out0[i] = new SystemSnapshot
+                snapshots[i] = new SystemSnapshot
                 {
                     System = ps,
                     MaxParticles = ps.main.maxParticles,
@@ -691,7 +691,7 @@ namespace ObveRa.Particles
             }
             return new Snapshot
             {
-                Systems = out0,
+                Systems = snapshots,
                 RootLocalScale = root.transform.localScale
             };
         }

@@ -26,10 +26,10 @@ namespace ObveRa.Utils
         /// The receiver takes on target's pose, and target is not changed. Scale copies localScale,
         /// so world scale differs when the two parents are scaled differently.
         /// </summary>
-        public static void CopyTransform(this Transform source, Transform target)
+        public static void CopyTransform(this Transform transform, Transform target)
         {
-            source.SetPositionAndRotation(target.position, target.rotation);
-            source.localScale = target.localScale;
+            transform.SetPositionAndRotation(target.position, target.rotation);
+            transform.localScale = target.localScale;
         }
 
         /// <summary>

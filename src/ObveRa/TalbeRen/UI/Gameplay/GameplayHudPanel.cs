@@ -177,10 +177,10 @@ namespace ObveRa.TalbeRen.UI.Gameplay
             var boat = _connection != null ? _connection.LocalBoat   : null;
             var race = RaceState.Instance;
             var rumble = race != null && race.IsRumble;
-            var fantasia = StudyMapCatalog.Competition(race);
+            var competition = StudyMapCatalog.Competition(race);
             // In rumble or competition modes, an eliminated local player or a decided winner hides
             // the whole HUD.
-            if ((rumble || fantasia) && race && !race.InLobby &&
+            if ((rumble || competition) && race && !race.InLobby &&
                 (StudyEliminationScreen.LocalEliminated || race.HasWinner))
             {
                 if (_presentationCanvas) _presentationCanvas.enabled = false;
@@ -192,19 +192,19 @@ namespace ObveRa.TalbeRen.UI.Gameplay
 
             // When the rail sits under an object named "background", its grandparent is toggled
             // instead, so the background hides with the rail.
-            var piratuba = _progressTrack && _progressTrack.parent &&
+            var railRoot = _progressTrack && _progressTrack.parent &&
                            _progressTrack.parent.name == "background"
                 ? _progressTrack.parent.parent
                 : _progressTrack;
-            if (_progressTrack) piratuba.gameObject.SetActive(!rumble && !fantasia);
-            if (_progressIcon) _progressIcon.gameObject.SetActive(!rumble && !fantasia);
+            if (_progressTrack) railRoot.gameObject.SetActive(!rumble && !competition);
+            if (_progressIcon) _progressIcon.gameObject.SetActive(!rumble && !competition);
             if (_deathBackground) _deathBackground.gameObject.SetActive(!rumble);
             if (_deathLabel) _deathLabel.gameObject.SetActive(!rumble);
             RefreshCharacter();
             RefreshGas(me);
             RefreshDeaths(boat);
             RefreshTimer(race);
-            if (!rumble && !fantasia) RefreshProgress(boat, race);
+            if (!rumble && !competition) RefreshProgress(boat, race);
         }
 
         private void RefreshCharacter()
