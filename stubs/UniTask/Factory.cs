@@ -104,9 +104,8 @@ namespace Cysharp.Threading.Tasks
             int left = list.Count;
             if (left == 0) return CompletedTask;
             var p = new VoidPromise();
-            foreach (var t in list)
+            foreach (var task in list)
             {
-                var task = t;
                 task.OnCompleted(() =>
                 {
                     try { task.GetAwaiter().GetResult(); }

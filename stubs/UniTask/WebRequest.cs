@@ -13,7 +13,7 @@ namespace Cysharp.Threading.Tasks
             PlayerLoopTiming timing = PlayerLoopTiming.Update, CancellationToken cancellationToken = default, bool cancelImmediately = false)
         {
             var request = asyncOperation.webRequest;
-            try { await UnityAsyncExtensions.ToUniTask((AsyncOperation)asyncOperation, progress, timing, cancellationToken); }
+            try { await UnityAsyncExtensions.ToUniTask(asyncOperation, progress, timing, cancellationToken); }
             catch (OperationCanceledException) { request.Abort(); throw; }
             if (request.result == UnityWebRequest.Result.ConnectionError || request.result == UnityWebRequest.Result.ProtocolError
                 || request.result == UnityWebRequest.Result.DataProcessingError)

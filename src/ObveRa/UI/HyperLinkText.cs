@@ -51,15 +51,14 @@ namespace ObveRa.UI
         public void OnPointerClick(PointerEventData eventData)
         {
             Initialize();
-            var textMaesh = TMP;
             Vector2 mousePos = eventData.position;
 
-            int link = TMP_TextUtilities.FindIntersectingLink(textMaesh, mousePos, _cameraToUse);
+            int link = TMP_TextUtilities.FindIntersectingLink(TMP, mousePos, _cameraToUse);
 
             // FindIntersectingLink returns -1 when the click hits no link.
             if (link != -1)
             {
-                var linkInfo = textMaesh.textInfo.linkInfo[link];
+                var linkInfo = TMP.textInfo.linkInfo[link];
                 _linkClicked.Invoke(linkInfo.GetLinkID());
             }
         }

@@ -66,7 +66,7 @@ namespace ObveRa.TalbeRen.UI.Menu
             {
                 // The Steam Deck input component is added only if the field doesn't already have
                 // one.
-                if (!_roomCodeField.TryGetComponent(out SteamDeckInputField steamInput))
+                if (!_roomCodeField.TryGetComponent(out SteamDeckInputField _))
                 {
                     _roomCodeField.gameObject.AddComponent<SteamDeckInputField>();
                 }

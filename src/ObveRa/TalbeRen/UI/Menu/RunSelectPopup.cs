@@ -169,7 +169,7 @@ namespace ObveRa.TalbeRen.UI.Menu
                 return;
             }
 
-            UISelection.Select(IsDetailsOpen ? _loadButton : (Selectable)_newGameButton);
+            UISelection.Select(IsDetailsOpen ? _loadButton : _newGameButton);
         }
 
         private void ResolveSystems()
