@@ -1,4 +1,4 @@
-// Stand-in for small outside packages the code names: AOT's MonoPInvokeCallback marker, the ShowIf inspector attribute (no inspector here: it only marks fields) and the outline packages (EPOOutline, QuickOutline), whose components keep their settings; nothing is drawn.
+// Stand-in for small outside packages the code names: AOT's MonoPInvokeCallback marker and the outline packages (EPOOutline, QuickOutline), whose components keep their settings; nothing is drawn.
 using System;
 
 namespace AOT
@@ -8,15 +8,6 @@ namespace AOT
     {
         public MonoPInvokeCallbackAttribute(Type type) { }
     }
-}
-
-[AttributeUsage(AttributeTargets.Field | AttributeTargets.Property, AllowMultiple = true)]
-public sealed class ShowIfAttribute : UnityEngine.PropertyAttribute
-{
-    public string Condition { get; }
-    public object Value { get; }
-    public ShowIfAttribute(string condition) { Condition = condition; }
-    public ShowIfAttribute(string condition, object value) { Condition = condition; Value = value; }
 }
 
 // QuickOutline's component (global namespace), with the stencil reference the outline helpers set.
