@@ -368,7 +368,7 @@ namespace TalbeRen.Audio
             var hBuf = new float[n];
             var rnd = new System.Random(11);
             float hiss = 0f;
-            double t1 = 0;   // phase of the wandering pitch
+            double phase = 0;   // phase of the wandering pitch
 
             for (int i = 0; i < n; i++)
             {
@@ -378,8 +378,8 @@ namespace TalbeRen.Audio
                 // Pitch wanders between 54 and 70 Hz at 3 Hz. The wander integrates to zero over
                 // one second, so the saw phase ends at 62 whole cycles and meets the seam.
                 float baseHz = 62f + 8f * Mathf.Sin(t * Mathf.PI * 2f * 3f);   // pitch wanders, not one flat tone
-                t1 += baseHz / SampleRate;
-                float body = (float)(t1 - System.Math.Floor(t1)) * 2f - 1f;
+                phase += baseHz / SampleRate;
+                float body = (float)(phase - System.Math.Floor(phase)) * 2f - 1f;
                 // 0.5 ± 0.3 ± 0.2 already spans 0 to 1. The 11 Hz and 7 Hz terms both finish whole
                 // cycles in one second, so vib loops too.
                 float vib = Mathf.Clamp01(0.5f + 0.3f * Mathf.Sin(t * Mathf.PI * 2f * 11f) + 0.2f * Mathf.Sin(t * Mathf.PI * 2f * 7f));

@@ -521,14 +521,14 @@ namespace TalbeRen.Cosmetics
                         band.transform.localScale = new Vector3(r * 1.6f, r * 1.2f, r * 1.6f);
                         band.transform.localPosition = new Vector3(0f, r * 1.2f, 0f);
                         Paint(band, c);
-                        var tail = GameObject.CreatePrimitive(PrimitiveType.Cylinder);
-                        Strip(tail);
-                        tail.transform.SetParent(go.transform, false);
+                        var brim = GameObject.CreatePrimitive(PrimitiveType.Cylinder);
+                        Strip(brim);
+                        brim.transform.SetParent(go.transform, false);
                         // The brim is 3r across and 0.16r thick, spanning 0.02r to 0.18r above the
                         // origin.
-                        tail.transform.localScale = new Vector3(r * 3f, r * 0.08f, r * 3f);
-                        tail.transform.localPosition = new Vector3(0f, r * 0.10f, 0f);
-                        Paint(tail, c);
+                        brim.transform.localScale = new Vector3(r * 3f, r * 0.08f, r * 3f);
+                        brim.transform.localPosition = new Vector3(0f, r * 0.10f, 0f);
+                        Paint(brim, c);
                         break;
                     }
             }

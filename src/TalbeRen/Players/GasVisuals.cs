@@ -205,7 +205,7 @@ namespace TalbeRen.Players
             bool clientGas = _headPopWant = isLocal
                 ? _input != null && _input.LocalGasHeld && _me.Gas.HasGas
                 : _me.Gas.IsGassing;
-            float b = _me.Gas.GasPowerFraction;
+            float power01 = _me.Gas.GasPowerFraction;
             // The divisor is at least 1, so a MaxGas of zero cannot divide by zero. Example: 30
             // energy of 200 max gives 0.15, inside the 0.22 low-fuel band.
             float fuelNormalized = Mathf.Clamp01(
@@ -260,7 +260,7 @@ namespace TalbeRen.Players
                 // Camera shake follows the owner's gas power.
                 TalbeRen.CameraRig.BoatCameraRig.SetGasShake(
                     clientGas
-                        ? Mathf.Lerp(0.35f, 1f, b)
+                        ? Mathf.Lerp(0.35f, 1f, power01)
                         : 0f);
             }
             else if (_me.Gas.IsGassing)
@@ -310,7 +310,7 @@ namespace TalbeRen.Players
 
             // The flame follows the replicated IsGassing on every client, not held input, so the
             // owner's flame also waits for the replicated state.
-            UpdateFlame(_me.Gas.IsGassing, b);
+            UpdateFlame(_me.Gas.IsGassing, power01);
 
             // ── Gas burst visual: every client emits a local puff once per
             // replicated burst ──
@@ -321,13 +321,13 @@ namespace TalbeRen.Players
                 {
                     if (!_gasPuff.isPlaying)
                         _gasPuff.Play(true);
-                    // Example: b = 0.5 emits 33 particles; the count ranges from 15 to 51.
-                    _gasPuff.Emit(Mathf.RoundToInt(Mathf.Lerp(15f, 51f, b)));
+                    // Example: power01 = 0.5 emits 33 particles; the count ranges from 15 to 51.
+                    _gasPuff.Emit(Mathf.RoundToInt(Mathf.Lerp(15f, 51f, power01)));
                 }
 
                 // Fırlatma titreşimi (yalnızca sahipte): gaz patladığı AN.
                 if (_me != null && _me.IsOwner)
-                    TalbeRen.Juice.HapticManager.Impact(Mathf.Lerp(0.15f, 0.4f, b));
+                    TalbeRen.Juice.HapticManager.Impact(Mathf.Lerp(0.15f, 0.4f, power01));
             }
 
             // ── Tap burst ──

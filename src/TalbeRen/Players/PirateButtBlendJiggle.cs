@@ -65,9 +65,9 @@ namespace TalbeRen.Players {
 				return;
 			}
 			Transform[] bones = _renderer.bones;
-			foreach (Transform val in bones) {
-				if (val != null && val.name == "ButBone") {
-					_butBone = val;
+			foreach (Transform bone in bones) {
+				if (bone != null && bone.name == "ButBone") {
+					_butBone = bone;
 					break;
 				}
 			}
@@ -83,36 +83,36 @@ namespace TalbeRen.Players {
 			}
 			Vector3[] vertices = baseMesh.vertices;
 			Vector3[] normals = baseMesh.normals;
-			int num = vertices.Length;
-			bool flag = normals != null && normals.Length == num;
+			int vertexCount = vertices.Length;
+			bool hasNormals = normals != null && normals.Length == vertexCount;
 			// Each radius is floored at 0.001 so the ellipsoid distance below never divides by
 			// zero.
-			Vector3 val = new Vector3(Mathf.Max(0.001f, _config.MaskRadii.x), Mathf.Max(0.001f, _config.MaskRadii.y), Mathf.Max(0.001f, _config.MaskRadii.z));
-			Vector3[] array = new Vector3[num];
-			Vector3[] array2 = new Vector3[num];
-			Vector3[] array3 = new Vector3[num];
-			Vector3[] array4 = new Vector3[num];
-			int num2 = 0;
-			for (int i = 0; i < num; i++) {
-				Vector3 val2 = vertices[i] - _config.MaskCenter;
+			Vector3 radii = new Vector3(Mathf.Max(0.001f, _config.MaskRadii.x), Mathf.Max(0.001f, _config.MaskRadii.y), Mathf.Max(0.001f, _config.MaskRadii.z));
+			Vector3[] deltasX = new Vector3[vertexCount];
+			Vector3[] deltasY = new Vector3[vertexCount];
+			Vector3[] deltasZ = new Vector3[vertexCount];
+			Vector3[] deltasInflate = new Vector3[vertexCount];
+			int maskedCount = 0;
+			for (int i = 0; i < vertexCount; i++) {
+				Vector3 offset = vertices[i] - _config.MaskCenter;
 				// Normalized ellipsoid distance: 0 at the mask center, 1 on its surface.
-				float num3 = Mathf.Sqrt(val2.x * val2.x / (val.x * val.x) + val2.y * val2.y / (val.y * val.y) + val2.z * val2.z / (val.z * val.z));
+				float distance = Mathf.Sqrt(offset.x * offset.x / (radii.x * radii.x) + offset.y * offset.y / (radii.y * radii.y) + offset.z * offset.z / (radii.z * radii.z));
 				// Falls off from 1 at the center to 0 at distance 1 and beyond. For example, a
 				// vertex 0.111 along X with an X radius of 0.222 has distance 0.5 and weight 0.5.
-				float num4 = 1f - Mathf.SmoothStep(0f, 1f, Mathf.Clamp01(num3));
-				if (num4 > 0.01f) {
-					num2++;
+				float weight = 1f - Mathf.SmoothStep(0f, 1f, Mathf.Clamp01(distance));
+				if (weight > 0.01f) {
+					maskedCount++;
 				}
 				float shapeUnit = _config.ShapeUnit;
-				array[i] = new Vector3(shapeUnit * num4, 0f, 0f);
-				array2[i] = new Vector3(0f, shapeUnit * num4, 0f);
-				array3[i] = new Vector3(0f, 0f, shapeUnit * num4);
+				deltasX[i] = new Vector3(shapeUnit * weight, 0f, 0f);
+				deltasY[i] = new Vector3(0f, shapeUnit * weight, 0f);
+				deltasZ[i] = new Vector3(0f, 0f, shapeUnit * weight);
 				// Normals whose count does not match the vertices are ignored, and the inflate
 				// shape then pushes along +Y.
-				Vector3 val3 = (flag ? normals[i] : Vector3.up);
-				array4[i] = val3 * (shapeUnit * num4);
+				Vector3 direction = (hasNormals ? normals[i] : Vector3.up);
+				deltasInflate[i] = direction * (shapeUnit * weight);
 			}
-			if (num2 == 0) {
+			if (maskedCount == 0) {
 				_builtMesh = baseMesh;
 				return false;
 			}
@@ -122,10 +122,10 @@ namespace TalbeRen.Players {
 			}
 			Mesh ownedMesh = Object.Instantiate<Mesh>(baseMesh);
 			ownedMesh.name = baseMesh.name + "_buttBlend";
-			ownedMesh.AddBlendShapeFrame("ButtX", 100f, array, null, null);
-			ownedMesh.AddBlendShapeFrame("ButtY", 100f, array2, null, null);
-			ownedMesh.AddBlendShapeFrame("ButtZ", 100f, array3, null, null);
-			ownedMesh.AddBlendShapeFrame("ButtInflate", 100f, array4, null, null);
+			ownedMesh.AddBlendShapeFrame("ButtX", 100f, deltasX, null, null);
+			ownedMesh.AddBlendShapeFrame("ButtY", 100f, deltasY, null, null);
+			ownedMesh.AddBlendShapeFrame("ButtZ", 100f, deltasZ, null, null);
+			ownedMesh.AddBlendShapeFrame("ButtInflate", 100f, deltasInflate, null, null);
 			// With this assignment, the next frame sees sharedMesh == _builtMesh, so a rebuild
 			// happens only when something else swaps the mesh.
 			_renderer.sharedMesh = ownedMesh;
@@ -155,22 +155,22 @@ namespace TalbeRen.Players {
 			bool isGassing = _player.Gas.IsGassing;
 			// Maps GasFxForce 100..6000 to 0..1. For example, 3050 gives 0.5, and anything under
 			// 100 gives 0.
-			float num = Mathf.InverseLerp(100f, 6000f, _player.Gas.GasFxForce);
+			float force01 = Mathf.InverseLerp(100f, 6000f, _player.Gas.GasFxForce);
 			// While gassing, the target never drops below MinGasStrength. With 0.55 and a force
 			// fraction of 0.5, the target is 0.775.
-			float num2 = (isGassing ? Mathf.Lerp(_config.MinGasStrength, 1f, num) : 0f);
+			float envelopeTarget = (isGassing ? Mathf.Lerp(_config.MinGasStrength, 1f, force01) : 0f);
 			// Frame-rate independent exponential approach. With AttackSpeed 22 at 60 fps, each
 			// frame closes about 31% of the gap.
-			_gasEnvelope = Mathf.Lerp(_gasEnvelope, num2, 1f - Mathf.Exp(0f - (isGassing ? _config.AttackSpeed : _config.ReleaseSpeed) * deltaTime));
+			_gasEnvelope = Mathf.Lerp(_gasEnvelope, envelopeTarget, 1f - Mathf.Exp(0f - (isGassing ? _config.AttackSpeed : _config.ReleaseSpeed) * deltaTime));
 			// Bone swell runs before the _ready check, so it works even when the blend shapes
 			// could not be built.
 			if (_butBone != null) {
 				if (_config.BoneSwellEnabled) {
-					float num3 = Mathf.Clamp01(_config.BoneSwellCurve.Evaluate(_player.Gas.GasPowerFraction));
+					float swell = Mathf.Clamp01(_config.BoneSwellCurve.Evaluate(_player.Gas.GasPowerFraction));
 					// The tremble scales the whole bone and grows with the swell. An amplitude of
 					// 0.05 at full swell oscillates between 0.95 and 1.05.
-					float num4 = ((num3 > 0.001f && _config.GasTrembleAmplitude > 0f) ? (1f + Mathf.Sin(Time.time * _config.GasTrembleFrequency * Tau) * _config.GasTrembleAmplitude * num3) : 1f);
-					_butBone.localScale = Vector3.Lerp(Vector3.one, _config.GasPeakScale, num3) * num4;
+					float tremble = ((swell > 0.001f && _config.GasTrembleAmplitude > 0f) ? (1f + Mathf.Sin(Time.time * _config.GasTrembleFrequency * Tau) * _config.GasTrembleAmplitude * swell) : 1f);
+					_butBone.localScale = Vector3.Lerp(Vector3.one, _config.GasPeakScale, swell) * tremble;
 				} else {
 					_butBone.localScale = Vector3.one;
 				}
@@ -183,23 +183,23 @@ namespace TalbeRen.Players {
 			} else {
 				ResetRedTiling();
 			}
-			Vector3 val = Vector3.zero;
-			float num5 = 0f;
+			Vector3 jiggleOffset = Vector3.zero;
+			float inflate = 0f;
 			if (_config.GasJiggleEnabled && _gasEnvelope > 0.001f) {
-				float num6 = Mathf.Lerp(_config.MinFrequency, _config.MaxFrequency, num);
+				float frequency = Mathf.Lerp(_config.MinFrequency, _config.MaxFrequency, force01);
 				// Wrapping keeps the phase small so the sines keep float precision during long
 				// gassing.
-				_phase = Mathf.Repeat(_phase + deltaTime * num6 * Tau, PhaseWrap * Tau);
+				_phase = Mathf.Repeat(_phase + deltaTime * frequency * Tau, PhaseWrap * Tau);
 				// The two sines peak at 1 + 0.35, so dividing by 1.35 keeps the side term within
 				// -1..1.
-				float num7 = (Mathf.Sin(_phase) + 0.35f * Mathf.Sin(_phase * 2.17f + 0.7f)) / 1.35f;
-				float num8 = Mathf.Sin(_phase * 1.43f + 1.1f);
+				float side = (Mathf.Sin(_phase) + 0.35f * Mathf.Sin(_phase * 2.17f + 0.7f)) / 1.35f;
+				float vertical = Mathf.Sin(_phase * 1.43f + 1.1f);
 				// This term stays in 0.45..1 and is negated below, so the back offset always
 				// points toward -Z.
-				float num9 = 0.45f + 0.55f * Mathf.Abs(Mathf.Sin(_phase * 1.81f + 0.35f));
-				float num10 = 0.5f + 0.5f * Mathf.Sin(_phase * 1.67f + 0.2f);
-				val = new Vector3(num7 * _config.SideAmplitude * _gasEnvelope, num8 * _config.VerticalAmplitude * _gasEnvelope, (0f - num9) * _config.BackAmplitude * _gasEnvelope);
-				num5 = (_config.BalloonAmplitude + num10 * _config.InflateAmplitude) * _gasEnvelope;
+				float back = 0.45f + 0.55f * Mathf.Abs(Mathf.Sin(_phase * 1.81f + 0.35f));
+				float inflateWave = 0.5f + 0.5f * Mathf.Sin(_phase * 1.67f + 0.2f);
+				jiggleOffset = new Vector3(side * _config.SideAmplitude * _gasEnvelope, vertical * _config.VerticalAmplitude * _gasEnvelope, (0f - back) * _config.BackAmplitude * _gasEnvelope);
+				inflate = (_config.BalloonAmplitude + inflateWave * _config.InflateAmplitude) * _gasEnvelope;
 			}
 			if (_config.MovementSwayEnabled) {
 				UpdateMovementOffset(deltaTime);
@@ -210,35 +210,35 @@ namespace TalbeRen.Players {
 				// of differencing against a stale position.
 				_boatKinematicsInit = false;
 			}
-			Vector3 val3 = val + _moveOffset;
+			Vector3 offset = jiggleOffset + _moveOffset;
 			// The weight is offset / ShapeUnit * 100. An offset of 0.06 with ShapeUnit 0.12 gives
 			// weight 50.
-			float num11 = 100f / Mathf.Max(0.0001f, _config.ShapeUnit);
-			_renderer.SetBlendShapeWeight(_shapeX, val3.x * num11);
-			_renderer.SetBlendShapeWeight(_shapeY, val3.y * num11);
-			_renderer.SetBlendShapeWeight(_shapeZ, val3.z * num11);
-			_renderer.SetBlendShapeWeight(_shapeInflate, num5 * num11);
+			float weightPerUnit = 100f / Mathf.Max(0.0001f, _config.ShapeUnit);
+			_renderer.SetBlendShapeWeight(_shapeX, offset.x * weightPerUnit);
+			_renderer.SetBlendShapeWeight(_shapeY, offset.y * weightPerUnit);
+			_renderer.SetBlendShapeWeight(_shapeZ, offset.z * weightPerUnit);
+			_renderer.SetBlendShapeWeight(_shapeInflate, inflate * weightPerUnit);
 		}
 		private void PaintButtRedTiling() {
 			if (_renderer == null || _player == null) {
 				return;
 			}
 			// A MaxGas of 0.001 or less counts as an empty reservoir, which means full depletion.
-			float num = ((_player.Gas.MaxGas > 0.001f) ? (_player.Gas.GasEnergy / _player.Gas.MaxGas) : 0f);
-			float num2 = 1f - Mathf.Clamp01(num);
-			float num3 = Mathf.Clamp01(_config.RedCurve.Evaluate(num2));
+			float fill01 = ((_player.Gas.MaxGas > 0.001f) ? (_player.Gas.GasEnergy / _player.Gas.MaxGas) : 0f);
+			float depletion01 = 1f - Mathf.Clamp01(fill01);
+			float redness = Mathf.Clamp01(_config.RedCurve.Evaluate(depletion01));
 			// Property-block writes are skipped until the reddening value has changed by at least
 			// 0.004.
-			if (!(Mathf.Abs(num3 - _lastPaintedEnvelope) < 0.004f)) {
-				_lastPaintedEnvelope = num3;
+			if (!(Mathf.Abs(redness - _lastPaintedEnvelope) < 0.004f)) {
+				_lastPaintedEnvelope = redness;
 				if (_redMpb == null) {
 					_redMpb = new MaterialPropertyBlock();
 				}
-				Vector2 val = Vector2.Lerp(_config.RedTilingMin, _config.RedTilingMax, num3);
+				Vector2 tiling = Vector2.Lerp(_config.RedTilingMin, _config.RedTilingMax, redness);
 				// Reading the block first keeps other properties already set on that submesh.
 				_renderer.GetPropertyBlock(_redMpb, _config.RedMaterialIndex);
 				// The offset components are always written as 0.
-				_redMpb.SetVector(BaseMapStId, new Vector4(val.x, val.y, 0f, 0f));
+				_redMpb.SetVector(BaseMapStId, new Vector4(tiling.x, tiling.y, 0f, 0f));
 				_renderer.SetPropertyBlock(_redMpb, _config.RedMaterialIndex);
 			}
 		}
@@ -261,39 +261,39 @@ namespace TalbeRen.Players {
 				return;
 			}
 			NetworkBoat boat = _player.Boat;
-			Vector3 val = Vector3.zero;
+			Vector3 target = Vector3.zero;
 			if (boat != null) {
-				Transform val2 = boat.transform;
-				Vector3 position = val2.position;
-				float y = val2.eulerAngles.y;
+				Transform boatTransform = boat.transform;
+				Vector3 position = boatTransform.position;
+				float yaw = boatTransform.eulerAngles.y;
 				if (!_boatKinematicsInit) {
 					_lastBoatPos = position;
 					_lastBoatVel = Vector3.zero;
-					_lastBoatYaw = y;
+					_lastBoatYaw = yaw;
 					_boatKinematicsInit = true;
 				}
 				// Velocity and acceleration come from finite differences of the boat transform
 				// between frames.
-				Vector3 val3 = (position - _lastBoatPos) / dt;
-				Vector3 val4 = (val3 - _lastBoatVel) / dt;
-				float num = Mathf.DeltaAngle(_lastBoatYaw, y) / dt;
+				Vector3 velocity = (position - _lastBoatPos) / dt;
+				Vector3 acceleration = (velocity - _lastBoatVel) / dt;
+				float yawRate = Mathf.DeltaAngle(_lastBoatYaw, yaw) / dt;
 				_lastBoatPos = position;
-				_lastBoatVel = val3;
-				_lastBoatYaw = y;
+				_lastBoatVel = velocity;
+				_lastBoatYaw = yaw;
 				// The offset opposes the acceleration expressed in the character's local space, so
 				// the butt lags behind the motion.
-				val = -transform.InverseTransformDirection(val4) * _config.MoveInertia;
+				target = -transform.InverseTransformDirection(acceleration) * _config.MoveInertia;
 				// The yaw rate is converted from degrees to radians per second and adds a sideways
 				// lean.
-				val.x += num * 0.017453292f * _config.TurnSway;
-				val = Vector3.ClampMagnitude(val, _config.MoveMaxOffset);
+				target.x += yawRate * 0.017453292f * _config.TurnSway;
+				target = Vector3.ClampMagnitude(target, _config.MoveMaxOffset);
 			} else {
 				// With no boat the target stays zero, so the spring relaxes back to rest.
 				_boatKinematicsInit = false;
 			}
 			// Spring step: the velocity is updated first, then divided for damping, which stays
 			// stable for large dt.
-			_moveVelocity += (val - _moveOffset) * (_config.MoveStiffness * dt);
+			_moveVelocity += (target - _moveOffset) * (_config.MoveStiffness * dt);
 			_moveVelocity /= 1f + _config.MoveDamping * dt;
 			_moveOffset += _moveVelocity * dt;
 			// The final offset may overshoot the target clamp, by up to 1.5 times MoveMaxOffset.

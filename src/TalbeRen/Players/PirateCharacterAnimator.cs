@@ -68,17 +68,17 @@ namespace TalbeRen.Players {
 		}
 		private float SampleMove() {
 			float visualAngle = _player.VisualAngle;
-			float num = Mathf.Max(Time.deltaTime, 0.004166667f);
+			float dt = Mathf.Max(Time.deltaTime, 0.004166667f);
 			float target = 0f;
 			if (_hasAngleSample) {
 				// For example, 2 degrees in 1/60 s is 120 deg/s; divided by 100 that is 1.2, which
 				// clamps to 1.
-				target = Mathf.Clamp(Mathf.DeltaAngle(_lastAttachmentAngle, visualAngle) / num / _fullMoveSpeedDeg, -1f, 1f);
+				target = Mathf.Clamp(Mathf.DeltaAngle(_lastAttachmentAngle, visualAngle) / dt / _fullMoveSpeedDeg, -1f, 1f);
 			}
 			_lastAttachmentAngle = visualAngle;
 			_hasAngleSample = true;
 			// Passing the floored dt keeps the smoothing consistent with the rate above.
-			_smoothedMove = Mathf.SmoothDamp(_smoothedMove, target, ref _moveSmoothVelocity, _moveSmoothTime, float.PositiveInfinity, num);
+			_smoothedMove = Mathf.SmoothDamp(_smoothedMove, target, ref _moveSmoothVelocity, _moveSmoothTime, float.PositiveInfinity, dt);
 			return _smoothedMove;
 		}
 		private void PushParameters(float move, bool stunned, bool gassing) {

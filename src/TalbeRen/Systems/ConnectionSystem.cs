@@ -915,8 +915,8 @@ namespace TalbeRen.Systems
                 return;
             }
             var raceState = RaceState.Instance;
-            var inLobby = raceState != null && !raceState.InLobby;
-            PlayerObjectSpawned?.Invoke(player, inLobby);
+            var isReconnectMidRace = raceState != null && !raceState.InLobby;
+            PlayerObjectSpawned?.Invoke(player, isReconnectMidRace);
             Changed?.Invoke();
         }
 

@@ -59,16 +59,16 @@ namespace TalbeRen.Input.Mic
 
         public static float FlutterScore(float[] x, int sampleRate)
         {
-            float[] re = _env;
-            double ps = 0;
+            float[] envelope = _env;
+            double mean = 0;
             // Works on the amplitude envelope with its mean removed, so the spectrum shows how
             // loudness fluctuates.
-            for (int i = 0; i < N; i++) { re[i] = Math.Abs(x[i]); ps += re[i]; }
-            ps /= N;
+            for (int i = 0; i < N; i++) { envelope[i] = Math.Abs(x[i]); mean += envelope[i]; }
+            mean /= N;
 
             float[] wre = _re, wim = _im;
             Array.Clear(wim, 0, N);
-            for (int i = 0; i < N; i++) wre[i] = (float)(re[i] - ps);
+            for (int i = 0; i < N; i++) wre[i] = (float)(envelope[i] - mean);
             FFT.Forward(wre, wim);
 
             // At 16000 Hz, lo is 0 (then raised to 1) and hi is 3.
