@@ -16,10 +16,10 @@ namespace TalbeRen.Backend
 
             // Checks isDone first so an operation that has already finished still completes the
             // task. TrySetResult makes a second completion harmless.
-            if (((UnityEngine.AsyncOperation)op).isDone)
+            if (op.isDone)
                 tcs.TrySetResult(op.webRequest);
             else
-                ((UnityEngine.AsyncOperation)op).completed += _ => tcs.TrySetResult(op.webRequest);
+                op.completed += _ => tcs.TrySetResult(op.webRequest);
 
             return tcs.Task.GetAwaiter();
         }
