@@ -62,7 +62,7 @@ namespace TalbeRen.Networking
 		public bool IsFootball { get { return ModeId == 2; } }
 		public bool IsRace { get { return ModeId == 1; } }
 		public bool IsParkour { get { return ModeId == 0; } }
-		public bool IsRumble { get { return ModeId == 3; } }
+		public bool IsRumble { get { return ModeId == Modes.GameModes.RaftRumble; } }
 		
 		/// <summary>
 		/// Falls back to 0 when the timer gives no remaining time.
@@ -283,19 +283,19 @@ namespace TalbeRen.Networking
 		public void SetTurnSpeed(float degPerSec)
 		{
 			if (!IsServerInitialized) return;
-			TurnSpeedDeg = Mathf.Clamp(degPerSec, 30f, 500f);
+			TurnSpeedDeg = Mathf.Clamp(degPerSec, TurnSpeedMin, TurnSpeedMax);
 		}
 
 		public void SetGasForce(float normal)
 		{
 			if (!IsServerInitialized) return;
-			NormalGasForce = Mathf.Clamp(normal, 100f, 6000f);
+			NormalGasForce = Mathf.Clamp(normal, GasForceMin, GasForceMax);
 		}
 
 		public void SetSwirlBias(float bias)
 		{
 			if (!IsServerInitialized) return;
-			SwirlBias = Mathf.Clamp(bias, 0f, 1f);
+			SwirlBias = Mathf.Clamp(bias, SwirlMin, SwirlMax);
 		}
 
 		public void SetBoundaryLean(bool on)

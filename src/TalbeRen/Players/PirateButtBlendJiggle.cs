@@ -100,7 +100,7 @@ namespace TalbeRen.Players {
 				// Falls off from 1 at the center to 0 at distance 1 and beyond. For example, a
 				// vertex 0.111 along X with an X radius of 0.222 has distance 0.5 and weight 0.5.
 				float weight = 1f - Mathf.SmoothStep(0f, 1f, Mathf.Clamp01(distance));
-				if (weight > 0.01f) {
+				if (weight > MaskWeightEps) {
 					maskedCount++;
 				}
 				float shapeUnit = _config.ShapeUnit;
@@ -169,7 +169,7 @@ namespace TalbeRen.Players {
 					float swell = Mathf.Clamp01(_config.BoneSwellCurve.Evaluate(_player.Gas.GasPowerFraction));
 					// The tremble scales the whole bone and grows with the swell. An amplitude of
 					// 0.05 at full swell oscillates between 0.95 and 1.05.
-					float tremble = ((swell > 0.001f && _config.GasTrembleAmplitude > 0f) ? (1f + Mathf.Sin(Time.time * _config.GasTrembleFrequency * Tau) * _config.GasTrembleAmplitude * swell) : 1f);
+					float tremble = ((swell > ActiveEps && _config.GasTrembleAmplitude > 0f) ? (1f + Mathf.Sin(Time.time * _config.GasTrembleFrequency * Tau) * _config.GasTrembleAmplitude * swell) : 1f);
 					_butBone.localScale = Vector3.Lerp(Vector3.one, _config.GasPeakScale, swell) * tremble;
 				} else {
 					_butBone.localScale = Vector3.one;
@@ -185,19 +185,19 @@ namespace TalbeRen.Players {
 			}
 			Vector3 jiggleOffset = Vector3.zero;
 			float inflate = 0f;
-			if (_config.GasJiggleEnabled && _gasEnvelope > 0.001f) {
+			if (_config.GasJiggleEnabled && _gasEnvelope > ActiveEps) {
 				float frequency = Mathf.Lerp(_config.MinFrequency, _config.MaxFrequency, force01);
 				// Wrapping keeps the phase small so the sines keep float precision during long
 				// gassing.
 				_phase = Mathf.Repeat(_phase + deltaTime * frequency * Tau, PhaseWrap * Tau);
 				// The two sines peak at 1 + 0.35, so dividing by 1.35 keeps the side term within
 				// -1..1.
-				float side = (Mathf.Sin(_phase) + 0.35f * Mathf.Sin(_phase * 2.17f + 0.7f)) / 1.35f;
-				float vertical = Mathf.Sin(_phase * 1.43f + 1.1f);
+				float side = (Mathf.Sin(_phase) + SideMix * Mathf.Sin(_phase * SideFreq2 + SidePhase)) / SideNorm;
+				float vertical = Mathf.Sin(_phase * VertFreq + VertPhase);
 				// This term stays in 0.45..1 and is negated below, so the back offset always
 				// points toward -Z.
-				float back = 0.45f + 0.55f * Mathf.Abs(Mathf.Sin(_phase * 1.81f + 0.35f));
-				float inflateWave = 0.5f + 0.5f * Mathf.Sin(_phase * 1.67f + 0.2f);
+				float back = BackBase + BackSwing * Mathf.Abs(Mathf.Sin(_phase * BackFreq + BackPhase));
+				float inflateWave = InflateBase + InflateSwing * Mathf.Sin(_phase * InflateFreq + InflatePhase);
 				jiggleOffset = new Vector3(side * _config.SideAmplitude * _gasEnvelope, vertical * _config.VerticalAmplitude * _gasEnvelope, (0f - back) * _config.BackAmplitude * _gasEnvelope);
 				inflate = (_config.BalloonAmplitude + inflateWave * _config.InflateAmplitude) * _gasEnvelope;
 			}
@@ -285,7 +285,7 @@ namespace TalbeRen.Players {
 				target = -transform.InverseTransformDirection(acceleration) * _config.MoveInertia;
 				// The yaw rate is converted from degrees to radians per second and adds a sideways
 				// lean.
-				target.x += yawRate * 0.017453292f * _config.TurnSway;
+				target.x += yawRate * Mathf.Deg2Rad * _config.TurnSway;
 				target = Vector3.ClampMagnitude(target, _config.MoveMaxOffset);
 			} else {
 				// With no boat the target stays zero, so the spring relaxes back to rest.

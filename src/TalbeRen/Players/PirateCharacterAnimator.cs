@@ -68,12 +68,12 @@ namespace TalbeRen.Players {
 		}
 		private float SampleMove() {
 			float visualAngle = _player.VisualAngle;
-			float dt = Mathf.Max(Time.deltaTime, 0.004166667f);
+			float dt = Mathf.Max(Time.deltaTime, MinimumDeltaTime);
 			float target = 0f;
 			if (_hasAngleSample) {
 				// For example, 2 degrees in 1/60 s is 120 deg/s; divided by 100 that is 1.2, which
 				// clamps to 1.
-				target = Mathf.Clamp(Mathf.DeltaAngle(_lastAttachmentAngle, visualAngle) / dt / _fullMoveSpeedDeg, -1f, 1f);
+				target = Mathf.Clamp(Mathf.DeltaAngle(_lastAttachmentAngle, visualAngle) / dt / _fullMoveSpeedDeg, MinimumMove, MaximumMove);
 			}
 			_lastAttachmentAngle = visualAngle;
 			_hasAngleSample = true;

@@ -73,28 +73,24 @@ namespace TalbeRen.Settings
             ("High", "settings.graphic.quality.high"),
         };
 
-        /// <summary>
-        /// These literals repeat the *Default constants. Change both together so the values before
-        /// any load match ResetDefaults.
-        /// </summary>
-        private static float _mouse = 0.5f;
-        private static float _pad = 1f;
+        private static float _mouse = MouseDefault;
+        private static float _pad = PadDefault;
         private static bool _invert;
-        private static float _touch = 1f;
+        private static float _touch = TouchDefault;
         private static bool _joyLeft = true;
-        private static float _btnScale = 1f;
-        private static float _btnOpac = 0.7f;
-        private static float _masterVol = 0.8f;
-        private static float _musicVol = 0.8f;
-        private static float _sfxVol = 0.8f;
+        private static float _btnScale = ButtonScaleDefault;
+        private static float _btnOpac = OpacityDefault;
+        private static float _masterVol = VolumeDefault;
+        private static float _musicVol = VolumeDefault;
+        private static float _sfxVol = VolumeDefault;
         private static bool _audioMuted;
         private static bool _micGas;
-        private static float _micSens = 1f;
-        private static string _micDev = "";
+        private static float _micSens = MicSensDefault;
+        private static string _micDev = MicDeviceDefault;
         private static bool _cameraShake = true;
-        private static float _cameraMaxDist = 30f;
-        private static float _fartVol = 0.8f;
-        private static string _graphicsQuality = "High";
+        private static float _cameraMaxDist = CameraMaxDistDefault;
+        private static float _fartVol = VolumeDefault;
+        private static string _graphicsQuality = GraphicsQualityDefault;
 
         public static bool MicGasEnabled
         {

@@ -44,9 +44,9 @@ namespace TalbeRen.Systems
 
         // ---------- Read-only proxies (RaceState) ----------
         public float MatchDuration => _matchDurationSec;
-        public float TurnSpeedDeg => RaceState.Instance != null ? RaceState.Instance.TurnSpeedDeg : 140f;
-        public float NormalGasForce => RaceState.Instance != null ? RaceState.Instance.NormalGasForce : 235f;
-        public float SwirlBias => RaceState.Instance != null ? RaceState.Instance.SwirlBias : 0.01f;
+        public float TurnSpeedDeg => RaceState.Instance != null ? RaceState.Instance.TurnSpeedDeg : RaceState.TurnSpeedDefault;
+        public float NormalGasForce => RaceState.Instance != null ? RaceState.Instance.NormalGasForce : RaceState.NormalGasDefault;
+        public float SwirlBias => RaceState.Instance != null ? RaceState.Instance.SwirlBias : RaceState.SwirlDefault;
         public bool CrewBlocking => RaceState.Instance != null && RaceState.Instance.CrewBlocking;
         /// <summary>
         /// With no RaceState, the three locks read as on, while CrewBlocking and

@@ -721,7 +721,7 @@ namespace TalbeRen.Systems
             if (!StudyLocalMode.Enabled || !StudyDemo.Enabled || !_connection.IsHost) return;
             // Map 5 selects mode 1. Map 4 selects mode 3 when that is the selected mode, otherwise
             // mode 2. Any other map selects mode 0.
-            int mode = map == 5 ? 1 : map == 4 ? (StudyGameModes.SelectedMode == 3 ? 3 : 2) : 0;
+            int mode = map == 5 ? 1 : map == 4 ? (StudyGameModes.SelectedMode == GameModes.RaftRumble ? GameModes.RaftRumble : 2) : 0;
             StudyStartMode(mode, map);
         }
 

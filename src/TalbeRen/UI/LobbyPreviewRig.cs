@@ -44,7 +44,7 @@ namespace TalbeRen.UI
 
         private void Setup()
         {
-            int seats = 4;
+            int seats = LobbyPreviewSeats.SeatCount;
             _textures = new RenderTexture[seats];
             for (int seat = 0; seat < seats; seat++)
             {
