@@ -43,7 +43,7 @@ namespace TalbeRen.Players
         /// <summary>
         /// Multiplies the head bone's base scale, so 1.4 with a base of 1 gives 1.4.
         /// </summary>
-        [Header("Head-pop while gassing (Item 9)")]
+        [Header("Head-pop while gassing")]
         [Tooltip("Head swells to this ratio while gassing (1 = off, 1.4 = 40% bigger).")]
         [SerializeField] private float _headPopScale = 1.4f;
         /// <summary>

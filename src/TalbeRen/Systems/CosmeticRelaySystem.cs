@@ -51,7 +51,7 @@ namespace TalbeRen.Systems
             id = CosmeticCatalog.Clamp(slot, id);
             // Only slots below Character go through the server; every other slot stays local even
             // when the backend is online.
-            bool online = BackendBootstrap.Online && slot < CosmeticSlot.Character; // yeni kozmetikler (≥11) sonraki iterasyon
+            bool online = BackendBootstrap.Online && slot < CosmeticSlot.Character;
             // Captured before SetEquipped so a refused or failed server call can restore the
             // slot's prior value.
             int previous = CosmeticStore.Equipped(slot);
