@@ -42,7 +42,7 @@ public sealed class StudyEliminationScreen : MonoBehaviour
         title = StudyFrontEnd.Text(panel.transform, "", 54, Vector2.one * .5f, new Vector2(0, 55), new Vector2(660, 90));
         detail = StudyFrontEnd.Text(panel.transform, "", 26, Vector2.one * .5f, new Vector2(0, -60), new Vector2(640, 90));
         detail.color = StudyFrontEnd.Muted;
-        StudyFrontEnd.ActionButton(root, "VOLTAR AO MENU", Vector2.one * .5f, new Vector2(0, -200), new Vector2(380, 74), Leave, StudyFrontEnd.Pink);
+        StudyFrontEnd.ActionButton(root, "VOLTAR AO MENU", Vector2.one * .5f, new Vector2(0, -200), new Vector2(380, 74), Leave, StudyFrontEnd.Amber);
         page.SetActive(false);
     }
 

@@ -17,7 +17,7 @@ public sealed partial class StudyFrontEnd : MonoBehaviour
         // The field stretches across the top but leaves 200 px on the right for the 152 px search
         // button centred 100 px from the edge.
         inputRect.offsetMin = new Vector2(24, -84); inputRect.offsetMax = new Vector2(-200, -24);
-        var find = ActionButton(parent, "BUSCAR", new Vector2(1, 1), new Vector2(-100, -54), new Vector2(152, 60), BeginFriendSearch, Pink);
+        var find = ActionButton(parent, "BUSCAR", new Vector2(1, 1), new Vector2(-100, -54), new Vector2(152, 60), BeginFriendSearch, Amber);
         // Pressing Enter in the field runs the same search as the button.
         friendSearch.onSubmit.AddListener(_ => BeginFriendSearch());
         searchFeedback = Text(parent, "Busque seus amigos pelo nome.", 18, new Vector2(.5f, 1), new Vector2(0, -110), new Vector2(640, 30));
@@ -188,16 +188,16 @@ public sealed partial class StudyFrontEnd : MonoBehaviour
     void BuildLobbyHome()
     {
         home = PageRoot("Inicio");
-        var frank = ActionButton(home.transform, "", new Vector2(0, 1), new Vector2(200, -55), new Vector2(360, 54), () => OpenProfile(false), new Color(.025f, .12f, .27f));
-        profileName = Text(frank.transform, "", 24, Vector2.one * .5f, new Vector2(25, 0), new Vector2(210, 42));
+        var profileButton = ActionButton(home.transform, "", new Vector2(0, 1), new Vector2(200, -55), new Vector2(360, 54), () => OpenProfile(false), new Color(.025f, .12f, .27f));
+        profileName = Text(profileButton.transform, "", 24, Vector2.one * .5f, new Vector2(25, 0), new Vector2(210, 42));
         profileName.alignment = TextAlignmentOptions.Left;
-        var frame = R("Moldura do avatar", frank.transform, Vector2.one * .5f, Vector2.one * .5f, new Vector2(-139, 0), new Vector2(82, 82));
+        var frame = R("Moldura do avatar", profileButton.transform, Vector2.one * .5f, Vector2.one * .5f, new Vector2(-139, 0), new Vector2(82, 82));
         frame.gameObject.AddComponent<StudyAvatarFrameGraphic>().raycastTarget = false;
         var clip = R("Recorte arredondado da foto", frame, Vector2.one * .5f, Vector2.one * .5f, Vector2.zero, new Vector2(72, 72));
         var clipFrame = clip.gameObject.AddComponent<StudyAvatarFrameGraphic>(); clipFrame.Border = false; clipFrame.Radius = 8; clipFrame.raycastTarget = false; clip.gameObject.AddComponent<Mask>().showMaskGraphic = false;
         homeAvatar = Picture(clip, "Avatar", null, Vector2.zero, new Vector2(72, 72));
         homeAvatar.uvRect = new Rect(0, 0, 1, 1);
-        LobbyGlyph(frank.transform, 2, new Vector2(148, 0), new Vector2(28, 28));
+        LobbyGlyph(profileButton.transform, 2, new Vector2(148, 0), new Vector2(28, 28));
         var logo = Picture(home.transform, "Fart Capivare", StudyContentUpdates.Load<Texture2D>("MenuModes/LobbyLogoHD"), Vector2.zero, new Vector2(270, 135));
         logo.uvRect = new Rect(0, 0, 1, 1); logo.rectTransform.anchorMax = logo.rectTransform.anchorMin = new Vector2(.5f, 1); logo.rectTransform.anchoredPosition = new Vector2(0, -75);
         homeCapy = Picture(home.transform, "Sua capivara no lobby", null, new Vector2(-24, -70), new Vector2(858.667f, 644));
@@ -206,8 +206,8 @@ public sealed partial class StudyFrontEnd : MonoBehaviour
         homeRemoveAds.name = "Apoiar o jogo";
         homeRemoveAds.gameObject.AddComponent<StudySupportButtonCycle>().Bind(homeRemoveAds.GetComponentInChildren<TMP_Text>());
         LobbyTile(ActionButton(home.transform, "PERSONALIZAR", new Vector2(0, 1), new Vector2(72, -247), new Vector2(100, 92), () => OpenProfile(false), Teal), 1);
-        createButton = ActionButton(home.transform, "COMO JOGAR", new Vector2(0, 1), new Vector2(72, -356), new Vector2(100, 92), OpenHelp, Teal);
-        LobbyTile(createButton, 0);
+        helpButton = ActionButton(home.transform, "COMO JOGAR", new Vector2(0, 1), new Vector2(72, -356), new Vector2(100, 92), OpenHelp, Teal);
+        LobbyTile(helpButton, 0);
         LobbyTile(ActionButton(home.transform, "AMIGOS", new Vector2(0, 1), new Vector2(72, -465), new Vector2(100, 92), OpenFriends, Teal), 18);
         var modeCard = Panel("Modo escolhido", home.transform, new Vector2(1, 0), new Vector2(-216, 276), new Vector2(400, 160), new Color(.025f, .11f, .24f));
         homeModeArt = Picture(modeCard.transform, "Cenario do modo", null, new Vector2(-49, 15), new Vector2(292, 120));
@@ -226,7 +226,7 @@ public sealed partial class StudyFrontEnd : MonoBehaviour
         // The ranked button stays visible but can never be pressed, and its click action is empty.
         homeOnline.interactable = false;
         homeOnline.gameObject.SetActive(true);
-        quickButton = ActionButton(home.transform, "JOGAR", new Vector2(1, 0), new Vector2(-216, 87), new Vector2(400, 88), FriendsOrPrepare, Pink);
+        quickButton = ActionButton(home.transform, "JOGAR", new Vector2(1, 0), new Vector2(-216, 87), new Vector2(400, 88), FriendsOrPrepare, Amber);
         TMP_Text cta = quickButton.GetComponentInChildren<TMP_Text>(); cta.fontSizeMin = cta.fontSizeMax = 56;
         firstButtons[Page.Home] = quickButton;
         var status = Panel("Conexao da partida", home.transform, Vector2.zero, new Vector2(114, 57), new Vector2(184, 40), new Color(.025f, .1f, .22f, .96f));

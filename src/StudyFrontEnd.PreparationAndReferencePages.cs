@@ -126,7 +126,7 @@ public sealed partial class StudyFrontEnd : MonoBehaviour
     private Button StyledButton(Transform parent, string label, Vector2 position, Vector2 size, UnityEngine.Events.UnityAction action, bool primary = false, int icon = 0)
     {
         Button button = Choice(parent, label, position, size, action, primary);
-        button.GetComponent<StudyHudRibbon>().color = primary ? Pink : Blue;
+        button.GetComponent<StudyHudRibbon>().color = primary ? Amber : Blue;
         TMP_Text text = button.GetComponentInChildren<TMP_Text>();
         text.fontSizeMin = text.fontSizeMax = primary ? 34 : 22;
         if (icon > 0)
@@ -204,7 +204,7 @@ public sealed partial class StudyFrontEnd : MonoBehaviour
             LobbyGlyph(card.transform, i == 1 ? 17 : 5, new Vector2(-57,-204), new Vector2(30,24));
             Copy(card.transform, capacities[i], 21, new Vector2(30,-204), new Vector2(200,32), true);
             // The check sits 34 px inside the card's right edge, near the top.
-            GameObject check = Panel("Selecionado", card.transform, Vector2.one * .5f, new Vector2(width * .5f - 34f,194), new Vector2(48,48), Pink);
+            GameObject check = Panel("Selecionado", card.transform, Vector2.one * .5f, new Vector2(width * .5f - 34f,194), new Vector2(48,48), Amber);
             LobbyGlyph(check.transform, 8, Vector2.zero, new Vector2(28,28));
             check.GetComponentInChildren<StudyMenuGlyph>().color = Navy;
             modeChecks[i] = check;
@@ -212,7 +212,7 @@ public sealed partial class StudyFrontEnd : MonoBehaviour
         GameObject selectedBanner = Panel("Modo selecionado", modesPage.transform,new Vector2(0,0), new Vector2(199,59), new Vector2(344,48), Navy);
         selectedBanner.GetComponent<StudyHudRibbon>().FlatStyle = true;
         selectedModeLabel = Copy(selectedBanner.transform, "", 21, Vector2.zero, new Vector2(320,40), true);
-        Button cont = ActionButton(modesPage.transform, "CONTINUAR", new Vector2(1,0), new Vector2(-195,62), new Vector2(332,74), ShowPreparation, Pink);
+        Button cont = ActionButton(modesPage.transform, "CONTINUAR", new Vector2(1,0), new Vector2(-195,62), new Vector2(332,74), ShowPreparation, Amber);
         cont.GetComponentInChildren<TMP_Text>().fontSizeMin = cont.GetComponentInChildren<TMP_Text>().fontSizeMax = 42;
         firstButtons[Page.Modes] = cont;
     }
@@ -256,7 +256,7 @@ public sealed partial class StudyFrontEnd : MonoBehaviour
         code_button_copy.rectTransform.anchoredPosition = new Vector2(14,0); 
         code_button_copy.rectTransform.sizeDelta = new Vector2(274,48); 
         code_button_copy.fontSizeMin = code_button_copy.fontSizeMax = 22;
-        play = ActionButton(room.transform, "JOGAR", new Vector2(1,0), new Vector2(-230,72), new Vector2(410,80), StartPreparedMatch, Pink);
+        play = ActionButton(room.transform, "JOGAR", new Vector2(1,0), new Vector2(-230,72), new Vector2(410,80), StartPreparedMatch, Amber);
         readyAction = play.GetComponentInChildren<TMP_Text>();
         // Auto-sizing between 19 and 38 with no wrapping keeps longer labels such as "AGUARDANDO
         // ANFITRIÃO" on one line.
@@ -308,7 +308,7 @@ public sealed partial class StudyFrontEnd : MonoBehaviour
         profileNameFeedback.alignment = TextAlignmentOptions.Left;
         BuildCustomizationCarousel();
         BuildAccountControls();
-        Button done = ActionButton(profilePage.transform, "CONCLUÍDO", new Vector2(1,0), new Vector2(-232,50), new Vector2(388,74), FinishCustomization, Pink);
+        Button done = ActionButton(profilePage.transform, "CONCLUÍDO", new Vector2(1,0), new Vector2(-232,50), new Vector2(388,74), FinishCustomization, Amber);
         done.GetComponentInChildren<TMP_Text>().fontSizeMin = done.GetComponentInChildren<TMP_Text>().fontSizeMax = 44;
         firstButtons[Page.Profile] = done;
     }

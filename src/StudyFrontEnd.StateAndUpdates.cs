@@ -9,7 +9,7 @@ using UnityEngine.UI;
 public sealed partial class StudyFrontEnd : MonoBehaviour
 {
     private enum Page { Hidden, Home, Modes, Maps, Profile, Room, Loading, Help, Error, Friends, Login, Updating }
-    internal static readonly Color Pink = new Color(1f, 0.79f, 0.12f);
+    internal static readonly Color Amber = new Color(1f, 0.79f, 0.12f);
     private static readonly Color Teal = new Color(.07f, .24f, .45f, .98f);
     private static readonly string[] CustomizationCategories = { "CORPO", "PEIDO", "BOTE" };
     internal static readonly Color Muted = new Color(.6f, .79f, .96f);

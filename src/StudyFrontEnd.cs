@@ -494,7 +494,7 @@ public sealed partial class StudyFrontEnd : MonoBehaviour
     }
     internal static Button Choice(Transform parent, string label, Vector2 position, Vector2 size, UnityEngine.Events.UnityAction action, bool primary = false)
     {
-        return ActionButton(parent, label, Vector2.one * .5f, position, size, action, primary ? Pink : Teal);
+        return ActionButton(parent, label, Vector2.one * .5f, position, size, action, primary ? Amber : Teal);
     }
 
     Button Footer(Transform parent, string label, UnityEngine.Events.UnityAction action, bool primary)
@@ -502,7 +502,7 @@ public sealed partial class StudyFrontEnd : MonoBehaviour
         // Primary footer buttons anchor to the bottom-right corner and secondary ones to the
         // bottom-left.
         return ActionButton(parent, label, primary ? new Vector2(1, 0) : new Vector2(0, 0),
-            new Vector2(primary ? -225 : 185, 57), new Vector2(primary ? 370 : 300, 58), action, primary ? Pink : Teal);
+            new Vector2(primary ? -225 : 185, 57), new Vector2(primary ? 370 : 300, 58), action, primary ? Amber : Teal);
     }
 
     void Header(Transform parent, string title, string path)

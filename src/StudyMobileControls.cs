@@ -42,12 +42,12 @@ public sealed class StudyMobileControls : MonoBehaviour
         float side = GameSettings.JoystickOnLeft ? 1 : -1;
         Vector2 stickAnchor = new Vector2(side > 0 ? 0 : 1, 0), gasAnchor = new Vector2(side > 0 ? 1 : 0, 0);
         RectTransform stick = Round("Joystick", transform, stickAnchor, new Vector2(side * 200, 200), Vector2.one * Radius * 2, StudyFrontEnd.Navy);
-        knob = Round("Manete", stick, Vector2.one * .5f, Vector2.zero, Vector2.one * 96, StudyFrontEnd.Pink);
+        knob = Round("Manete", stick, Vector2.one * .5f, Vector2.zero, Vector2.one * 96, StudyFrontEnd.Amber);
         knob.GetComponent<StudyHudRibbon>().raycastTarget = false;
         StudyFrontEnd.Text(stick, "DIREÇÃO", 22, new Vector2(.5f, 0), new Vector2(0, -22), new Vector2(220, 36));
         Surface.Add(stick, e => { stickOrigin = e.position; Steer(Vector2.zero); }, e => Steer(e.position - stickOrigin), e => Steer(Vector2.zero));
 
-        RectTransform gas = Round("Gas", transform, gasAnchor, new Vector2(-side * 190, 190), Vector2.one * 200, StudyFrontEnd.Pink);
+        RectTransform gas = Round("Gas", transform, gasAnchor, new Vector2(-side * 190, 190), Vector2.one * 200, StudyFrontEnd.Amber);
         StudyFrontEnd.Text(gas, "GÁS", 44, Vector2.one * .5f, Vector2.zero, new Vector2(160, 80)).color = StudyFrontEnd.Navy;
         StudyHudRibbon face = gas.GetComponent<StudyHudRibbon>();
         Surface.Add(gas, e => Press(face, true), null, e => Press(face, false));
