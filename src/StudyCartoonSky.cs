@@ -14,21 +14,21 @@ public StudyCartoonSky()
     {
         // There are eight front and eight back clouds, one per 160-pixel slot. Back clouds are
         // shifted 0.42 of a slot and drawn at 85% size.
-        bool front=cloudIndex<8;float side=cloudIndex%8;
-        float center=(side+.3f+(front?0:.42f))*width/8f;
+        bool front=cloudIndex<8;float slot=cloudIndex%8;
+        float centerX=(slot+.3f+(front?0:.42f))*width/8f;
         // Front clouds centre near row 27 and back ones near row 82, plus up to about 14 rows of
         // jitter.
-        float center2=(front?.105f:.32f)*height+(float)random.NextDouble()*height*.055f;
+        float centerY=(front?.105f:.32f)*height+(float)random.NextDouble()*height*.055f;
         float scale=front?1:.85f,radiusX=(48f+(float)random.NextDouble()*35f)*scale,radiusY=(12f+(float)random.NextDouble()*8f)*scale;
         Vector2[] offsets={new Vector2(-.5f,-.12f),new Vector2(-.29f,.18f),new Vector2(.02f,.33f),new Vector2(.34f,.11f),new Vector2(.59f,-.14f),new Vector2(.02f,-.24f)};
         Vector2[] heights={new Vector2(.29f,.43f),new Vector2(.34f,.64f),new Vector2(.37f,.77f),new Vector2(.33f,.6f),new Vector2(.25f,.38f),new Vector2(.65f,.35f)};
         for(int b=0;b<5;b++){offsets[b].y+=((float)random.NextDouble()-.5f)*.17f;heights[b].y*=.9f+(float)random.NextDouble()*.2f;}
         // Rows are clamped to the texture and reach 1.2 radii upward. Columns are wrapped below
         // instead.
-        for(int y=Mathf.Max(0,Mathf.FloorToInt(center2-radiusY));y<=Mathf.Min(255,Mathf.CeilToInt(center2+radiusY*1.2f));y++)
-        for(int x=Mathf.FloorToInt(center-radiusX);x<=Mathf.CeilToInt(center+radiusX);x++)
+        for(int y=Mathf.Max(0,Mathf.FloorToInt(centerY-radiusY));y<=Mathf.Min(255,Mathf.CeilToInt(centerY+radiusY*1.2f));y++)
+        for(int x=Mathf.FloorToInt(centerX-radiusX);x<=Mathf.CeilToInt(centerX+radiusX);x++)
         {
-            float dx=(x-center)/radiusX,dy=(y-center2)/radiusY,distance=100;
+            float dx=(x-centerX)/radiusX,dy=(y-centerY)/radiusY,distance=100;
             for(int b=0;b<offsets.Length;b++)
             {
                 Vector2 p=new Vector2((dx-offsets[b].x)/heights[b].x,(dy-offsets[b].y)/heights[b].y);

@@ -193,25 +193,25 @@ public sealed class StudyCheckpointVisuals : MonoBehaviour
         Vector3 side=AcrossRiver(channel,center,preferred,out left,out right);
         Vector3 forward=Vector3.Cross(side,Vector3.up).normalized;
         // Searching 2 units past the wider extent lets offset rows find their own banks.
-        float found=Mathf.Max(left,right)+2f;
+        float limit=Mathf.Max(left,right)+2f;
         float depth=finish?.9f:.32f;
         float[] backLeft=new float[3],backRight=new float[3];
-        float half=0f;
+        float width=0f;
         for(int line=0;line<3;line++)
         {
             // Three rows sit at -depth/2, 0 and +depth/2 along the course. Each row has its own
             // bank extents.
             Vector3 lineCenter=center+forward*((line/2f-.5f)*depth);
-            Bank(channel,lineCenter,-side,found,out backLeft[line]);
-            Bank(channel,lineCenter,side,found,out backRight[line]);
-            // This holds the widest full row width (left plus right), not half of it.
-            half=Mathf.Max(half,backLeft[line]+backRight[line]);
+            Bank(channel,lineCenter,-side,limit,out backLeft[line]);
+            Bank(channel,lineCenter,side,limit,out backRight[line]);
+            // This holds the widest full row width (left plus right).
+            width=Mathf.Max(width,backLeft[line]+backRight[line]);
         }
-        HideOverlappingArrows(center,side,forward,half*.5f);
+        HideOverlappingArrows(center,side,forward,width*.5f);
         const float tileSize=.3f;
         // Example: width 12 gives 40 segments and 41 samples per row. The count is clamped to
         // 2..240.
-        int length=Mathf.Clamp(Mathf.CeilToInt(half/tileSize),2,240);
+        int length=Mathf.Clamp(Mathf.CeilToInt(width/tileSize),2,240);
         Vector3[] vertices=new Vector3[3*(length+1)];
         Vector2[] uvs=new Vector2[vertices.Length];
         bool[] valid=new bool[vertices.Length];
@@ -256,7 +256,7 @@ public sealed class StudyCheckpointVisuals : MonoBehaviour
         MaterialPropertyBlock properties=new MaterialPropertyBlock();
         properties.SetFloat("_Finish",finish?1:0);
         // Example: width 12 gives 22 tiles, with a minimum of 2.
-        properties.SetFloat("_Tiles",Mathf.Max(2,Mathf.RoundToInt(half/.55f)));
+        properties.SetFloat("_Tiles",Mathf.Max(2,Mathf.RoundToInt(width/.55f)));
         properties.SetColor("_Accent",finish?new Color(.035f,.10f,.14f):new Color(.06f,.72f,.61f));
         renderer.SetPropertyBlock(properties);LineCount++;
     }

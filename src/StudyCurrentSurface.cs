@@ -66,28 +66,28 @@ public static class StudyCurrentSurface
         {
             return new Vertex(fallback.transform.TransformPoint(fallback.center + new Vector3((rx - .5f) * fallback.size.x, 0f, (rz - .5f) * fallback.size.z)), new Vector2(rx, rz));
         }
-        List<Face> water = new List<Face>();
+        List<Face> foam = new List<Face>();
         if (source && source.sharedMesh)
         {
-            Mesh collider = source.sharedMesh; Vector3[] vertices = collider.vertices; Vector2[] uvs = collider.uv; int[] triangles = collider.triangles;
+            Mesh sourceMesh = source.sharedMesh; Vector3[] vertices = sourceMesh.vertices; Vector2[] uvs = sourceMesh.uv; int[] triangles = sourceMesh.triangles;
             // Converted to world space so they can be compared with channel geometry.
             for (int i = 0; i < vertices.Length; i++) { vertices[i] = source.transform.TransformPoint(vertices[i]); }
             for (int i = 0; i < triangles.Length; i += 3)
             {
                 int a = triangles[i], b = triangles[i + 1], c = triangles[i + 2];
-                water.Add(new Face(new Vertex(vertices[a], uvs[a]), new Vertex(vertices[b], uvs[b]), new Vertex(vertices[c], uvs[c])));
+                foam.Add(new Face(new Vertex(vertices[a], uvs[a]), new Vertex(vertices[b], uvs[b]), new Vertex(vertices[c], uvs[c])));
             }
         }
         else if (fallback)
         {
             Vertex a0 = V(0, 0), b0 = V(1, 0), c0 = V(0, 1), d0 = V(1, 1);
-            water.Add(new Face(a0, b0, c0)); water.Add(new Face(b0, d0, c0));
+            foam.Add(new Face(a0, b0, c0)); foam.Add(new Face(b0, d0, c0));
         }
 
         List<Patch> patches = new List<Patch>();
-        if (water.Count == 0) { return patches; }
-        Vector3 min = water[0].min, max = water[0].max;
-        foreach (Face face in water) { min = Vector3.Min(min, face.min); max = Vector3.Max(max, face.max); }
+        if (foam.Count == 0) { return patches; }
+        Vector3 min = foam[0].min, max = foam[0].max;
+        foreach (Face face in foam) { min = Vector3.Min(min, face.min); max = Vector3.Max(max, face.max); }
         List<Vertex> input = new List<Vertex>(8), output = new List<Vertex>(8);
         foreach (WaterChannel channel in WaterSystem.Channels)
         {
@@ -129,7 +129,7 @@ public static class StudyCurrentSurface
                 float denominator = Cross(b - a, c - a);
                 // Degenerate in XZ; the barycentric divisions below would blow up.
                 if (Mathf.Abs(denominator) < .000001f) { continue; }
-                foreach (Face footprint in water)
+                foreach (Face footprint in foam)
                 {
                     if (localMax.x < footprint.min.x || localMin.x > footprint.max.x || localMax.z < footprint.min.z || localMin.z > footprint.max.z) { continue; }
                     input.Clear(); input.Add(footprint.a); input.Add(footprint.b); input.Add(footprint.c);

@@ -108,10 +108,10 @@ public sealed class StudyGrassPatches : MonoBehaviour
 
     void LateUpdate()
     {
-        long _wk=Stopwatch.GetTimestamp();
+        long start=Stopwatch.GetTimestamp();
         // The timing is recorded even when drawing throws.
         try { DrawFrame(); }
-        finally { StudyPerformanceWork.Scenery(_wk); }
+        finally { StudyPerformanceWork.Scenery(start); }
     }
 
     void DrawFrame()
@@ -144,7 +144,7 @@ public sealed class StudyHingedDoors
     public StudyHingedDoors(Transform root,string prefix)
     {
         var all=root.GetComponentsInChildren<Transform>(true);
-        var holder=root.up.normalized;
+        var hingeAxis=root.up.normalized;
         foreach(var node in all)
         {
             if(node==root || (node.name!=prefix && node.name!=prefix+"_P2" &&
@@ -177,19 +177,19 @@ public sealed class StudyHingedDoors
                 ? shared.bounds.center
                 : new Vector3(opposing?-1:1,0,0);
             side.y=0;
-            var pivotSide=Vector3.ProjectOnPlane(node.TransformVector(side),holder);
+            var pivotSide=Vector3.ProjectOnPlane(node.TransformVector(side),hingeAxis);
             var destinationSide=other
-                ? Vector3.ProjectOnPlane(other.position-node.position,holder)
+                ? Vector3.ProjectOnPlane(other.position-node.position,hingeAxis)
                 : root.TransformDirection(opposing?Vector3.left:Vector3.right);
             var closed=node.rotation;
             // Turns the leaf about the root's up until it points at its partner; skipped when
             // either direction is near zero.
             if(pivotSide.sqrMagnitude>.0001f && destinationSide.sqrMagnitude>.0001f)
                 closed=Quaternion.AngleAxis(Vector3.SignedAngle
-                    (pivotSide,destinationSide,holder),holder)*node.rotation;
+                    (pivotSide,destinationSide,hingeAxis),hingeAxis)*node.rotation;
             var parentRotation=node.parent?Quaternion.Inverse(node.parent.rotation)*closed:closed;
             leaves.Add(new Leaf {pivot=node,closed=parentRotation,
-                direction=opposing?-1:1,axis=Quaternion.Inverse(closed)*holder});
+                direction=opposing?-1:1,axis=Quaternion.Inverse(closed)*hingeAxis});
         }
         UnityEngine.Debug.Log("[StudyHingedDoors] "+root.name+"; hinge leaves="+leaves.Count+
             "; closed=opposing hinges; range=0..85 degrees; visual/collision synchronized");

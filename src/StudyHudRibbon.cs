@@ -109,8 +109,8 @@ public sealed class StudyHudRibbon : MaskableGraphic
             float a = i * Mathf.PI / 24, shade = Mathf.Sin(a);
             // The shade follows the sine of the angle, from 75% brightness at the bottom to 122%
             // at the top.
-            Color water = Color.Lerp(new Color(tint.r * .75f, tint.g * .75f, tint.b * .75f, tint.a), new Color(Mathf.Min(1, tint.r * 1.22f), Mathf.Min(1, tint.g * 1.22f), Mathf.Min(1, tint.b * 1.22f), tint.a), (shade + 1f) * .5f);
-            vh.AddVert(center + new Vector2(Mathf.Cos(a), shade) * radius, water, Vector2.zero);
+            Color shaded = Color.Lerp(new Color(tint.r * .75f, tint.g * .75f, tint.b * .75f, tint.a), new Color(Mathf.Min(1, tint.r * 1.22f), Mathf.Min(1, tint.g * 1.22f), Mathf.Min(1, tint.b * 1.22f), tint.a), (shade + 1f) * .5f);
+            vh.AddVert(center + new Vector2(Mathf.Cos(a), shade) * radius, shaded, Vector2.zero);
         }
         for (int i = 0; i < 48; i++) vh.AddTriangle(c, c + 1 + i, c + 1 + ((i + 1) % 48));
     }

@@ -359,9 +359,9 @@ public sealed class StudyMeadow : MonoBehaviour
         yield return null;
         budget.Reset();
         {
-            StudyBankCollision rockSupport = new StudyBankCollision();
-            foreach (Surface surface in surfaces) rockSupport.Add(surface.vertices, surface.triangles);
-            rockSupport.Build(root, ownedMeshes,
+            StudyBankCollision bankWalls = new StudyBankCollision();
+            foreach (Surface surface in surfaces) bankWalls.Add(surface.vertices, surface.triangles);
+            bankWalls.Build(root, ownedMeshes,
                 ForestCliffs != null ? ForestCliffs.OpenBank : null);
         }
 

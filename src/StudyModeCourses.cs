@@ -44,9 +44,9 @@ public static class StudyModeCourses
       float angle = -0.07f - team / 2 * 0.13f;
       var p = RacePoint(angle);
       // The tangent comes from a central difference of ±0.002 rad around the angle.
-      Vector3 center = (RacePoint(angle + 0.002f) - RacePoint(angle - 0.002f)).normalized;
-      position = p + Vector3.Cross(Vector3.up, center).normalized * SpawnLane(angle) * (team % 2 == 0 ? -1 : 1) + Vector3.up * 1.35f;
-      rotation = Quaternion.LookRotation(center);
+      Vector3 tangent = (RacePoint(angle + 0.002f) - RacePoint(angle - 0.002f)).normalized;
+      position = p + Vector3.Cross(Vector3.up, tangent).normalized * SpawnLane(angle) * (team % 2 == 0 ? -1 : 1) + Vector3.up * 1.35f;
+      rotation = Quaternion.LookRotation(tangent);
     }
     else
     {

@@ -66,9 +66,9 @@ public sealed class StudyObstacleCurveCatalog : ScriptableObject
             uint hash = (uint)Animator.StringToHash(path);
             if (path.StartsWith("path_0x"))
             {
-                int length = path.IndexOf('_', 7);
-                if (length < 0) length = path.Length;
-                if (!uint.TryParse(path.Substring(7, length - 7), NumberStyles.HexNumber, CultureInfo.InvariantCulture, out hash)) return null;
+                int end = path.IndexOf('_', 7);
+                if (end < 0) end = path.Length;
+                if (!uint.TryParse(path.Substring(7, end - 7), NumberStyles.HexNumber, CultureInfo.InvariantCulture, out hash)) return null;
             }
             foreach (Transform candidate in root.GetComponentsInChildren<Transform>(true))
             {

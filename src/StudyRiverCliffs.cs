@@ -52,13 +52,13 @@ public sealed class StudyRiverCliffs
         var definition = Object.FindFirstObjectByType<LevelDefinition>();
         if (!definition)
             return null;
-        var visual = System.Linq.Enumerable.FirstOrDefault(
+        var wall = System.Linq.Enumerable.FirstOrDefault(
             definition.GetComponentsInChildren<MeshCollider>(true),
             c => c.sharedMesh && c.sharedMesh.name == "GM_3D_Demo_WallCol");
         var source = System.Linq.Enumerable.FirstOrDefault(
             definition.GetComponentsInChildren<WaterChannel>(true),
             c => c.WaterSurface && c.WaterSurface.name == "Water");
-        if (!visual || !source || !source.SurfaceCollider ||
+        if (!wall || !source || !source.SurfaceCollider ||
             !source.SurfaceCollider.sharedMesh.isReadable)
             return null;
 
@@ -105,14 +105,14 @@ public sealed class StudyRiverCliffs
             // A count of 1 means no other bank triangle shares this edge, so it is an open rim.
             if (edge.count != 1) continue;
             var mid = (edge.a + edge.b) * .5f;
-            var up = Vector3.Cross(edge.b - edge.a, Vector3.up);
-            var outward = up.normalized;
+            var across = Vector3.Cross(edge.b - edge.a, Vector3.up);
+            var outward = across.normalized;
             // After this flip the vector points toward the triangle's third corner, into the
             // surface, and the stored rim outward is its negation.
             if (Vector3.Dot(outward, edge.inside - mid) < 0f) outward = -outward;
             // Casts from 0.35m inside the surface and 0.3m up, back across the edge for 2m; a hit
             // means the wall collider already backs this edge.
-            if (visual.Raycast(new Ray(mid + outward * .35f + Vector3.up * .3f, -outward),
+            if (wall.Raycast(new Ray(mid + outward * .35f + Vector3.up * .3f, -outward),
                 out _, 2f))
                 continue; // retained support
             int rim = all.Count;
@@ -131,8 +131,8 @@ public sealed class StudyRiverCliffs
         {
             if (edge.count != 1)
                 continue;
-            var up = Vector3.Cross(edge.b - edge.a, Vector3.up);
-            Vector3 outward = up.normalized;
+            var across = Vector3.Cross(edge.b - edge.a, Vector3.up);
+            Vector3 outward = across.normalized;
             if (Vector3.Dot(outward, edge.inside - (edge.a + edge.b) * .5f) < 0f)
                 outward = -outward;
             result.supportRims.Add(new Rim { a = edge.a, b = edge.b, outward = -outward });
@@ -275,7 +275,7 @@ public sealed class StudyRiverCliffs
             return GroundHeight(p);
         }
 
-        var forest = new StudyForest.Geometry(1);
+        var rock = new StudyForest.Geometry(1);
         var dropFooting = new StudyCliffFooting(
             root.GetComponent<MeshFilter>().sharedMesh.bounds.min.y);
         var dropTriggers = new Dictionary<(int x, int z, int level), Bounds>();
@@ -299,11 +299,11 @@ public sealed class StudyRiverCliffs
             // whichever way its edge runs.
             if (Vector3.Dot(Vector3.Cross(c - a, b - a), rim.outward) > 0f)
             {
-                forest.Tri(a, c, b, 0); forest.Tri(b, c, d, 0);
+                rock.Tri(a, c, b, 0); rock.Tri(b, c, d, 0);
             }
             else
             {
-                forest.Tri(a, b, c, 0); forest.Tri(b, d, c, 0);
+                rock.Tri(a, b, c, 0); rock.Tri(b, d, c, 0);
             }
         }
         foreach (var rim in Rims)
@@ -346,7 +346,7 @@ public sealed class StudyRiverCliffs
         if (original != null)
             material.mainTexture = original.materials[0].mainTexture;
         materials.Add(material);
-        var cliffs = forest.Mesh("Rocha continua sob as aberturas originais");
+        var cliffs = rock.Mesh("Rocha continua sob as aberturas originais");
         var uvs = new Vector2[cliffs.vertexCount];
         var v = cliffs.vertices;
         for (int i = 0; i < v.Length; i++)

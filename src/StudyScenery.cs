@@ -7,9 +7,9 @@ public struct StudySceneryInstance {
     }
 }
 public struct StudyGrassInstance {
-    public Vector3 position; public Quaternion rotation; public float height;
-    public StudyGrassInstance(Vector3 p, Quaternion r, float h) {
-        position = p; rotation = r; height = h;
+    public Vector3 position; public Quaternion rotation; public float scale;
+    public StudyGrassInstance(Vector3 p, Quaternion r, float s) {
+        position = p; rotation = r; scale = s;
     }
 }
 public struct StudyStaticSceneryInstance {

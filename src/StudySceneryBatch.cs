@@ -72,7 +72,7 @@ public static class StudySceneryBatch
         if (!grass.TryGetValue(model, out List<Matrix4x4> list)) grass.Add(model, list = new List<Matrix4x4>());
         foreach (StudyGrassInstance item in instances)
             if ((item.position - eye).sqrMagnitude <= GrassRange * GrassRange)
-                list.Add(Matrix4x4.TRS(item.position, item.rotation, Vector3.one * item.height));
+                list.Add(Matrix4x4.TRS(item.position, item.rotation, Vector3.one * item.scale));
         grassLayer = layer;
     }
     static int grassLayer;
