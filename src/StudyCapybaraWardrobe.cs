@@ -31,7 +31,7 @@ void Update()
     int desired=StudyCapybaraSkin.IsUnlocked(Selected)?Selected:0;
     // The server request is sent once per cosmetics component and skin; a new local pirate or a
     // changed choice sends it again.
-    if(StudyLocalMode.Enabled){PirateCosmetics cosmetics=system.LocalPirate.GetComponent<PirateCosmetics>();if(cosmetics&&cosmetics.IsOwner&&cosmetics.IsClientInitialized&&(requestedCosmetics!=cosmetics||requestedSkin!=desired)){cosmetics.RpcRequestCosmetic((byte)4,StudyBotAppearance.HumanNetworkSkin(desired));requestedCosmetics=cosmetics;requestedSkin=desired;}}
+    if(StudyLocalMode.Enabled){PirateCosmetics cosmetics=system.LocalPirate.GetComponent<PirateCosmetics>();if(cosmetics&&cosmetics.IsOwner&&cosmetics.IsClientInitialized&&(requestedCosmetics!=cosmetics||requestedSkin!=desired)){cosmetics.RpcRequestCosmetic(4,StudyBotAppearance.HumanNetworkSkin(desired));requestedCosmetics=cosmetics;requestedSkin=desired;}}
     else if(current&&current.Index!=desired)current.SetSkin(desired);
 }
 public void Select(int index)

@@ -42,7 +42,7 @@ public StudyCartoonSky()
             // Repeat wrap on U.
             int index=y*width+((x%width+width)%width);Color old=pixels[index];
             // Straight-alpha "over" blending of this cloud onto earlier clouds.
-            float out_a=alpha+old.a*(1-alpha);Color out_c=(color*alpha+(Color)old*old.a*(1-alpha))/out_a;out_c.a=out_a;
+            float out_a=alpha+old.a*(1-alpha);Color out_c=(color*alpha+old*old.a*(1-alpha))/out_a;out_c.a=out_a;
             pixels[index]=out_c;
         }
     }

@@ -152,12 +152,12 @@ public static class StudyCurrentSurface
                         float gb = Cross(point.p - a, c - a) / denominator, gc = Cross(b - a, point.p - a) / denominator, ga = 1f - gb - gc;
                         // The height is replaced by the water triangle's barycentric height at
                         // this point.
-                        Vector3 returned = point.p; returned.y = a.y * ga + b.y * gb + c.y * gc; Vector3 A = a, B = b, C = c;
+                        Vector3 returned = point.p; returned.y = a.y * ga + b.y * gb + c.y * gc;
                         returned.y += Lift;
                         vertices.Add(owner.InverseTransformPoint(returned)); uv0.Add(point.uv);
                         // Each vertex also carries the water triangle's XZ corners, each paired
                         // with this vertex's weight.
-                        clipAb.Add(new Vector4(A.x, A.z, ga, 0)); clipBc.Add(new Vector4(B.x, B.z, gb, 0)); clipCa.Add(new Vector4(C.x, C.z, gc, 0));
+                        clipAb.Add(new Vector4(a.x, a.z, ga, 0)); clipBc.Add(new Vector4(b.x, b.z, gb, 0)); clipCa.Add(new Vector4(c.x, c.z, gc, 0));
                     }
                     for (int k = 1; k < output.Count - 1; k++)
                     {

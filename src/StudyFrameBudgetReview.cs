@@ -50,7 +50,7 @@ public sealed class StudyFrameBudgetReview : MonoBehaviour
         var menu=StudyFrontEnd.Instance;menu.ShowHome();menu.SelectMode(mode);menu.SelectMap(map);menu.SetOnlinePreview(false);menu.CreateRoom(true);StudyFrontEnd.PlayRequested=true;
         while((!RaceState.Instance||!RaceState.Instance.CanMove||menu.IsLoading||!StudyMapLoading.Ready)&&Time.realtimeSinceStartupAsDouble<deadline)yield return null;
         if(!RaceState.Instance||!RaceState.Instance.CanMove||!StudyMapLoading.Ready){Fail("map start timeout");yield break;}float loading=(float)(Time.realtimeSinceStartupAsDouble-start);
-        var real=Camera.main;if(!TalbeRen.CameraRig.BoatCameraRig.Active){Fail("camera rig not ready");yield break;}var bot=PiratePlayer.Local.GetComponent<StudyBot>();if(bot)bot.Automatic=true;
+        if(!TalbeRen.CameraRig.BoatCameraRig.Active){Fail("camera rig not ready");yield break;}var bot=PiratePlayer.Local.GetComponent<StudyBot>();if(bot)bot.Automatic=true;
         Debug.Log("[FrameBudget] Measuring mode="+mode+" map="+map+" GPU="+SystemInfo.graphicsDeviceName);double measurementStarted=Time.realtimeSinceStartupAsDouble;
         var endOfFrame=new WaitForEndOfFrame();
         // The run lasts 28 s. The first 3 s are warm-up and are not recorded, and the camera turns
