@@ -74,7 +74,7 @@ public static class StudyArenaLayout
     {
         List<Vector3>[] loops = Outlines(variant);
         // Thirteen angle slots, so team 13 reuses team 0's direction.
-        float angle = team * Mathf.PI * 2f / 13f + 0.12f;
+        float angle = team * Mathf.PI * 2f / StudyGameModes.ArenaTeams + 0.12f;
         // Tries radii 93, 89 … 57 inward. The first spot with water 5 away in all eight directions
         // wins; otherwise the centre.
         for (float radius = 93f; radius >= 55f; radius -= 4f)

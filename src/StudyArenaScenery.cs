@@ -22,7 +22,7 @@ public sealed class StudyArenaScenery:MonoBehaviour
         var catalog=Resources.Load<StudyOriginalForestCatalog>("OriginalForest");
         var pieces=catalog?Array.FindAll(catalog.models,m=>m.category==1):new StudyOriginalForest.Model[0];
         var wood=ColorMaterial("Troncos - casca cartoon",new Color(.3f,.17f,.085f));var cut=ColorMaterial("Troncos - madeira clara",new Color(.67f,.42f,.21f));
-        var spawns=new Vector3[13];
+        var spawns=new Vector3[StudyGameModes.ArenaTeams];
         for(int i=0;i<spawns.Length;i++){spawns[i]=StudyArenaLayout.Spawn(i,variant);spawns[i].y=0;}
         // The first 24 placements are rocks and the rest logs, up to 38. Placement stops after
         // 1000 tries even if fewer fit.

@@ -133,7 +133,7 @@ public sealed partial class StudyFrontEnd : MonoBehaviour
             choiceLabel.fontSizeMin = 12f;
             // Effect 5 gets a rainbow emblem. It becomes the first child so it draws beneath the
             // label and lock added before it.
-            if (i == 5)
+            if (i == StudyGasCosmetics.Rainbow)
             {
                 RectTransform emblem = R("Arco-iris", choice.transform, Vector2.one * 0.5f,
                     Vector2.one * 0.5f, Vector2.zero, new Vector2(62f, 54f));

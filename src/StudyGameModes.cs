@@ -14,7 +14,7 @@ public static class StudyGameModes
         return mode == 1 ? 16 : 4;
     }
 
-    public static int CrewSize(int mode) { return mode == 3 ? 4 : 4; }
+    public static int CrewSize(int mode) { return mode == 3 ? ArenaCrew : 4; }
     /// <summary>
     /// Slots fill teams in order: with crews of 4, slot 5 is on team 1.
     /// </summary>
@@ -23,7 +23,7 @@ public static class StudyGameModes
     /// In mode 3 the last team takes the remainder: team 12 gets 50 - 48 = 2, and higher teams get
     /// 0. ArenaTeams is ceil(50 / 4) = 13.
     /// </summary>
-    public static int CrewForTeam(int team, int mode) { return mode == 3 ? Mathf.Clamp(ArenaPlayers - team * 4, 0, 4) : CrewSize(mode); }
+    public static int CrewForTeam(int team, int mode) { return mode == 3 ? Mathf.Clamp(ArenaPlayers - team * ArenaCrew, 0, ArenaCrew) : CrewSize(mode); }
     public static int CrewForSlot(int slot, int mode) { return CrewForTeam(TeamForSlot(slot, mode), mode); }
     public static int MapForMode(int mode) { return StudyMapCatalog.MapId(mode, StudyModeCourses.Variant); }
 

@@ -95,7 +95,7 @@ public static class StudyGasCosmetics
     {
         // Entries 2 and 5 cycle hue with phase, one full cycle per 1.0, instead of using the table
         // colour.
-        if(effect==5||effect==2) return Color.HSVToRGB(Mathf.Repeat(phase,1f),.9f,.98f);
+        if(effect==Rainbow||effect==2) return Color.HSVToRGB(Mathf.Repeat(phase,1f),.9f,.98f);
         return Colors[Mathf.Clamp(effect,0,Colors.Length-1)];
     }
     public static int EffectiveIndex(PiratePlayer player,bool owner)

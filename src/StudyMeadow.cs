@@ -188,7 +188,7 @@ public sealed class StudyMeadow : MonoBehaviour
         StudyWaterRoute.Current.RestoreStageOneCourse();
         // For this map and mode only an empty root is created. The poll loop then treats the
         // landscape as built while the route stays set.
-        if (RaceState.Instance && RaceState.Instance.MapId == 5
+        if (RaceState.Instance && RaceState.Instance.MapId == StudyMapCatalog.TimedMap
             && RaceState.Instance.ModeId == 1)
         {
             SceneManager.MoveGameObjectToScene(new GameObject(RootName), SceneManager.GetActiveScene());

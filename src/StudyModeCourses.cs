@@ -120,7 +120,7 @@ public static class StudyModeCourses
     scenery.AddComponent<RaftRumbleRules>();
 
     // The arena registers 13 spawns, teams 0 to 12.
-    for (int team = 0; team < 13; team++)
+    for (int team = 0; team < StudyGameModes.ArenaTeams; team++)
     {
       var marker = new GameObject($"Arena - equipe {team}");
       marker.transform.SetParent(root, true);

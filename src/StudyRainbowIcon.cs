@@ -15,7 +15,7 @@ public sealed class StudyRainbowIcon : MaskableGraphic
         const int bands = 6, steps = 16;
         for (int b = 0; b < bands; b++)
         {
-            Color c = StudyGasCosmetics.SampleColor(5, b / (float)bands); c.a *= color.a;
+            Color c = StudyGasCosmetics.SampleColor(StudyGasCosmetics.Rainbow, b / (float)bands); c.a *= color.a;
             float r0 = outer - (b + 1) * band, r1 = outer - b * band;
             int start = mesh.currentVertCount;
             for (int s = 0; s <= steps; s++)
