@@ -504,11 +504,11 @@ namespace TalbeRen.Boats
             main.startSpeed = Mathf.Max(0f, _particleStartSpeed);
             // Pool must outlast the trail: density * max expected speed * life, plus 35% headroom,
             // so a fast boat never starves the emitter and deletes the near-boat trail.
-            int audited = Mathf.CeilToInt(Mathf.Max(1f, _maxParticlesPerMeter)
+            int requiredParticles = Mathf.CeilToInt(Mathf.Max(1f, _maxParticlesPerMeter)
                                           * Mathf.Max(_fullWakeSpeed, _maxExpectedSpeed)
                                           * Mathf.Max(0.1f, _particleLifetime)
                                           * 1.35f);
-            main.maxParticles = Mathf.Max(16, Mathf.Max(_maxParticles, audited));
+            main.maxParticles = Mathf.Max(16, Mathf.Max(_maxParticles, requiredParticles));
             if (sizeRandomness <= 0.001f)
             {
                 main.startSize = size;

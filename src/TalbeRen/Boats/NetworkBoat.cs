@@ -571,19 +571,19 @@ namespace TalbeRen.Boats
             else
             {
                 // Fallback (visual yoksa veya mesh okunamıyorsa): eski sabit kutu.
-                var oldScript = GetComponent<BoxCollider>();
-                if (oldScript == null) oldScript = gameObject.AddComponent<BoxCollider>();
-                oldScript.isTrigger = false;
+                var fallbackBox = GetComponent<BoxCollider>();
+                if (fallbackBox == null) fallbackBox = gameObject.AddComponent<BoxCollider>();
+                fallbackBox.isTrigger = false;
                 // Fixed size in root local space; it scales with the root through ApplySize.
-                oldScript.size = new Vector3(2.24f, 0.54f, 2.24f);
-                oldScript.center = new Vector3(0f, -0.59f, 0f);
-                if (oldScript.sharedMaterial == null)
+                fallbackBox.size = new Vector3(2.24f, 0.54f, 2.24f);
+                fallbackBox.center = new Vector3(0f, -0.59f, 0f);
+                if (fallbackBox.sharedMaterial == null)
                 {
                     var mat = new PhysicsMaterial
                     {
                         dynamicFriction = 0.15f, staticFriction = 0.15f, bounciness = 0.1f
                     };
-                    oldScript.sharedMaterial = mat;
+                    fallbackBox.sharedMaterial = mat;
                 }
                 if (_buildHullCollider && !hasVisual)
                     Debug.LogWarning("[NetworkBoat] _visual boş → BoxCollider fallback kullanılıyor. _visual referansını kontrol edin.", this);
@@ -936,10 +936,10 @@ namespace TalbeRen.Boats
                 ApplyDeadState(false);
 
             RpcRespawnedFx();
-            if (_audioLauncherCache == null)
-                SystemExtensions.TryGetSystem<RaceLauncherSystem, ObveRa.TalbeRen.CoreSystemHandler>(this, out _audioLauncherCache);
-            if (_audioLauncherCache != null)
-                _audioLauncherCache.ReshuffleBoatSeats(BoatIndex, doReorder);
+            if (_raceLauncherCache == null)
+                SystemExtensions.TryGetSystem<RaceLauncherSystem, ObveRa.TalbeRen.CoreSystemHandler>(this, out _raceLauncherCache);
+            if (_raceLauncherCache != null)
+                _raceLauncherCache.ReshuffleBoatSeats(BoatIndex, doReorder);
         }
 
         /// <summary>
@@ -1233,13 +1233,13 @@ namespace TalbeRen.Boats
         {
             get
             {
-                if (_audioLauncherCache == null)
-                    SystemExtensions.TryGetSystem<RaceLauncherSystem, ObveRa.TalbeRen.CoreSystemHandler>(this, out _audioLauncherCache);
-                return _audioLauncherCache != null && _audioLauncherCache.LocalBoat == this;
+                if (_raceLauncherCache == null)
+                    SystemExtensions.TryGetSystem<RaceLauncherSystem, ObveRa.TalbeRen.CoreSystemHandler>(this, out _raceLauncherCache);
+                return _raceLauncherCache != null && _raceLauncherCache.LocalBoat == this;
             }
         }
 
-        private RaceLauncherSystem _audioLauncherCache;
+        private RaceLauncherSystem _raceLauncherCache;
         private RigidbodyConstraints _baseConstraints;
         private float _baseMass;
 

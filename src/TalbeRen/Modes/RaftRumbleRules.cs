@@ -35,14 +35,14 @@ namespace TalbeRen.Modes
         public void NextSpectator(NetworkBoat local)
         {
             NetworkBoat current = SpectatorTarget(local);
-            NetworkBoat name=null, arrow=null;
+            NetworkBoat first=null, next=null;
             foreach (NetworkBoat boat in NetworkBoat.All)
             {
                 if (!boat || boat.IsDead || boat == local) continue;
-                if (name == null || boat.BoatIndex < name.BoatIndex) name = boat;
-                if (current && boat.BoatIndex > current.BoatIndex && (arrow == null || boat.BoatIndex < arrow.BoatIndex)) arrow = boat;
+                if (first == null || boat.BoatIndex < first.BoatIndex) first = boat;
+                if (current && boat.BoatIndex > current.BoatIndex && (next == null || boat.BoatIndex < next.BoatIndex)) next = boat;
             }
-            watched = arrow ? arrow : name; manualSpectatorSelection = true;
+            watched = next ? next : first; manualSpectatorSelection = true;
         }
         /// <summary>
         /// Same as NextSpectator but in descending order, wrapping to the highest index.
@@ -50,19 +50,19 @@ namespace TalbeRen.Modes
         public void PreviousSpectator(NetworkBoat local)
         {
             NetworkBoat current = SpectatorTarget(local);
-            NetworkBoat name=null, arrow=null;
+            NetworkBoat last=null, previous=null;
             foreach (NetworkBoat boat in NetworkBoat.All)
             {
                 if (!boat || boat.IsDead || boat == local) continue;
-                if (name == null || boat.BoatIndex > name.BoatIndex) name = boat;
-                if (current && boat.BoatIndex < current.BoatIndex && (arrow == null || boat.BoatIndex > arrow.BoatIndex)) arrow = boat;
+                if (last == null || boat.BoatIndex > last.BoatIndex) last = boat;
+                if (current && boat.BoatIndex < current.BoatIndex && (previous == null || boat.BoatIndex > previous.BoatIndex)) previous = boat;
             }
-            watched = arrow ? arrow : name; manualSpectatorSelection = true;
+            watched = previous ? previous : last; manualSpectatorSelection = true;
         }
         NetworkBoat Eliminator(NetworkBoat victim)
         {
             // Only the server fills this dictionary. Clients fall back to the synced index.
-            if (eliminators.TryGetValue(victim, out NetworkBoat pin) && pin) return pin;
+            if (eliminators.TryGetValue(victim, out NetworkBoat eliminator) && eliminator) return eliminator;
             int index = victim.StudyEliminatorBoat.Value;
             if (index > 0) foreach (NetworkBoat boat in NetworkBoat.All) if (boat && boat.BoatIndex == index - 1) return boat;
             return null;
@@ -73,15 +73,15 @@ namespace TalbeRen.Modes
             if (!local || !local.IsDead) { watched = null; manualSpectatorSelection = false; return local; }
             // A manual pick holds only while that boat is alive.
             if (manualSpectatorSelection && watched && !watched.IsDead) return watched;
-            NetworkBoat pin = local; HashSet<NetworkBoat> seen = new HashSet<NetworkBoat>();
+            NetworkBoat chainBoat = local; HashSet<NetworkBoat> seen = new HashSet<NetworkBoat>();
             // This follows the chain of eliminators to a living boat. The seen set stops cycles,
             // such as two boats that eliminated each other.
-            while (pin && pin.IsDead && seen.Add(pin))
+            while (chainBoat && chainBoat.IsDead && seen.Add(chainBoat))
             {
-                NetworkBoat next = Eliminator(pin);
-                if (!next) break; pin = next;
+                NetworkBoat next = Eliminator(chainBoat);
+                if (!next) break; chainBoat = next;
             }
-            if (pin && !pin.IsDead) { watched = pin; manualSpectatorSelection = false; return watched; }
+            if (chainBoat && !chainBoat.IsDead) { watched = chainBoat; manualSpectatorSelection = false; return watched; }
             if (watched && !watched.IsDead) return watched;
             foreach (NetworkBoat boat in NetworkBoat.All) if (boat && !boat.IsDead) { watched = boat; return watched; }
             return local;
@@ -163,8 +163,8 @@ namespace TalbeRen.Modes
         {
             for (int i = 0; i < 128; i++)
             {
-                float angle = i * Mathf.PI * 2 / 128; Vector3 step = new Vector3(Mathf.Cos(angle), 0, Mathf.Sin(angle));
-                ring.SetPosition(i, Center + step * Radius + Vector3.up * .35f); preview.SetPosition(i, NextCenter + step * NextRadius + Vector3.up * .32f);
+                float angle = i * Mathf.PI * 2 / 128; Vector3 direction = new Vector3(Mathf.Cos(angle), 0, Mathf.Sin(angle));
+                ring.SetPosition(i, Center + direction * Radius + Vector3.up * .35f); preview.SetPosition(i, NextCenter + direction * NextRadius + Vector3.up * .32f);
             }
             if (toxicVisual) toxicVisual.SetZone(Center, Radius);
         }
@@ -218,8 +218,8 @@ namespace TalbeRen.Modes
                 if (boat && !boat.IsDead && boat.IsServerInitialized && !boat.Rigidbody.isKinematic)
                 {
                     // Below a planar speed of about 0.71, no steering is applied.
-                    Vector3 axis = boat.Rigidbody.linearVelocity; axis.y = 0; if (axis.sqrMagnitude < .5f) continue;
-                    float signed = Vector3.SignedAngle(pins.TryGetValue(boat, out Transform pin) && pin ? pin.forward : boat.transform.forward, axis, Vector3.up);
+                    Vector3 flatVelocity = boat.Rigidbody.linearVelocity; flatVelocity.y = 0; if (flatVelocity.sqrMagnitude < .5f) continue;
+                    float signed = Vector3.SignedAngle(pins.TryGetValue(boat, out Transform pin) && pin ? pin.forward : boat.transform.forward, flatVelocity, Vector3.up);
                     // This turns the pin, or the hull if it has no pin, toward the direction of
                     // travel. Angular velocity damps the turn, and the result is clamped to ±5.
                     float turn = Mathf.Clamp(signed * .1f - boat.Rigidbody.angularVelocity.y * 4, -5, 5);

@@ -164,16 +164,16 @@ namespace TalbeRen.Track
             // Only the server respawns. Colliders with no NetworkBoat parent are ignored, and so
             // are invulnerable boats.
             if (boat == null || !boat.IsServerInitialized || boat.IsInvulnerable) return;
-            var start = RaceTrack.Instance;
+            var track = RaceTrack.Instance;
             // Without a RaceTrack there is nowhere to respawn, so the hit is ignored before
             // anything is logged.
-            if (start == null) return;
+            if (track == null) return;
             LogKill(kind, this, self, boat, contact);
             // Respawn at checkpoint 0, or at the current checkpoint when not sending back to start.
             int checkpoint = !_respawnAtStart ? boat.CurrentCheckpointId : 0;
-            if (!start.TryGetSafeRespawnPose(checkpoint, 1.5f, out var safePos, out var safeRot))
+            if (!track.TryGetSafeRespawnPose(checkpoint, 1.5f, out var safePos, out var safeRot))
             {
-                var cp = start.GetCheckpoint(checkpoint);
+                var cp = track.GetCheckpoint(checkpoint);
                 // If the safe pose fails, the boat goes 1.5 above the checkpoint. If the
                 // checkpoint is missing too, it goes to world (0, 2, 0) with no rotation.
                 safePos = cp != null ? cp.position + Vector3.up * 1.5f : new Vector3(0f, 2f, 0f);

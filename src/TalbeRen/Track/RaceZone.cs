@@ -60,15 +60,15 @@ namespace TalbeRen.Track
             switch (_kind)
             {
                 case ZoneKind.Checkpoint:
-                    var cps = RaceState.Instance;
-                    var looping = cps != null && LevelBuilder.IsLoopingMap(cps.MapId);
+                    var race = RaceState.Instance;
+                    var looping = race != null && LevelBuilder.IsLoopingMap(race.MapId);
                     // Without a track the checkpoint count passed on is zero.
                     var count = RaceTrack.Instance != null ? RaceTrack.Instance.CheckpointCount : 0;
                     // On competition maps a pass is refused once the race is frozen or won, or
                     // when the sprint or timed rule rejects it; other maps always accept it.
-                    if (StudyMapCatalog.Competition(cps)
-                        && (!cps.CanMove || cps.HasWinner
-                            || !(StudyMapCatalog.Sprint(cps)
+                    if (StudyMapCatalog.Competition(race)
+                        && (!race.CanMove || race.HasWinner
+                            || !(StudyMapCatalog.Sprint(race)
                                 ? StudySprintRace.CanPass(boat, transform, _checkpointId)
                                 : StudyTimedRace.CanCross(boat, transform))))
                         return;

@@ -79,8 +79,8 @@ namespace TalbeRen.Track
             WallCollider.sharedMesh = ownedMesh;
             WallCollider.convex = false;
             WallCollider.isTrigger = false;
-            var legacy = wall.AddComponent<BarrierKill>();
-            legacy.Configure(killAtStart, 2f, DeathCause.Wall);
+            var kill = wall.AddComponent<BarrierKill>();
+            kill.Configure(killAtStart, 2f, DeathCause.Wall);
 
             var mr = roadMf.GetComponent<MeshRenderer>();
             if (mr) mr.enabled = true;

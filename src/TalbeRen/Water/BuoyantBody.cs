@@ -196,10 +196,10 @@ namespace TalbeRen.Water
 
             // Tekne gövdesinde: kanal bir noktada yükseklik vermezse, gövde merkezindeki su yüksekliğinden
             // yüzey eğimiyle tahmin edilir.
-            bool boatBodyGuard; float ownerWaterHeight, waterHeightGuardMax;
-            boatBodyGuard = _boatBody && channel.TryWaterHeight(_rb.position, out ownerWaterHeight);
-            waterHeightGuardMax = 0f;
-            if (boatBodyGuard) channel.TryWaterHeight(_rb.position, out waterHeightGuardMax);
+            bool boatBodyGuard; float centerWaterHeight;
+            boatBodyGuard = _boatBody && channel.TryWaterHeight(_rb.position, out _);
+            centerWaterHeight = 0f;
+            if (boatBodyGuard) channel.TryWaterHeight(_rb.position, out centerWaterHeight);
 
             for (int i = 0; i < n; i++)
             {
@@ -210,7 +210,7 @@ namespace TalbeRen.Water
                     Vector3 bbPos = worldPoint - _rb.position;
                     // This treats the surface as a plane through the centre height with normal n0:
                     // y = y0 − (nx·dx + nz·dz)/ny. The floor of 0.5 on ny bounds the slope term.
-                    waterHeight = waterHeightGuardMax - (n0.x * bbPos.x + n0.z * bbPos.z) / Mathf.Max(0.5f, n0.y);
+                    waterHeight = centerWaterHeight - (n0.x * bbPos.x + n0.z * bbPos.z) / Mathf.Max(0.5f, n0.y);
                 }
                 // Tekne gövdesinde noktalar biraz daha derin sayılır.
                 float wetPlane = waterHeight + (_boatBody ? 0.12f : 0f) - worldPoint.y;

@@ -48,12 +48,12 @@ namespace TalbeRen.Water
             float along = (Vector2.Dot(pos, dir) - _speed * Time.time) / _wavelength;
             // With zero variation, every point on a crest line gets the same height.
             float side = Vector2.Dot(pos, perpendicular) * _crestVariation / _wavelength;
-            float wave01 = Mathf.PerlinNoise(along, side) * 2f - 1f;
+            float wave = Mathf.PerlinNoise(along, side) * 2f - 1f;
 
             Vector3 local = transform.localPosition;
             // The noise is remapped from about 0..1 to −1..1. For example, amplitude 0.15 gives
             // ±0.15 m.
-            local.y = _baseY + wave01 * _amplitude;
+            local.y = _baseY + wave * _amplitude;
             transform.localPosition = local;
         }
 

@@ -315,8 +315,8 @@ namespace TalbeRen.Water
                 Vector3 b = _surfBase[i];
                 // The offset is in world metres. Dividing by the Y scale converts it to local
                 // units. The base stays untouched, so offsets never accumulate.
-                float waveInv = _levelOffset + Wave(tr.TransformPoint(b));
-                dv[i] = new Vector3(b.x, b.y + waveInv * yScale, b.z);
+                float offset = _levelOffset + Wave(tr.TransformPoint(b));
+                dv[i] = new Vector3(b.x, b.y + offset * yScale, b.z);
             }
             _surfMesh.vertices = dv;
             CpuVertexUploads++;

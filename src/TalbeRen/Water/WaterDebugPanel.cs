@@ -317,13 +317,13 @@ namespace TalbeRen.Water
         private void ApplySeesaw(float _)
         {
             // Looseness 0 is the stiffest tuning. At 0.5 this gives spring 1050, damping 320 and
-            // max angular velocity 2600. Keep these end points in step with the InverseLerp in
+            // return force 2600. Keep these end points in step with the InverseLerp in
             // OnEnable.
             float spring = Mathf.Lerp(2000f, 100f, _seesawLoose);
             float damping = Mathf.Lerp(600f, 40f, _seesawLoose);
-            float maxAngVel = Mathf.Lerp(4000f, 1200f, _seesawLoose);
+            float returnForce = Mathf.Lerp(4000f, 1200f, _seesawLoose);
             foreach (var d in _seesaws)
-                if (d != null) d.SetTuning(_seesawTilt, spring, damping, maxAngVel);
+                if (d != null) d.SetTuning(_seesawTilt, spring, damping, returnForce);
         }
 
         private void CyclePreset(int dir)

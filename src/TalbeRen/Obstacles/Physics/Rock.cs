@@ -103,7 +103,7 @@ namespace TalbeRen.Obstacles.Physics
             // The squared threshold of 0.05 means speeds under about 0.224 use the contact normal.
             // Above it, the direction is the full 3D velocity, so a rock falling straight down
             // pushes the boat downward.
-            Vector3 horizontalDirection = rockVelocity.sqrMagnitude > 0.05f
+            Vector3 pushDirection = rockVelocity.sqrMagnitude > 0.05f
                 ? rockVelocity.normalized
                 : -collision.GetContact(0).normal;
 
@@ -112,7 +112,7 @@ namespace TalbeRen.Obstacles.Physics
             float momentum = _rigidbody.mass * rockVelocity.magnitude;
             // With mass 20, speed 5 and multiplier 1, the push is 100 along travel plus 1.5 up.
             // The boost is not scaled by momentum, so even a slow rock lifts the boat.
-            Vector3 impulse = (horizontalDirection * (momentum * _pushForceMultiplier)) + (Vector3.up * _pushUpwardBoost);
+            Vector3 impulse = (pushDirection * (momentum * _pushForceMultiplier)) + (Vector3.up * _pushUpwardBoost);
 
             boatBody.AddForce(impulse, ForceMode.Impulse);
         }
