@@ -154,7 +154,7 @@ namespace TalbeRen.Boats
         /// <summary>
         /// Server-only end ticks indexed by BoatStatusSlot. Only the combined flags are synced.
         /// </summary>
-        readonly TickTimer[] StatusEndTicks = new TickTimer[10];
+        readonly TickTimer[] StatusEndTicks = new TickTimer[(int)BoatStatusSlot.Count];
 
         Vector3 _visualBaseScale = Vector3.one;
         Quaternion _visualBaseRotation = Quaternion.identity;
@@ -298,7 +298,7 @@ namespace TalbeRen.Boats
             IsDead = false;
             _pendingRespawnTimer = TickTimer.None;
             FinishRank = 0;
-            SizeId = 2;
+            SizeId = BoatSizes.Default;
             for (int i = 0; i < StatusEndTicks.Length; i++) StatusEndTicks[i] = TickTimer.None;
             Lap = 0;
             HeldItem = 0;

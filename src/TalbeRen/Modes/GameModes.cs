@@ -25,7 +25,7 @@ namespace TalbeRen.Modes
                     return "Corrida por tempo";
                 case 2:
                     return Loc.Get("lobby.mode.fartball");
-                case 3:
+                case RaftRumble:
                     return "Arena de competicao";
                 default:
                     return Loc.Get("lobby.mode.parkur");
@@ -40,7 +40,7 @@ namespace TalbeRen.Modes
                     return "Até 4 equipes. Vence quem completar mais voltas em 3 minutos. No empate, vale o avanço na pista.";
                 case 2:
                     return Loc.Get("mode.desc.fartball");
-                case 3:
+                case RaftRumble:
                     return "Fure as boias rivais e sobreviva ao gas toxico. A ultima equipe vence!";
                 default:
                     return Loc.Get("mode.desc.parkur");

@@ -194,8 +194,8 @@ namespace TalbeRen.Modes
             if (count <= 1 && b != null)
             {
                 RaceState race = RaceState.Instance;
-                if (race != null && race.MapId == 6)
-                    return Mathf.RoundToInt(DistanceAlongCenterline(FbxTracks.Level1Checkpoints, 2f, b.transform.position) * 10f);
+                if (race != null && race.MapId == LevelBuilder.Level1Map)
+                    return Mathf.RoundToInt(DistanceAlongCenterline(FbxTracks.Level1Checkpoints, FbxTracks.Level1Scale, b.transform.position) * 10f);
             }
             return b.Lap * count + b.CurrentCheckpointId;
         }

@@ -14,9 +14,9 @@ namespace TalbeRen.Obstacles
     {
         [Header("Mağara Ortamı")]
         [SerializeField] private Color _fogColor = new Color(0.02f, 0.02f, 0.03f);
-        [SerializeField, Min(0f)] private float _fogDensity = 0.12f;
+        [SerializeField, Min(0f)] private float _fogDensity = DefaultFogDensity;
         [SerializeField] private Color _ambientColor = new Color(0.03f, 0.03f, 0.04f);
-        [SerializeField, Min(1f)] private float _camFarClip = 40f;
+        [SerializeField, Min(1f)] private float _camFarClip = DefaultCamFarClip;
 
         private const float DefaultFogDensity = 0.12f;
         private const float DefaultCamFarClip = 40f;

@@ -84,7 +84,7 @@ namespace TalbeRen.Track
 
         [Header("Level Prefablar (ELLE-YAZILMIŞ — prosedürelin yerine geçer)")]
         [Tooltip("Harita id → Level prefab (LevelDefinition kökü). Atanmışsa o harita PROSEDÜREL kurulmaz, prefab instantiate edilir (mesh+checkpoint+spawn+engel elle). Boş slot eski prosedürele düşer.")]
-        [SerializeField] private GameObject[] _levelPrefabs = new GameObject[8];
+        [SerializeField] private GameObject[] _levelPrefabs = new GameObject[MapCount];
 
         [SerializeField] private float _normalGroundScale = 10f;
         [SerializeField] private float _devFieldGroundScale = 80f;
@@ -283,7 +283,7 @@ namespace TalbeRen.Track
                 BuildVoidKill();
                 return;
             }
-            if (StudyLocalMode.Enabled && mode == 3)
+            if (StudyLocalMode.Enabled && mode == Modes.GameModes.RaftRumble)
             {
                 ShowGround(false);
                 StudyModeCourses.BuildRumble(transform, _track);
@@ -401,9 +401,9 @@ namespace TalbeRen.Track
             // Indices follow hierarchy order and include inactive points. Only the first 32 fit
             // the network state.
             for (int i = 0; i < points.Length; i++) points[i].Configure(i);
-            if (points.Length > 32)
+            if (points.Length > RaceState.MaxPickups)
                 Debug.LogWarning($"[LevelBuilder] {points.Length} PickupSpawnPoint var ama " +
-                    $"RaceState.MaxPickups={32} → fazlası ağda senkron OLMAZ (kapasiteyi artır).");
+                    $"RaceState.MaxPickups={RaceState.MaxPickups} → fazlası ağda senkron OLMAZ (kapasiteyi artır).");
         }
 
         private void Clear()
@@ -890,7 +890,7 @@ namespace TalbeRen.Track
             if (StudyLocalMode.Enabled)
                 StudyCourseWater.Build(transform, new[] { (-46f, 46f, 78f) });
             // 1) GÖRÜNÜM — Arena.fbx, mesh collider'ları atılıyor.
-            GameObject arenaFbx = SpawnFbx(_arenaFbx, 4f, "Arena");
+            GameObject arenaFbx = SpawnFbx(_arenaFbx, FbxTracks.ArenaScale, "Arena");
             if (arenaFbx != null)
                 foreach (var col in arenaFbx.GetComponentsInChildren<MeshCollider>())
                     Object.Destroy(col);
@@ -924,13 +924,12 @@ namespace TalbeRen.Track
         /// </summary>
         private void BuildArenaPhysics()
         {
-            const float s = 4f;
             // Inner half-extents are 78 by 46, walls are 6 high and 8 thick. The study water
             // segment (-46, 46, 78) uses the same extents.
-            float innerX = 19.5f * s;   // FBX X ±19.5 → 4× ölçek
-            float innerZ = 11.5f * s;   // FBX Z ±11.5 → 4× ölçek
-            float height = 6f * s * 0.25f;
-            float thickness = 2f * s;
+            float innerX = FbxTracks.ArenaFloorHalfX * FbxTracks.ArenaScale;   // FBX X ±19.5 → 4× ölçek
+            float innerZ = FbxTracks.ArenaFloorHalfZ * FbxTracks.ArenaScale;   // FBX Z ±11.5 → 4× ölçek
+            float height = FbxTracks.ArenaWallHeight * FbxTracks.ArenaScale * 0.25f;
+            float thickness = FbxTracks.ArenaWallThick * FbxTracks.ArenaScale;
 
             var root = new GameObject("ArenaPhysics");
             root.transform.SetParent(transform, false);
@@ -968,13 +967,13 @@ namespace TalbeRen.Track
         // Race_Scene: kapalı devre yarış pisti.
         private void BuildRaceScene()
         {
-            GameObject race = SpawnFbx(_raceSceneFbx, 2.5f, "Race_Scene");
+            GameObject race = SpawnFbx(_raceSceneFbx, FbxTracks.RaceSceneScale, "Race_Scene");
             // Here flatY equals BarrierClearance (0.12), and touching the barriers carries no
             // penalty, unlike Parkur and Level1.
-            BuildRoadCollider(race, 0.3f, BarrierClearance, false);
-            BuildFbxCheckpoints(FbxTracks.RaceSceneCheckpoints, 2.5f, true, 9f);
-            BuildFbxSpawns(FbxTracks.RaceSceneCheckpoints, 2.5f, true);
-            BuildFbxItemBoxes(FbxTracks.RaceSceneItemBoxes, 2.5f);
+            BuildRoadCollider(race, FbxTracks.RaceSceneRoadMaxY, BarrierClearance, false);
+            BuildFbxCheckpoints(FbxTracks.RaceSceneCheckpoints, FbxTracks.RaceSceneScale, true, 9f);
+            BuildFbxSpawns(FbxTracks.RaceSceneCheckpoints, FbxTracks.RaceSceneScale, true);
+            BuildFbxItemBoxes(FbxTracks.RaceSceneItemBoxes, FbxTracks.RaceSceneScale);
         }
 
         // Map.fbx — PARKUR labirenti (harita 0). FBX yoksa eski prosedürel ağa düşülür.
@@ -988,10 +987,10 @@ namespace TalbeRen.Track
                 BuildNarrowStraits();
                 return;
             }
-            GameObject map = SpawnFbx(_parkurFbx, 2f, "Parkur");
-            BuildRoadCollider(map, 0.5f, 0f, true);
-            BuildFbxCheckpoints(FbxTracks.ParkurCheckpoints, 2f, false, 8f);
-            BuildFbxSpawns(FbxTracks.ParkurCheckpoints, 2f, false);
+            GameObject map = SpawnFbx(_parkurFbx, FbxTracks.ParkurScale, "Parkur");
+            BuildRoadCollider(map, FbxTracks.ParkurRoadMaxY, FbxTracks.ParkurRoadY, true);
+            BuildFbxCheckpoints(FbxTracks.ParkurCheckpoints, FbxTracks.ParkurScale, false, 8f);
+            BuildFbxSpawns(FbxTracks.ParkurCheckpoints, FbxTracks.ParkurScale, false);
             BuildParkurObstacles();
         }
 
@@ -1004,7 +1003,7 @@ namespace TalbeRen.Track
             GameObject[] prefabs = ResolveParkurObstaclePrefabs();
             if (prefabs == null || prefabs.Length == 0) return;
             var pts = FbxTracks.ParkurCheckpoints;
-            const float scale = 2f; // Map.fbx _parkurFbx ile aynı
+            const float scale = FbxTracks.ParkurScale; // Map.fbx _parkurFbx ile aynı
             int cycle = 0;
             // The first two and last two checkpoints stay free, and every other point in between
             // gets an obstacle. Example: 12 points gives obstacles at 2, 4, 6 and 8.
@@ -1021,7 +1020,7 @@ namespace TalbeRen.Track
                 if (go == null) continue;
                 go.transform.localScale = Vector3.one * scale;
                 // Taban, renderer sınırlarının altından yol yüzeyine oturtulur.
-                GroundObstacle(go, 0f * scale);
+                GroundObstacle(go, FbxTracks.ParkurRoadY * scale);
 
                 // Kendi BarrierKill'i olmayan engellere çarpınca öldüren collider eklenir.
                 if (go.GetComponentInChildren<BarrierKill>(true) == null)
@@ -1082,11 +1081,11 @@ namespace TalbeRen.Track
         // Level1.fbx — tek geçişlik yarış yolu.
         private void BuildLevel1()
         {
-            GameObject lvl = SpawnFbx(_level1Fbx, 2f, "Level1");
-            BuildRoadCollider(lvl, 0.1f, -0.16f, true);
+            GameObject lvl = SpawnFbx(_level1Fbx, FbxTracks.Level1Scale, "Level1");
+            BuildRoadCollider(lvl, FbxTracks.Level1RoadMaxY, FbxTracks.Level1RoadY, true);
             BuildLevel1Gates();
-            BuildFbxSpawns(FbxTracks.Level1Checkpoints, 2f, false);
-            BuildFbxItemBoxes(FbxTracks.Level1ItemBoxes, 2f);
+            BuildFbxSpawns(FbxTracks.Level1Checkpoints, FbxTracks.Level1Scale, false);
+            BuildFbxItemBoxes(FbxTracks.Level1ItemBoxes, FbxTracks.Level1Scale);
         }
 
         /// <summary>
@@ -1095,7 +1094,7 @@ namespace TalbeRen.Track
         private void BuildLevel1Gates()
         {
             var pts = FbxTracks.Level1Checkpoints;
-            const float scale = 2f;
+            const float scale = FbxTracks.Level1Scale;
 
             var startPos = FbxTracks.World(pts[0], scale, 1f);
             var startRot = FbxTracks.Heading(pts, 0, false);
@@ -1181,9 +1180,9 @@ namespace TalbeRen.Track
                 var go = Spawn(_itemBoxPrefab, pos, Quaternion.identity, $"ItemBox_{i}");
                 go?.GetComponent<ItemBox>()?.Configure(i);
             }
-            if (pts.Length > 16)
+            if (pts.Length > RaceState.MaxItemBoxes)
                 Debug.LogWarning($"[LevelBuilder] {pts.Length} item kutusu var ama RaceState.MaxItemBoxes=" +
-                    $"{16} → fazlası ağda senkron OLMAZ (kapasiteyi artır).");
+                    $"{RaceState.MaxItemBoxes} → fazlası ağda senkron OLMAZ (kapasiteyi artır).");
         }
 
         private void BuildSpawns(float z)

@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using Unity.Profiling;
 using UnityEngine;
 using TalbeRen.Networking;
+using TalbeRen.Track;
 
 namespace TalbeRen.Water
 {
@@ -235,7 +236,7 @@ namespace TalbeRen.Water
             }
 
             if (StudyLocalMode.Enabled && _surfMesh != null
-                && _waterSurface.name == "Water" && RaceState.Instance && RaceState.Instance.MapId == 7)
+                && _waterSurface.name == "Water" && RaceState.Instance && RaceState.Instance.MapId == LevelBuilder.PlatformMap)
             {
                 // This filtering runs only in local mode, for map 7 and a surface object named
                 // "Water".
