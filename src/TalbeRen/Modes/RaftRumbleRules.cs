@@ -314,7 +314,7 @@ namespace TalbeRen.Modes
                 Vector3 planar = target - rules.Center; planar.y = 0;
                 // An enemy is chased only while it is inside the safe radius. Otherwise the bot
                 // heads for the next centre.
-                if (planar.magnitude < safeRadius) { Vector3 candidate=target-position; candidate.y=0; return target; }
+                if (planar.magnitude < safeRadius) { return target; }
             }
             return nextCenter;
         }

@@ -213,8 +213,7 @@ namespace TalbeRen.Water
                     waterHeight = centerWaterHeight - (n0.x * bbPos.x + n0.z * bbPos.z) / Mathf.Max(0.5f, n0.y);
                 }
                 // Tekne gövdesinde noktalar biraz daha derin sayılır.
-                float wetPlane = waterHeight + (_boatBody ? 0.12f : 0f) - worldPoint.y;
-                float wet = wetPlane;
+                float wet = waterHeight + (_boatBody ? 0.12f : 0f) - worldPoint.y;
                 if (wet <= 0f) continue;
 
                 contact = true;
