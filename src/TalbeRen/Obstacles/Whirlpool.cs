@@ -5,7 +5,7 @@ namespace TalbeRen.Obstacles
 {
     /// <summary>
     /// Girdap. Tekneleri merkeze çeker + yanlarına savurur, alan içinde yavaşlatır.
-    /// Uygulama yeri host'un FixedTick'i (5.3) — Rigidbody'leri oradan sürül.
+    /// Uygulama yeri host'un FixedTick'i — Rigidbody'leri oradan sürül.
     /// Radius: SphereCollider varsa local (lossyScale çarpanlı) yarıçap, yoksa serileştirilmiş değer.
     /// </summary>
     public class Whirlpool : Physics.PhysicsObstacleBase

@@ -17,7 +17,7 @@ namespace TalbeRen.Obstacles.Physics
     {
         [Header("Çarpışma VFX (kozmetik)")]
         [Tooltip("Bota çarpınca temas noktasında oynatılır (Assets/Break_Items_Toon_VFX/Prefabs/VFX_Toxic_Hit). " +
-                 "Kozmetik + client-yerel — 'World VFX MAY play locally' (obstacle-arch-brief) ile ayni desen, " +
+                 "Kozmetik + client-yerel — " +
                  "her makine kendi kayasının kendi çarpışmasında tetikler, host-gate yok.")]
         [SerializeField] private GameObject _hitVfxPrefab;     // spawned on impact
 
