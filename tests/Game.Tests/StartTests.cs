@@ -24,7 +24,8 @@ namespace Game.Tests
 
             StandInPlayer.Step();
             Assert.True(StudyFrontEnd.Instance.IsUpdating);
-            Assert.Contains("Verificando atualizações...", Example.Program.Screen());
+            // No update server runs here, so the check may already have failed within this frame.
+            Assert.Matches("Verificando atualizações|Não foi possível atualizar", Example.Program.Screen());
         }
     }
 }
